@@ -1,0 +1,12 @@
+namespace StreamDeck_Midi.Script {
+    /// <summary>
+    /// How a value string in a script is read; NeedsRuntimeResolution marks text that can only be
+    /// resolved while running.
+    /// </summary>
+    public enum ValueStringKind {
+        Int,
+        Decimal,
+        String,
+        NeedsRuntimeResolution
+    }
+}

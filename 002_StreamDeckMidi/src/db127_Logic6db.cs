@@ -1,0 +1,158 @@
+using System.Collections.Generic;
+
+namespace StreamDeck_Midi
+{
+    /// <summary>
+    /// Maps each 0–127 controller value to the level shown on a Logic fader. There is one point per
+    /// value, in ascending order. Levels are stored to one decimal. Unlike the other two curves,
+    /// this class does not override format_1, so the display format comes from dbCurve.
+    /// </summary>
+    class db127_Logic6db : dbCurve
+    {
+        /// <summary>
+        /// Display name shown to the user; it is independent of InternalName.
+        /// </summary>
+        public override string Name { get; set; } = "Logic";
+        /// <summary>
+        /// Stable identifier for this curve; changing it can break anything that refers to the
+        /// curve by this string.
+        /// </summary>
+        public override string InternalName { get; set; } = "db_Logic6db";
+        /// <summary>
+        /// Point 0 holds -1000 as the closed-fader level, below the -71.2 at value 1. Logic reaches
+        /// exactly 0 dB at value 90 and 6 dB at value 127, so the values above 90 cover the gain
+        /// range.
+        /// </summary>
+        public override List<dbPoint> Points { get; set; } = new List<dbPoint>()
+        {
+            new dbPoint(0, -1000),
+            new dbPoint(1, -71.2),
+			new dbPoint(2, -62.4),
+			new dbPoint(3, -56.6),
+			new dbPoint(4, -52.2),
+			new dbPoint(5, -48.7),
+			new dbPoint(6, -45.8),
+			new dbPoint(7, -43.3),
+			new dbPoint(8, -41.1),
+			new dbPoint(9, -39.2),
+			new dbPoint(10, -37.4),
+			new dbPoint(11, -35.9),
+			new dbPoint(12, -34.4),
+			new dbPoint(13, -33.1),
+			new dbPoint(14, -31.8),
+			new dbPoint(15, -30.7),
+			new dbPoint(16, -29.6),
+			new dbPoint(17, -28.6),
+			new dbPoint(18, -27.6),
+			new dbPoint(19, -26.7),
+			new dbPoint(20, -25.8),
+			new dbPoint(21, -25),
+			new dbPoint(22, -24.2),
+			new dbPoint(23, -23.4),
+			new dbPoint(24, -22.7),
+			new dbPoint(25, -22),
+			new dbPoint(26, -21.4),
+			new dbPoint(27, -20.7),
+			new dbPoint(28, -20.1),
+			new dbPoint(29, -19.5),
+			new dbPoint(30, -18.9),
+			new dbPoint(31, -18.4),
+			new dbPoint(32, -17.8),
+			new dbPoint(33, -17.3),
+			new dbPoint(34, -16.8),
+			new dbPoint(35, -16.3),
+			new dbPoint(36, -15.8),
+			new dbPoint(37, -15.3),
+			new dbPoint(38, -14.9),
+			new dbPoint(39, -14.4),
+			new dbPoint(40, -14),
+			new dbPoint(41, -13.6),
+			new dbPoint(42, -13.2),
+			new dbPoint(43, -12.7),
+			new dbPoint(44, -12.4),
+			new dbPoint(45, -12),
+			new dbPoint(46, -11.6),
+			new dbPoint(47, -11.2),
+			new dbPoint(48, -10.9),
+			new dbPoint(49, -10.5),
+			new dbPoint(50, -10.2),
+			new dbPoint(51, -9.8),
+			new dbPoint(52, -9.5),
+			new dbPoint(53, -9.2),
+			new dbPoint(54, -8.8),
+			new dbPoint(55, -8.5),
+			new dbPoint(56, -8.2),
+			new dbPoint(57, -7.9),
+			new dbPoint(58, -7.6),
+			new dbPoint(59, -7.3),
+			new dbPoint(60, -7),
+			new dbPoint(61, -6.7),
+			new dbPoint(62, -6.5),
+			new dbPoint(63, -6.2),
+			new dbPoint(64, -5.9),
+			new dbPoint(65, -5.6),
+			new dbPoint(66, -5.4),
+			new dbPoint(67, -5.1),
+			new dbPoint(68, -4.9),
+			new dbPoint(69, -4.6),
+			new dbPoint(70, -4.4),
+			new dbPoint(71, -4.1),
+			new dbPoint(72, -3.9),
+			new dbPoint(73, -3.6),
+			new dbPoint(74, -3.4),
+			new dbPoint(75, -3.2),
+			new dbPoint(76, -2.9),
+			new dbPoint(77, -2.7),
+			new dbPoint(78, -2.5),
+			new dbPoint(79, -2.3),
+			new dbPoint(80, -2.1),
+			new dbPoint(81, -1.8),
+			new dbPoint(82, -1.6),
+			new dbPoint(83, -1.4),
+			new dbPoint(84, -1.2),
+			new dbPoint(85, -1),
+			new dbPoint(86, -0.8),
+			new dbPoint(87, -0.6),
+			new dbPoint(88, -0.4),
+			new dbPoint(89, -0.2),
+			new dbPoint(90, 0),
+			new dbPoint(91, 0.2),
+			new dbPoint(92, 0.4),
+			new dbPoint(93, 0.5),
+			new dbPoint(94, 0.7),
+			new dbPoint(95, 0.9),
+			new dbPoint(96, 1.1),
+			new dbPoint(97, 1.3),
+			new dbPoint(98, 1.4),
+			new dbPoint(99, 1.6),
+			new dbPoint(100, 1.8),
+			new dbPoint(101, 2),
+			new dbPoint(102, 2.1),
+			new dbPoint(103, 2.3),
+			new dbPoint(104, 2.5),
+			new dbPoint(105, 2.6),
+			new dbPoint(106, 2.8),
+			new dbPoint(107, 3),
+			new dbPoint(108, 3.1),
+			new dbPoint(109, 3.3),
+			new dbPoint(110, 3.4),
+			new dbPoint(111, 3.6),
+			new dbPoint(112, 3.8),
+			new dbPoint(113, 3.9),
+			new dbPoint(114, 4.1),
+			new dbPoint(115, 4.2),
+			new dbPoint(116, 4.4),
+			new dbPoint(117, 4.5),
+			new dbPoint(118, 4.7),
+			new dbPoint(119, 4.8),
+			new dbPoint(120, 5),
+			new dbPoint(121, 5.1),
+			new dbPoint(122, 5.2),
+			new dbPoint(123, 5.4),
+			new dbPoint(124, 5.5),
+			new dbPoint(125, 5.7),
+			new dbPoint(126, 5.8),
+			new dbPoint(127, 6)
+        };
+    }
+}

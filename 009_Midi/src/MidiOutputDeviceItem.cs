@@ -1,0 +1,20 @@
+using RtMidi.Core.Devices;
+using RtMidi.Core.Devices.Infos;
+
+namespace Midi;
+
+internal class MidiOutputDeviceItem
+{
+    public string port;
+    public IMidiOutputDevice? midiOutputDevice = null;
+    public IMidiOutputDeviceInfo? midiOutputDeviceInfo = null;
+    public List<string> contextId = [];
+    /// <summary>
+    /// DateTime.MaxValue means this port has never been lost, so check for it before measuring time
+    /// since detachment.
+    /// </summary>
+    public DateTime latestDetachement = DateTime.MaxValue;
+    public bool portExists = false;
+    private bool disposedValue;
+
+}

@@ -1,0 +1,37 @@
+using StreamDeck_Midi.Script.Actions.Returns;
+
+namespace StreamDeck_Midi.ScriptJint.Actions
+{
+    /// <summary>
+    /// C# implementation of SendNoteOn, used by JS scripts.
+    /// </summary>
+    internal class SendNoteOn : JintAction
+    {
+        /// <summary>
+        /// Scripts pass channels 1 to 16 and the connection takes 0 to 15.
+        /// </summary>
+        private readonly int channel0;
+        private readonly int cc;
+        private readonly int value;
+
+        public SendNoteOn(int channel1, int note, int velocity)
+        {
+            // Channel 10 from a script is sent as 9.
+            this.channel0 = channel1 - 1; // to Midi.Avalanche use 0-15 (instead of 1-16)
+            this.cc = note;
+            this.value = velocity;
+        }
+
+        internal override object Execute()
+        {
+            // With no connection the result is null and the script receives false.
+            bool? done = connection?.Send_NoteOn(channel0, cc, value);
+
+            return new ActionReturn()
+            {
+                ReturnType = ActionReturn.eReturnType.SendResult,
+                SendResult = done ?? false,
+            };
+        }
+    }
+}

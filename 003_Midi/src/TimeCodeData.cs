@@ -2,7 +2,6 @@ using BarRaider.SdTools;
 using Microsoft.VisualBasic;
 using Midi.Messages;
 using StreamDeckLogger;
-using StreamDeckTools;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,5 @@
 using RtMidi.Core.Devices;
 using RtMidi.Core.Devices.Infos;
-using StreamDeckTools;
 
 namespace Midi;
 

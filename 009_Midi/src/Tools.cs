@@ -1,13 +1,12 @@
 namespace Midi
 {
 	using BarRaider.SdTools;
-	using StreamDeckTools;
 	using System;
 	using System.Collections.Generic;
 	using System.Linq;
 	using System.Text;
 
-	internal class Tools
+	public class Tools
 	{
 		protected static List<byte> SysExHdr = new List<byte>(new byte[] { 0xF0, 0x00, 0x00, 0x66, 0x14 });
 		protected static List<byte> SysExExtenderHdr = new List<byte>(new byte[] { 0xF0, 0x00, 0x00, 0x66, 0x15 });

@@ -8,7 +8,6 @@ using System.Linq;
 
 using BarRaider.SdTools;
 using StreamDeckLogger;
-using StreamDeckTools;
 using System.Security.Cryptography;
 
 

@@ -13,10 +13,11 @@ public interface IMidiTransport : IDisposable
     bool IsOutputOpen(string port);
 
     /// <summary>
-    /// The result reports whether the port opened; log only toggles logging of the attempt.
+    /// The result reports whether the port opened; checkExist false is passed when the caller has
+    /// just seen the port in the port lists.
     /// </summary>
-    bool TryOpenInput(string port, bool log = true);
-    bool TryOpenOutput(string port, bool log = true);
+    bool TryOpenInput(string port, bool checkExist = true);
+    bool TryOpenOutput(string port, bool checkExist = true);
 
     void CloseInput(string port);
     void CloseOutput(string port);
@@ -42,9 +43,9 @@ public interface IMidiTransport : IDisposable
     bool Send(NoteOnMessage message);
     bool Send(NoteOffMessage message);
     /// <summary>
-    /// SysEx is the only send taking a log flag, like the open methods.
+    /// SysEx is the only send taking a flag (forceSend).
     /// </summary>
-    bool Send(SysExMessage message, bool log = true);
+    bool Send(SysExMessage message, bool forceSend = true);
     bool Send(PitchBendMessage message);
     bool Send(ChannelPressureMessage message);
 

@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using static BarRaider.SdTools.InputSimulator.WindowsInput;
 using static System.Net.Mime.MediaTypeNames;
 using TracingLevel = BarRaider.SdTools.TracingLevel;
 

@@ -1,7 +1,6 @@
 using BarRaider.SdTools;
 using DisplayController.Dial.LayoutItems;
 using DisplayController.Dial.LayoutItems.Properties;
-using ImageController;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,7 +1,6 @@
 using BarRaider.SdTools;
 using DisplayController.Data;
 using ImageCacheController2;
-using Midi.Devices;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SkiaSharp;
@@ -11,7 +10,6 @@ using System.Collections.Generic;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using static BarRaider.SdTools.InputSimulator.WindowsInput;
 using Point = System.Drawing.Point;
 using TracingLevel = BarRaider.SdTools.TracingLevel;
 

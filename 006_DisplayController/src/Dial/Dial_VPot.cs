@@ -11,7 +11,6 @@ using System.IO;
 using System.Linq;
 using static DisplayController.Dial.Dial_VPotConfigurationItem;
 using static DisplayController.Dial.LayoutItems.LayoutTools;
-using static DisplayController.Dial.LayoutItems.Properties.LayoutProperties;
 
 namespace DisplayController.Dial
 {

@@ -1,11 +1,9 @@
 namespace DisplayController.Dial;
 
-using DisplayController.ControllerTools;
 using DisplayController.Data;
 using ImageCacheController2;
 using Newtonsoft.Json.Linq;
 using StreamDeckLogger;
-using StreamDeckTools;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -7,7 +7,7 @@ using System.Runtime.Loader;
 using BarRaider.SdTools;
 using Midi.Transport;
 using StreamDeckLogger;
-using RtMidiTransport = Midi.Transport.Legacy.RtMidiTransport;
+using RtMidiTransport = Midi.Transport.RtMidiTransport;
 
 namespace Midi.Transport
 {

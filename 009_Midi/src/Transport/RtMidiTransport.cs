@@ -1,8 +1,7 @@
 using Midi.Messages;
-using Midi.Transport.Abstractions;
 using RtMidi.Core;
 using RtMidi.Core.Devices;
-using RtMidi.Core.Messages;
+using NrpnMessage = RtMidi.Core.Messages.NrpnMessage;
 using StreamDeckLogger;
 using System;
 using System.Collections.Concurrent;
@@ -370,7 +369,7 @@ namespace Midi.Transport
         private void OnMidiClock(IMidiInputDevice sender, in RtMidi.Core.Messages.MidiClockMessage msg)
         {
             var port = sender.Name.Trim();
-            Midi.Messages.MidiClockMessage dstMsg = new("RtMidiTransport", msg.ClockMessageType, port, "");
+            Midi.Messages.MidiClockMessage dstMsg = new("RtMidiTransport", (Midi.Messages.MidiClockMessage.eClockMessageType)msg.ClockMessageType, port, "");
             MidiClockReceivedEvent?.Invoke(dstMsg);
         }
 

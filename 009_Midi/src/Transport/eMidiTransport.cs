@@ -8,6 +8,10 @@ namespace Midi.Transport
         Unknown = 0,
         Legacy = 1,
         WinRT = 2,
-        Midi2 = 3
+        Midi2 = 3,
+        // Names used by the settings code for the same values.
+        None = Unknown,
+        WinMM = Legacy,
+        MIDIService = Midi2
     }
 }

@@ -60,7 +60,7 @@ SendCC(chan, cc, val);
             var dummyContext = "ctx";
             var dummyConnection = new Midi.Connection(dummyContext, "Daw2StreamDeck", "StreamDeck2Daw", false);
 
-            var scriptEngine = new ScriptEngine(dummyContext, dummyConnection);
+            var scriptEngine = new ScriptEngine_JavaScript(dummyContext, dummyConnection);
 
             var beforeKeys = CaptureGlobalKeys(scriptEngine.engine);
             bool syntaxOk = TrySyntaxCheck(script, out string syntaxError);

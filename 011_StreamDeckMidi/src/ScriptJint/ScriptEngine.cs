@@ -39,7 +39,7 @@ namespace StreamDeck_Midi.ScriptJint
     /// connection and an optional watched script file. It turns device, MIDI, timer and variable
     /// events into script handler calls and raises UI events for the display.
     /// </summary>
-    internal class ScriptEngine : SingletonBase<ScriptEngine>, IScriptEngineBase, IDisposable
+    internal class ScriptEngine_JavaScript : SingletonBase<ScriptEngine_JavaScript>, IScriptEngineBase, IDisposable
     {
         #region Events
 
@@ -155,19 +155,31 @@ namespace StreamDeck_Midi.ScriptJint
         /// </summary>
         private bool scriptChanged => string.IsNullOrWhiteSpace(ParsedText) ? true : ParsedText != ActiveScript ? true : false;
         private Midi.Connection? midiConnection;
-        public string? ContextId;
-        public string? MidiIn;
-        public string? MidiOut;
+        public string? ContextId { get; set; }
+        public string? MidiIn { get; set; }
+        public string? MidiOut { get; set; }
 
         public string? ActiveScript;
-        public string? ScriptPath;
+        public string? ScriptPath { get; set; }
         private bool LoadScriptFromFile = true;
         private bool IsBackgroundScript;
-        public bool IsActive;
-        public int ScriptNumber;
-        public string ScriptMessage;
-        public bool ShowMessage;
+        public bool IsActive { get; set; }
+        public int ScriptNumber { get; set; }
+        public string ScriptMessage { get; set; }
+        public bool ShowMessage { get; set; }
         public string ButtonType;
+        internal int CurrentRow => Row;
+        internal int CurrentColumn => Column;
+        internal string CurrentDeviceId;
+        internal StreamDeckDeviceInfo? CurrentDeviceInfo;
+        /// <summary>
+        /// Event chain of the MIDI event whose handler runs on this JS thread, so variables set by
+        /// the handler carry it on.
+        /// </summary>
+        [ThreadStatic]
+        internal static List<string>? CurrentBusEventChain;
+        public Func<string> GetTagCallback { get; set; }
+        public Script_Config Config { get; } = new Script_Config();
         private string ScriptText;
         private string? ParsedText;
         private int Row = -1;
@@ -215,7 +227,7 @@ namespace StreamDeck_Midi.ScriptJint
         /// This form starts unactivated: no script is loaded, no MIDI events are subscribed and no
         /// JS thread runs until first use.
         /// </summary>
-        public ScriptEngine(string _contextId, Midi.Connection _connection)
+        public ScriptEngine_JavaScript(string _contextId, Midi.Connection _connection)
         {
             ContextId = _contextId;
             midiConnection = _connection;
@@ -223,7 +235,7 @@ namespace StreamDeck_Midi.ScriptJint
             RegisterHostApis();
         }
 
-        public ScriptEngine(int scriptNumber, string contextId, string midiIn, string midiOut, bool loadScriptFromFile, string scriptPath, string scriptText, int row, int column, bool isActive = true, bool isBackgroundScript = false, string buttonType = "")
+        public ScriptEngine_JavaScript(int scriptNumber, string contextId, string midiIn, string midiOut, bool loadScriptFromFile, string scriptPath, string scriptText, int row, int column, bool isActive = true, bool isBackgroundScript = false, string buttonType = "", string currentDeviceId = "", StreamDeckDeviceInfo? currentDeviceInfo = null)
         {
             if (StreamDeckLogger.MyLogger.ShouldILogLevel2) StreamDeckLogger.MyLogger.Log(TracingLevel.INFO, $"ScriptEngine_JS:Instance [{contextId} midiIn=({midiIn}), midiOut=({midiOut}), loadScriptFromFile=({loadScriptFromFile}), scriptPath=({scriptPath}), isActive=({isActive})]");
             ContextId = contextId;
@@ -238,6 +250,8 @@ namespace StreamDeck_Midi.ScriptJint
             Row = row;
             Column = column;
             ButtonType = buttonType;
+            CurrentDeviceId = currentDeviceId;
+            CurrentDeviceInfo = currentDeviceInfo;
 
             engine = CreateEngine();
             RegisterHostApis();

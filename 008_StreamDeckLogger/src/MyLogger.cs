@@ -59,6 +59,7 @@ public class MyLogger
         WARN = 2,
         ERROR = 3,
         FATAL = 4,
+        Debug = DEBUG, Error = ERROR, Exception = ERROR,
         INSANE = 5
     }
 

@@ -75,7 +75,8 @@ namespace DisplayController.Button
         { 
             Single,
             SplitUpper,
-            SplitLower
+            SplitLower,
+            Normal = Single, Upper = SplitUpper, Lower = SplitLower
         }
     }
 }

@@ -162,7 +162,8 @@ namespace DisplayController.Button
         {
             Single = 0,
             Lower,
-            Upper
+            Upper,
+            Neither = Single
         }
 
         public eButtonRole ButtonRole

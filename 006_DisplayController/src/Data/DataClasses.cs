@@ -88,7 +88,13 @@ namespace DisplayController.Data
             Volume,
             Single,
             Spread,
-            None
+            None,
+            // Names the callers use for these ring types
+            pan = Pan, BarInDirection = Pan, Dual_BoostCut = Pan,
+            Vol = Volume, vol = Volume, Value = Volume, Rotary = Volume, BarFromStart = Volume, Dual_Fan = Volume,
+            Pos = Single, pos = Single, Position = Single, Pointer = Single, Infinity = Single, Single_SingleLed = Single,
+            spread = Spread, BarOutFromCenter = Spread, Dual_SpreadNumberLeds = Spread, Dual_DnCtonDbl = Spread,
+            NoMarker = None, Default = None, zoom = None
         }
         public string Name { get; set; }
         public int MaxAngle { get; set; }

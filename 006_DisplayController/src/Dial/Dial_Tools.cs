@@ -143,7 +143,7 @@ namespace DisplayController.Dial
         /// </summary>
         /// <param name="contextID"></param>
         /// <param name="changedThisTime"></param>
-        public static void LogJson(string contextID, Dictionary<string, object> changedThisTime, bool isChanged, bool isForced = false)
+        public static void LogJson(string contextID, Dictionary<string, object> changedThisTime, bool isChanged = true, bool isForced = false)
         {
             // Any logging failure is caught here and never reaches the caller.
             try

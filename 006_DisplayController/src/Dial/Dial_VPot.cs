@@ -366,7 +366,7 @@ namespace DisplayController.Dial
             // gives a maximum of 18 instead of 23.
             maxFontSize = Math.Min(maxFontSize, (int)rectangle.Height);
             double? luminance = Dial_Tools.GetLuminance(VPotConfiguration.ValueColor!);
-            int fontSize = Tools.GetAdjustedFontSizeForDial(Connection.ContextId, VPotState.ValueText!, rectangle, maxFontSize, minfont: 12, luminance: luminance, fontname: fontName);
+            int fontSize = Tools.GetAdjustedFontSizeForDial(Connection.ContextId, VPotState.ValueText!, rectangle, maxFontSize, minSize: 12, luminance: luminance, fontName: fontName);
             JObject topOrLeftTextJson = Dial_Tools.GetTextJson(VPotState.ValueText!, VPotConfiguration.ValueColor, luminance, fontSize);
             result[_layoutName_topText] = topOrLeftTextJson;
         }
@@ -429,7 +429,7 @@ namespace DisplayController.Dial
             int defaultMaxFontSize = Math.Min(20, (int)rectangle.Height);
             return string.IsNullOrWhiteSpace(text)
                 ? defaultMaxFontSize
-                : Tools.GetAdjustedFontSizeForDial(Connection.ContextId, text, rectangle, defaultMaxFontSize, minfont: 12, fontname: fontName);
+                : Tools.GetAdjustedFontSizeForDial(Connection.ContextId, text, rectangle, defaultMaxFontSize, minSize: 12, fontName: fontName);
         }
 
         private void AddTitle(Dictionary<string, object> result, string key, string text, int fontsize)

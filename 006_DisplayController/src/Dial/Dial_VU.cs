@@ -13,7 +13,7 @@ using static StreamDeckLogger.MyLogger;
 public class Dial_VU : Dial_DisplayObject
 {
     #region Private members
-    private string layout = Path.Combine(Tools.PluginPath, "Layouts", "ts_vu.json");
+    private string layout = Path.Combine(DisplayController.Tools.PluginPath, "Layouts", "ts_vu.json");
 
     private static readonly SkiaSharp.SKPaint s_HQPaint = new SkiaSharp.SKPaint() { IsAntialias = true };
     private static readonly SkiaSharp.SKSamplingOptions s_SamplingHQ = new SkiaSharp.SKSamplingOptions(SkiaSharp.SKFilterMode.Linear, SkiaSharp.SKMipmapMode.Linear);
@@ -120,10 +120,10 @@ public class Dial_VU : Dial_DisplayObject
         };
 
         // create view
-        using (SkiaSharp.SKBitmap bitmap = CreateVuImage(Connection.ContextId, this.ButtonPosition, this.VUConfiguration, this.VUState, width: 200, height: 100))
+        using (SkiaSharp.SKBitmap bitmap = CreateVuImage(Connection.ContextId, this.ButtonPosition, this.VUConfiguration, this.VUState, targetWidth: 200, targetHeight: 100))
         {
             // The full meter view is always set, even when CreateVuImage returns null.
-            properties["l_fullview"] = Dial_Tools.GetImageJson(Tools.ImageToBase64(bitmap, true));
+            properties["l_fullview"] = Dial_Tools.GetImageJson(DisplayController.Tools.ImageToBase64(bitmap, true));
         }
 
         // show left icon
@@ -131,7 +131,7 @@ public class Dial_VU : Dial_DisplayObject
         {
             using (SkiaSharp.SKBitmap bitmap = ImageController.GetImage(Connection.ContextId, ButtonPosition, this.VUState.LeftIcon_StateIsOn ? this.VUConfiguration.LeftIcon_OnPath : this.VUConfiguration.LeftIcon_OffPath))
             {
-                properties["l_state_icon_left"] = Dial_Tools.GetImageJson(Tools.ImageToBase64(bitmap, true));
+                properties["l_state_icon_left"] = Dial_Tools.GetImageJson(DisplayController.Tools.ImageToBase64(bitmap, true));
             }
         }
 
@@ -140,7 +140,7 @@ public class Dial_VU : Dial_DisplayObject
         {
             using (SkiaSharp.SKBitmap bitmap = ImageController.GetImage(Connection.ContextId, ButtonPosition, this.VUState.RightIcon_StateIsOn ? this.VUConfiguration.RightIcon_OnPath : this.VUConfiguration.RightIcon_OffPath))
             {
-                properties["l_state_icon_right"] = Dial_Tools.GetImageJson(Tools.ImageToBase64(bitmap, true));
+                properties["l_state_icon_right"] = Dial_Tools.GetImageJson(DisplayController.Tools.ImageToBase64(bitmap, true));
             }
         }
 
@@ -163,7 +163,7 @@ public class Dial_VU : Dial_DisplayObject
         {
             using (SkiaSharp.SKBitmap bitmap = ImageController.GetImage(Connection.ContextId, ButtonPosition, this.VUConfiguration.ForgroundImage))
             {
-                properties["l_frame"] = Dial_Tools.GetImageJson(Tools.ImageToBase64(bitmap, true));
+                properties["l_frame"] = Dial_Tools.GetImageJson(DisplayController.Tools.ImageToBase64(bitmap, true));
             }
         }
 
@@ -184,7 +184,7 @@ public class Dial_VU : Dial_DisplayObject
         // thumbnail is made.
         vuConfiguration.ShowPeakHold = false;
 
-        using (SkiaSharp.SKBitmap bitmap = CreateVuImage(contextId, buttonPosition, vuConfiguration, vuState, width: 200, height: 100))
+        using (SkiaSharp.SKBitmap bitmap = CreateVuImage(contextId, buttonPosition, vuConfiguration, vuState, targetWidth: 200, targetHeight: 100))
         {
             // The 200x100 meter is scaled to 32x16 for the thumbnail.
             return ImageController.ScaleDownImage(bitmap, 32, 16);

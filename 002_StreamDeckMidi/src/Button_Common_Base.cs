@@ -1,7 +1,6 @@
 using BarRaider.SdTools;
 using Midi;
 using Midi.Messages;
-using Midi.Transport.Abstractions;
 using Newtonsoft.Json;
 using SkiaSharp;
 using StreamDeck_Midi.Script;

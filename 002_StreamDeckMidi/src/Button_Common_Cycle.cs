@@ -3,7 +3,6 @@ using Midi;
 using Midi.Messages;
 using SkiaSharp;
 using StreamDeckLogger;
-using StreamDeckTools;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
@@ -453,13 +452,13 @@ namespace StreamDeck_Midi
                     }
 
                     var glideTime = settings.currentcycleDirectionIsUp ? CurrentCycleStep?.GlideUpTime : CurrentCycleStep?.GlideDownTime;
-                    var currentMidiValue_127 = IsHighRange(settings.SelectedMidiCommand) ? CurrentCycleStep?.MidiValue ?? 0 : CurrentCycleStep?.MidiValue.LimitTo127Range() ?? 0;
+                    var currentMidiValue_127 = IsHighRange(settings.SelectedMidiCommand) ? CurrentCycleStep?.MidiValue ?? 0 : Tools.LimitTo127Range(CurrentCycleStep?.MidiValue ?? 0);
 
 
                     if ((glideTime ?? 0) > 0)
                     {
                         NextCycleStep = nextStep;
-                        var nexMidiValue_127 = IsHighRange(settings.SelectedMidiCommand) ? NextCycleStep.MidiValue : NextCycleStep.MidiValue.LimitTo127Range();
+                        var nexMidiValue_127 = IsHighRange(settings.SelectedMidiCommand) ? NextCycleStep.MidiValue : Tools.LimitTo127Range(NextCycleStep.MidiValue);
 
                         double total = Math.Abs(currentMidiValue_127 - nexMidiValue_127);
                         // part is measured from the live MIDI value rather than the snapped step
@@ -482,7 +481,7 @@ namespace StreamDeck_Midi
                     else
                     {
                         CurrentCycleStep = nextStep;
-                        currentMidiValue_127 = IsHighRange(settings.SelectedMidiCommand) ? CurrentCycleStep.MidiValue : CurrentCycleStep.MidiValue.LimitTo127Range();
+                        currentMidiValue_127 = IsHighRange(settings.SelectedMidiCommand) ? CurrentCycleStep.MidiValue : Tools.LimitTo127Range(CurrentCycleStep.MidiValue);
 
                         // The direction returned by the step lookup is applied only on an
                         // immediate send. On a glide, a bounce is applied by HandleCycleGlide when

@@ -5,7 +5,6 @@ using System.Linq;
 using StreamDeck_Midi.Actions.Button_Common;
 using System.Threading;
 using StreamDeck_Midi.Script.Actions.Returns;
-using static StreamDeck_Midi.ActionGenericMidiShared.KeyAssignmentGenericBase;
 
 namespace StreamDeck_Midi
 {
@@ -226,7 +225,7 @@ namespace StreamDeck_Midi
 
         #endregion
 
-        public Button_Common_Fader(string tag, PluginSettings_GenericMidi _settings, BarRaider.SdTools.ISDConnection connection, bool isInMultiAction, int row, int column, Throttler.ImageThrottler _imageThrottler, Throttler.TitleThrottler _titleThrottler, Throttler.StateThrottler _stateThrottler, Midi.Connection _midiConnection, SaveSettingsFromChild _saveSettingsFromChild, PluginActionGenericMidi _parent)
+        public Button_Common_Fader(string tag, PluginSettings_GenericMidi _settings, BarRaider.SdTools.ISDConnection connection, bool isInMultiAction, int row, int column, Throttler.ImageThrottler _imageThrottler, Throttler.TitleThrottler _titleThrottler, Throttler.StateThrottler _stateThrottler, Midi.Connection _midiConnection, SaveSettingsFromChild _saveSettingsFromChild, PluginActionGenericMidi _parent = null)
         {
             settings = _settings;
             IsInMultiAction = isInMultiAction;

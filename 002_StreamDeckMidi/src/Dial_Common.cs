@@ -1273,7 +1273,7 @@ namespace StreamDeck_Midi
                 if(isMCU)
                 {
                     faderItem.Fader_MuteState_Background = GBV("Rotate_Mute_Background");
-                    faderItem.Fader_MuteState_Color = ImageController.GetColorFromRGBA(GSV("Rotate_Mute_Color"));
+                    faderItem.Fader_MuteState_Color = ImageCacheController2.ImageController.GetColorFromRGBA(GSV("Rotate_Mute_Color"));
                     faderItem.Fader_MuteState_Colorize = GBV("Rotate_Mute_Colorize");
                     faderItem.Fader_MuteState_Handle = GBV("Rotate_Mute_Handle");
                     faderItem.Fader_MuteState_Show = GBV("Rotate_MuteStateDisplay");

@@ -1,8 +1,6 @@
 using BarRaider.SdTools;
 using Midi;
-using VPotController;
 using static StreamDeck_Midi.Dial_Common_Script;
-using static StreamDeck_Midi.PluginSettings_ButtonScript;
 using StreamDeck_Midi.Script;
 
 namespace StreamDeck_Midi

@@ -2,7 +2,6 @@ using BarRaider.SdTools;
 using DisplayController.Dial;
 using Newtonsoft.Json.Linq;
 using SkiaSharp;
-using StreamDeck_Midi.Localization;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -58,7 +57,7 @@ namespace StreamDeck_Midi
             {
 				// Keys such as my_background must match item keys in ts_popup.json or the value is
 				// ignored.
-				AddResult(ref result, "my_background", Tools.GetImageJson(Tools.ImageToBase64(image)));
+				AddResult(ref result, "my_background", Tools.GetImageJson(Tools.ImageToBase64(image, true)));
 			}
 
 			string icon_image;
@@ -81,7 +80,7 @@ namespace StreamDeck_Midi
 
 			using (var image = ImageCacheController2.ImageController.GetImage(Connection.ContextId, ButtonPosition, icon_image))
             {
-				AddResult(ref result, "my_icon", Tools.GetImageJson(Tools.ImageToBase64(image)));
+				AddResult(ref result, "my_icon", Tools.GetImageJson(Tools.ImageToBase64(image, true)));
 			}
 
 			AddResult(ref result, "my_text1", GetTextJson(text1));

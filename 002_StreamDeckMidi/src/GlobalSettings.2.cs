@@ -309,6 +309,11 @@ namespace StreamDeck_Midi
         internal const int MaxNumberOfGlobalPorts = 30;
         internal static GlobalSettings globalSettings = new GlobalSettings();
         internal static AdvancedSettings advancedSettings = new AdvancedSettings();
+        /// <summary>
+        /// The formula functions a script may call (the same set the JavaScript func API offers);
+        /// their calls are only checked when they run.
+        /// </summary>
+        internal static List<string> libraryFunctions = new List<string> { "abs", "round", "bitget", "today", "datetime", "filesafe", "loadfile", "replace", "str" };
         public static int numberOfInternalPortsDefault = 0;
         private static bool NewsDisplayed = false;
         private static object MCULock = new object();
@@ -690,7 +695,7 @@ namespace StreamDeck_Midi
             // used instead.
             bool settingsPresent = HasPersistedGlobalSettings(payload?.Settings);
 
-            List<JToken> x = payload?.Settings?.Children()?.ToList() ?? new List<JToken>();
+            List<JToken> x = payload?.Settings?.Children().ToList() ?? new List<JToken>();
 
             if (settingsPresent)
             {

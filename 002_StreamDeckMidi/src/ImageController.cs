@@ -6,7 +6,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using static TorreNia.PluginTools.StreamDeckMappingSupport.Data.FaderSettingsData;
 
 namespace StreamDeck_Midi
 {

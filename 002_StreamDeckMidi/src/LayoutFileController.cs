@@ -190,7 +190,7 @@ namespace StreamDeck_Midi
                 if (fileLayoutObject.ItemType == "pixmap")
                 {
                     Script_Action scriptObject = new Script_Action();
-                    string image = scriptObject.ReplaceReferences(contextID, value, scriptObject);
+                    string image = scriptObject.ReplaceReferences(contextID, value, scriptObject, null);
                     image = Tools.ReplaceKnownPaths(image);
                     image = Tools.FixSeparators(image);
                     image = Script_Action.StripDoubleHash(image);
@@ -246,7 +246,7 @@ namespace StreamDeck_Midi
                     if (fileLayoutObject.ItemType == "pixmap" && item.PropertyName == "value")
                     {
                         Script_Action scriptObject = new Script_Action();
-                        its = scriptObject.ReplaceReferences(contextID, its, scriptObject);
+                        its = scriptObject.ReplaceReferences(contextID, its, scriptObject, null);
                         its = Script_Action.StripDoubleHash(its);
 
                         // For dotted image values, path expansion is applied only when the value

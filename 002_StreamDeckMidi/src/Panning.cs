@@ -6,7 +6,7 @@ namespace StreamDeck_Midi
     /// Pairs one MIDI value with the text shown for it. The tables in Panning rely on MidiValue
     /// being equal to the entry's list index.
     /// </summary>
-    internal class PanItem
+    internal class PanItem : Panning.PanningData
     {
         internal PanItem(int midiValue, string displayValue)
         {
@@ -24,6 +24,14 @@ namespace StreamDeck_Midi
     /// </summary>
     internal class Panning
     {
+        /// <summary>
+        /// What a caller reads from an entry of the tables below.
+        /// </summary>
+        internal interface PanningData
+        {
+            string DisplayValue { get; }
+        }
+
         public Panning()
         {
         }

@@ -57,7 +57,7 @@ namespace StreamDeck_Midi
             {
                 // Note velocity is 7-bit, so the curve editor gets the 7-bit domain here, while CP
                 // and PB pass 14-bit.
-                TrySendVuValueToCurveEditor(message.Velocity, isMidi14BitDomain: false);
+                TrySendVuValueToCurveEditor(message.Velocity, is14Bit: false);
                 TriggerQueueOrPushSmoothing(message.Velocity);
             }
         }
@@ -87,7 +87,7 @@ namespace StreamDeck_Midi
             if (settings.VU_Selected_Display != "None" && settings.VU_Selected_Command_Type == "CP" &&
                 message.Channel + 1 == Tools.GetInt(settings.VU_CC_Channel))
             {
-                TrySendVuValueToCurveEditor(message.Value, isMidi14BitDomain: true);
+                TrySendVuValueToCurveEditor(message.Value, is14Bit: true);
                 TriggerQueueOrPushSmoothing(message.Value);
             }
         }
@@ -116,7 +116,7 @@ namespace StreamDeck_Midi
             if (settings.VU_Selected_Display != "None" && settings.VU_Selected_Command_Type == "PB" &&
                 message.Channel + 1 == Tools.GetInt(settings.VU_CC_Channel))
             {
-                TrySendVuValueToCurveEditor(message.Value, isMidi14BitDomain: true);
+                TrySendVuValueToCurveEditor(message.Value, is14Bit: true);
                 TriggerQueueOrPushSmoothing(message.Value);
             }
         }

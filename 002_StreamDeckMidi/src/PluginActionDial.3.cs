@@ -51,7 +51,7 @@ namespace StreamDeck_Midi
                 }
                 // Called once after either mode so the display reflects the send result; failed
                 // marks a send that returned false.
-                ShowValue(false, failed: !success);
+                ShowValue(false, sendFailed: !success);
             }
             if (dial_common.GSV(prefix + "_Selected_Command_Type") == "Note")
             {
@@ -83,7 +83,7 @@ namespace StreamDeck_Midi
                         success = SendNoteOff(dial_common.GSV(prefix + "_CC_Channel"), dial_common.GSV(prefix + "_CC_Number"), Tools.GetInt(dial_common.GSV(prefix + "_offValue")));
                     }
                 }
-                ShowValue(false, failed: !success);
+                ShowValue(false, sendFailed: !success);
             }
             // Program change has no toggle mode; the program comes from _CC_Number, so _onValue
             // only appears in the log.
@@ -92,7 +92,7 @@ namespace StreamDeck_Midi
                 if (MyLogger.ShouldILog)
                     MyLogger.Log(TracingLevel.INFO, $"Dial:Do{prefix} [{Connection?.ContextId} PC, (Push), sending value={dial_common.GSV(prefix + "_onValue")}]");
                 success = SendPC(dial_common.GSV(prefix + "_CC_Channel"), dial_common.GSV(prefix + "_CC_Number"));
-                ShowValue(false, failed: !success);
+                ShowValue(false, sendFailed: !success);
             }
             // Pitch bend takes its amount from _CC_Number as an integer; the logged onValue is not
             // what is sent.
@@ -102,7 +102,7 @@ namespace StreamDeck_Midi
                     MyLogger.Log(TracingLevel.INFO, $"Dial:Do{prefix} [{Connection?.ContextId} PB, (Push), sending value={dial_common.GSV(prefix + "_onValue")}]");
 
                 success = SendPB(dial_common.GSV(prefix + "_CC_Channel"), Tools.GetInt(dial_common.GSV(prefix + "_CC_Number")));
-                ShowValue(false, failed: !success);
+                ShowValue(false, sendFailed: !success);
 
             }
             // Channel pressure, like pitch bend, sends _CC_Number as the amount and ignores the
@@ -113,7 +113,7 @@ namespace StreamDeck_Midi
                     MyLogger.Log(TracingLevel.INFO, $"Dial:Do{prefix} [{Connection?.ContextId} CP, (Push), sending value={dial_common.GSV(prefix + "_onValue")}]");
 
                 success = SendCP(dial_common.GSV(prefix + "_CC_Channel"), Tools.GetInt(dial_common.GSV(prefix + "_CC_Number")));
-                ShowValue(false, failed: !success);
+                ShowValue(false, sendFailed: !success);
             }
         }
 

@@ -1,11 +1,9 @@
 using BarRaider.SdTools;
-using ImageController;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Linq;
 using System.Web;
 using System.Threading;
-using static TranslationHelpers.TranslationEvents;
 using StreamDeck_Midi.FaderV2;
 using StreamDeck_Midi.VU;
 

@@ -4,25 +4,13 @@ using BarRaider.SdTools.Events;
 using BarRaider.SdTools.Payloads;
 using BarRaider.SdTools.Wrappers;
 using DisplayController.Dial;
-using DisplayController.Key;
-using ImageController;
-using ImageController.Text;
 using Midi;
-using Midi.TransportLayer;
-using Midi.TransportLayer.OSC;
-using Midi.TransportLayer.TCP;
-using Midi.TransportLayer.UDP;
-using Midi.Transport.Abstractions;
 using Newtonsoft.Json.Linq;
 using org.matheval;
-using OSCsimple;
 using Rug.Osc;
-using ScriptMigrator;
 using SharpHook;
-using StreamDeck_Midi.Actions.ActionBase;
 using StreamDeck_Midi.FaderV2;
 using StreamDeckLogger;
-using StreamDeckTools;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -759,6 +747,78 @@ namespace StreamDeck_Midi
                 }
             }
 
+        }
+
+        private void PrepareVUDisplayDropdown()
+        {
+            // Like the fader list, a selected design that is missing or broken stays listed with its name saying why.
+            settings.VU_Design = VUFileController.GetVUItems(VUFileController.eUsage.dialhorizontal);
+            if (!string.IsNullOrWhiteSpace(settings.VU_Selected_Design))
+            {
+                var temp = settings.VU_Design.FirstOrDefault(m => m.InternalName == settings.VU_Selected_Design);
+                var vu = VUFileController.GetVUItem(settings.VU_Selected_Design);
+                string reason = !(vu?.File?.IsFound ?? false) ? " (Not found)" : vu.Item?.Name == null ? " (Syntax error)" : null;
+                if (reason == null) return;
+                if (temp != null) temp.Name = settings.VU_Selected_Design + reason;
+                else settings.VU_Design.Add(new DisplayMidiItem(settings.VU_Selected_Design, settings.VU_Selected_Design + reason));
+            }
+        }
+
+        private void PrepareMidiOutPort()
+        {
+            settings.selectedMidiOutPort = Tools.GetOutPortList(out List<DisplayMidiItem> midiOutPort, settings.selectedMidiOutPort, true);
+            settings.MidiOutPort = midiOutPort;
+        }
+
+        private void PrepareMidiInPort()
+        {
+            settings.selectedMidiInPort = Tools.GetInPortList(out List<DisplayMidiItem> midiInPort, settings.selectedMidiInPort, true);
+            settings.MidiInPort = midiInPort;
+        }
+
+        /// <summary>
+        /// Puts back what SaveDynamicData set aside; saved lists only when non-null, file labels only when non-blank.
+        /// </summary>
+        private void RestoreDynamicData()
+        {
+            if (SavedMidiInPort != null) settings.MidiInPort = SavedMidiInPort;
+            if (SavedMidiOutPort != null) settings.MidiOutPort = SavedMidiOutPort;
+            if (SavedHalfKnobDesign != null) settings.Rotate_Knob_Type = SavedHalfKnobDesign;
+            if (SavedRotateText != null) settings.Rotate_Text = SavedRotateText;
+            if (SavedRotateWPText != null) settings.RotateWP_Text = SavedRotateWPText;
+            if (SavedFaderType != null) settings.Rotate_Fader_Type = SavedFaderType;
+            if (SavedTitlePosition != null) settings.Rotate_TitlePosition = SavedTitlePosition;
+            if (!string.IsNullOrWhiteSpace(SavedRotate_TranslationFileFilename)) settings.Rotate_TranslationFileFilename = SavedRotate_TranslationFileFilename;
+            if (!string.IsNullOrWhiteSpace(SavedRotateWP_TranslationFileFilename)) settings.RotateWP_TranslationFileFilename = SavedRotateWP_TranslationFileFilename;
+        }
+
+        /// <summary>
+        /// Messages from the VU curve editor window: "open" starts streaming the incoming VU values to it
+        /// (TrySendVuValueToCurveEditor) after sending it the selected curve file, "close" stops the stream.
+        /// </summary>
+        private void HandleVUCurveEditorMessage(string value)
+        {
+            if (StreamDeckLogger.MyLogger.ShouldILog) StreamDeckLogger.MyLogger.Log(TracingLevel.DEBUG, $"Dial:VUCurveEditor [{Connection?.ContextId} {value}]");
+            if (value == "open")
+            {
+                vuCurveEditorOpen = true;
+                vuCurveEditorLastValue = null;
+                Connection.SendToPropertyInspectorAsync(new JObject { ["action"] = "vuCurveEditorCurve", ["curve"] = VUCurveFileController.GetXMLContent(settings.VU_Selected_Scale) ?? string.Empty });
+            }
+            else if (value == "close")
+            {
+                vuCurveEditorOpen = false;
+            }
+        }
+
+        private void OpenVUCalibration()
+        {
+            SendPopupWindowToPI("VUCurveEditor.html");
+        }
+
+        private void SendDataToVUCalibration(int value)
+        {
+            Connection.SendToPropertyInspectorAsync(new JObject { ["action"] = "vuCurveEditorValue", ["value"] = value });
         }
 
     }

@@ -1,9 +1,7 @@
 using System.Diagnostics;
 using BarRaider.SdTools;
 using BarRaider.SdTools.Wrappers;
-using ImageController;
 using Midi;
-using Midi.Enums;
 using Midi.Messages;
 using Newtonsoft.Json.Linq;
 using SharpHook.Native;

@@ -22,7 +22,7 @@ namespace StreamDeck_Midi {
 		/// </summary>
 		private void LayoutFileChanged (LayoutFile ef) {
 			if (StreamDeckLogger.MyLogger.ShouldILog) {
-				_ = StreamDeckLogger.MyLogger.Log (TracingLevel.DEBUG, $"Dial:LayoutFileChanged [{Connection.ContextId} Layout file '{ef.FullPath}'changed]");
+				StreamDeckLogger.MyLogger.Log (TracingLevel.DEBUG, $"Dial:LayoutFileChanged [{Connection.ContextId} Layout file '{ef.FullPath}'changed]");
 			}
 			dial_common.ReloadLayout ();
 			if (IsVisibleInPropertyInspector) {
@@ -74,7 +74,7 @@ namespace StreamDeck_Midi {
 					return;
 				}
 				if (StreamDeckLogger.MyLogger.ShouldILog) {
-					_ = StreamDeckLogger.MyLogger.Log (
+					StreamDeckLogger.MyLogger.Log (
 						TracingLevel.DEBUG,
 						"DialMCU:SaveHandler [" + Connection?.ContextId + " saving settings]"
 					);
@@ -292,7 +292,7 @@ namespace StreamDeck_Midi {
 						Content += ", global layout updated";
 					}
 					if (StreamDeckLogger.MyLogger.ShouldILogLevel2) {
-						_ = StreamDeckLogger.MyLogger.Log (
+						StreamDeckLogger.MyLogger.Log (
 							TracingLevel.DEBUG,
 							$"DialMCU:GlobalSettingsChanged [{Connection.ContextId} New dial, {Content}, DeviceNumber='{settings.SelectedDeviceNumber}', InPort='{settings.selectedMidiInPort}', OutPort='{settings.selectedMidiOutPort}', Layout='{settings.selectedMackieLayout}']"
 						);
@@ -314,7 +314,7 @@ namespace StreamDeck_Midi {
 						Content += ", global layout updated";
 					}
 					if (StreamDeckLogger.MyLogger.ShouldILogLevel2) {
-						_ = StreamDeckLogger.MyLogger.Log (
+						StreamDeckLogger.MyLogger.Log (
 							TracingLevel.DEBUG,
 							$"DialMCU:GlobalSettingsChanged [{Connection.ContextId} New dial, {Content}, DeviceNumber='{settings.SelectedDeviceNumber}', InPort='{settings.selectedMidiInPort}', OutPort='{settings.selectedMidiOutPort}', Layout='{settings.selectedMackieLayout}']"
 						);
@@ -338,7 +338,7 @@ namespace StreamDeck_Midi {
 						Content += ", global layout updated";
 					}
 					if (StreamDeckLogger.MyLogger.ShouldILogLevel2) {
-						_ = StreamDeckLogger.MyLogger.Log (
+						StreamDeckLogger.MyLogger.Log (
 							TracingLevel.DEBUG,
 							$"DialMCU:GlobalSettingsChanged [{Connection.ContextId} Existing dial, {Content}, DeviceNumber='{settings.SelectedDeviceNumber}', InPort='{settings.selectedMidiInPort}', OutPort='{settings.selectedMidiOutPort}', Layout='{settings.selectedMackieLayout}']"
 						);
@@ -353,7 +353,7 @@ namespace StreamDeck_Midi {
 						Content += ", global layout updated";
 					}
 					if (StreamDeckLogger.MyLogger.ShouldILogLevel2) {
-						_ = StreamDeckLogger.MyLogger.Log (
+						StreamDeckLogger.MyLogger.Log (
 							TracingLevel.DEBUG,
 							$"DialMCU:GlobalSettingsChanged [{Connection.ContextId} Existing dial, {Content}, DeviceNumber='{settings.SelectedDeviceNumber}', InPort='{settings.selectedMidiInPort}', OutPort='{settings.selectedMidiOutPort}', Layout='{settings.selectedMackieLayout}']"
 						);
@@ -385,7 +385,7 @@ namespace StreamDeck_Midi {
 			if (UpdatePI) {
 				if (IsVisibleInPropertyInspector) {
 					if (StreamDeckLogger.MyLogger.ShouldILog) {
-						_ = StreamDeckLogger.MyLogger.Log (
+						StreamDeckLogger.MyLogger.Log (
 							TracingLevel.DEBUG,
 							$"DialMCU:GlobalSettingsChanged [{Connection.ContextId} {LogSpec ()}]"
 						);
@@ -428,7 +428,7 @@ namespace StreamDeck_Midi {
 			// handled.
 			if (e.Event.Context == Connection?.ContextId) {
 				if (StreamDeckLogger.MyLogger.ShouldILog) {
-					_ = StreamDeckLogger.MyLogger.Log (
+					StreamDeckLogger.MyLogger.Log (
 						TracingLevel.DEBUG,
 						"DialMCU:OnPIDidDisappear [" + Connection?.ContextId + "]"
 					);
@@ -523,7 +523,7 @@ namespace StreamDeck_Midi {
 						// arrived, so the panel isn't built from partial state.
 						if (!ConstructorRunning && (settings != null && GlobalSettings.IsReceived)) { // Don't do Refresh as part of init
 							if (StreamDeckLogger.MyLogger.ShouldILog) {
-								_ = StreamDeckLogger.MyLogger.Log (
+								StreamDeckLogger.MyLogger.Log (
 									TracingLevel.DEBUG,
 									"DialMCU:OnSendToPlugin [" + Connection?.ContextId + " propertyInspectorPresent]"
 								);
@@ -543,7 +543,7 @@ namespace StreamDeck_Midi {
 		// Prepare all super-complicated dropdowns
 		private void PrepareDropDowns () {
 			if (StreamDeckLogger.MyLogger.ShouldILogLevel2) {
-				_ = StreamDeckLogger.MyLogger.Log (
+				StreamDeckLogger.MyLogger.Log (
 					TracingLevel.DEBUG,
 					$"DialMCU:PrepareDropDowns [{Connection?.ContextId} {LogSpec ()}]"
 				);

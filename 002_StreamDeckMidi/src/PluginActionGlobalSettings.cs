@@ -3099,9 +3099,9 @@ namespace StreamDeck_Midi
             // Both failure states show the same icon. Any other state shows no icon.
             settings.ProbeStatusIcon = MidiController.Instance.CurrentProbeHealthState switch
             {
-                MidiController.ProbeHealthState.PortOk => "../Images/checkmark2.png",
-                MidiController.ProbeHealthState.PortNoOpenProbeProcess => "../Images/Delete.png",
-                MidiController.ProbeHealthState.ProcessNotReady => "../Images/Delete.png",
+                MidiController.ProbeHealthState.Ok => "../Images/checkmark2.png",
+                MidiController.ProbeHealthState.LoopbackFailed => "../Images/Delete.png",
+                MidiController.ProbeHealthState.StaleTransport => "../Images/Delete.png",
                 _ => string.Empty,
             };
         }

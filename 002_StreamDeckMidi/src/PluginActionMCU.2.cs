@@ -1,15 +1,9 @@
 using BarRaider.SdTools;
 using BarRaider.SdTools.Communication.SDEvents;
-using BarRaider.SdTools.Connection;
 using BarRaider.SdTools.Events;
 using BarRaider.SdTools.Wrappers;
-using DisplayController.Controller;
 using DisplayController.Data;
-using DisplayController.Data.XML;
-using ImageController;
 using Midi;
-using Midi.Device;
-using Midi.Enumerations;
 using Newtonsoft.Json.Linq;
 using SkiaSharp;
 using StreamDeck_Midi.FaderV2;

@@ -1,17 +1,14 @@
 using BarRaider.SdTools;
 using BarRaider.SdTools.Backend;
 using BarRaider.SdTools.Wrappers;
-using EffectControllerEnumerations;
 using System.ComponentModel.DataAnnotations;
 using StreamDeck_Midi.Script;
 using Throttler;
 using Midi;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using IconController;
 using SkiaSharp;
 using ImageCacheController2;
-using IconController.IconController;
 using System.Threading.Channels;
 using System.Runtime.CompilerServices;
 using Microsoft.Win32;

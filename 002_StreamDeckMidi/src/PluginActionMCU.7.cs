@@ -6,7 +6,6 @@ namespace StreamDeck_Midi
     using System.Collections.Generic;
     using System.Timers;
     using Midi;
-    using Midi.Transport.Abstractions;
     using Newtonsoft.Json;
     using SkiaSharp;
 
@@ -18,7 +17,7 @@ namespace StreamDeck_Midi
         /// payloads can still be deserialized. Field names must keep matching the stored JSON keys
         /// exactly.
         /// </summary>
-        private class PluginSettings_Old
+        private partial class PluginSettings_Old
         {
             /// <summary>
             /// Each List&lt;DisplayMidiItem&gt; holds the choices offered for a setting, and the

@@ -18,7 +18,7 @@ namespace StreamDeck_Midi
     [PluginActionId("se.torrenia.midi.mcu")]
     public partial class PluginActionMCU : KeypadBase
     {
-        readonly PluginSettings settings;
+        PluginSettings settings;
         readonly string CurrentVersion;
 
         int Row;                                                // Button Row
@@ -28,7 +28,7 @@ namespace StreamDeck_Midi
         bool ConstructorRunning;                                // True only during constructor
         bool NewInstance;                                       // True if instance was created from scratch
         bool CurrentState;                                      // Current on/off state
-        readonly int NeighborPadding;                           // padding since Ch.1 on midi is for control and not a button on the button panel like indicated
+        int NeighborPadding;                                    // padding since Ch.1 on midi is for control and not a button on the button panel like indicated
         bool IsVisibleInPropertyInspector;                      // True if our page is visible in the PI
         bool IsSending;                                         // True if sending midi signals (disable press)
         bool KeyIsPressed;		                                // True if button is already pressed
@@ -297,7 +297,7 @@ namespace StreamDeck_Midi
                     if (StreamDeckLogger.MyLogger.ShouldILog)
                         StreamDeckLogger.MyLogger.Log(TracingLevel.WARN, $"MCU:showQueue handler exception [{Connection.ContextId}] {ex}");
                 }
-            }, dropWhileQueued: true, threadSafeName: "MCU-ShowQueue-" + Connection.ContextId, onError: ex =>
+            }, keepOnlyLatest: true, name: "MCU-ShowQueue-" + Connection.ContextId, onError: ex =>
             {
                 if (StreamDeckLogger.MyLogger.ShouldILog)
                     StreamDeckLogger.MyLogger.Log(TracingLevel.WARN, $"MCU:showQueue onError [{Connection.ContextId}] {ex}");
@@ -313,7 +313,7 @@ namespace StreamDeck_Midi
                     if (StreamDeckLogger.MyLogger.ShouldILog)
                         StreamDeckLogger.MyLogger.Log(TracingLevel.WARN, $"MCU:stateQueue handler exception [{Connection.ContextId}] {ex}");
                 }
-            }, dropWhileQueued: true, threadSafeName: "MCU-StateQueue-" + Connection.ContextId, onError: ex =>
+            }, keepOnlyLatest: true, name: "MCU-StateQueue-" + Connection.ContextId, onError: ex =>
             {
                 if (StreamDeckLogger.MyLogger.ShouldILog)
                     StreamDeckLogger.MyLogger.Log(TracingLevel.WARN, $"MCU:stateQueue onError [{Connection.ContextId}] {ex}");

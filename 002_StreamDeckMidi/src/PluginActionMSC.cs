@@ -10,7 +10,6 @@ using BarRaider.SdTools.Communication.SDEvents;
 using BarRaider.SdTools.Events;
 using BarRaider.SdTools.Wrappers;
 using Midi;
-using Midi.Transport.Abstractions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SkiaSharp;

@@ -2,8 +2,6 @@ using BarRaider.SdTools;
 using BarRaider.SdTools.Backend;
 using BarRaider.SdTools.Wrappers;
 using Midi;
-using Midi.Enums;
-using Midi.IOCommon;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -12,7 +12,7 @@ using System.Reflection.Emit;
 using System.Runtime;
 using System.Threading;
 using System.Threading.Tasks;
-using static LatchDataV2;
+using static StreamDeck_Midi.LatchDataV2;
 using static System.Net.Mime.MediaTypeNames;
 
 namespace StreamDeck_Midi

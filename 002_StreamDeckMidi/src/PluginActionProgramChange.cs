@@ -3,7 +3,6 @@ namespace StreamDeck_Midi
     using BarRaider.SdTools;
     using BarRaider.SdTools.Events;
     using BarRaider.SdTools.Wrappers;
-    using Common.Logging;
     using BarRaider.SdTools.Communication.SDEvents;
     using Midi;
     using Midi.Messages;
@@ -1390,12 +1389,12 @@ namespace StreamDeck_Midi
         private void SetImage(string path)
         {
             var Image = ImageCacheController2.ImageController.GetImage(Connection.ContextId, ButtonPosition, path, addBorder: false);
-            imageThrottler.SetImage(Image, cacheImage: false);
+            imageThrottler.SetImage(Image, false);
         }
 
         private void SetImage(SKBitmap image)
         {
-            imageThrottler.SetImage(image, cacheImage: false);
+            imageThrottler.SetImage(image, false);
         }
 
         private void SetTitle(string title)

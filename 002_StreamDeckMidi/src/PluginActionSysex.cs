@@ -592,7 +592,7 @@ namespace StreamDeck_Midi
     {
       // GetOutPortList may return a different selection than the one passed in, for example when
       // the saved port is no longer listed. The returned value replaces it.
-      settings.selectedMidiOutPort = Tools.GetOutPortList(out List<DisplayMidiItem> ports, settings.selectedMidiOutPort);
+      settings.selectedMidiOutPort = Tools.GetOutPortList(out List<DisplayMidiItem> ports, settings.selectedMidiOutPort, false);
       settings.MidiOutPort = ports;
     }
 

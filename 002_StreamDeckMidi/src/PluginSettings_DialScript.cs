@@ -1,7 +1,5 @@
 using BarRaider.SdTools;
-using StreamDeckTools;
 using Midi;
-using Midi.Transport.Abstractions.Enums;
 using Newtonsoft.Json;
 using StreamDeckLogger;
 using System.Collections.Generic;

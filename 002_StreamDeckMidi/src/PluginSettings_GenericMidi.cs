@@ -1,5 +1,5 @@
 using Newtonsoft.Json;
-using static StreamDeckTools.Tools;
+using static StreamDeck_Midi.Tools;
 
 namespace StreamDeck_Midi;
 
@@ -757,6 +757,9 @@ internal class PluginSettings_GenericMidi : Actions.ContentSaver.SettingsHandler
     public bool scriptLanguageMidiScript { get; set; }
     [JsonProperty("sl02")]
     public bool scriptLanguageJavaScript { get; set; }
+    [DoNotSave]
+    [JsonProperty("sl03")]
+    public bool showScriptLanguage { get; set; }
     [UpdateButtonItem]
     [JsonProperty("vu01")]
     public bool ShowVUMeter { get; set; }

@@ -1,9 +1,7 @@
 using BarRaider.SdTools;
 using Midi;
-using Midi.Devices.Endpoint;
 using Newtonsoft.Json;
 using org.matheval;
-using org.matheval.Operators;
 using System.Collections.Generic;
 using System.Diagnostics.Metrics;
 using System.IO;

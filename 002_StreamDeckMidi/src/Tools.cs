@@ -177,8 +177,8 @@ namespace StreamDeck_Midi {
                     // Trailing separators are trimmed so the Join below does not produce a doubled
                     // separator.
                     result = PluginPath.TrimEnd('\\').TrimEnd('/');
-                    if (i + 30 < path.Length)
-                        result = Path.Join(result, path.Substring(i + 30));
+                    if (i + 26 < path.Length)
+                        result = Path.Join(result, path.Substring(i + 26));
                     if (upperPath.StartsWith("\"")) result = "\"" + result;
                     result = Tools.FixSeparators(result);
                     if (result != path) {

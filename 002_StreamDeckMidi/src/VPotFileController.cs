@@ -58,7 +58,7 @@ namespace StreamDeck_Midi
                 // Get all built-in VPot files sorted by Name
                 foreach (VPotFileEntry cEntry in VPotFiles.Where(x => x.Item.IsBuiltIn).OrderBy(z => z.Name))
                 {
-                    cItems.Add(new DisplayMidiItem(cEntry.File.Path, cEntry.Name, thumbnail: cEntry.Thumbnail));
+                    cItems.Add(new DisplayMidiItem(cEntry.File.Path, cEntry.Name, iconUrl: cEntry.Thumbnail));
                 }
                 // Insert Built-in trailer
                 cItems.Add(new DisplayMidiItem(string.Empty, "Built-in", "end"));
@@ -70,7 +70,7 @@ namespace StreamDeck_Midi
                 // Get all custom & found VPot files sorted by Name
                 foreach (VPotFileEntry cEntry in VPotFiles.Where(x => !x.Item.IsBuiltIn && (x.File?.IsFound ?? false)).OrderBy(z => z.Name))
                 {
-                    cItems.Add(new DisplayMidiItem(cEntry.File.Path, cEntry.Name, thumbnail: cEntry.Thumbnail));
+                    cItems.Add(new DisplayMidiItem(cEntry.File.Path, cEntry.Name, iconUrl: cEntry.Thumbnail));
                 }
                 // Insert custom trailer
                 cItems.Add(new DisplayMidiItem(string.Empty, "Custom", "end"));
@@ -79,7 +79,7 @@ namespace StreamDeck_Midi
             {
                 foreach (VPotFileEntry cEntry in VPotFiles.OrderBy(z => z.Name))
                 {
-                    cItems.Add(new DisplayMidiItem(cEntry.File.Path, cEntry.Name, thumbnail: cEntry.Thumbnail));
+                    cItems.Add(new DisplayMidiItem(cEntry.File.Path, cEntry.Name, iconUrl: cEntry.Thumbnail));
                 }
             }
 

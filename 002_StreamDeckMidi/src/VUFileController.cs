@@ -1,5 +1,4 @@
 using BarRaider.SdTools;
-using Midi.Transport.Abstractions.Midi.Commands.Common;
 using SkiaSharp;
 using System;
 using System.Collections.Concurrent;
@@ -8,7 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Xml.Linq;
-using TSTools;
 
 namespace StreamDeck_Midi
 {

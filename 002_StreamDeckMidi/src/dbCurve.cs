@@ -1,4 +1,3 @@
-using Midi.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;

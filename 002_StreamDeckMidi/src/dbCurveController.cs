@@ -1,5 +1,4 @@
 using BarRaider.SdTools;
-using Midi.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,3 @@
-using StreamDeck_Midi.Properties;
 using System.Collections.Generic;
 
 namespace StreamDeck_Midi

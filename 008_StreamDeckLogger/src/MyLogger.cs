@@ -79,6 +79,8 @@ public class MyLogger
             Log((TracingLevel)level, ObscureUserID(text));
         }
     }
+    public static void Log(string text) => Log(TracingLevel.INFO, text);
+    public static void Log(string text, TracingLevel level) => Log(level, text);
     public static void Log(TracingLevel level, string text)
     {
         // Non-DEBUG messages always pass. DEBUG passes only while extended logging is on.

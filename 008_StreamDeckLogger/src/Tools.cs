@@ -155,14 +155,14 @@ public class Tools
                 return newpath;
             }
 
-            // The match is case-sensitive. 30 is the marker length plus a separator, so
+            // The match is case-sensitive. 26 is the marker length plus a separator, so
             // ".../se.torrenia.midi.sdPlugin/a.txt" becomes PluginPath/a.txt.
             index = path.IndexOf("se.torrenia.midi.sdPlugin");
             if (index != -1)
             {
                 var newpath = Tools.PluginPath.TrimEnd('\\').TrimEnd('/');
-                if (index + 30 < path.Length)
-                    newpath = Path.Join(newpath, path.Substring(index + 30));
+                if (index + 26 < path.Length)
+                    newpath = Path.Join(newpath, path.Substring(index + 26));
                 newpath = FixSeparators(newpath);
 
                 if (newpath != path)

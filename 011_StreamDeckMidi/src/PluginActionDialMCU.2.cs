@@ -387,7 +387,7 @@ namespace StreamDeck_Midi
                         var selector = GetDialSelector();
                         if (selector != null)
                         {
-                            DisplayMidiItem item = selector.GetSelectedItem();
+                            var item = selector.GetSelectedItem();
                             if (item != null)
                             {
                                 // For each section bound to a channel or master area, the chosen

@@ -1221,7 +1221,7 @@ namespace StreamDeck_Midi
             // when a text selection or translation path changed.
             if (translationChanged)
             {
-                dial_common.HandleTranslationAttachement();
+                dial_common.HandleTranslationAttachement(null);
                 PrepareRotateTranslationFileName();
             }
             // The inspector contents and visibility are rebuilt, then the display object and

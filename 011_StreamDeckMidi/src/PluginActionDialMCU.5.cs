@@ -14,15 +14,11 @@ using Newtonsoft.Json.Linq;
 using Midi;
 using SkiaSharp;
 using StreamDeck_Midi.FaderV2;
-using StreamDeck_Midi.Models;
-using StreamDeckTools;
-using StreamDeckTools.Models;
 using DisplayController.Data;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection.PortableExecutable;
-using static StreamDeck_Midi.PluginActions.Enums;
 using static StreamDeck_Midi.Tools;
 
 namespace StreamDeck_Midi

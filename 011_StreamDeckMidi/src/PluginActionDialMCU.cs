@@ -9,7 +9,6 @@
  * the new pair after each connect.
  */
 using BarRaider.SdTools;
-using BarRaider.SdTools.Connection;
 using DisplayController.Dial;
 using Midi;
 using StreamDeck_Midi.FaderV2;
@@ -17,7 +16,6 @@ using StreamDeck_Midi.Script;
 using SkiaSharp;
 using System.Diagnostics;
 using System.Globalization;
-using static StreamDeck_Midi.MidiDeviceManager;
 using PluginSettings_DialMCU = StreamDeck_Midi.PluginSettings_DialMCU;
 
 namespace StreamDeck_Midi
@@ -358,14 +356,14 @@ namespace StreamDeck_Midi
                     settings = PluginSettings_DialMCU.CreateDefaultSettings();
                     // A new instance gets default settings, and Dial_Common is built with those
                     // same defaults.
-                    dial_common = new Dial_Common(connection, settings, true);
+                    dial_common = new Dial_Common(connection, settings, new Action(TriggerShow), true);
                     NewInstance = true;
                 }
                 else
                 {
                     // Settings for existance
                     settings = payload.Settings.ToObject<PluginSettings_DialMCU>();
-                    dial_common = new Dial_Common(connection, settings, true);
+                    dial_common = new Dial_Common(connection, settings, new Action(TriggerShow), true);
                     // Marks that dials with stored settings exist before the stored values are
                     // migrated.
                     GlobalSettings.SetExistingButtonsPresent();

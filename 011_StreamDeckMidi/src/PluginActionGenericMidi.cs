@@ -717,7 +717,7 @@ namespace StreamDeck_Midi
                         break;
 
                     case eButtonType.ScriptButton:
-                        Button_Item = new Button_Common_Script(GetTag(), settings, Connection, IsInMultiAction, Row, Column, imageThrottler, titleThrottler, stateThrottler, midiConnection);
+                        Button_Item = new Button_Common_Script(GetTag(), settings, Connection, IsInMultiAction, Row, Column, imageThrottler, titleThrottler, stateThrottler, midiConnection, SaveSettingsFromChild);
                         break;
                 }
 
@@ -2635,9 +2635,9 @@ namespace StreamDeck_Midi
         private void SetLinkedState()
         {
             settings.IsLinked =
-                        ((ButtonType == eButtonType.Fader) && (!((Button_Item as Button_Common_Fader) == null) && ((Button_Item as Button_Common_Fader).MyActiveButtonRole != Button_Fader_SynchronizerItem.eButtonRole.Neither))) ||
-                        ((ButtonType == eButtonType.VPot) && (!((Button_Item as Button_Common_Vpot) == null) && ((Button_Item as Button_Common_Vpot).MyActiveButtonRole != Button_VPot_SynchronizerItem.eButtonRole.Neither))) ||
-                        ((ButtonType == eButtonType.ScrubWheel) && (!((Button_Item as Button_Common_Vpot) == null) && ((Button_Item as Button_Common_Vpot).MyActiveButtonRole != Button_VPot_SynchronizerItem.eButtonRole.Neither)));
+                        ((ButtonType == eButtonType.Fader) && (!((Button_Item as Button_Common_Fader) == null) && ((Button_Item as Button_Common_Fader).MyActiveButtonRole != Button_Fader_SynchronizerItem.eButtonRole.Single))) ||
+                        ((ButtonType == eButtonType.VPot) && (!((Button_Item as Button_Common_Vpot) == null) && ((Button_Item as Button_Common_Vpot).MyActiveButtonRole != Button_VPot_SynchronizerItem.eButtonRole.Single))) ||
+                        ((ButtonType == eButtonType.ScrubWheel) && (!((Button_Item as Button_Common_Vpot) == null) && ((Button_Item as Button_Common_Vpot).MyActiveButtonRole != Button_VPot_SynchronizerItem.eButtonRole.Single)));
 
 
             if (settings.IsLinked)

@@ -1,29 +1,16 @@
 using BarRaider.SdTools;
 using BarRaider.SdTools.Wrappers;
 using DisplayController;
-using DisplayController.Platform;
-using ImageController;
 using Midi;
 using Newtonsoft.Json.Linq;
-using StreamDeck_Midi.Backend.Commands.Commands;
-using StreamDeck_Midi.Enums;
 using StreamDeck_Midi.FaderV2;
-using StreamDeck_Midi.FaderV2.Data;
 using StreamDeckLogger;
-using StreamDeckMidi.Commands;
-using StreamDeckMidi.DataHolders;
-using StreamDeckMidi.Projects;
-using StreamDeckMidi.Utils;
-using StreamDeckTools;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using static StreamDeck_Midi.Commands.CustomCommand;
-using static StreamDeck_Midi.FaderEffects.EffectHandler;
 using static StreamDeck_Midi.FaderV2.FaderFileController;
-using static StreamDeck_Midi.Tools.Mackie.MCUController;
 
 namespace StreamDeck_Midi
 {
@@ -136,7 +123,7 @@ namespace StreamDeck_Midi
                             PrepareFunctionDropdown(selectedFunction, true);
 
 
-                            string oldFunction = SelectedCommand;
+                            var oldFunction = SelectedCommand;
                             bool newIsVPot = IsXMLDesignedVPot(out string newFileName);
 
                             // Detach old file and atach new one if needed
@@ -167,7 +154,7 @@ namespace StreamDeck_Midi
                                 // area case.
                                 bool oldIsVPot = IsXMLDesignedVPot(out string oldFileName);
                                 settings.selectedFunction = PropVal;
-                                string oldFunction = SelectedCommand;
+                                var oldFunction = SelectedCommand;
                                 bool newIsVPot = IsXMLDesignedVPot(out string newFileName);
 
                                 // Detach old file and atach new one if needed
@@ -213,7 +200,7 @@ namespace StreamDeck_Midi
                             // Clears the cached command and reads the property at once. The value
                             // is not kept, so only the read itself counts.
                             selectedCommand = null;
-                            string tempCommand = SelectedCommand;
+                            var tempCommand = SelectedCommand;
 
                             // Both flags lead to a full reconnect after the loop. refreshMidiPorts
                             // also blocks the "smo"/"smi" values of this payload, which belong to

@@ -1,7 +1,4 @@
 using BarRaider.SdTools;
-using StreamDeck_Midi.Actions.Resource;
-using StreamDeck_Midi.Configuration;
-using StreamDeck_Midi.DisplayAssist;
 using StreamDeck_Midi.FaderV2;
 using System;
 using System.Collections.Generic;
@@ -10,8 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using StreamDeckLogger;
-using StreamDeck_Midi.Communication.Enums;
-using static StreamDeck_Midi.DisplayAssist.VPotFileController;
 using static StreamDeck_Midi.FaderV2.FaderFileController;
 
 namespace StreamDeck_Midi

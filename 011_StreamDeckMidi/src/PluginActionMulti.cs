@@ -8,7 +8,6 @@ using Midi;
 using Midi.Messages;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using se.torrenia.xyz;
 using StreamDeck_Midi.FaderV2;
 using StreamDeck_Midi.Script;
 using TextCopy;
@@ -733,7 +732,7 @@ namespace StreamDeck_Midi
             {
                 // The state icon is shown only when it is enabled and at least one on/off icon is
                 // in use.
-                if (GBV("Press_ShowStateIcon", settings.selectedFader) && (GBV("Press_UseOnIcon", settings.selectedFader) || GBV("Press_UseOffIcon", settings.selectedFader))) multi_common.ShowIcon(true);
+                if (GBV("Press_ShowStateIcon", settings.selectedFader) && (GBV("Press_UseOnIcon", settings.selectedFader) || GBV("Press_UseOffIcon", settings.selectedFader))) multi_common.ShowIcon(true, false);
                 if (doValues) ShowValue();
             }
         }
@@ -1079,7 +1078,7 @@ namespace StreamDeck_Midi
                 if (touchPoint.Y < 30 && multi_common.IsSectionActive("Tap", settings.selectedFader))
                 {
                     if (StreamDeckLogger.MyLogger.ShouldILog) StreamDeckLogger.MyLogger.Log(TracingLevel.DEBUG, "Multi:TouchPress [" + Connection?.ContextId + " run action ]");
-                    if (GBV("Tap_ShowStateIcon", settings.selectedFader) && (GBV("Tap_UseOnIcon", settings.selectedFader) || GBV("Tap_UseOffIcon", settings.selectedFader))) multi_common.ShowIcon(true);
+                    if (GBV("Tap_ShowStateIcon", settings.selectedFader) && (GBV("Tap_UseOnIcon", settings.selectedFader) || GBV("Tap_UseOffIcon", settings.selectedFader))) multi_common.ShowIcon(false, true);
                     // The display is refreshed before the MIDI is sent, so the tap shows at once.
                     // The MIDI echo then triggers another refresh through the queue.
                     ShowValue();
@@ -1979,7 +1978,7 @@ namespace StreamDeck_Midi
                     case "ionfu_p2":
                     case "ionfu_p3":
                     case "ionfu_p4":
-                        setChanged |= Tools.HandleSetting(Connection.ContextId, settings, name, value, out var _dummy, logging: false);
+                        setChanged |= Tools.HandleSetting(Connection.ContextId, settings, name, value, out var _dummy);
                         break;
                     case "ion_p1":
                     case "ion_p2":
@@ -2282,7 +2281,7 @@ namespace StreamDeck_Midi
 
                         break;
                     default:
-                        setChanged |= Tools.HandleSetting(Connection.ContextId, settings, name, value, out _, logging: false);
+                        setChanged |= Tools.HandleSetting(Connection.ContextId, settings, name, value, out _);
                         break;
                 }
             }

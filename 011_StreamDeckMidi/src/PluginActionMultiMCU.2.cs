@@ -183,7 +183,7 @@ namespace StreamDeck_Midi
                     if (StreamDeckLogger.MyLogger.ShouldILog) StreamDeckLogger.MyLogger.Log(BarRaider.SdTools.TracingLevel.INFO, $"Multi:TouchPress [{this.Connection?.ContextId} run action ]");
                     // The state icon is shown only when it is enabled and at least one of the
                     // on/off icons is set.
-                    if (GBV("Tap_ShowStateIcon", settings.selectedFader) && (GBV("Tap_UseOnIcon", settings.selectedFader) || GBV("Tap_UseOffIcon", settings.selectedFader))) multi_common.ShowIcon(true);
+                    if (GBV("Tap_ShowStateIcon", settings.selectedFader) && (GBV("Tap_UseOnIcon", settings.selectedFader) || GBV("Tap_UseOffIcon", settings.selectedFader))) multi_common.ShowIcon(false, true);
                     ShowValue(false);
                     DoTap();
                 }
@@ -336,7 +336,7 @@ namespace StreamDeck_Midi
                 {
                     handled = Dial_Switch(multi_common?.PressCommand[settings.selectedFader]);
                 }
-                if (GBV("Press_ShowStateIcon", settings.selectedFader) && (GBV("Press_UseOnIcon", settings.selectedFader) || GBV("Press_UseOffIcon", settings.selectedFader))) multi_common.ShowIcon(true);
+                if (GBV("Press_ShowStateIcon", settings.selectedFader) && (GBV("Press_UseOnIcon", settings.selectedFader) || GBV("Press_UseOffIcon", settings.selectedFader))) multi_common.ShowIcon(true, false);
             }
 
             if (!handled) ShowValue(false);

@@ -1,7 +1,6 @@
 using BarRaider.SdTools;
 using BarRaider.SdTools.Events;
 using StreamDeckLogger;
-using StreamDeckTools;
 using System;
 using System.Threading;
 using Newtonsoft.Json.Linq;

@@ -2,8 +2,6 @@ using Newtonsoft.Json.Linq;
 using StreamDeckLogger;
 using System.IO;
 using System.Reflection;
-using static StreamDeck_Midi.MIDI.MIDIController;
-using static StreamDeck_Midi.PluginActionMIDIOUT;
 
 namespace StreamDeck_Midi
 {

@@ -326,7 +326,7 @@ namespace StreamDeck_Midi {
         /// sections.
         /// </summary>
         private void ShowHideThings() {
-            settings.ShowNewVersionMessage = GlobalSettings.CheckIfUpdatedVersionIsAvailable(PluginActionMultiMCU.CurrentVersion, out string versionMessage);
+            settings.ShowNewVersionMessage = GlobalSettings.CheckIfUpdatedVersionIsAvailable(CurrentVersion, out string versionMessage);
             // The message is cleared when no update is flagged, so stale text is never shown.
             settings.versionMessage = settings.ShowNewVersionMessage ? versionMessage : string.Empty;
 

@@ -1,9 +1,6 @@
 using BarRaider.SdTools;
 using Newtonsoft.Json.Linq;
 using StreamDeck_Midi.FaderV2;
-using StreamDeck_Midi.MCU;
-using StreamDeck_Midi.MidiIn;
-using StreamDeck_Midi.Resources;
 using StreamDeckLogger;
 using System.Collections.Generic;
 using System.Linq;
@@ -299,7 +296,7 @@ namespace StreamDeck_Midi
             return ret;
         }
 
-        private List<DisplayMidiItem> GetRotateAreaItems(bool includePairs)
+        private List<DisplayMidiItem> GetRotateAreaItems(bool includePairs = false)
         {
             List<DisplayMidiItem> ret = new List<DisplayMidiItem>();
             List<string> items;

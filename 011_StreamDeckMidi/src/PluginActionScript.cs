@@ -1,4 +1,6 @@
 using BarRaider.SdTools;
+using BarRaider.SdTools.Events;
+using BarRaider.SdTools.Wrappers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -135,7 +137,7 @@ namespace StreamDeck_Midi
         private Throttler.TitleThrottler titleThrottler = null;
         private Throttler.StateThrottler stateThrottler = null;
 
-        private StreamDeck_Midi.Script.ScriptEngineV2 engine = null;
+        private StreamDeck_Midi.Script.ScriptEngine_midiScript engine = null;
         private Midi.Connection midiConnection = null;
         /// <summary>
         /// Starts true so the first PrepareThings parses the script.
@@ -173,7 +175,7 @@ namespace StreamDeck_Midi
                 ConstructorRunning = true;
                 state = payload.State;
                 CurrentVersion = payload.DeviceInfo.Plugin.Version;
-                Tools.SetPosition(payload, out Row, out Column, out IsInMultiAction, out ButtonPosition);
+                Tools.SetPosition(payload, ref Row, ref Column, ref IsInMultiAction, ref ButtonPosition);
                 StreamDeckLogger.MyLogger.LogFirstStart(payload, "Midi");
 
                 if (StreamDeckLogger.MyLogger.ShouldILog)
@@ -223,7 +225,7 @@ namespace StreamDeck_Midi
                 scriptChanged = true;
                 // Must run before the engine is created so the engine gets the rewritten path.
                 IntializeFilePaths();
-                engine = new StreamDeck_Midi.Script.ScriptEngineV2(1, connection.ContextId, MidiIn, MidiOut, settings.loadScriptFromFile, settings.scriptFileFullPath, settings.scriptText, Row, Column, true, false, "");
+                engine = new StreamDeck_Midi.Script.ScriptEngine_midiScript(1, connection.ContextId, MidiIn, MidiOut, settings.loadScriptFromFile, settings.scriptFileFullPath, settings.scriptText, Row, Column, true, false, "");
                 AttachToEngineEvents();
                 engine?.SetButtonState(state);
 
@@ -311,12 +313,12 @@ namespace StreamDeck_Midi
         /// <summary>
         /// Any variable change resends the whole variable view with the current window options.
         /// </summary>
-        internal void ScriptEngine_VariableChangedEvent(string name)
+        internal void ScriptEngine_VariableChangedEvent(int scriptNumber, string name)
         {
             GetGlobalSettingsForVariableWindow();
             StreamDeck_Midi.Script.VariableWindowController.SendVariablesToPropertyInspector(Connection.ContextId, engine, Connection, settings.showVariableWindow_Local, settings.showVariableWindow_RefGlobal, settings.showVariableWindow_NonrefGlobal, settings.showVariableType, settings.sortName, settings.sortValue, settings.sortType, settings.useGlobalVariableWindowSettings, settings.useLocalVariableWindowSettings, "button", "");
         }
-        private void ScriptEngine_GlobalVariableChangedEvent(string name)
+        private void ScriptEngine_GlobalVariableChangedEvent(int scriptNumber, string name)
         {
             GetGlobalSettingsForVariableWindow();
             StreamDeck_Midi.Script.VariableWindowController.SendVariablesToPropertyInspector(Connection.ContextId, engine, Connection, settings.showVariableWindow_Local, settings.showVariableWindow_RefGlobal, settings.showVariableWindow_NonrefGlobal, settings.showVariableType, settings.sortName, settings.sortValue, settings.sortType, settings.useGlobalVariableWindowSettings, settings.useLocalVariableWindowSettings, "button", "");
@@ -1147,12 +1149,12 @@ namespace StreamDeck_Midi
         /// </summary>
         private void PrepareMidiOutPort()
         {
-            settings.selectedMidiOutPort = Tools.GetOutPortList(out List<DisplayMidiItem> MidiOutPort, settings.selectedMidiOutPort, allowGlobal: true);
+            settings.selectedMidiOutPort = Tools.GetOutPortList(out List<DisplayMidiItem> MidiOutPort, settings.selectedMidiOutPort, true);
             settings.MidiOutPort = MidiOutPort;
         }
         private void PrepareMidiInPort()
         {
-            settings.selectedMidiInPort = Tools.GetInPortList(out List<DisplayMidiItem> MidiInPort, settings.selectedMidiInPort, allowGlobal: true);
+            settings.selectedMidiInPort = Tools.GetInPortList(out List<DisplayMidiItem> MidiInPort, settings.selectedMidiInPort, true);
             settings.MidiInPort = MidiInPort;
         }
 

@@ -4,7 +4,6 @@ using ImageCacheController2;
 using Newtonsoft.Json;
 using SkiaSharp;
 using StreamDeck_Midi.FaderV2;
-using StreamDeckMidiCompanion.FaderV2;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading;
@@ -80,59 +79,59 @@ namespace StreamDeck_Midi.FaderV2
                     // Group markers are items with an empty path and "start" or "end" in the third
                     // argument. Start and end of a group must carry the same name so the pair
                     // matches.
-                    data.Add(new DisplayMidiItem(path: "", name: "Built-in", "start", ""));
+                    data.Add(new DisplayMidiItem(internalName: "", name: "Built-in", "start", ""));
                     foreach (var item in input1.OrderBy(z => z.Name))
                     {
-                        data.Add(new DisplayMidiItem(path: item.File.Path, item.Name, "", item.Thumbnail));
+                        data.Add(new DisplayMidiItem(internalName: item.File.Path, item.Name, "", item.Thumbnail));
                     }
 
-                    data.Add(new DisplayMidiItem(path: "", name: "Built-in", "end", ""));
+                    data.Add(new DisplayMidiItem(internalName: "", name: "Built-in", "end", ""));
 
-                    data.Add(new DisplayMidiItem(path: "", name: "Custom", "start", ""));
+                    data.Add(new DisplayMidiItem(internalName: "", name: "Custom", "start", ""));
                     foreach (var item in input2.OrderBy(z => z.Name))
                     {
-                        data.Add(new DisplayMidiItem(path: item.File.Path, item.Name, "", item.Thumbnail));
+                        data.Add(new DisplayMidiItem(internalName: item.File.Path, item.Name, "", item.Thumbnail));
                     }
-                    data.Add(new DisplayMidiItem(path: "", name: "Custom", "end", ""));
+                    data.Add(new DisplayMidiItem(internalName: "", name: "Custom", "end", ""));
                 }
                 else
                 {
                     foreach (var item in input1.OrderBy(z => z.Name))
                     {
-                        data.Add(new DisplayMidiItem(path: item.File.Path, item.Name, "", item.Thumbnail));
+                        data.Add(new DisplayMidiItem(internalName: item.File.Path, item.Name, "", item.Thumbnail));
                     }
                 }
             }
             else
             {
                 // split into built in and custom
-                data.Add(new DisplayMidiItem(path: "", name: "Built-in, linear", "start", ""));
+                data.Add(new DisplayMidiItem(internalName: "", name: "Built-in, linear", "start", ""));
                 // Built-in button skins are split by whether the name contains "dB", which is
                 // case-sensitive, e.g. "Volume dB" goes to the dB group and "Volume" to the linear
                 // group.
                 foreach (var item in input1.Where(x => x.Name.Contains("dB") == false).OrderBy(z => z.Name))
                 {
-                    data.Add(new DisplayMidiItem(path: item.File.Path, item.Name, "", item.ButtonThumbnail));
+                    data.Add(new DisplayMidiItem(internalName: item.File.Path, item.Name, "", item.ButtonThumbnail));
                 }
                 // The end marker names leave out the comma that the start markers have, e.g.
                 // "Built-in, linear" and "Built-in linear".
-                data.Add(new DisplayMidiItem(path: "", name: "Built-in linear", "end", ""));
+                data.Add(new DisplayMidiItem(internalName: "", name: "Built-in linear", "end", ""));
 
-                data.Add(new DisplayMidiItem(path: "", name: "Built-in, dB", "start", ""));
+                data.Add(new DisplayMidiItem(internalName: "", name: "Built-in, dB", "start", ""));
                 foreach (var item in input1.Where(x => x.Name.Contains("dB") == true).OrderBy(z => z.Name))
                 {
-                    data.Add(new DisplayMidiItem(path: item.File.Path, item.Name, "", item.ButtonThumbnail));
+                    data.Add(new DisplayMidiItem(internalName: item.File.Path, item.Name, "", item.ButtonThumbnail));
                 }
-                data.Add(new DisplayMidiItem(path: "", name: "Built-in dB", "end", ""));
+                data.Add(new DisplayMidiItem(internalName: "", name: "Built-in dB", "end", ""));
 
                 if (input2.Any())
                 {
-                    data.Add(new DisplayMidiItem(path: "", name: "Custom", "start", ""));
+                    data.Add(new DisplayMidiItem(internalName: "", name: "Custom", "start", ""));
                     foreach (var item in input2.OrderBy(z => z.Name))
                     {
-                        data.Add(new DisplayMidiItem(path: item.File.Path, item.Name, "", item.ButtonThumbnail));
+                        data.Add(new DisplayMidiItem(internalName: item.File.Path, item.Name, "", item.ButtonThumbnail));
                     }
-                    data.Add(new DisplayMidiItem(path: "", name: "Custom", "end", ""));
+                    data.Add(new DisplayMidiItem(internalName: "", name: "Custom", "end", ""));
                 }
             }
 
@@ -375,7 +374,7 @@ namespace StreamDeck_Midi.FaderV2
                             var dy = Tools.GetInt(a[1]);
                             var r = Tools.GetInt(a[2]);
                             var blur = Tools.GetInt(a[3]);
-                            SKColor color = ImageController.GetColorFromARGB(a[4]);
+                            SKColor color = ImageCacheController2.ImageController.GetColorFromARGB(a[4]);
 
                             item.HandleShadow = SKImageFilter.CreateDropShadow(dx, dy, r, blur, color);
                         }
@@ -486,7 +485,7 @@ namespace StreamDeck_Midi.FaderV2
                         var dy = Tools.GetInt(a[1]);
                         var r = Tools.GetInt(a[2]);
                         var blur = Tools.GetInt(a[3]);
-                        SKColor color = ImageController.GetColorFromARGB(a[4]);
+                        SKColor color = ImageCacheController2.ImageController.GetColorFromARGB(a[4]);
                         item.HandleShadow_Dial = SKImageFilter.CreateDropShadow(dx, dy, r, blur, color);
                     }
                 }

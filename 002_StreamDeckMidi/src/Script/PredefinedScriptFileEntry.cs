@@ -1,5 +1,4 @@
 using StreamDeckLogger;
-using StreamDeckTools;
 using System;
 using System.Collections.Generic;
 

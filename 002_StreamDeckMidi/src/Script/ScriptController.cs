@@ -1,5 +1,4 @@
 using BarRaider.SdTools;
-using StreamDeck_Midi.Classes;
 using StreamDeckLogger;
 using System;
 using System.Collections.Generic;

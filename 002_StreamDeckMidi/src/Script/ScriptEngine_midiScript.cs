@@ -9,8 +9,6 @@ using StreamDeck_Midi.Script.Actions.Returns;
 using StreamDeck_Midi.Script.ActionsV2;
 using StreamDeck_Midi.Script.Commands;
 using StreamDeck_Midi.Script.EventsV2;
-using StreamDeck_Midi.Script.ScriptEngineCode;
-using StreamDeck_Midi.ScriptEngineCode;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -1708,12 +1706,12 @@ namespace StreamDeck_Midi.Script
                     else if (loopEvent is faderEvent)
                     {
                         var evt = loopEvent as faderEvent;
-                        evt.SetBuiltinVariables(ContextId, command.ID);
+                        evt.SetBuiltinVariables(ContextId, command.ID, MidiIn, MidiOut, commandController.config);
                     }
                     else if (loopEvent is vpotEvent)
                     {
                         var evt = loopEvent as vpotEvent;
-                        evt.SetBuiltinVariables(ContextId, command.ID);
+                        evt.SetBuiltinVariables(ContextId, command.ID, MidiIn, MidiOut, commandController.config);
                     }
                      else if (loopEvent is IDialEvent)
                     {
@@ -2361,7 +2359,7 @@ namespace StreamDeck_Midi.Script
                         // action sees any state set by an earlier action of the same command.
                         loopAction.IsBackgroundScript = this.IsBackgroundScript;
                         // State 0 maps to ON and any other state maps to OFF.
-                        loopAction.CurrentButtonState = state == 0 ? eState.ON : eState.OFF;
+                        loopAction.CurrentButtonState = state == 0 ? eState.On : eState.Off;
                         loopAction.KeyIsPressed = this.KeyIsPressed;
                         loopAction.ButtonType = this.ButtonType;
                         loopAction.MidiIn = this.MidiIn;

@@ -1,6 +1,5 @@
 using BarRaider.SdTools;
 using StreamDeckLogger;
-using StreamDeckTools;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -427,7 +426,7 @@ namespace StreamDeck_Midi.Script
             if (name.StartsWith(LocalPrefix, StringComparison.InvariantCultureIgnoreCase)) return true;
             return false;
         }
-        internal static bool IsLocalTimer(string name, bool? isLocal)
+        internal static bool IsLocalTimer(string name, bool? isLocal = null)
         {
             // An explicit isLocal wins over the name; otherwise only the "lt_" prefix, matched
             // case-insensitively, makes a timer local.

@@ -1367,6 +1367,19 @@ namespace StreamDeck_Midi.Script
         }
 
         /// <summary>
+        /// Finds the first call name( of one of the given functions, ignoring case and names glued
+        /// to a longer identifier; returns its index and whether one was found.
+        /// </summary>
+        private static (int index, bool found) FindFirstCallIndex(string text, IEnumerable<string> functions)
+        {
+            var names = functions?.Where(x => !string.IsNullOrWhiteSpace(x)).Select(Regex.Escape).ToList();
+            if (string.IsNullOrEmpty(text) || names == null || names.Count == 0)
+                return (-1, false);
+            var m = Regex.Match(text, @"(?<![A-Za-z0-9_])(" + string.Join("|", names) + @")\s*\(", RegexOptions.IgnoreCase);
+            return m.Success ? (m.Index, true) : (-1, false);
+        }
+
+        /// <summary>
         /// Only a formula whose entire content is a single loadfile(...) call matches, because of
         /// the anchored regex.
         /// </summary>

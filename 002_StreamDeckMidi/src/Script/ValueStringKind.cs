@@ -7,6 +7,10 @@ namespace StreamDeck_Midi.Script {
         Int,
         Decimal,
         String,
-        NeedsRuntimeResolution
+        NeedsRuntimeResolution,
+        /// <summary>
+        /// A bare @name reference, resolved from the variable store when used.
+        /// </summary>
+        CustomMidiValueReference
     }
 }

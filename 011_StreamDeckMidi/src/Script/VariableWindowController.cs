@@ -113,8 +113,8 @@ namespace StreamDeck_Midi.Script
                 variables.Insert(0, new DisplayMidiItem($"TorreNia_scriptName", header, ""));
 
             // Inserted last, so this entry is always first in the payload; "1" marks a
-            // ScriptEngineV2 engine and "2" any other.
-            variables.Insert(0, new DisplayMidiItem($"TorreNia_typeTip", (engine is ScriptEngineV2) ? "1" : "2", ""));
+            // midiScript engine and "2" any other.
+            variables.Insert(0, new DisplayMidiItem($"TorreNia_typeTip", (engine is ScriptEngine_midiScript) ? "1" : "2", ""));
 
             string jsonVariables = JsonConvert.SerializeObject(variables);
 
@@ -158,7 +158,7 @@ namespace StreamDeck_Midi.Script
                 // For the Jint engine the engine supplies values and groups: an OptGroup starting
                 // with "L" counts as local and one starting with "G" as global, ignoring case, and
                 // a null group counts as neither.
-                case ScriptJint.ScriptEngine scriptEngine:
+                case ScriptJint.ScriptEngine_JavaScript scriptEngine:
                     {
                         List<string> referencedVariables = engine.GetAllReferencedVariables(contextId) ?? new List<string>();
 

@@ -4,8 +4,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using BarRaider.SdTools;
-using BarRaider.SdTools.Wrappers.SD;
-using static StreamDeck_Midi.main;
 
 namespace StreamDeck_Midi.Script
 {
@@ -22,7 +20,7 @@ namespace StreamDeck_Midi.Script
 
         #region Local variable prefixes
 
-        public delegate void VariableChanged(string owner, string name, object previousValue, object value, List<string> eventChain);
+        public delegate void VariableChanged(string owner, string name, object previousValue, object value, List<string> eventChain, string name_Original);
         public static VariableChanged VariableChangedEvent;
         public delegate void VariablesDeleted();
         public static VariablesDeleted VariablesDeletedEvent;
@@ -464,7 +462,7 @@ namespace StreamDeck_Midi.Script
                 // code (including the creation in GetVariable and AddReferenceVariable) stay
                 // silent. The original, unshortened name is passed to listeners, not the stored
                 // short name.
-                if (eventChain != null) VariableChangedEvent?.Invoke(useOwner, name, variable.PreviousValue, variable.Value, eventChain);
+                if (eventChain != null) VariableChangedEvent?.Invoke(useOwner, name, variable.PreviousValue, variable.Value, eventChain, name);
             }
         }
 
@@ -561,9 +559,20 @@ namespace StreamDeck_Midi.Script
                 }
                 // Listeners receive the value passed in, which may differ from what is stored when
                 // the update above was skipped.
-                if (eventChain != null) VariableChangedEvent?.Invoke(useOwner, name, variable.PreviousValue, value, eventChain);
+                if (eventChain != null) VariableChangedEvent?.Invoke(useOwner, name, variable.PreviousValue, value, eventChain, name);
             }
         }
+
+        /// <summary>
+        /// Stands for the '@' of a variable reference inside an expression, whose identifiers
+        /// cannot hold '@'.
+        /// </summary>
+        public const string VariablePrefix = "var_";
+
+        /// <summary>
+        /// The short, lower-cased name under which variables are stored.
+        /// </summary>
+        internal static string ShortName(string name, bool lowerCase) => lowerCase ? ShortName(name) : name;
 
         /// <summary>
         /// Make an event variable name short
@@ -726,6 +735,14 @@ namespace StreamDeck_Midi.Script
             }
         }
 
+        internal static void AddReferenceVariable(string ContextId, string name, object state)
+        {
+            if (!VariableExists(ContextId, name))
+            {
+                SetVariable(ContextId, name, state);
+            }
+        }
+
         internal static void AddReferenceVariable(string ContextId, string name, string state)
         {
             if (!VariableExists(ContextId, name))
@@ -769,7 +786,7 @@ namespace StreamDeck_Midi.Script
 
                     // All-null arguments with an empty chain signal "something was deleted" rather
                     // than a specific change.
-                    VariableChangedEvent?.Invoke(null, null, null, null, []);
+                    VariableChangedEvent?.Invoke(null, null, null, null, [], null);
 
                     return layout;
                 }
@@ -806,7 +823,7 @@ namespace StreamDeck_Midi.Script
                     layout.LayoutProperties.Add(newLayoutProperty);
                 }
 
-                VariableChangedEvent?.Invoke(null, null, null, null, []);
+                VariableChangedEvent?.Invoke(null, null, null, null, [], null);
 
                 return layout;
             }
@@ -851,7 +868,7 @@ namespace StreamDeck_Midi.Script
                 }
 
                 // This fires once per layout object, even when nothing was deleted for it.
-                VariableChangedEvent?.Invoke(null, null, null, null, []);
+                VariableChangedEvent?.Invoke(null, null, null, null, [], null);
             }
 
             return retObjects;

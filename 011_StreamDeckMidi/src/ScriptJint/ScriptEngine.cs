@@ -8,15 +8,11 @@ using Jint.Runtime.Descriptors;
 using Jint;
 using Midi;
 using SkiaSharp;
-using StreamDeck_Midi.Script.VpotPrint;
 using StreamDeck_Midi.Script;
-using StreamDeck_Midi.ScriptDebugger;
 using StreamDeck_Midi.ScriptJint.Actions;
 using StreamDeck_Midi.ScriptJint.HostApis;
 using StreamDeck_Midi;
 using StreamDeckLogger;
-using StreamDeckTools.Actions;
-using StreamDeckTools;
 using System.Collections.Concurrent;
 using System.Data;
 using System.Diagnostics.CodeAnalysis;
@@ -28,8 +24,6 @@ using System.Security.AccessControl;
 using System.Text;
 using System.Text.Json;
 using static StreamDeck_Midi.Script.Actions.Returns.ActionReturn;
-using static StreamDeck_Midi.ScriptDebugger.Events;
-using static StreamDeck_Midi.ScriptDebugger.Variables;
 using static StreamDeck_Midi.Script.IScriptEngineBase;
 
 namespace StreamDeck_Midi.ScriptJint
@@ -75,6 +69,8 @@ namespace StreamDeck_Midi.ScriptJint
         public event ScriptEngine_SetLayout? ScriptEngine_SetLayoutEvent;
         public event ScriptEngine_VariableChanged? ScriptEngine_VariableChangedEvent;
         public event ScriptEngine_GlobalVariableChanged? ScriptEngine_GlobalVariableChangedEvent;
+        public event ScriptEngine_OutputPortChanged? ScriptEngine_OutputPortChangedEvent;
+        public event ScriptEngine_InputPortChanged? ScriptEngine_InputPortChangedEvent;
         #endregion
 
         #region Host API methods
@@ -107,9 +103,67 @@ namespace StreamDeck_Midi.ScriptJint
         internal void UiShowList() => ScriptEngine_ShowListEvent?.Invoke();
         internal void UiHideList() => ScriptEngine_HideListEvent?.Invoke();
         internal void UiFocusList() => ScriptEngine_FocusListEvent?.Invoke();
-        internal void UiSetLayout(string path, bool isReset) => ScriptEngine_SetLayoutEvent?.Invoke(path, isReset);
-        internal void UiNotifyVariableChanged(string name) => ScriptEngine_VariableChangedEvent?.Invoke(name);
-        internal void UiNotifyGlobalVariableChanged(string name) => ScriptEngine_GlobalVariableChangedEvent?.Invoke(name);
+        internal void UiSetLayout(string path, bool isReset)
+        {
+            if (File.Exists(path)) editorLayoutPath = path;
+            ScriptEngine_SetLayoutEvent?.Invoke(path, isReset);
+        }
+        internal void UiNotifyVariableChanged(string name) => ScriptEngine_VariableChangedEvent?.Invoke(ScriptNumber, name);
+        internal void UiNotifyGlobalVariableChanged(string name) => ScriptEngine_GlobalVariableChangedEvent?.Invoke(ScriptNumber, name);
+        /// <summary>
+        /// Layout values set from the script are shown at once by a closed command bracket, as
+        /// the end of a handler does.
+        /// </summary>
+        internal void UiRequestShowAfterCommand()
+        {
+            ScriptEngine_CommandExecutionStartStopEvent?.Invoke(true, null);
+            ScriptEngine_CommandExecutionStartStopEvent?.Invoke(false, null);
+        }
+        /// <summary>
+        /// The port is used at once and reported like the outputport/inputport actions, so the
+        /// owner stores it.
+        /// </summary>
+        internal void SetMidiOutPort(string port)
+        {
+            MidiOut = port;
+            ConnectMidi();
+            ScriptEngine_OutputPortChangedEvent?.Invoke(ScriptNumber, port);
+        }
+        internal void SetMidiInPort(string port)
+        {
+            MidiIn = port;
+            ConnectMidi();
+            ScriptEngine_InputPortChangedEvent?.Invoke(ScriptNumber, port);
+        }
+        internal object? GetTimeInfoObject()
+        {
+            var t = TimeCodeController.Instance.GetTimeData(MidiIn);
+            return t == null ? null : new { hour = t.Hour, minute = t.Minute, second = t.Second, frame = t.Frame, smpte = t.SMPTE, bpm = t.BPM };
+        }
+        internal string GetTimeText() => TimeCodeController.Instance.GetTimeData(MidiIn)?.ToStringAll() ?? string.Empty;
+        internal int GetBpm() => TimeCodeController.Instance.GetTimeData(MidiIn)?.BPM ?? 0;
+        /// <summary>
+        /// The layout last set through layout.load, which layout.load("") and layout.refresh index
+        /// again.
+        /// </summary>
+        internal bool TryGetEditorLayoutPath(out string path)
+        {
+            path = editorLayoutPath;
+            return !string.IsNullOrWhiteSpace(path);
+        }
+        private string editorLayoutPath;
+
+        public string InvokeGetTag()
+        {
+            try
+            {
+                return GetTagCallback?.Invoke() ?? string.Empty;
+            }
+            catch
+            {
+                return string.Empty;
+            }
+        }
 
         /// <summary>
         /// Script variables are stored under this script's context id as owner.
@@ -138,7 +192,7 @@ namespace StreamDeck_Midi.ScriptJint
             }
             finally
             {
-                ScriptEngine_VariableChangedEvent?.Invoke("js");
+                ScriptEngine_VariableChangedEvent?.Invoke(ScriptNumber, "js");
                 ScriptEngine_CommandExecutionStartStopEvent?.Invoke(false, null);
             }
         });
@@ -276,6 +330,14 @@ namespace StreamDeck_Midi.ScriptJint
             engine.SetValue("io", new IoApi(this));
             engine.SetValue("func", new FuncApi());
             engine.SetValue("layout", new LayoutApi(engine, this));
+            engine.SetValue("console", new ConsoleApi(this));
+            engine.SetValue("global", new GlobalApi(this));
+            engine.SetValue("$vars", new VarsApiObject(engine, this));
+            engine.SetValue("osc", new OscApi(this));
+            engine.SetValue("path", new PathApi());
+            engine.SetValue("sysex", new SysexApi(this));
+            engine.SetValue("time", new TimeApi(this));
+            engine.SetValue("Device", new Device(engine, this));
         }
 
         /// <summary>
@@ -445,7 +507,7 @@ namespace StreamDeck_Midi.ScriptJint
         /// Only variables owned by "global" reach the script. The handler gets the short name, and
         /// the UI event fires even if the script has no handler.
         /// </summary>
-        private void OnVariableChangedFromController(string owner, string name, object? previousValue, object? value, List<string> eventChain)
+        private void OnVariableChangedFromController(string owner, string name, object? previousValue, object? value, List<string> eventChain, string name_Original)
         {
             // Only global changes should trigger the script callback.
             if (!string.Equals(owner, "global", StringComparison.OrdinalIgnoreCase))
@@ -455,7 +517,7 @@ namespace StreamDeck_Midi.ScriptJint
 
             var shortName = VariableController.ShortName(name ?? string.Empty);
             _ = InvokeCaseInsensitiveAsync("OnGlobalVariableChanged", shortName, value);
-            ScriptEngine_GlobalVariableChangedEvent?.Invoke(shortName);
+            ScriptEngine_GlobalVariableChangedEvent?.Invoke(ScriptNumber, shortName);
         }
 
         private void OnVariablesDeletedFromController()
@@ -473,7 +535,7 @@ namespace StreamDeck_Midi.ScriptJint
                 return;
             var shortName = VariableController.ShortName(name ?? string.Empty);
             _ = InvokeCaseInsensitiveAsync("OnGlobalVarChanged", shortName, value);
-            ScriptEngine_GlobalVariableChangedEvent?.Invoke(shortName);
+            ScriptEngine_GlobalVariableChangedEvent?.Invoke(ScriptNumber, shortName);
         }
 
         /// <summary>
@@ -606,7 +668,7 @@ namespace StreamDeck_Midi.ScriptJint
                         ja.Initialize(this.ContextId!, this.midiConnection);
                         var result = ja.Execute();
                         var handled = HandleActionReturn(result);
-                        ScriptEngine_VariableChangedEvent?.Invoke(actionType.Name);
+                        ScriptEngine_VariableChangedEvent?.Invoke(ScriptNumber, actionType.Name);
 
                         return handled;
                     }
@@ -723,7 +785,7 @@ namespace StreamDeck_Midi.ScriptJint
                     ScriptEngine_SetLayoutEvent?.Invoke(ar.Path, ar.BoolValue);
                     break;
                 case eReturnType.VariableChanged:
-                    ScriptEngine_VariableChangedEvent?.Invoke(ar.Text);
+                    ScriptEngine_VariableChangedEvent?.Invoke(ScriptNumber, ar.Text);
                     break;
                 case eReturnType.SendResult:
                     break;
@@ -931,16 +993,16 @@ namespace StreamDeck_Midi.ScriptJint
             return true;
         }
 
-        public void TouchPress(SKPoint touchPoint)
+        public void TouchPress(SKPoint touchPoint, bool isLongPress)
         {
             if (!IsActive) return;
             _ = InvokeCaseInsensitiveAsync("OnTouchPress", touchPoint.X, touchPoint.Y);
         }
 
-        public void DialRotate(int ticks)
+        public void DialRotate(int ticks, int value)
         {
             if (!IsActive) return;
-            _ = InvokeCaseInsensitiveAsync("OnDialRotate", ticks);
+            _ = InvokeCaseInsensitiveAsync("OnDialRotate", ticks, value);
         }
 
         public bool DialPressed()
@@ -1013,7 +1075,7 @@ namespace StreamDeck_Midi.ScriptJint
         /// for at most 5 seconds, or until the port-state handler signals. Exceptions during this
         /// decision are logged, not rethrown.
         /// </summary>
-        public void HandleInitCommands()
+        public void HandleInitCommands(bool forcedWait = false)
         {
             if (!IsActive)
             {
@@ -1053,8 +1115,89 @@ namespace StreamDeck_Midi.ScriptJint
             {
                 if (StreamDeckLogger.MyLogger.ShouldILog) StreamDeckLogger.MyLogger.Log(TracingLevel.ERROR, $"ScriptEngine_JS:HandleInitCommands [{ContextId} Exception {ex}]");
             }
-            _ = InvokeCaseInsensitiveAsync("OnInit");
         }
+
+        public List<string> GetList() => (VariableController.GetStringVariable(ContextId, "l_torrenia_list") ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).ToList();
+
+        /// <summary>
+        /// The handlers of a script are its top-level function declarations.
+        /// </summary>
+        public int GetCommandCount()
+        {
+            try
+            {
+                return new Acornima.Parser(new Acornima.ParserOptions { Tolerant = true }).ParseScript(ActiveScript ?? string.Empty).Body.Count(x => x is FunctionDeclaration);
+            }
+            catch
+            {
+                return 0;
+            }
+        }
+
+        public bool IsScriptFileFound() => ScriptFile?.IsFound ?? false;
+
+        /// <summary>
+        /// A script shows lists from its own handler code, there are no rotate commands.
+        /// </summary>
+        public bool IsRotateCommandWithShowlistActionPresent(int direction) => false;
+
+        #region OSC
+        private int oscReceivePort;
+
+        /// <summary>
+        /// Incoming messages on this script's receive port call OnOscReceived(address, args).
+        /// </summary>
+        public void OscMessageReceived(string scriptId, System.Net.IPAddress remoteIp, int inPort, Rug.Osc.Core.OscMessage message)
+        {
+            if (!IsActive || scriptId != ContextId || inPort != oscReceivePort)
+                return;
+            _ = InvokeCaseInsensitiveAsync("OnOscReceived", message?.Address, message == null ? null : Enumerable.Range(0, message.Count).Select(i => message[i]).ToArray());
+        }
+
+        /// <summary>
+        /// Ports are parsed as the midiScript engine does; a blank local send port means none.
+        /// </summary>
+        public void OscConnect(string scriptId, string targetIp, string targetPort, string receivePort, string localSendPort)
+        {
+            if (scriptId != ContextId)
+                return;
+            try
+            {
+                oscReceivePort = int.Parse(receivePort);
+                OSC.OscController.Instance.Connect(ContextId, targetIp, oscReceivePort, int.Parse(targetPort), string.IsNullOrWhiteSpace(localSendPort) ? null : int.Parse(localSendPort), OscMessageReceived);
+            }
+            catch (Exception ex)
+            {
+                if (StreamDeckLogger.MyLogger.ShouldILog) StreamDeckLogger.MyLogger.Log(TracingLevel.ERROR, $"ScriptEngine_JS:OscConnect [{ContextId} Exception {ex}]");
+            }
+        }
+
+        public void OscDisconnect(string scriptId)
+        {
+            if (scriptId != ContextId || !OSC.OscController.Instance.IsConnected(ContextId))
+                return;
+            oscReceivePort = 0;
+            OSC.OscController.Instance.Disconnect(ContextId);
+        }
+
+        /// <summary>
+        /// JS numbers arrive as doubles and are sent as OSC floats, as the midiScript engine does.
+        /// </summary>
+        public void OscSend(string scriptId, string address, params object[] arguments)
+        {
+            if (scriptId != ContextId)
+                return;
+            try
+            {
+                var args = (arguments ?? Array.Empty<object>()).Select(a => a is double d ? (float)d : a is int or float or string or bool or byte[] ? a : (object)(a?.ToString() ?? string.Empty)).ToArray();
+                OSC.OscController.Instance.SendAsync(ContextId, new Rug.Osc.Core.OscMessage(address, args));
+            }
+            catch (Exception ex)
+            {
+                if (StreamDeckLogger.MyLogger.ShouldILog) StreamDeckLogger.MyLogger.Log(TracingLevel.ERROR, $"ScriptEngine_JS:OscSend [{ContextId} Exception {ex}]");
+            }
+        }
+        #endregion
 
         /// <summary>
         /// A background script that has since been deactivated does not run OnInit.

@@ -92,7 +92,7 @@ namespace StreamDeck_Midi.Actions.Button_Common
             // fontdefaults
             string fName = useTop ? fitem.PaddingTop.TextFont : fitem.PaddingBottom.TextFont;
             double fSize = useTop ? fitem.PaddingTop.TextMaxSize : fitem.PaddingBottom.TextMaxSize;
-            SkiaSharp.SKColor fColor = ImageController.GetColorFromARGB(useTop ? fitem.PaddingTop.TextColor : fitem.PaddingBottom.TextColor);
+            SkiaSharp.SKColor fColor = ImageCacheController2.ImageController.GetColorFromARGB(useTop ? fitem.PaddingTop.TextColor : fitem.PaddingBottom.TextColor);
             FontParameters calcFontParameters = new FontParameters()
             {
                 FontName = fName,

@@ -4,7 +4,6 @@ using Midi.Messages;
 using org.matheval;
 using SkiaSharp;
 using StreamDeckLogger;
-using StreamDeckTools;
 using System;
 using System.Globalization;
 using System.IO;

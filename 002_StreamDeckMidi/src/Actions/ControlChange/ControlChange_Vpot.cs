@@ -1,4 +1,5 @@
 using BarRaider.SdTools;
+using DisplayController.Data;
 using ImageCacheController2;
 using Midi;
 using Midi.Messages;

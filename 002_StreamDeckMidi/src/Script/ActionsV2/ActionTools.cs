@@ -1,7 +1,6 @@
 using BarRaider.SdTools;
 using StreamDeck_Midi.Script.ActionsV2;
 using StreamDeck_Midi.Script.Commands;
-using StreamDeck_Midi.Script.EventsV2.Events;
 using StreamDeckLogger;
 using System;
 using System.Collections.Generic;

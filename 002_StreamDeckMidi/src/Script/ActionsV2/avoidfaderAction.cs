@@ -1,14 +1,13 @@
 using StreamDeck_Midi.Script.Actions.Returns;
 using StreamDeck_Midi.Script.ActionsV2;
 using StreamDeck_Midi.Script.EventsV2;
-using StreamDeck_Midi.Script.EventsV2.Events;
 using System;
 using System.Collections.Generic;
 using System.Reflection.Emit;
 using System.Reflection.PortableExecutable;
 using System.Runtime.Intrinsics.X86;
 using System.Text.Json;
-using static Midi.Enums;
+using Midi.Enums;
 
 namespace StreamDeck_Midi.Script.ActionsV2
 {

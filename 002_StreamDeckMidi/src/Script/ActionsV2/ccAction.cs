@@ -1,10 +1,9 @@
 using Midi;
 using StreamDeck_Midi.Script.Actions.Returns;
 using StreamDeck_Midi.Script.EventsV2;
-using StreamDeck_Midi.Script.EventsV2.Events;
 using System;
 using System.Collections.Generic;
-using static Midi.Enums;
+using Midi.Enums;
 
 namespace StreamDeck_Midi.Script.ActionsV2
 {

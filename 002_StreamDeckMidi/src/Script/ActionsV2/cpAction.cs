@@ -3,7 +3,6 @@ using Midi.Messages;
 using Midi.Transport;
 using StreamDeck_Midi.Script.Actions.Returns;
 using StreamDeck_Midi.Script.EventsV2;
-using StreamDeck_Midi.Script.EventsV2.Events;
 using System;
 using System.Collections.Generic;
 using System.Text.Json;

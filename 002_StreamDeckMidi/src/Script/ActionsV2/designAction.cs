@@ -1,3 +1,4 @@
+using BarRaider.SdTools;
 namespace StreamDeck_Midi.Script.ActionsV2
 {
     internal class designAction : Script_Action, IAction
@@ -28,7 +29,7 @@ namespace StreamDeck_Midi.Script.ActionsV2
                     {
                         if (MyLogger.ShouldILogLevel2)
                             MyLogger.Log(TracingLevel.DEBUG, "designAction:Execute [" + LogText + " removing design]");
-                        result = new Actions.Returns.ActionReturn { ReturnType = Returns.ActionReturn.eReturnType.Design, Path = "" };
+                        result = new Actions.Returns.ActionReturn { ReturnType = Actions.Returns.ActionReturn.eReturnType.Design, Path = "" };
                     }
                     else
                     {
@@ -52,7 +53,7 @@ namespace StreamDeck_Midi.Script.ActionsV2
                             }
                             if (MyLogger.ShouldILogLevel2)
                                 MyLogger.Log(TracingLevel.DEBUG, $"designAction:Execute [{LogText} showing design '{Tools.OnOneRow(path)}']");
-                            result = new Actions.Returns.ActionReturn { ReturnType = Returns.ActionReturn.eReturnType.Design, Path = path };
+                            result = new Actions.Returns.ActionReturn { ReturnType = Actions.Returns.ActionReturn.eReturnType.Design, Path = path };
                         }
                         catch { }
                     }

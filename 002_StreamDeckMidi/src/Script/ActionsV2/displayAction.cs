@@ -1,3 +1,4 @@
+using BarRaider.SdTools;
 namespace StreamDeck_Midi.Script.ActionsV2
 {
     /// <summary>
@@ -29,7 +30,7 @@ namespace StreamDeck_Midi.Script.ActionsV2
                         if (MyLogger.ShouldILogLevel2)
                             MyLogger.Log(TracingLevel.DEBUG, $"displayAction:Execute [{LogText} setting display = None, WhilePressed={PressedOrUpper}]");
                     
-                        result = new Actions.Returns.ActionReturn { ReturnType = Returns.ActionReturn.eReturnType.Display, Path = "None", ForWhilePressed = PressedOrUpper };
+                        result = new Actions.Returns.ActionReturn { ReturnType = Actions.Returns.ActionReturn.eReturnType.Display, Path = "None", ForWhilePressed = PressedOrUpper };
                     }
                     else
                     {
@@ -39,7 +40,7 @@ namespace StreamDeck_Midi.Script.ActionsV2
                         var text = ReplaceReferences(ContextId, Path, this, intValue);
                         if (MyLogger.ShouldILogLevel2)
                             MyLogger.Log(TracingLevel.DEBUG, $"displayAction:Execute [{LogText} setting display = '{text}', WhilePressed={PressedOrUpper}]");
-                        result = new Actions.Returns.ActionReturn { ReturnType = Returns.ActionReturn.eReturnType.Display, Path = text, ForWhilePressed = PressedOrUpper };
+                        result = new Actions.Returns.ActionReturn { ReturnType = Actions.Returns.ActionReturn.eReturnType.Display, Path = text, ForWhilePressed = PressedOrUpper };
                     }
                 }
                 catch { }

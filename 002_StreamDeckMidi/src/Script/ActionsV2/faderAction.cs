@@ -1,3 +1,4 @@
+using BarRaider.SdTools;
 namespace StreamDeck_Midi.Script.ActionsV2
 {
     /// <summary>
@@ -13,7 +14,7 @@ namespace StreamDeck_Midi.Script.ActionsV2
             int intValue = GetIntValue(ContextId, 16383);
             if (MyLogger.ShouldILog)
                 MyLogger.Log(TracingLevel.DEBUG, $"faderAction:Execute [{LogText} Setting fader value {intValue}]");
-            return new Actions.Returns.ActionReturn { ReturnType = Returns.ActionReturn.eReturnType.Value, Value = intValue };
+            return new Actions.Returns.ActionReturn { ReturnType = Actions.Returns.ActionReturn.eReturnType.Value, Value = intValue };
         }
 
         public bool Parse(string ContextId, string actionString, List<string> messages, Script_Config config)

@@ -1,9 +1,6 @@
 using BarRaider.SdTools;
 using StreamDeck_Midi.Script.Actions.Returns;
-using StreamDeck_Midi.Script.ConfigsV2;
-using StreamDeck_Midi.Script.DevicesV2;
 using StreamDeck_Midi.Script.EventsV2;
-using StreamDeck_Midi.Script.ScriptsV2;
 
 namespace StreamDeck_Midi.Script.ActionsV2
 {

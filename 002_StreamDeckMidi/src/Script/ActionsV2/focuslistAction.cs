@@ -1,3 +1,4 @@
+using BarRaider.SdTools;
 namespace StreamDeck_Midi.Script.ActionsV2
 {
     /// <summary>
@@ -52,7 +53,7 @@ namespace StreamDeck_Midi.Script.ActionsV2
                         VariableController.SetStringVariable(ContextId, "l_torrenia_selectedindex", itemIndex);
                     }
                 }
-                return new Actions.Returns.ActionReturn { ReturnType = Returns.ActionReturn.eReturnType.FocusList };
+                return new Actions.Returns.ActionReturn { ReturnType = Actions.Returns.ActionReturn.eReturnType.FocusList };
             }
             catch (Exception ex)
             {
@@ -60,7 +61,7 @@ namespace StreamDeck_Midi.Script.ActionsV2
                     MyLogger.Log(TracingLevel.WARN, $"setlistAction:Execute [{LogText} Exception '{ex}']");
             }
             // Reached only when an exception occurs. It reports a failed send instead of focusing.
-            return new Actions.Returns.ActionReturn { ReturnType = Returns.ActionReturn.eReturnType.SendResult, SendResult = false };
+            return new Actions.Returns.ActionReturn { ReturnType = Actions.Returns.ActionReturn.eReturnType.SendResult, SendResult = false };
         }
         private List<string> GetList(string ContextId)
         {

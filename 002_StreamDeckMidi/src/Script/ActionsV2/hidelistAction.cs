@@ -1,3 +1,4 @@
+using BarRaider.SdTools;
 namespace StreamDeck_Midi.Script.ActionsV2
 {
     /// <summary>
@@ -16,7 +17,7 @@ namespace StreamDeck_Midi.Script.ActionsV2
             Midi.Connection midiConnection, EventsV2.Script_Event scriptEvent, Script_Config config,
             List<string>? eventChain = null)
         {
-            return new Actions.Returns.ActionReturn { ReturnType = Returns.ActionReturn.eReturnType.HideList };
+            return new Actions.Returns.ActionReturn { ReturnType = Actions.Returns.ActionReturn.eReturnType.HideList };
         }
 
         public bool Parse(string ContextId, string actionString, List<string> messages, Script_Config config)

@@ -1,3 +1,4 @@
+using BarRaider.SdTools;
 namespace StreamDeck_Midi.Script.ActionsV2
 {
     /// <summary>
@@ -34,7 +35,7 @@ namespace StreamDeck_Midi.Script.ActionsV2
             {
                 if (MyLogger.ShouldILogLevel2)
                     MyLogger.Log(TracingLevel.DEBUG, "iconAction:Execute [" + LogText + " removing icon]");
-                return new Actions.Returns.ActionReturn { ReturnType = Returns.ActionReturn.eReturnType.Icon, SetPath = true, Path = "", IsUpper = false };
+                return new Actions.Returns.ActionReturn { ReturnType = Actions.Returns.ActionReturn.eReturnType.Icon, SetPath = true, Path = "", IsUpper = false };
             }
             else
             {
@@ -61,7 +62,7 @@ namespace StreamDeck_Midi.Script.ActionsV2
                 string iconPosition = SetIconPosition ? $", position {xPosition},{yPosition}" : string.Empty;
                 if (MyLogger.ShouldILogLevel2)
                     MyLogger.Log(TracingLevel.DEBUG, $"iconAction:Execute [{LogText} showing image '{path}'{imageSize}{iconPosition}]");
-                return new Actions.Returns.ActionReturn { ReturnType = Returns.ActionReturn.eReturnType.Icon, SetPath = true, Path = path, SetPosition = SetIconPosition, X = xPosition, Y = yPosition, SetSize = SetIconSize, Size = size, IsUpper = false };
+                return new Actions.Returns.ActionReturn { ReturnType = Actions.Returns.ActionReturn.eReturnType.Icon, SetPath = true, Path = path, SetPosition = SetIconPosition, X = xPosition, Y = yPosition, SetSize = SetIconSize, Size = size, IsUpper = false };
             }
         }
         public bool Parse(string ContextId, string actionString, List<string> messages, Script_Config config)

@@ -1,3 +1,4 @@
+using BarRaider.SdTools;
 namespace StreamDeck_Midi.Script.ActionsV2
 {
     /// <summary>
@@ -28,13 +29,13 @@ namespace StreamDeck_Midi.Script.ActionsV2
             {
                 if (MyLogger.ShouldILogLevel2)
                     MyLogger.Log(TracingLevel.DEBUG, "iconleftAction:Execute [" + LogText + " removing icon]");
-                return new Actions.Returns.ActionReturn { ReturnType = Returns.ActionReturn.eReturnType.IconLeft, SetPath = true, Path = "" };
+                return new Actions.Returns.ActionReturn { ReturnType = Actions.Returns.ActionReturn.eReturnType.IconLeft, SetPath = true, Path = "" };
             }
             else
             {
                 if (MyLogger.ShouldILogLevel2)
                     MyLogger.Log(TracingLevel.DEBUG, $"iconleftAction:Execute [{LogText} showing image '{path}']");
-                return new Actions.Returns.ActionReturn { ReturnType = Returns.ActionReturn.eReturnType.IconLeft, SetPath = true, Path = path };
+                return new Actions.Returns.ActionReturn { ReturnType = Actions.Returns.ActionReturn.eReturnType.IconLeft, SetPath = true, Path = path };
             }
         }
 

@@ -1,3 +1,4 @@
+using BarRaider.SdTools;
 namespace StreamDeck_Midi.Script.ActionsV2
 {
     /// <summary>
@@ -32,7 +33,7 @@ namespace StreamDeck_Midi.Script.ActionsV2
             if (IsExpressionOrValueReference(YPositionText, out string yText)) yPosition = Tools.LimitToIntRange(GetIntValueFromExpression(ContextId, yText, scriptEvent?.lastEventData?.YPosition ?? yPosition), 0, 144);
             if (MyLogger.ShouldILogLevel2)
                 MyLogger.Log(TracingLevel.DEBUG, $"iconposAction:Execute [{LogText} setting position {xPosition},{yPosition}]");
-            return new Actions.Returns.ActionReturn { ReturnType = Returns.ActionReturn.eReturnType.IconPosition, SetPosition = true, X = xPosition, Y = yPosition, IsUpper = false };
+            return new Actions.Returns.ActionReturn { ReturnType = Actions.Returns.ActionReturn.eReturnType.IconPosition, SetPosition = true, X = xPosition, Y = yPosition, IsUpper = false };
         }
 
         public bool Parse(string ContextId, string actionString, List<string> messages, Script_Config config)

@@ -1,4 +1,4 @@
-using StreamDeck_Midi.Midi;
+using Midi;
 using StreamDeck_Midi.Script.Actions.Returns;
 using StreamDeck_Midi.Script.EventsV2;
 using System.Text.RegularExpressions;

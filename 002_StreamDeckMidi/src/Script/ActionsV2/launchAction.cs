@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using StreamDeck_Midi.Script.Actions.Returns;
-using StreamDeck_Midi.Script.Editor;
 using StreamDeck_Midi.Script.EventsV2;
 using System.IO;
 using BarRaider.SdTools;
 using Midi;
-using StreamDeck_Midi.Webserver;
 using StreamDeckLogger;
 
 namespace StreamDeck_Midi.Script.ActionsV2

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using StreamDeck_Midi.Script.Actions.Returns;
-using StreamDeck_Midi.Script.Editor;
 using StreamDeck_Midi.Script.EventsV2;
 using System.IO;
 using BarRaider.SdTools;

@@ -1,9 +1,7 @@
 using BarRaider.SdTools;
 using Midi;
 using StreamDeck_Midi.Script.Actions.Returns;
-using StreamDeck_Midi.Script.Editor;
 using StreamDeck_Midi.Script.EventsV2;
-using StreamDeck_Midi.Webserver;
 using StreamDeckLogger;
 using System;
 using System.Collections.Generic;

@@ -4,9 +4,7 @@ using System.Linq;
 using Midi;
 using BarRaider.SdTools;
 using StreamDeck_Midi.Script.Actions.Returns;
-using StreamDeck_Midi.Script.Editor;
 using StreamDeck_Midi.Script.EventsV2;
-using StreamDeck_Midi.Webserver;
 using StreamDeckLogger;
 
 namespace StreamDeck_Midi.Script.ActionsV2

@@ -1,7 +1,6 @@
 using BarRaider.SdTools;
 using Midi;
 using StreamDeck_Midi.Script.Actions.Returns;
-using StreamDeck_Midi.Script.Editor;
 using StreamDeck_Midi.Script.EventsV2;
 using System.Collections.Generic;
 

@@ -1,5 +1,3 @@
-using OpenStreamDeck.Protocol.Events;
-using OpenStreamDeck.Protocol;
 
 namespace StreamDeck_Midi.Script.ActionsV2
 {

@@ -1,5 +1,4 @@
 using Jint;
-using KeyboardInput;
 using Midi;
 using SharpHook.Native;
 using StreamDeckLogger;

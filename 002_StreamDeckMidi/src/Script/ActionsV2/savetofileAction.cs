@@ -1,6 +1,5 @@
 using BarRaider.SdTools;
 using Jint;
-using KeyboardInput;
 using Midi;
 using SharpHook.Native;
 using StreamDeckLogger;

@@ -1,6 +1,5 @@
 using BarRaider.SdTools;
 using Jint;
-using KeyboardInput;
 using Midi;
 using System.Runtime.InteropServices;
 using SharpHook.Native;

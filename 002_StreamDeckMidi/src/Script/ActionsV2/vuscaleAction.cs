@@ -32,7 +32,7 @@ namespace StreamDeck_Midi.Script.ActionsV2
 
                     // The current value is read first so ReplaceReferences can substitute it into
                     // the path.
-                    int value = GetIntValue(ContextId);
+                    int value = GetIntValue(ContextId, 16383);
                     string fullName = ReplaceReferences(ContextId, Path, this, value);
 
                     if (MyLogger.ShouldILogLevel2) MyLogger.Log(BarRaider.SdTools.TracingLevel.INFO, $"vuscaleAction:Execute [{LogText} setting vuscale = '{fullName}']");

@@ -2,7 +2,6 @@ using BarRaider.SdTools;
 using Midi;
 using Midi.Messages;
 using StreamDeckLogger;
-using StreamDeck_Midi.Script.ScriptVariables;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -191,8 +190,8 @@ namespace StreamDeck_Midi.Script.Events
             string[] parts = eventString.Split(":".ToCharArray(), 2, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length == 2)
             {
-                EventType = IMidiEvent.eEvent_Type.CC;
-                EventData.ActionType = Script_Action.eAction_Type.CC;
+                EventType = eEvent_Type.CC;
+                EventData.ActionType = eAction_Type.CC;
                 OriginalString = eventString;
                 string[] values = parts[1].Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                 if (values.Length == 3)

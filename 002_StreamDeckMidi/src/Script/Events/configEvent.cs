@@ -29,15 +29,15 @@ namespace StreamDeck_Midi.Script.Events
             List<IAction> actions = ActionTools.GetActions(ContextId, CommandID, commandString, null, config, messages);
             foreach (Script_Action action in actions)
             {
-                if (action.ActionType == Script_Action.eAction_Type.FirstChannel)
+                if (action.ActionType == eAction_Type.FirstChannel)
                 {
                     config.FirstChannelNumber = action.ValueInt;
                 }
-                if (action.ActionType == Script_Action.eAction_Type.TriggerOnLocalMidiEvents)
+                if (action.ActionType == eAction_Type.TriggerOnLocalMidiEvents)
                 {
                     config.TriggerOnLocalMidiEvents = action.BoolValue;
                 }
-                if (action.ActionType == Script_Action.eAction_Type.TriggerOnUnchangedVariables)
+                if (action.ActionType == eAction_Type.TriggerOnUnchangedVariables)
                 {
                     config.TriggerOnUnchangedVariables = action.BoolValue;
                 }

@@ -1,5 +1,4 @@
 using BarRaider.SdTools;
-using StreamDeck_Midi.EventsV2;
 using StreamDeck_Midi.Script.EventsV2;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using StreamDeck_Midi.EventsV2;
 using System.Collections.Generic;
 
 namespace StreamDeck_Midi.Script.EventsV2

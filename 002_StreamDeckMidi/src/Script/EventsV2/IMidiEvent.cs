@@ -1,6 +1,5 @@
 using Midi.Messages;
 using OSC;
-using StreamDeck_Midi.EventsV2;
 using System;
 using System.Linq;
 

@@ -1,3 +1,4 @@
+using Midi;
 using Midi.Messages;
 using System;
 using System.Collections.Generic;
@@ -325,7 +326,7 @@ namespace StreamDeck_Midi.Script.EventsV2
                         : (msg.Control + 128) - 32; // if original is CC of range 32-63, reverse it to 128-159     
                     }
 
-                    willTriggerCommand = willTriggerCommand && Are_Characteristics_Fulfilled(Characteristics_Control, null, message_control, doNotAllowControllerCharacteristics: true);
+                    willTriggerCommand = willTriggerCommand && Are_Characteristics_Fulfilled(Characteristics_Control, null, message_control, transitionAllowed: false);
                     if (willTriggerCommand)
                     {
                         // Both halves are looked up in the stored state, which must already
@@ -349,7 +350,7 @@ namespace StreamDeck_Midi.Script.EventsV2
                 }
                 else
                 {
-                    willTriggerCommand = willTriggerCommand && Are_Characteristics_Fulfilled(Characteristics_Control, null, message_control, doNotAllowControllerCharacteristics: true);
+                    willTriggerCommand = willTriggerCommand && Are_Characteristics_Fulfilled(Characteristics_Control, null, message_control, transitionAllowed: false);
                     if (willTriggerCommand)
                     {
                         // The incoming value is compared with the stored previous value for this
@@ -395,14 +396,14 @@ namespace StreamDeck_Midi.Script.EventsV2
                 {
                     // The channel upper limit follows the configured first channel, e.g. first
                     // channel 1 allows up to 16.
-                    Characteristics_Channel = Validate_Characteristics(values[0], config.FirstChannelNumber + 15, false);
+                    Characteristics_Channel = Validate_Characteristics(values[0], config.FirstChannelNumber + 15, false, true, true);
                     if (!string.IsNullOrEmpty(Characteristics_Channel.message)) messages.Add("Event " + eventString + " " + Characteristics_Channel.message);
 
                     // Controls go up to 255 so pair numbers 128 and above are accepted.
-                    Characteristics_Control = Validate_Characteristics(values[1], 255, false);
+                    Characteristics_Control = Validate_Characteristics(values[1], 255, false, true, true);
                     if (!string.IsNullOrEmpty(Characteristics_Control.message)) messages.Add("Event " + eventString + " " + Characteristics_Control.message);
 
-                    Characteristics_Value = Validate_Characteristics(values[2]);
+                    Characteristics_Value = Validate_Characteristics(values[2], 127, true, true, true);
                     if (!string.IsNullOrEmpty(Characteristics_Value.message)) messages.Add("Event " + eventString + " " + Characteristics_Value.message);
 
                     if (messages.Count > preParseMessages)

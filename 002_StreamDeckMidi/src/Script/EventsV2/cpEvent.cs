@@ -1,7 +1,6 @@
 using BarRaider.SdTools;
 
 using Midi;
-using Midi.MidiData;
 using Midi.Messages;
 using System;
 using System.Collections.Generic;
@@ -22,10 +21,9 @@ namespace StreamDeck_Midi.Script.EventsV2
         #region Base overrides
         public override bool GetLatestEventState(string ContextId, string MidiIn, string MidiOut, out ScriptMidiState result)
         {
-            // Live MIDI state is tried first; stored state is only consulted when no live state is
-            // found, so a live message takes precedence over an older stored one.
+            // A state inside the value range is tried first, then the latest state of any value.
             if (TryGetLatestEventStateFast_ChannelOnly(
-                    ContextId, MidiIn, MidiOut, isLiveMidi: true,
+                    ContextId, MidiIn, MidiOut, mustBeInRange: true,
                     s => new ChannelPressureMessage(ContextId, s, 0, MidiIn, MidiOut),
                     out result))
             {
@@ -33,7 +31,7 @@ namespace StreamDeck_Midi.Script.EventsV2
             }
 
             return TryGetLatestEventStateFast_ChannelOnly(
-                ContextId, MidiIn, MidiOut, isLiveMidi: false,
+                ContextId, MidiIn, MidiOut, mustBeInRange: false,
                 s => new ChannelPressureMessage(ContextId, s, 0, MidiIn, MidiOut),
                 out result);
         }
@@ -142,11 +140,11 @@ namespace StreamDeck_Midi.Script.EventsV2
                 if (eventparts.Length == 2)
                 {
                     // Validate & Setup event characteristics.
-                    Characteristics_Channel = Validate_Characteristics(eventparts[0], config.FirstChannelNumber + 15, matchAllChannels: false, writeAsDecimal: true, isNumeric: true);
+                    Characteristics_Channel = Validate_Characteristics(eventparts[0], config.FirstChannelNumber + 15, false, true, true);
                     if (!String.IsNullOrEmpty(Characteristics_Channel.message)) messages.Add("Event " + eventString + " " + Characteristics_Channel.message);
 
                     // Bound 127 is the largest MIDI data value.
-                    Characteristics_Value = Validate_Characteristics(eventparts[1], 127, matchAllChannels: true, writeAsDecimal: true, isNumeric: true);
+                    Characteristics_Value = Validate_Characteristics(eventparts[1], 127, true, true, true);
                     if (!String.IsNullOrEmpty(Characteristics_Value.message)) messages.Add("Event " + eventString + " " + Characteristics_Value.message);
 
                     // Only messages added by this call count, so errors left from earlier events

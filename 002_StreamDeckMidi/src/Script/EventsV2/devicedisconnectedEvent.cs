@@ -26,7 +26,7 @@ namespace StreamDeck_Midi.Script.EventsV2
             var devices = DeviceList.GetDevices() ?? new List<StreamDeckDeviceInfo>();
 
             // Find ALL devices matching the pattern (name)
-            var matching = devices.Where(d => Are_Characteristics_Fulfilled(Characteristics_Value, null, d?.Name ?? string.Empty, numericRange: false)).ToList();
+            var matching = devices.Where(d => Are_Characteristics_Fulfilled(Characteristics_Value, null, d?.Name ?? string.Empty, intervalAllowed: false)).ToList();
 
 
             if (matching.Count == 0)
@@ -81,7 +81,7 @@ namespace StreamDeck_Midi.Script.EventsV2
             if (dev == null) return false;
 
             // Check the patten against the device name.
-            bool result = Are_Characteristics_Fulfilled(Characteristics_Value, null, dev.Name ?? string.Empty, numericRange: false);
+            bool result = Are_Characteristics_Fulfilled(Characteristics_Value, null, dev.Name ?? string.Empty, intervalAllowed: false);
             if (result == false) return false;
 
             // The list must already show the device as disconnected; if it still shows connected,

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using StreamDeck_Midi.Events;
 using static StreamDeck_Midi.Script.ScriptController;
 using StreamDeck_Midi.Script.EventsV2;
 using OSC;
-using StreamDeck_Midi.EventsV2;
 
 
 

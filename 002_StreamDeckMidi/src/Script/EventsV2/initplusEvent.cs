@@ -1,4 +1,3 @@
-using StreamDeck_Midi.EventsV2;
 using StreamDeck_Midi.Script;
 using System.Collections.Generic;
 

@@ -1,6 +1,5 @@
 using BarRaider.SdTools;
 using Midi;
-using Midi.Transport.Abstractions;
 using System;
 using System.Collections.Generic;
 

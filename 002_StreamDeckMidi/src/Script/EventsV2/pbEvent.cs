@@ -1,7 +1,5 @@
 using BarRaider.SdTools.Wrappers;
 using Newtonsoft.Json.Linq;
-using static StreamDeck_Midi.Script.Script;
-using static StreamDeck_Midi.Script.ScriptContextData;
 using StreamDeck_Midi.Script;
 using Midi;
 using Midi.Messages;
@@ -10,11 +8,8 @@ using System;
 using System.Collections.Generic;
 using System.Numerics;
 using System.Runtime.CompilerServices;
-using static StreamDeck_Midi.Script.Midi_Interface;
 using BarRaider.SdTools;
-using Midi.Transport.Abstractions;
-using static StreamDeck_Midi.Script.EventTools;
-using Midi.HID;
+using static StreamDeck_Midi.Script.EventsV2.EventTools;
 using System.ComponentModel.Design;
 using BarRaider.SdTools.Events;
 
@@ -27,17 +22,16 @@ namespace StreamDeck_Midi.Script.EventsV2
     {
         public override bool GetLatestEventState(string ContextId, string MidiIn, string MidiOut, out ScriptMidiState result)
         {
-            // First looks for the latest state with channel zero accepted, and only then without
-            // it, so a match with channel zero accepted wins over the narrower lookup.
+            // A state inside the value range is tried first, then the latest state of any value.
             if (TryGetLatestEventStateFast_ChannelOnly(
-                ContextId, MidiIn, MidiOut, acceptChannelZero: true,
+                ContextId, MidiIn, MidiOut, mustBeInRange: true,
                 makeMessage: ch => new PitchBendMessage(ContextId, ch, 0, MidiIn, MidiOut),
                 out result))
             {
                 return true;
             }
             return TryGetLatestEventStateFast_ChannelOnly(
-                ContextId, MidiIn, MidiOut, acceptChannelZero: false,
+                ContextId, MidiIn, MidiOut, mustBeInRange: false,
                 makeMessage: ch => new PitchBendMessage(ContextId, ch, 0, MidiIn, MidiOut),
                 out result);
         }

@@ -4,10 +4,7 @@ using System.ComponentModel.Design;
 using Midi;
 using Midi.Messages;
 using StreamDeck_Midi.Script;
-using static StreamDeck_Midi.Script.EventTools;
-using static StreamDeck_Midi.Script.Midi_Interface;
-using static StreamDeck_Midi.Script.Script;
-using static StreamDeck_Midi.Script.ScriptContextData;
+using static StreamDeck_Midi.Script.EventsV2.EventTools;
 using BarRaider.SdTools;
 
 namespace StreamDeck_Midi.Script.EventsV2
@@ -19,17 +16,17 @@ namespace StreamDeck_Midi.Script.EventsV2
     {
         public override bool GetLatestEventState(string ContextId, string MidiIn, string MidiOut, out ScriptMidiState result)
         {
-            // Tries the lookup with channel zero accepted first, then the narrower one, in the
-            // same order as the pitch-bend event.
+            // A state inside the value range is tried first, then the latest state of any value,
+            // in the same order as the pitch-bend event.
             if (TryGetLatestEventStateFast_ChannelOnly(
-                ContextId, MidiIn, MidiOut, acceptChannelZero: true,
+                ContextId, MidiIn, MidiOut, mustBeInRange: true,
                 makeMessage: ch => new ProgramChangeMessage(ContextId, ch, 0, MidiIn, MidiOut),
                 out result))
             {
                 return true;
             }
             return TryGetLatestEventStateFast_ChannelOnly(
-                ContextId, MidiIn, MidiOut, acceptChannelZero: false,
+                ContextId, MidiIn, MidiOut, mustBeInRange: false,
                 makeMessage: ch => new ProgramChangeMessage(ContextId, ch, 0, MidiIn, MidiOut),
                 out result);
         }

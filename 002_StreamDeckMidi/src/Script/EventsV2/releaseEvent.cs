@@ -4,10 +4,7 @@ using System.ComponentModel.Design;
 using Midi;
 using Midi.Messages;
 using StreamDeck_Midi.Script;
-using static StreamDeck_Midi.Script.EventTools;
-using static StreamDeck_Midi.Script.Midi_Interface;
-using static StreamDeck_Midi.Script.Script;
-using static StreamDeck_Midi.Script.ScriptContextData;
+using static StreamDeck_Midi.Script.EventsV2.EventTools;
 using BarRaider.SdTools;
 
 namespace StreamDeck_Midi.Script.EventsV2

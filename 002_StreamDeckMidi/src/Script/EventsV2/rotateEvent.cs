@@ -7,10 +7,7 @@ using Midi;
 using Midi.Messages;
 using Newtonsoft.Json.Linq;
 using StreamDeck_Midi.Script;
-using static StreamDeck_Midi.Script.EventTools;
-using static StreamDeck_Midi.Script.Midi_Interface;
-using static StreamDeck_Midi.Script.Script;
-using static StreamDeck_Midi.Script.ScriptContextData;
+using static StreamDeck_Midi.Script.EventsV2.EventTools;
 
 namespace StreamDeck_Midi.Script.EventsV2
 {

@@ -64,13 +64,13 @@ namespace StreamDeck_Midi.Script.EventsV2
                 return false;
             }
 
-            EventType = IEvent.eEvent_Type.State;
+            EventType = eEvent_Type.State;
             OriginalString = eventString;
 
             string valueToken = eventParts[1].Trim();
             // Missing or empty tokens are not read as on or off here; anything other than 0, 1,
             // '*' or @var is rejected below.
-            var parsed = Validate_Characteristics(valueToken, IEvent.eEvent_Commands.ON_OR_OFF, emptyIsOff: false, missingIsOn: false, debugMessages: false);
+            var parsed = Validate_Characteristics(valueToken, 1, false, false, false);
 
             if (parsed.isVariableReference)
             {

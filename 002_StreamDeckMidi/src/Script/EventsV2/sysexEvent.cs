@@ -292,8 +292,8 @@ namespace StreamDeck_Midi.Script.EventsV2
 
             if (subStrings.Length == 2)
             {
-                EventType = IEvent.eEvent_Type.Sysex;
-                EventData.ActionType = IEvent.eAction_Type.Sysex;
+                EventType = eEvent_Type.Sysex;
+                EventData.ActionType = eAction_Type.Sysex;
                 OriginalString = eventString;
 
                 string raw = subStrings[1].Trim();

@@ -62,7 +62,7 @@ namespace StreamDeck_Midi.Script.EventsV2
 
         public override bool Parse(string ContextId, string commandString, string eventString, List<string> messages, Script_Config config)
         {
-            EventType = IEvent.eEvent_Type.Tap;
+            EventType = eEvent_Type.Tap;
             OriginalString = eventString;
 
             // Colon and comma both split, so "tap:10,20,30,40" gives five parts and "tap" alone
@@ -99,7 +99,7 @@ namespace StreamDeck_Midi.Script.EventsV2
                 }
                 else if (tap.StartsWith("@"))
                 {
-                    var varDefinition = Validate_Characteristics(tap, IEvent.eEvent_Commands.ON_OR_OFF, emptyIsOff: false, missingIsOn: false, debugMessages: false);
+                    var varDefinition = Validate_Characteristics(tap, 1, false, false, false);
                     if (!varDefinition.isVariableReference || !string.IsNullOrEmpty(varDefinition.message))
                     {
                         EventTools.Log(LogText, messages, $"{nameof(tapEvent)}:{nameof(Parse)}", $"Invalid variable reference in event ({eventString})");

@@ -9,7 +9,7 @@ namespace StreamDeck_Midi.Script.EventsV2
         {
             if (string.IsNullOrWhiteSpace(eventString)) return false;
 
-            EventType = IEvent.eEvent_Type.TimeCode;
+            EventType = eEvent_Type.TimeCode;
             OriginalString = eventString;
 
             if (StreamDeckLogger.MyLogger.ShouldILog)

@@ -1,5 +1,6 @@
 using System;
 using BarRaider.SdTools;
+using Jint;
 using Jint.Native;
 using StreamDeckLogger;
 

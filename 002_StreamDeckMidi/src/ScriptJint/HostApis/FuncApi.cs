@@ -41,14 +41,14 @@ namespace StreamDeck_Midi.ScriptJint.HostApis
 			string rawText = text?.ToString() ?? string.Empty;
 			// Folder variables are expanded before quoting, so the formula receives a concrete
 			// path.
-			var expandedText = Midi.Tools.ExpandFolderVariablesLeaveSeparators(rawText);
+			var expandedText = Tools.ExpandFolderVariablesLeaveSeparators(rawText);
 			return this.expr.SetFomular("filesafe(" + ToExpr(expandedText) + ")").Eval();
 		}
 
 		public object loadfile(object path)
 		{
 			string rawPath = path?.ToString() ?? string.Empty;
-			var expandedPath = Midi.Tools.ExpandFolderVariablesLeaveSeparators(rawPath);
+			var expandedPath = Tools.ExpandFolderVariablesLeaveSeparators(rawPath);
 			return this.expr.SetFomular("loadfile(" + ToExpr(expandedPath) + ")").Eval();
 		}
 

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Web;
-using KeyboardInput;
 using Midi;
 using TextCopy;
 using StreamDeck_Midi.Script.ActionsV2;
@@ -19,7 +18,7 @@ namespace StreamDeck_Midi.ScriptJint.HostApis
 
 		public void key(string text) => KeyboardController.Instance.TypeText(text ?? string.Empty);
 
-		public bool launch(string path, string parameters = "") => ActionTools.LaunchFile( Midi.Tools.ExpandFolderVariablesLeaveSeparators(path ?? string.Empty), Midi.Tools.ExpandFolderVariablesLeaveSeparators(parameters ?? string.Empty), se.ContextId, "IoApi.launch");
+		public bool launch(string path, string parameters = "") => ActionTools.LaunchFile( Tools.ExpandFolderVariablesLeaveSeparators(path ?? string.Empty), Tools.ExpandFolderVariablesLeaveSeparators(parameters ?? string.Empty), se.ContextId, "IoApi.launch");
 
 		/// <summary>
 		/// Opens a web page carrying the id and labels as query parameters so the user can send
@@ -29,11 +28,11 @@ namespace StreamDeck_Midi.ScriptJint.HostApis
 
 		public void saveToClipboard(string text) => ClipboardService.SetText(text ?? string.Empty);
 
-		public void saveFile(string action, string path, string text) => SaveFile(action, Midi.Tools.ExpandFolderVariablesLeaveSeparators(path ?? string.Empty), text);
-		public string loadFile(string path, int? line = null) => ReadFromFileInternal(Midi.Tools.ExpandFolderVariablesLeaveSeparators(path ?? string.Empty), line);
+		public void saveFile(string action, string path, string text) => SaveFile(action, Tools.ExpandFolderVariablesLeaveSeparators(path ?? string.Empty), text);
+		public string loadFile(string path, int? line = null) => ReadFromFileInternal(Tools.ExpandFolderVariablesLeaveSeparators(path ?? string.Empty), line);
 
 		public ActionTools.LaunchProcessResult run(string path, bool waitForExit = true, string parameters = "")
-			=> ActionTools.LaunchFileSilent(Midi.Tools.ExpandFolderVariablesLeaveSeparators(path ?? string.Empty), Midi.Tools.ExpandFolderVariablesLeaveSeparators(parameters ?? string.Empty), se.ContextId, "IoApi.run", waitForExit);
+			=> ActionTools.LaunchFileSilent(Tools.ExpandFolderVariablesLeaveSeparators(path ?? string.Empty), Tools.ExpandFolderVariablesLeaveSeparators(parameters ?? string.Empty), se.ContextId, "IoApi.run", waitForExit);
 
 		private static string ReadFromFileInternal(string path, int? line)
 		{

@@ -44,7 +44,7 @@ namespace StreamDeck_Midi.ScriptJint.HostApis
 			}
 			else
 			{
-				var fullPath = Midi.Tools.ExpandFolderVariablesLeaveSeparators(path ?? string.Empty);
+				var fullPath = Tools.ExpandFolderVariablesLeaveSeparators(path ?? string.Empty);
 				se.UiSetLayout(fullPath, reset);
 				IndexKeysFromLayoutJson(fullPath);
 			}

@@ -1,4 +1,5 @@
 using System;
+using Jint;
 using Jint.Native;
 using StreamDeck_Midi.Script.Actions.Returns;
 using StreamDeck_Midi.Script.Events;

@@ -1,5 +1,4 @@
 using Midi;
-using StreamDeck_Midi.Data;
 using StreamDeck_Midi.Script;
 using StreamDeck_Midi.Script.Actions.Returns;
 using StreamDeck_Midi.Script.EventsV2;

@@ -1,7 +1,6 @@
 using BarRaider.SdTools;
 using BarRaider.SdTools.Wrappers;
 using Midi;
-using StreamDeck_Midi.Data;
 using StreamDeck_Midi.Script.Actions.Returns;
 using StreamDeck_Midi.Script.EventsV2;
 using System;

@@ -1,6 +1,5 @@
 using BarRaider.SdTools;
 using Midi;
-using StreamDeck_Midi.Data;
 using StreamDeck_Midi.Script.Actions.Returns;
 using StreamDeck_Midi.Script.EventsV2;
 using System;

@@ -1,7 +1,6 @@
 using BarRaider.SdTools;
 using StreamDeck_Midi.Script.EventsV2;
 using StreamDeckLogger;
-using StreamDeckTools;
 
 namespace StreamDeck_Midi.Script.EventsV2
 {

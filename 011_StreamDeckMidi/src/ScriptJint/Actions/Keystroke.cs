@@ -1,5 +1,4 @@
 using TextCopy;
-using KeyboardInput;
 
 namespace StreamDeck_Midi.ScriptJint.Actions
 {

@@ -1,5 +1,4 @@
 using StreamDeck_Midi.Script.Actions.Returns;
-using StreamDeck_Midi.Script.Conditions;
 
 namespace StreamDeck_Midi.ScriptJint.Actions
 {

@@ -18,20 +18,13 @@ namespace Tests
     {
         static TestHost Host => TestHost.Shared;
 
-        static JObject Generic(Action<PluginSettings_GenericMidi> set)
+        static JObject Generic(string port, string type, string command, Action<PluginSettings_GenericMidi> set)
         {
             var s = PluginSettings_GenericMidi.CreateDefaultSettings();
+            (s.SelectedMidiOutPort, s.SelectedMidiInPort, s.SelectedButtonType, s.SelectedMidiCommand) = (port, port, type, command);
             set(s);
             return JObject.FromObject(s);
         }
-
-        static JObject Generic(string port, string type, string command, Action<PluginSettings_GenericMidi> set = null) => Generic(s =>
-        {
-            s.SelectedMidiOutPort = s.SelectedMidiInPort = port;
-            s.SelectedButtonType = type;
-            s.SelectedMidiCommand = command;
-            set?.Invoke(s);
-        });
 
         [Fact]
         public void GenericKeySendsEachCommandAsPushHoldAndToggle()
@@ -91,8 +84,7 @@ namespace Tests
             Host.Press(b);
             TestHost.WaitFor(() => Host.Last(a, "setState")?["state"]?.Value<uint>() == 0 && Host.Last(b, "setState")?["state"]?.Value<uint>() == 1);
             // Each press latches its key and makes the other member send its off value.
-            TestHost.WaitFor(() => TestHost.Sent(port).Length >= 4);
-            Assert.Equal(["B0 01 7F", "B0 02 00", "B0 02 7F", "B0 01 00"], TestHost.Sent(port));
+            Assert.Equal(["B0 01 7F", "B0 02 00", "B0 02 7F", "B0 01 00"], TestHost.Sent(port, 0, 4));
         }
 
         [Fact]
@@ -218,6 +210,20 @@ namespace Tests
         }
 
         [Fact]
+        public void ArticulationFilesOfBothFormatsGiveNamesAndKeySwitches()
+        {
+            string logic = TestHost.File("set.plist", """<plist><dict><key>Articulations</key><array><dict><key>ID</key><integer>1</integer><key>Name</key><string>Legato</string></dict><dict><key>ID</key><integer>2</integer><key>Name</key><string>Pizz</string></dict></array><key>Switches</key><array><dict><key>ID</key><integer>1</integer><key>MB1</key><integer>24</integer></dict></array></dict></plist>""");
+            string cubase = TestHost.File("map.expressionmap", """<InstrumentMap><member name="slots"><list><obj class="PSoundSlot"><obj class="PSlotThruTrigger" ID="11"><int name="data1" value="36"/></obj><member name="name"><string name="s" value="Staccato"/></member></obj><obj class="PSoundSlot"><obj class="PSlotThruTrigger" ID="12"><int name="data1" value="-1"/></obj><member name="name"><string name="s" value="Tremolo"/></member></obj></list></member></InstrumentMap>""");
+
+            // An articulation without a key switch is marked "[?]"; its key is "-1" in a Logic set and empty in an expression map.
+            Assert.True(ExpressionMaps.VerifyFile("ALog", logic, out var set));
+            Assert.Equal([("1", "Legato", "24"), ("2", "[?] Pizz", "-1")], set.Select(i => (i.ID, i.Name, i.Key)));
+            Assert.True(ExpressionMaps.VerifyFile("ACub", cubase, out var map));
+            Assert.Equal([("11", "Staccato", "36"), ("12", "[?] Tremolo", "")], map.Select(i => (i.ID, i.Name, i.Key)));
+            Assert.False(ExpressionMaps.VerifyFile("ACub", logic, out _));
+        }
+
+        [Fact]
         public void ProgramChangeKeySendsBankSelectThenProgramAndCycles()
         {
             string port = TestHost.NewPort("Pc");
@@ -228,39 +234,26 @@ namespace Tests
             Host.Press(push);
             for (int i = 0; i < 3; i++)
                 Host.Press(cycle);
-            TestHost.WaitFor(() => TestHost.Sent(port).Length >= 6);
-            Assert.Equal(["B0 00 01", "B0 20 02", "C0 0C", "C0 03", "C0 07", "C0 03"], TestHost.Sent(port));
+            Assert.Equal(["B0 00 01", "B0 20 02", "C0 0C", "C0 03", "C0 07", "C0 03"], TestHost.Sent(port, 0, 6));
         }
 
         [Fact]
         public void MscKeySendsItsShowControlMessage()
         {
             string port = TestHost.NewPort("Msc");
-            // GO (01) in format 10 to device 5, with cue number 1.5 and cue list 2.
-            string key = Host.Appear("msc", new JObject
+            JObject Msc(string command, JObject fields)
             {
-                ["smo"] = port, ["id"] = "5", ["smc"] = "1", ["scf"] = "10", ["sco"] = "01", ["stcf"] = "11", ["tc"] = "0:00:00:00/00",
-                ["mac"] = "0", ["cn"] = "0", ["cv"] = "0", ["qn"] = "1.5", ["sqn"] = true, ["ql"] = "2", ["sql"] = true, ["qp"] = "", ["sqp"] = true,
-            });
+                fields.Merge(new JObject { ["smo"] = port, ["id"] = "5", ["smc"] = "1", ["scf"] = "10", ["sco"] = command, ["mac"] = "0", ["qp"] = "" });
+                return fields;
+            }
+            // GO (01) to device 5 in format 10 with cue number 1.5 and cue list 2; SET (06) control 300 to 5 at
+            // 1:02:03:04/05 in 25 fps: the numbers go low byte first and the rate sits in the hours byte.
+            string go = Host.Appear("msc", Msc("01", new JObject { ["qn"] = "1.5", ["sqn"] = true, ["ql"] = "2", ["sql"] = true, ["sqp"] = true, ["tc"] = "0:00:00:00/00" }));
+            string set = Host.Appear("msc", Msc("06", new JObject { ["cn"] = "300", ["cv"] = "5", ["tc"] = "1:02:03:04/05", ["stcf"] = "01", ["setc"] = true, ["ql"] = "", ["qn"] = "" }), 1);
             TestHost.Ready(port, true);
-            Host.Press(key);
-            TestHost.WaitFor(() => TestHost.Sent(port).Length >= 1);
-            Assert.Equal(["F0 7F 05 02 10 01 31 2E 35 00 32 F7"], TestHost.Sent(port));
-        }
-
-        [Fact]
-        public void MscSetSendsControlLowByteFirstAndTimecodeWithItsRate()
-        {
-            string port = TestHost.NewPort("MscSet");
-            // SET control 300 to 5 at 1:02:03:04/05 in 25 fps (rate bits 01 in the hours byte).
-            string key = Host.Appear("msc", new JObject
-            {
-                ["smo"] = port, ["id"] = "5", ["smc"] = "1", ["scf"] = "10", ["sco"] = "06", ["stcf"] = "01", ["tc"] = "1:02:03:04/05", ["setc"] = true,
-                ["mac"] = "0", ["cn"] = "300", ["cv"] = "5", ["qn"] = "", ["ql"] = "", ["qp"] = "",
-            });
-            TestHost.Ready(port, true);
-            Host.Press(key);
-            Assert.Equal(["F0 7F 05 02 10 06 2C 01 05 00 21 02 03 04 05 F7"], TestHost.Sent(port, 0, 1));
+            Host.Press(go);
+            Host.Press(set);
+            Assert.Equal(["F0 7F 05 02 10 01 31 2E 35 00 32 F7", "F0 7F 05 02 10 06 2C 01 05 00 21 02 03 04 05 F7"], TestHost.Sent(port, 0, 2));
         }
 
         [Fact]

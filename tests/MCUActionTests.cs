@@ -7,7 +7,6 @@ namespace Tests
 {
     // The Mackie Control key and dials under the SDK stand-in (TestHost); device 1 and 2 are virtual ports that
     // play the DAW: what the actions send is in the port's .out file, what the DAW answers is fed to its .in file.
-    [Collection("MCU")]
     public class MCUActionTests
     {
         static TestHost Host => TestHost.Shared;

@@ -80,8 +80,7 @@ namespace StreamDeck_Midi
         private int iFastStepTime => int.TryParse(settings.ScrubWheelSendSpeedFast, out int v) ? v : 10;
         private int iScrubWheelSingleStepTime => int.TryParse(settings.ScrubWheelSingleStepTime, out int v) ? v : 700;
 
-        private Button_VPot_SynchronizerItem mySyncItem = null;
-        internal Button_VPot_SynchronizerItem MySyncItem { get => mySyncItem; set => mySyncItem = value; }
+        internal Button_VPot_SynchronizerItem MySyncItem { get; set; }
         internal Button_VPot_SynchronizerItem.eButtonRole MyActiveButtonRole = Button_VPot_SynchronizerItem.eButtonRole.Single;
 
         internal Button_VPot_SynchronizerItem.eButtonRole MyScriptConfiguredButtonRole

@@ -180,8 +180,15 @@ namespace StreamDeck_Midi.ScriptJint
         /// The start/stop events bracket every call. The "js" variable-change notification is
         /// raised in the finally block, so it also fires when the handler throws.
         /// </summary>
-        private Task<Jint.Native.JsValue> InvokeCaseInsensitiveAsync(string functionName, params object?[] args) => EnqueueJs(() =>
+        private Task<Jint.Native.JsValue> InvokeCaseInsensitiveAsync(string functionName, params object?[] args) => InvokeOnBusAsync(null, functionName, args);
+
+        /// <summary>
+        /// As above, with the event chain of the MIDI event being handled as CurrentBusEventChain
+        /// while the handler runs.
+        /// </summary>
+        private Task<Jint.Native.JsValue> InvokeOnBusAsync(List<string>? eventChain, string functionName, params object?[] args) => EnqueueJs(() =>
         {
+            CurrentBusEventChain = eventChain;
             ScriptEngine_CommandExecutionStartStopEvent?.Invoke(true, null);
             try
             {
@@ -192,6 +199,7 @@ namespace StreamDeck_Midi.ScriptJint
             }
             finally
             {
+                CurrentBusEventChain = null;
                 ScriptEngine_VariableChangedEvent?.Invoke(ScriptNumber, "js");
                 ScriptEngine_CommandExecutionStartStopEvent?.Invoke(false, null);
             }
@@ -1352,35 +1360,35 @@ namespace StreamDeck_Midi.ScriptJint
         {
         }
 
-        public void MidiConnection_NoteOnSentEvent(Midi.Messages.NoteOnMessage message, List<string> eventChain) => _ = InvokeCaseInsensitiveAsync("OnNoteOnSent", message.Channel, message.Key, message.Velocity);
+        public void MidiConnection_NoteOnSentEvent(Midi.Messages.NoteOnMessage message, List<string> eventChain) => _ = InvokeOnBusAsync(eventChain, "OnNoteOnSent", message.Channel, message.Key, message.Velocity);
 
-        public void MidiConnection_NoteOnReceivedEvent(Midi.Messages.NoteOnMessage message, List<string> eventChain) => _ = InvokeCaseInsensitiveAsync("OnNoteOnReceived", message.Channel, message.Key, message.Velocity);
+        public void MidiConnection_NoteOnReceivedEvent(Midi.Messages.NoteOnMessage message, List<string> eventChain) => _ = InvokeOnBusAsync(eventChain, "OnNoteOnReceived", message.Channel, message.Key, message.Velocity);
 
-        public void MidiConnection_NoteOffSentEvent(Midi.Messages.NoteOffMessage message, List<string> eventChain) => _ = InvokeCaseInsensitiveAsync("OnNoteOffSent", message.Channel, message.Key, message.Velocity);
+        public void MidiConnection_NoteOffSentEvent(Midi.Messages.NoteOffMessage message, List<string> eventChain) => _ = InvokeOnBusAsync(eventChain, "OnNoteOffSent", message.Channel, message.Key, message.Velocity);
 
-        public void MidiConnection_NoteOffReceivedEvent(Midi.Messages.NoteOffMessage message, List<string> eventChain) => _ = InvokeCaseInsensitiveAsync("OnNoteOffReceived", message.Channel, message.Key, message.Velocity);
+        public void MidiConnection_NoteOffReceivedEvent(Midi.Messages.NoteOffMessage message, List<string> eventChain) => _ = InvokeOnBusAsync(eventChain, "OnNoteOffReceived", message.Channel, message.Key, message.Velocity);
 
-        public void MidiConnection_ProgramChangeSentEvent(Midi.Messages.ProgramChangeMessage message, List<string> eventChain) => _ = InvokeCaseInsensitiveAsync("OnProgramChangeSent", message.Channel, message.Program);
+        public void MidiConnection_ProgramChangeSentEvent(Midi.Messages.ProgramChangeMessage message, List<string> eventChain) => _ = InvokeOnBusAsync(eventChain, "OnProgramChangeSent", message.Channel, message.Program);
 
-        public void MidiConnection_ProgramChangeReceivedEvent(Midi.Messages.ProgramChangeMessage message, List<string> eventChain) => _ = InvokeCaseInsensitiveAsync("OnProgramChangeReceived", message.Channel, message.Program);
+        public void MidiConnection_ProgramChangeReceivedEvent(Midi.Messages.ProgramChangeMessage message, List<string> eventChain) => _ = InvokeOnBusAsync(eventChain, "OnProgramChangeReceived", message.Channel, message.Program);
 
-        public void MidiConnection_ControlChangeSentEvent(Midi.Messages.ControlChangeMessage message, List<string> eventChain) => _ = InvokeCaseInsensitiveAsync("OnControlChangeSent", message.Channel, message.Control, message.Value);
+        public void MidiConnection_ControlChangeSentEvent(Midi.Messages.ControlChangeMessage message, List<string> eventChain) => _ = InvokeOnBusAsync(eventChain, "OnControlChangeSent", message.Channel, message.Control, message.Value);
 
-        public void MidiConnection_ControlChangeReceivedEvent(Midi.Messages.ControlChangeMessage message, List<string> eventChain) => _ = InvokeCaseInsensitiveAsync("OnControlChangeReceived", message.Channel, message.Control, message.Value);
+        public void MidiConnection_ControlChangeReceivedEvent(Midi.Messages.ControlChangeMessage message, List<string> eventChain) => _ = InvokeOnBusAsync(eventChain, "OnControlChangeReceived", message.Channel, message.Control, message.Value);
 
-        public void MidiConnection_ChannelPressureReceivedEvent(Midi.Messages.ChannelPressureMessage message, List<string> eventChain) => _ = InvokeCaseInsensitiveAsync("OnChannelPressureReceived", message.Channel, message.Pressure);
+        public void MidiConnection_ChannelPressureReceivedEvent(Midi.Messages.ChannelPressureMessage message, List<string> eventChain) => _ = InvokeOnBusAsync(eventChain, "OnChannelPressureReceived", message.Channel, message.Pressure);
 
-        public void MidiConnection_ChannelPressureSentEvent(Midi.Messages.ChannelPressureMessage message, List<string> eventChain) => _ = InvokeCaseInsensitiveAsync("OnChannelPressureSent", message.Channel, message.Pressure);
+        public void MidiConnection_ChannelPressureSentEvent(Midi.Messages.ChannelPressureMessage message, List<string> eventChain) => _ = InvokeOnBusAsync(eventChain, "OnChannelPressureSent", message.Channel, message.Pressure);
 
-        public void MidiConnection_NRPNReceivedEvent(Midi.Messages.NRPNMessage message, List<string> eventChain) => _ = InvokeCaseInsensitiveAsync("OnNRPNReceived", message.Channel, message.Control, message.Value);
+        public void MidiConnection_NRPNReceivedEvent(Midi.Messages.NRPNMessage message, List<string> eventChain) => _ = InvokeOnBusAsync(eventChain, "OnNRPNReceived", message.Channel, message.Control, message.Value);
 
-        public void MidiConnection_NRPNSentEvent(Midi.Messages.NRPNMessage message, List<string> eventChain) => _ = InvokeCaseInsensitiveAsync("OnNRPNSent", message.Channel, message.Control, message.Value);
+        public void MidiConnection_NRPNSentEvent(Midi.Messages.NRPNMessage message, List<string> eventChain) => _ = InvokeOnBusAsync(eventChain, "OnNRPNSent", message.Channel, message.Control, message.Value);
 
-        public void MidiConnection_PitchBendReceivedEvent(Midi.Messages.PitchBendMessage message, List<string> eventChain) => _ = InvokeCaseInsensitiveAsync("OnPitchBendReceived", message.Channel, message.Value);
+        public void MidiConnection_PitchBendReceivedEvent(Midi.Messages.PitchBendMessage message, List<string> eventChain) => _ = InvokeOnBusAsync(eventChain, "OnPitchBendReceived", message.Channel, message.Value);
 
-        public void MidiConnection_PitchBendSentEvent(Midi.Messages.PitchBendMessage message, List<string> eventChain) => _ = InvokeCaseInsensitiveAsync("OnPitchBendSent", message.Channel, message.Value);
+        public void MidiConnection_PitchBendSentEvent(Midi.Messages.PitchBendMessage message, List<string> eventChain) => _ = InvokeOnBusAsync(eventChain, "OnPitchBendSent", message.Channel, message.Value);
 
-        public void MidiConnection_SysExReceivedEvent(Midi.Messages.SysExMessage message, List<string> eventChain) => _ = InvokeCaseInsensitiveAsync("OnSysExReceived", message.Channel, message.Data);
+        public void MidiConnection_SysExReceivedEvent(Midi.Messages.SysExMessage message, List<string> eventChain) => _ = InvokeOnBusAsync(eventChain, "OnSysExReceived", message.Channel, message.Data);
 
         /// <summary>
         /// Runs OnInit once both MIDI ports are connected, but only while a waiter thread started

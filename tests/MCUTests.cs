@@ -95,7 +95,8 @@ namespace Tests
             using var sel = new SelectedMCUConnection("mcu-sel", 7, port, port, 30, Extenders, true);
             int changes = 0;
             sel.SelectedChannel_StateChangedEvent += () => changes++;
-            WaitFor(() => sel.IsConnected);
+            // A channel selected by an earlier test lends its device's ports: wait for this one's own input too.
+            WaitFor(() => sel.IsConnected && MidiController.Instance.IsInPortConnected(port));
 
             Feed(port, "90 1A 7F", "90 12 7F");
             WaitFor(() => sel.SelectedTrackKnown && sel.Get_Switch(0x10).IsOn);

@@ -55,6 +55,17 @@ namespace Tests
         }
 
         [Fact]
+        public void SettingsChangedBeforeTheGlobalSettingsArriveAreStored()
+        {
+            using var plugin = new PluginProcess(NewHome());
+            // Sent with the appearance, this reaches the action before the global settings (and the background script slots) do.
+            plugin.Appear(new JObject { ["event"] = "didReceiveSettings", ["action"] = Action, ["context"] = "GS1", ["device"] = "DEV1",
+                ["payload"] = new JObject { ["settings"] = new JObject { ["sgp_1"] = "Synth" } } });
+            plugin.WaitFor(m => (string)m["event"] == "setSettings" && (string)m["payload"]?["sgp_1"] == "Synth");
+            plugin.CloseAndWaitForExit();
+        }
+
+        [Fact]
         public void WatchedFileReportsChangesAndDeletionToItsListeners()
         {
             string path = Path.Combine(NewHome(), "steps.txt");
@@ -170,10 +181,12 @@ namespace Tests
                     socket.SendAsync(Encoding.UTF8.GetBytes(message.ToString(Formatting.None)), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
             }
 
-            public void Appear()
+            public void Appear(JObject then = null)
             {
                 Send(new JObject { ["event"] = "willAppear", ["action"] = Action, ["context"] = "GS1", ["device"] = "DEV1",
                     ["payload"] = new JObject { ["settings"] = new JObject(), ["coordinates"] = new JObject { ["column"] = 0, ["row"] = 0 }, ["state"] = 0, ["isInMultiAction"] = false, ["controller"] = "Keypad" } });
+                if (then != null)
+                    Send(then);
                 WaitFor(m => (string)m["event"] == "getGlobalSettings");
             }
 

@@ -74,8 +74,8 @@ namespace Tests
         public void BackgroundSlotsRunMidiScriptAndJavaScriptOnTheirOwnPortsWhileActive()
         {
             string a = TestHost.NewPort("BgA"), b = TestHost.NewPort("BgB");
-            string ms = TestHost.File("answer.txt", "[(cc:1,20,*){cc:1,21,#value#}]");
-            string js = TestHost.File("answer.js", "function OnControlChangeReceived(ch, cc, v) { if (cc == 30) midi.sendCC(ch + 1, 31, v); }");
+            string ms = TestHost.File("answer.txt", "[(init){cc:1,22,1}] [(cc:1,20,*){@l_v:#value#}{cc:1,21,#@l_v#}]");
+            string js = TestHost.File("answer.js", "function OnInit() { midi.sendCC(1, 32, 1); } function OnControlChangeReceived(ch, cc, v) { if (cc == 30) midi.sendCC(ch + 1, 31, v); }");
             string slots = Host.Appear("backgroundscript", new JObject());
             ToPlugin("didReceiveSettings", "backgroundscript", slots, new JObject
             {
@@ -86,16 +86,19 @@ namespace Tests
             Assert.IsType<ScriptEngine_midiScript>(BackgroundScriptController.scripts[6]);
             TestHost.Ready(a);
             TestHost.Ready(b);
+            // Switched on, each slot runs its init once.
+            Expect(a, "B0 16 01");
+            Expect(b, "B0 20 01");
             TestHost.Feed(a, "B0 14 40");
             TestHost.Feed(b, "B0 1E 22");
-            Expect(a, "B0 15 40");
-            Expect(b, "B0 1F 22");
+            Expect(a, "B0 16 01", "B0 15 40");
+            Expect(b, "B0 20 01", "B0 1F 22");
 
             ToPlugin("didReceiveSettings", "backgroundscript", slots, new JObject { ["ia7"] = "false" });
             UntilApplied(() => !BackgroundScriptController.scripts[6].IsActive);
             TestHost.Feed(a, "B0 14 41");
             Thread.Sleep(300);
-            Assert.Single(TestHost.Sent(a));
+            Assert.Equal(2, TestHost.Sent(a).Length);
         }
 
         [Fact]
@@ -123,14 +126,15 @@ namespace Tests
             TestHost.Ready(port);
             ms.HandleInitCommands();
             js.HandleInitCommands();
-            Expect(port, "B0 05 01", "B0 05 02");
+            TestHost.WaitFor(() => TestHost.Sent(port).Length >= 2);
+            Assert.Equal(["B0 05 01", "B0 05 02"], TestHost.Sent(port).Order());
         }
 
         [Fact]
         public void VariableEventFiresOnTheValueSetByAnotherEngine()
         {
             string port = TestHost.NewPort("Var");
-            using var ms = MidiScript(port, "[(@shvar:5){cc:1,6,5}]", true);
+            using var ms = MidiScript(port, "[(@shvar:5){cc:1,6,#@shvar#}]", true);
             using var js = JavaScript(port, "function OnKeyPress() { vars.set('shvar', 5); } function OnKeyRelease() { vars.set('shvar', 6); }");
             TestHost.Ready(port);
             js.KeyPressed(0);

@@ -2268,7 +2268,7 @@ namespace StreamDeck_Midi
             {
                 SBV("showRemoveButton", i, !string.IsNullOrWhiteSpace(GSV("scriptFileFullPath", i))); //srb
                 // The init button label depends on the engine type of the script.
-                SSV("runInitButtonText", i, BackgroundScriptController.scripts[i - 1] is ScriptEngine_midiScript ? "Run (init) commands" : "Run OnInit()");
+                SSV("runInitButtonText", i, BackgroundScriptController.scripts.ElementAtOrDefault(i - 1) is ScriptEngine_midiScript ? "Run (init) commands" : "Run OnInit()");
             }
         }
 

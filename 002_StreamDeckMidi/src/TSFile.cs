@@ -31,7 +31,7 @@ namespace StreamDeck_Midi
         public TSFile(string path, bool createFileWatcher, bool watchFolder, bool cacheContent)
         {
             Path = path;
-            Filename = System.IO.Path.GetFileName(path);
+            Filename = path;
             Initialize(createFileWatcher, watchFolder, cacheContent);
         }
 
@@ -55,7 +55,7 @@ namespace StreamDeck_Midi
 
         private void CreateFileWatcher(string folder)
         {
-            watcher = new FileSystemWatcher(folder, Filename);
+            watcher = new FileSystemWatcher(folder, System.IO.Path.GetFileName(Path));
             watcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite | NotifyFilters.CreationTime | NotifyFilters.Size;
             watcher.Changed += Watcher_Changed;
             watcher.Created += Watcher_Changed;

@@ -16,7 +16,7 @@ namespace StreamDeck_Midi.Script
         /// </summary>
         public delegate void FilesChanged(WatcherChangeTypes ct, string file, string oldFile = "");
         public static event FilesChanged FilesChangedEvent;
-        public static string TorreNiaFolder = "Trevliga Spel";
+        public static string TorreNiaFolder = Path.GetFileName(Tools.TorreNiaPath);
         public static string CustomPredefinedScriptFilesFolder = "PredefinedScripts";
         public static string PluginPredefinedScriptFilesFolder = "PredefinedScripts";
 

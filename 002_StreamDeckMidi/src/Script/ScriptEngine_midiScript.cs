@@ -272,7 +272,12 @@ namespace StreamDeck_Midi.Script
                     StreamDeckLogger.MyLogger.Log(BarRaider.SdTools.TracingLevel.INFO, $"midiScript:SetActiveState [{ContextId} isActive=({isActive})]");
 
                 if (IsActive)
+                {
                     ActivateScript();
+                    // Only background scripts run init when switched on; a new engine's owner runs it.
+                    if (IsBackgroundScript)
+                        HandleInitCommands(false);
+                }
                 else
                     DeactivateScript();
             }

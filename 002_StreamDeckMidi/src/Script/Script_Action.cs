@@ -704,6 +704,9 @@ namespace StreamDeck_Midi.Script
         internal string ReplaceReferences(string contextID, string text, Script_Action action, object? valueData, out Type ? resultType, bool replaceWithHexValue = false, bool allowDoubleHash = true)
         {
             resultType = null;
+            // No value given (the event's lastEventData is never filled): "value" is the value of
+            // the event that runs this command, as in the MIDI actions.
+            valueData ??= VariableController.GetValueVariableIfExists(CommandID, VariableController.ValueValue);
             string result = HandleDoubleHashStart(text, allowDoubleHash);
 
             // A "none" reference is returned unchanged before any substitution, so that tag is

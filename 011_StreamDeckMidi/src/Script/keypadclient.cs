@@ -456,7 +456,9 @@ namespace StreamDeck_Midi.Script
                 {
                     Logger.Instance.Log(TracingLevel.DEBUG, $"VariableCtrl:SetVariable [{useOwner}:{usename} set to {value ?? 0}]");
                 }
-                // Null is stored as 0, so Value is never null after a set through this method.
+                // Null is stored as 0, so Value is never null after a set through this method. A
+                // whole JavaScript number (double) is stored as the int a script would store.
+                if (value is double d && d % 1 == 0 && Math.Abs(d) <= int.MaxValue) value = (int)d;
                 variable.Value = value ?? 0;
                 // The event only fires when a caller passes an event chain, so plain sets from
                 // code (including the creation in GetVariable and AddReferenceVariable) stay

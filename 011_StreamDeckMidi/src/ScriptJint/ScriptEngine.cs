@@ -111,13 +111,13 @@ namespace StreamDeck_Midi.ScriptJint
         internal void UiNotifyVariableChanged(string name) => ScriptEngine_VariableChangedEvent?.Invoke(ScriptNumber, name);
         internal void UiNotifyGlobalVariableChanged(string name) => ScriptEngine_GlobalVariableChangedEvent?.Invoke(ScriptNumber, name);
         /// <summary>
-        /// Layout values set from the script are shown at once by a closed command bracket, as
-        /// the end of a handler does.
+        /// Ends the running handler's command bracket and opens it again, so the owner shows what
+        /// the handler changed so far as it does at the handler's end.
         /// </summary>
         internal void UiRequestShowAfterCommand()
         {
-            ScriptEngine_CommandExecutionStartStopEvent?.Invoke(true, null);
             ScriptEngine_CommandExecutionStartStopEvent?.Invoke(false, null);
+            ScriptEngine_CommandExecutionStartStopEvent?.Invoke(true, null);
         }
         /// <summary>
         /// The port is used at once and reported like the outputport/inputport actions, so the
@@ -916,14 +916,19 @@ namespace StreamDeck_Midi.ScriptJint
 
             if (StreamDeckLogger.MyLogger.ShouldILogLevel2) StreamDeckLogger.MyLogger.Log(TracingLevel.INFO, $"ScriptEngine_JS:SetActiveState [{ContextId} isActive=({isActive})]");
             if (IsActive)
+            {
                 ActivateScript();
+                // Only background scripts run OnInit when switched on; a new engine's owner runs it.
+                if (IsBackgroundScript)
+                    HandleInitCommands();
+            }
             else
                 DeactivateScript();
         }
 
         /// <summary>
         /// Subscriptions and MIDI are set up before the script is parsed, so handlers defined by
-        /// the parse receive events right away. Only background scripts run OnInit here.
+        /// the parse receive events right away.
         /// </summary>
         private void ActivateScript()
         {
@@ -932,8 +937,6 @@ namespace StreamDeck_Midi.ScriptJint
             ConnectMidi();
             SetActiveScript();
             ParseScriptIfNeeded(true);
-            if (IsBackgroundScript)
-                HandleInitCommands();
         }
 
         /// <summary>

@@ -600,7 +600,9 @@ namespace StreamDeck_Midi.Script.ActionsV2
                             launchProcess.UseShellExecute = true;
                             launchProcess.Arguments = parameters == "\"\"" ? string.Empty : parameters;
 
-                            launchProcess.WorkingDirectory = Path.GetDirectoryName(path.Trim('"'));
+                            // A URL has no folder to start in (and on Linux a missing folder stops the start).
+                            string workDir = Path.GetDirectoryName(path.Trim('"'));
+                            if (Directory.Exists(workDir)) launchProcess.WorkingDirectory = workDir;
                             focusPid.StartInfo = launchProcess;
 
                             focusPid.Start();

@@ -285,8 +285,8 @@ namespace StreamDeck_Midi
             showQueue?.Dispose();
             stateQueue?.Dispose();
 
-            // dropWhileQueued coalesces bursts: while a show is pending, further requests are
-            // dropped, because one repaint reflects the latest data. The bool payload is ignored.
+            // keepOnlyLatest coalesces bursts: while a show is pending, further requests replace
+            // it, because one repaint reflects the latest data. The bool payload is ignored.
             showQueue = new Throttler.MessageQueue<bool>(_ =>
             {
                 // Exceptions are caught and logged inside the handler, so one failed paint does

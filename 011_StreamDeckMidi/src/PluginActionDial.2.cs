@@ -2,8 +2,10 @@ using BarRaider.SdTools;
 using BarRaider.SdTools.Wrappers;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
+using se.torrenia.xyz;
 using SharpHook;
 using StreamDeck_Midi.Images;
+using StreamDeckTools;
 using System;
 using System.Threading;
 

@@ -2635,9 +2635,9 @@ namespace StreamDeck_Midi
         private void SetLinkedState()
         {
             settings.IsLinked =
-                        ((ButtonType == eButtonType.Fader) && (!((Button_Item as Button_Common_Fader) == null) && ((Button_Item as Button_Common_Fader).MyActiveButtonRole != Button_Fader_SynchronizerItem.eButtonRole.Single))) ||
-                        ((ButtonType == eButtonType.VPot) && (!((Button_Item as Button_Common_Vpot) == null) && ((Button_Item as Button_Common_Vpot).MyActiveButtonRole != Button_VPot_SynchronizerItem.eButtonRole.Single))) ||
-                        ((ButtonType == eButtonType.ScrubWheel) && (!((Button_Item as Button_Common_Vpot) == null) && ((Button_Item as Button_Common_Vpot).MyActiveButtonRole != Button_VPot_SynchronizerItem.eButtonRole.Single)));
+                        ((ButtonType == eButtonType.Fader) && (!((Button_Item as Button_Common_Fader) == null) && ((Button_Item as Button_Common_Fader).MyActiveButtonRole != Button_Fader_SynchronizerItem.eButtonRole.Neither))) ||
+                        ((ButtonType == eButtonType.VPot) && (!((Button_Item as Button_Common_Vpot) == null) && ((Button_Item as Button_Common_Vpot).MyActiveButtonRole != Button_VPot_SynchronizerItem.eButtonRole.Neither))) ||
+                        ((ButtonType == eButtonType.ScrubWheel) && (!((Button_Item as Button_Common_Vpot) == null) && ((Button_Item as Button_Common_Vpot).MyActiveButtonRole != Button_VPot_SynchronizerItem.eButtonRole.Neither)));
 
 
             if (settings.IsLinked)

@@ -4,7 +4,9 @@ using BarRaider.SdTools;
 using BarRaider.SdTools.Payloads;
 using BarRaider.SdTools.Wrappers;
 using DisplayController.Data;
+using ImageController;
 using StreamDeck_Midi.FaderV2;
+using StreamDeck_Midi.Helpers;
 using StreamDeckLogger;
 
 namespace StreamDeck_Midi

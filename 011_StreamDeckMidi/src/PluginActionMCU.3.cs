@@ -1,11 +1,13 @@
 using BarRaider.SdTools;
 using Jint.Native.Array;
 using Midi;
+using ImageController;
 using Newtonsoft.Json;
 using NaturalSort.Extension;
 using org.matheval;
 using SkiaSharp;
 using StreamDeckLogger;
+using StreamDeckTools;
 using StreamDeck_Midi.Script;
 using System;
 using System.Collections.Concurrent;

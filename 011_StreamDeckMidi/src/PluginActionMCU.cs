@@ -2,9 +2,11 @@ using BarRaider.SdTools;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SkiaSharp;
+using KeyboardInput;
 using Midi;
 using StreamDeck_Midi.FaderV2;
 using StreamDeck_Midi.Script;
+using StreamDeckTools;
 using Throttler;
 using System;
 using System.Collections.Generic;
@@ -16,6 +18,7 @@ using System.Threading;
 using static KeyboardInput.Keyboard;
 using StreamDeckLogger;
 using System.Diagnostics.CodeAnalysis;
+using ImageController;
 
 namespace StreamDeck_Midi {
     [PluginActionId("se.torrenia.midi.mcu")]

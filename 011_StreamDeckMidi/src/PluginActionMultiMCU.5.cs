@@ -12,6 +12,7 @@ using TextCopy;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
+using StreamDeckTools;
 
 // This action is based on PluginAcionDialMCU.cs. Unnecessary commentesr in the 
 // code, concerning dial/knob functionality and Fader/VPot have been left in the code.

@@ -1,4 +1,5 @@
 using StreamDeckLogger;
+using StreamDeckTools;
 using System;
 using System.Collections.Generic;
 

@@ -1,5 +1,7 @@
 using BarRaider.SdTools;
+using org.matheval.Functions;
 using org.matheval;
+using StreamDeck_Midi.Helpers;
 using StreamDeck_Midi.Script;
 using StreamDeck_Midi.Script.Actions;
 using StreamDeck_Midi.Script.Actions.Returns;
@@ -15,7 +17,9 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
+using static BarRaider.SdTools.SDConnection;
 using static StreamDeck_Midi.Script.IScriptEngineBase;
+using static StreamDeck_Midi.StreamDeckMethods;
 
 namespace StreamDeck_Midi.Script
 {

@@ -5,6 +5,7 @@ using BarRaider.SdTools;
 using ImageCacheController2;
 using SkiaSharp;
 using StreamDeckLogger;
+using StreamDeckTools;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -4,6 +4,7 @@ using Midi.Messages;
 using org.matheval;
 using SkiaSharp;
 using StreamDeckLogger;
+using StreamDeckTools;
 using System;
 using System.Globalization;
 using System.IO;

@@ -1,5 +1,4 @@
 using BarRaider.SdTools;
-using DisplayController.Data;
 using ImageCacheController2;
 using Midi;
 using Midi.Messages;

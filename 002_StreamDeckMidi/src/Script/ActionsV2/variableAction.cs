@@ -8,6 +8,7 @@ using Newtonsoft.Json;
 using StreamDeck_Midi.Script.Actions.Returns;
 using StreamDeck_Midi.Script.EventsV2;
 using StreamDeckLogger;
+using StreamDeckTools;
 
 namespace StreamDeck_Midi.Script.ActionsV2
 {

@@ -1,6 +1,7 @@
 using BarRaider.SdTools;
 using Midi.Messages;
 using StreamDeckLogger;
+using StreamDeckTools;
 namespace StreamDeck_Midi.Script.EventsV2
 {
     /// <summary>

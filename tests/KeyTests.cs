@@ -63,12 +63,22 @@ namespace Tests
             string tf = TestHost.File("levels.xml", """<MidiSteps><StepValues><Step value="0" display="Off"/><Step value="64" display="Half"/><Step value="127" display="Full"/></StepValues></MidiSteps>""");
             string toggle = Host.Appear("genericmidi", Generic(port, "Toggle", "CC", s => { s.SelectedMidiControl = "20"; s.OnValue = "100"; s.SelectedActionWhenReceived = "0"; }));
             string pot = Host.Appear("genericmidi", Generic(port, "Pot", "CC", s => { s.SelectedMidiControl = "21"; s.SelectedValueDisplay = "TF"; s.TranslationFilePath = tf; }), 1);
+            // On channel 2: a 14-bit CC key on CC 7 + CC 39 (control 135) and a pitch-bend key.
+            string cc2 = Host.Appear("genericmidi", Generic(port, "Toggle", "CC2", s => { s.SelectedMidiChannel = "1"; s.SelectedMidiControl = "135"; s.OnValue = "8000"; s.SelectedActionWhenReceived = "0"; }), 2);
+            string pb = Host.Appear("genericmidi", Generic(port, "Toggle", "PB", s => { s.SelectedMidiChannel = "1"; s.OnValue = "8192"; s.SelectedActionWhenReceived = "0"; }), 3);
 
             TestHost.Ready(port);
             TestHost.Feed(port, "B0 14 6E", "B0 15 40");
             TestHost.WaitFor(() => Host.Last(toggle, "setState")?["state"]?.Value<uint>() == 1 && (string)Host.Last(pot, "setTitle")?["title"] == "Half");
             TestHost.Feed(port, "B0 14 10");
             TestHost.WaitFor(() => Host.Last(toggle, "setState")?["state"]?.Value<uint>() == 0);
+
+            // Coarse 63 then fine 0 make 8064; the CC messages leave the pitch-bend key on.
+            TestHost.Feed(port, "E1 00 40");
+            TestHost.WaitFor(() => Host.Last(pb, "setState")?["state"]?.Value<uint>() == 1);
+            TestHost.Feed(port, "B1 07 3F", "B1 27 00");
+            TestHost.WaitFor(() => Host.Last(cc2, "setState")?["state"]?.Value<uint>() == 1);
+            Assert.Equal(1u, Host.Last(pb, "setState")["state"].Value<uint>());
         }
 
         [Fact]
@@ -77,14 +87,22 @@ namespace Tests
             string port = TestHost.NewPort("Latch");
             string a = Host.Appear("genericmidi", Generic(port, "Latch", "CC", s => { s.SelectedMidiControl = "1"; s.SelectedLatchGroup = "Grp"; }));
             string b = Host.Appear("genericmidi", Generic(port, "Latch", "CC", s => { s.SelectedMidiControl = "2"; s.SelectedLatchGroup = "Grp"; }), 1);
+            string c = Host.Appear("genericmidi", Generic(port, "Latch", "CC", s => s.SelectedMidiControl = "3"), 2);
+            // What the property inspector changes reaches the key as didReceiveSettings.
+            void Inspector(string key, JObject changed) => typeof(TestHost).GetMethod("Send", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+                .Invoke(Host, [new JObject { ["event"] = "didReceiveSettings", ["context"] = key, ["device"] = "DEV1", ["payload"] = new JObject { ["settings"] = changed, ["isInMultiAction"] = false } }]);
 
             TestHost.Ready(port);
+            Inspector(c, new JObject { ["b14"] = "Grp" });
             Host.Press(a);
             TestHost.WaitFor(() => Host.Last(a, "setState")?["state"]?.Value<uint>() == 1);
             Host.Press(b);
             TestHost.WaitFor(() => Host.Last(a, "setState")?["state"]?.Value<uint>() == 0 && Host.Last(b, "setState")?["state"]?.Value<uint>() == 1);
-            // Each press latches its key and makes the other member send its off value.
-            Assert.Equal(["B0 01 7F", "B0 02 00", "B0 02 7F", "B0 01 00"], TestHost.Sent(port, 0, 4));
+            // A key that leaves Latch leaves its group too.
+            Inspector(a, new JObject { ["g02"] = "Push" });
+            Host.Press(c);
+            // Each press latches its key and makes the other members send their off value.
+            Assert.Equal(["B0 01 7F", "B0 02 00", "B0 03 00", "B0 02 7F", "B0 01 00", "B0 03 00", "B0 03 7F", "B0 02 00"], TestHost.Sent(port, 0, 8));
         }
 
         [Fact]
@@ -152,8 +170,11 @@ namespace Tests
             string key = Host.Appear("genericmidi", Generic(port, "Fader", "CC", s =>
             {
                 s.SelectedMidiControl = "11"; s.FaderSpeed = 100; s.FaderMinValue = "10"; s.FaderMaxValue = "40"; s.FaderDirectionAuto = false; s.FaderDirectionUp = true;
+                // A design whose padding names no font draws with the default one.
+                s.SelectedFaderDesign = TestHost.File("fader.xml", """<Fader><Padding><Bottom size="30" background="dddddd"/></Padding></Fader>""");
             }));
             TestHost.Ready(port);
+            TestHost.WaitFor(() => Host.Last(key, "setImage") != null);
             Host.Press(key);
             TestHost.WaitFor(() => TestHost.Sent(port).LastOrDefault() == "B0 0B 28");
             Host.Release(key);
@@ -246,14 +267,14 @@ namespace Tests
                 fields.Merge(new JObject { ["smo"] = port, ["id"] = "5", ["smc"] = "1", ["scf"] = "10", ["sco"] = command, ["mac"] = "0", ["qp"] = "" });
                 return fields;
             }
-            // GO (01) to device 5 in format 10 with cue number 1.5 and cue list 2; SET (06) control 300 to 5 at
-            // 1:02:03:04/05 in 25 fps: the numbers go low byte first and the rate sits in the hours byte.
+            // GO (01) to device 5 in format 10 with cue number 1.5 and cue list 2; SET (06) control 300 to 1000 at
+            // 1:02:03:04/05 in 25 fps: the numbers go as two 7-bit bytes, low first, and the rate sits in the hours byte.
             string go = Host.Appear("msc", Msc("01", new JObject { ["qn"] = "1.5", ["sqn"] = true, ["ql"] = "2", ["sql"] = true, ["sqp"] = true, ["tc"] = "0:00:00:00/00" }));
-            string set = Host.Appear("msc", Msc("06", new JObject { ["cn"] = "300", ["cv"] = "5", ["tc"] = "1:02:03:04/05", ["stcf"] = "01", ["setc"] = true, ["ql"] = "", ["qn"] = "" }), 1);
+            string set = Host.Appear("msc", Msc("06", new JObject { ["cn"] = "300", ["cv"] = "1000", ["tc"] = "1:02:03:04/05", ["stcf"] = "01", ["setc"] = true, ["ql"] = "", ["qn"] = "" }), 1);
             TestHost.Ready(port, true);
             Host.Press(go);
             Host.Press(set);
-            Assert.Equal(["F0 7F 05 02 10 01 31 2E 35 00 32 F7", "F0 7F 05 02 10 06 2C 01 05 00 21 02 03 04 05 F7"], TestHost.Sent(port, 0, 2));
+            Assert.Equal(["F0 7F 05 02 10 01 31 2E 35 00 32 F7", "F0 7F 05 02 10 06 2C 02 68 07 21 02 03 04 05 F7"], TestHost.Sent(port, 0, 2));
         }
 
         [Fact]

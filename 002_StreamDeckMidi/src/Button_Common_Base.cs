@@ -353,13 +353,13 @@ namespace StreamDeck_Midi
         internal virtual bool ShouldICare(IMessage message)
         {
             // Decides whether an incoming message is relevant: same channel, and for controlled
-            // commands the same control. Commands without a control accept any message on the
-            // channel.
+            // commands the same control. Commands without a control accept any message of their
+            // own type on the channel.
             bool shouldCare = false;
             if (message.Channel == Channel)
             {
                 if (!HasControl(settings.SelectedMidiCommand))
-                    shouldCare = true;
+                    shouldCare = message.GetType() == GetBaseMessage(settings.SelectedMidiCommand).GetType();
                 else
                 {
                     // CC2 matches either half of the coarse/fine pair rather than the raw control
@@ -462,13 +462,13 @@ namespace StreamDeck_Midi
                     // The 14-bit value is built as coarse*128 + fine from the two 7-bit halves.
                     // Example: high half 64 and low half 5 give 64*128 + 5 = 8197; if the incoming
                     // message is the low half, the stored high half supplies the coarse part.
-                    result = lowerByteHigher == messageControl ? res.Message.Value * 128 + messageValue : res.Message.Value + messageValue * 128;
+                    result = lowerByteHigher == messageControl ? messageValue * 128 + res.Message.Value : res.Message.Value * 128 + messageValue;
                 }
                 else
                 {
                     // With no stored partner half, the missing half counts as zero: a high-half
-                    // message of 64 gives 8192, a low-half message of 5 gives 640.
-                    result = lowerByteHigher == messageControl ? messageValue : messageValue * 128;
+                    // message of 64 gives 8192, a low-half message of 5 gives 5.
+                    result = lowerByteHigher == messageControl ? messageValue * 128 : messageValue;
                 }
                 return true;
             }

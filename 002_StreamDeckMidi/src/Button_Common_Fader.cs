@@ -1047,29 +1047,11 @@ namespace StreamDeck_Midi
         }
 
         /// <summary>
-        /// Renders the key. When the theme has no font file for this half and the font manager has
-        /// not loaded yet, drawing is postponed. A postponed constructor call is remembered, so the
-        /// next draw is still flagged as early.
+        /// Renders the key. When the theme has no font file for this half, the text is drawn with
+        /// the default font (or the editor's title font once it has arrived).
         /// </summary>
         public override void ShowValue(bool forceDisplay = false, bool calledInConstructor = false)
         {
-            var theme = FaderFileController.GetItem(CurrentDesign);
-
-
-            if (theme != null) 
-            {
-                string fontFile = MyActiveButtonRole == Button_Fader_SynchronizerItem.eButtonRole.Upper ? theme.PaddingTop.TextFont : theme.PaddingBottom.TextFont;
-
-                if (string.IsNullOrWhiteSpace(fontFile))
-                {
-                    if (!fontManager.fontInitialized)
-                    {
-                        delayNextCall = calledInConstructor;
-                        return; // Wait until font is loaded
-                    }
-                }
-            }
-
             var fsi = GetFaderState();
             var fci = GetFaderConfiguration();
 

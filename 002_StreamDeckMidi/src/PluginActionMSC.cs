@@ -995,10 +995,9 @@ namespace StreamDeck_Midi
         }
 
         /// <summary>
-        /// Each present value is written as two bytes, low byte first. For example 300 (0x012C)
-        /// becomes 2C 01. The property panel range of 0..16383 keeps both bytes at 7 bits or less
-        /// only when the value is set through the +/- buttons, since typed values are checked only
-        /// to be digits.
+        /// Each present value is written as two 7-bit bytes, low byte first. For example 300
+        /// becomes 2C 02. Typed values are checked only to be digits, so bits above the 14th are
+        /// dropped.
         /// </summary>
         private List<byte> BuildControl(MSCCommand command)
         {
@@ -1009,8 +1008,8 @@ namespace StreamDeck_Midi
                 // normally supply a string.
                 if (int.TryParse(settings.controlNumber.Trim(), out int controlnumber))
                 {
-                    sysex.Add((byte)((controlnumber >> 0) & 0xFF));
-                    sysex.Add((byte)((controlnumber >> 8) & 0xFF));
+                    sysex.Add((byte)((controlnumber >> 0) & 0x7F));
+                    sysex.Add((byte)((controlnumber >> 7) & 0x7F));
                 }
                 else
                 { // Fell back to 0
@@ -1023,8 +1022,8 @@ namespace StreamDeck_Midi
             {
                 if (int.TryParse(settings.controlValue.Trim(), out int controlvalue))
                 {
-                    sysex.Add((byte)((controlvalue >> 0) & 0xFF));
-                    sysex.Add((byte)((controlvalue >> 8) & 0xFF));
+                    sysex.Add((byte)((controlvalue >> 0) & 0x7F));
+                    sysex.Add((byte)((controlvalue >> 7) & 0x7F));
                 }
                 else
                 { // Fell back to 0

@@ -1524,7 +1524,7 @@ namespace StreamDeck_Midi
 
                             if (GetButtonType(newType) == eButtonType.Fader)  FaderFileController.DetachFromFaderFile(Connection.ContextId, newType, FaderConfigFileChanged);
 
-                            if (GetButtonType(newType) == eButtonType.Latch) DetachFromLatchGroup(newType);
+                            if (GetButtonType(newType) == eButtonType.Latch) DetachFromLatchGroup();
                             if (ButtonType == eButtonType.Latch) AttachToLatchGroup();
 
                             bool buttonGraphics1 = IsControllingButtonGraphics(newType);
@@ -1578,6 +1578,13 @@ namespace StreamDeck_Midi
                         {
                             connectionsChanged = true;
                         }
+                        break;
+
+
+                    case "b14":
+                        object dummyLG;
+                        // Attaching moves a Latch key out of its old group into the chosen one.
+                        if (settings.HandleSetting(propName, propValue, out dummyLG)) AttachToLatchGroup();
                         break;
 
 

@@ -70,6 +70,64 @@ namespace Tests
             ToPlugin("sendToPlugin", "script", key, new JObject { ["DebugWindow"] = "No" });
         }
 
+        // A shell script that adds its first argument as a line to the file "<name>.txt" beside it.
+        static string Writer(string dir, string name)
+        {
+            Directory.CreateDirectory(dir);
+            string path = Path.Combine(dir, name);
+            File.WriteAllText(path, $"#!/bin/sh\necho \"$1\" >> \"{path}.txt\"\n");
+            File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            return path;
+        }
+
+        [Fact]
+        public void ScriptKeyShowsTitlesAndItsStoredErrorsLaunchesAndReadsOscArguments()
+        {
+            int inPort;
+            using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) inPort = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+            string tool = Writer(Path.Combine(TestHost.Dir, Guid.NewGuid().ToString("N")), "tool.sh");
+            string key = Host.Appear("script", new JObject
+            {
+                ["xt"] = $"[(init){{oscconnect:127.0.0.1,9,{inPort}}}] [(press){{title:Hello #@l_x+3#}}{{launch:{tool},arg}}] [(osc:/reply){{text:#@e_oscarg1#}}]",
+            });
+            string broken = Host.Appear("script", new JObject { ["xt"] = "[(press){cc:1,2}{nosuch:1}] [(prss){cc:1,3,4}]" }, 1);
+            ToPlugin("sendToPlugin", "script", broken, new JObject { ["property_inspector"] = "propertyInspectorPresent" });
+            TestHost.WaitFor(() => Host.Last(broken, "sendToPropertyInspector")?["sm"]?.ToString().Contains("Unknown action {nosuch:1}") == true);
+
+            Host.Press(key);
+            TestHost.WaitFor(() => (string)Host.Last(key, "setTitle")?["title"] == "Hello 3" && File.Exists(tool + ".txt"));
+            Assert.Equal("arg\n", File.ReadAllText(tool + ".txt"));
+            using var peer = new UdpClient();
+            byte[] reply = new OscMessage("/reply", 9).ToByteArray();
+            TestHost.WaitFor(() => peer.Send(reply, reply.Length, new IPEndPoint(IPAddress.Loopback, inPort)) > 0 && (string)Host.Last(key, "setTitle")?["title"] == "9");
+        }
+
+        [Fact]
+        public void JavaScriptOnAGenericScriptKeyShowsTitlesSendsSysExAndOpensTheInputPage()
+        {
+            string port = TestHost.NewPort("JsKey"), opener = Writer(Path.Combine(TestHost.Dir, Guid.NewGuid().ToString("N")), "xdg-open");
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(opener) + ":" + path);
+            try
+            {
+                string key = Host.Appear("genericmidi", new JObject
+                {
+                    ["g02"] = "Script Button", ["sl01"] = false, ["sl02"] = true, ["smi"] = port, ["smo"] = port,
+                    ["c03"] = "function OnKeyPress(state) { ui.title('Hi ' + state); midi.sendSysEx([0xF0, 0x7D, 5, 0xF7]); io.requestInput('Name'); }",
+                });
+                TestHost.Ready(port);
+                Host.Press(key);
+                Expect(port, "F0 7D 05 F7");
+                TestHost.WaitFor(() => (string)Host.Last(key, "setTitle")?["title"] == "Hi 0" && File.Exists(opener + ".txt"));
+                // The MidiScript input action opens the same page.
+                using var ms = MidiScript("none", "[(press){input:Name}]");
+                ms.KeyPressed(0);
+                TestHost.WaitFor(() => File.ReadAllLines(opener + ".txt").Length == 2);
+                Assert.Single(File.ReadAllLines(opener + ".txt").Distinct());
+            }
+            finally { Environment.SetEnvironmentVariable("PATH", path); }
+        }
+
         [Fact]
         public void BackgroundSlotsRunMidiScriptAndJavaScriptOnTheirOwnPortsWhileActive()
         {

@@ -1149,6 +1149,7 @@ namespace StreamDeck_Midi
         }
         internal virtual void ScriptEngine_ShowTitleEvent(string title)
         {
+            ScriptEngine_ShowTitleEvent(title, false);
         }
         internal virtual void ScriptEngine_SetMinMaxEvent(int? min, int? max, int? step, string algorithm, bool isForWhilePressed)
         {

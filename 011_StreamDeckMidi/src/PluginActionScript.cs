@@ -291,10 +291,13 @@ namespace StreamDeck_Midi
             {
                 engine.ScriptEngine_MessageChangedEvent += ScriptEngine_MessageChangedEvent;
                 engine.ScriptEngine_ShowTextEvent += ScriptEngine_ShowTitleEvent;
+                engine.ScriptEngine_ShowTitleEvent += ScriptEngine_ShowTitleEvent;
                 engine.ScriptEngine_SetStateEvent += ScriptEngine_SetStateEvent;
                 engine.ScriptEngine_ShowImageEvent += ScriptEngine_ShowImageEvent;
                 engine.ScriptEngine_VariableChangedEvent += ScriptEngine_VariableChangedEvent;
                 engine.ScriptEngine_GlobalVariableChangedEvent += ScriptEngine_GlobalVariableChangedEvent;
+                // The engine parsed in its constructor, before these handlers were attached.
+                ScriptEngine_MessageChangedEvent(engine.ScriptNumber, engine.ScriptMessage, engine.ShowMessage);
             }
         }
         private void DetachFromEngineEvents()
@@ -303,6 +306,7 @@ namespace StreamDeck_Midi
             {
                 engine.ScriptEngine_MessageChangedEvent -= ScriptEngine_MessageChangedEvent;
                 engine.ScriptEngine_ShowTextEvent -= ScriptEngine_ShowTitleEvent;
+                engine.ScriptEngine_ShowTitleEvent -= ScriptEngine_ShowTitleEvent;
                 engine.ScriptEngine_SetStateEvent -= ScriptEngine_SetStateEvent;
                 engine.ScriptEngine_ShowImageEvent -= ScriptEngine_ShowImageEvent;
                 engine.ScriptEngine_VariableChangedEvent -= ScriptEngine_VariableChangedEvent;
@@ -339,6 +343,7 @@ namespace StreamDeck_Midi
         {
             SetTitle(title);
         }
+        private void ScriptEngine_ShowTitleEvent(string title) => SetTitle(title);
 
         /// <summary>
         /// Stored in settings so the next inspector update shows the message.

@@ -158,6 +158,13 @@ namespace StreamDeck_Midi.Script
             $"{ReferencePrefix}deeplinkpart3",
             $"{LongReferencePrefix}deeplinkpart3",
 
+            $"{ReferencePrefix}oscaddress", $"{LongReferencePrefix}oscaddress", $"{ReferencePrefix}oscargcount", $"{LongReferencePrefix}oscargcount",
+            $"{ReferencePrefix}oscarg1", $"{LongReferencePrefix}oscarg1", $"{ReferencePrefix}oscarg1text", $"{LongReferencePrefix}oscarg1text", $"{ReferencePrefix}oscarg1type", $"{LongReferencePrefix}oscarg1type",
+            $"{ReferencePrefix}oscarg2", $"{LongReferencePrefix}oscarg2", $"{ReferencePrefix}oscarg2text", $"{LongReferencePrefix}oscarg2text", $"{ReferencePrefix}oscarg2type", $"{LongReferencePrefix}oscarg2type",
+            $"{ReferencePrefix}oscarg3", $"{LongReferencePrefix}oscarg3", $"{ReferencePrefix}oscarg3text", $"{LongReferencePrefix}oscarg3text", $"{ReferencePrefix}oscarg3type", $"{LongReferencePrefix}oscarg3type",
+            $"{ReferencePrefix}oscarg4", $"{LongReferencePrefix}oscarg4", $"{ReferencePrefix}oscarg4text", $"{LongReferencePrefix}oscarg4text", $"{ReferencePrefix}oscarg4type", $"{LongReferencePrefix}oscarg4type",
+            $"{ReferencePrefix}oscarg5", $"{LongReferencePrefix}oscarg5", $"{ReferencePrefix}oscarg5text", $"{LongReferencePrefix}oscarg5text", $"{ReferencePrefix}oscarg5type", $"{LongReferencePrefix}oscarg5type",
+
             $"{ReferencePrefix}deviceid",
             $"{LongReferencePrefix}deviceid",
             $"{ReferencePrefix}devicename",

@@ -594,7 +594,7 @@ namespace StreamDeck_Midi.Script.ActionsV2
                         }
                         else
                         {
-                            ProcessStartInfo launchProcess = new(plugin);
+                            ProcessStartInfo launchProcess = new(plugin.Trim('"'));
                             // Shell execute lets the path be a document or a shortcut as well as
                             // an executable.
                             launchProcess.UseShellExecute = true;

@@ -75,7 +75,7 @@ namespace StreamDeck_Midi.ScriptJint.HostApis
 		/// </summary>
 		private static string BuildInputUrl(string part1, string part2, string part3)
 		{
-			const string BaseUrl = "https://deeplink.example/streamdeck/midi/SendDeepLink.html";
+			const string BaseUrl = "https://torrenia.se/streamdeck/midi/SendDeepLink.html";
 			string encodedPart1 = string.IsNullOrEmpty(part1) ? "" : "part1=" + HttpUtility.UrlEncode(part1);
 			string encodedPart2 = string.IsNullOrEmpty(part2) ? "" : "part2=" + HttpUtility.UrlEncode(part2);
 			string encodedPart3 = string.IsNullOrEmpty(part3) ? "" : "part3=" + HttpUtility.UrlEncode(part3);

@@ -132,7 +132,8 @@ namespace StreamDeck_Midi.ScriptJint.HostApis
 
         //     =============================   SYSEX     ==========================
 
-        public bool sendSysEx(byte[] data) => MidiController.Instance.Send_SysEx(se.ContextId, new SysExMessage(se.ContextId, data.ToList(), se.MidiIn, se.MidiOut),
+        // The port adds the F0/F7 framing, so a leading F0 and a trailing F7 are taken off (as the MidiScript sysex action does).
+        public bool sendSysEx(byte[] data) => MidiController.Instance.Send_SysEx(se.ContextId, new SysExMessage(se.ContextId, data.Skip(data.FirstOrDefault() == 0xF0 ? 1 : 0).SkipLast(data.LastOrDefault() == 0xF7 ? 1 : 0).ToList(), se.MidiIn, se.MidiOut),
                 new List<string>()
         );
 

@@ -203,6 +203,23 @@ namespace Tests
         }
 
         [Fact]
+        public void DefaultDesignsDrawAFaderAKnobAndAMeterThatFollowTheValue()
+        {
+            string port = TestHost.NewPort("Look");
+            var views = new (string Dial, string Key)[]
+            {
+                (Dial(port, s => (s.Rotate_CC_Number, s.Rotate_Selected_Display_Type) = ("7", "fader")), "l_fader"),
+                (Dial(port, s => (s.Rotate_CC_Number, s.Rotate_Selected_Display_Type) = ("8", "knob")), "l_vpot_half_size"),
+                (Dial(port, s => { (s.VU_Selected_Display, s.VU_CC_Number) = ("Full", "9"); (s.VU_Smoothing, s.VU_PeakHold) = (false, false); }), "l_fullview"),
+            };
+            string[] Views() => views.Select(v => (string)Feedback(v.Dial, v.Key)?["value"]).ToArray();
+            TestHost.WaitFor(() => Views().All(v => v != null));
+            string[] zero = Views();
+            TestHost.Feed(port, "B0 07 60", "B0 08 60", "B0 09 60");
+            TestHost.WaitFor(() => Views().Zip(zero).All(p => p.First != p.Second));
+        }
+
+        [Fact]
         public void MixerDialSendsTheCommandsOfTheTouchedColumn()
         {
             string port = TestHost.NewPort("Mix");

@@ -193,6 +193,20 @@ namespace Tests
         }
 
         [Fact]
+        public void FaderAndVPotKeysDrawTheirDefaultDesignsForTheValue()
+        {
+            string port = TestHost.NewPort("Look");
+            string[] keys = [Host.Appear("genericmidi", Generic(port, "Fader", "CC", s => s.SelectedMidiControl = "11")),
+                Host.Appear("genericmidi", Generic(port, "Pot", "CC", s => s.SelectedMidiControl = "12"), 1)];
+            TestHost.Ready(port);
+            string[] Images() => keys.Select(k => (string)Host.Last(k, "setImage")?["image"]).ToArray();
+            TestHost.WaitFor(() => Images().All(i => i != null));
+            string[] zero = Images();
+            TestHost.Feed(port, "B0 0B 60", "B0 0C 60");
+            TestHost.WaitFor(() => Images().Zip(zero).All(p => p.First != p.Second));
+        }
+
+        [Fact]
         public void NoteOnKeyPlaysEveryListedNote()
         {
             string port = TestHost.NewPort("Notes");

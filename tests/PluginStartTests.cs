@@ -66,6 +66,66 @@ namespace Tests
         }
 
         [Fact]
+        public void MidiStateSavingTurnedOnInTheActionOrTheUserSettingsFileStartsInThatSession()
+        {
+            AssertMidiStateSaved(NewHome(), Appearing("backgroundscript", "GS1", new JObject(), 0), Settings(new JObject { ["rs_1"] = true, ["rs_2"] = "1", ["rs_3"] = "5" }));
+
+            // The user settings file is taken over when a MIDI dial is the first action.
+            string home = NewHome();
+            Directory.CreateDirectory(Path.Combine(home, "Documents", "TorreNia"));
+            File.WriteAllText(Path.Combine(home, "Documents", "TorreNia", "StreamDeckMidiUserSettings.xml"), """<Settings><MidiState RestoreAtStart="true" SaveInterval="1" MaxAge="5"/></Settings>""");
+            AssertMidiStateSaved(home, Appearing("dial", "D1", new JObject(), 1));
+        }
+
+        // After the first action (and the first global settings), a key listens on Synth, which gets CC 40 until the plugin has saved the MIDI state.
+        static void AssertMidiStateSaved(string home, JObject first, JObject then = null)
+        {
+            File.WriteAllText(Path.Combine(home, "Synth.port"), "");
+            using var plugin = new PluginProcess(home);
+            plugin.Send(first);
+            plugin.WaitFor(m => (string)m["event"] == "getGlobalSettings");
+            Thread.Sleep(600);
+            if (then != null)
+                plugin.Send(then);
+            plugin.Send(Appearing("genericmidi", "CC", new JObject { ["smi"] = "Synth", ["smo"] = "Synth", ["g02"] = "Push", ["g04"] = "CC", ["g45"] = "40", ["g08"] = "100" }, 2));
+            string state = Path.Combine(home, "Library", "Application Support", "se.torrenia.midi.sdPlugin", "StreamDeckMidiState.json");
+            Assert.True(SpinWait.SpinUntil(() => { File.AppendAllText(Path.Combine(home, "Synth.in"), "B0 28 70\n"); Thread.Sleep(300); return File.Exists(state); }, 10000));
+            plugin.CloseAndWaitForExit();
+        }
+
+        [Fact]
+        public void MackieDevicesAndDialDesignsSetGloballyReachTheActionsPlaced()
+        {
+            string home = NewHome();
+            foreach (string port in new[] { "MainA", "ExtB", "MainC" })
+                File.WriteAllText(Path.Combine(home, port + ".port"), "");
+            using var plugin = new PluginProcess(home);
+            plugin.Appear();
+            // Once the first global settings have been taken in.
+            Thread.Sleep(600);
+            plugin.Send(Settings(new JObject { ["smi_1"] = "MainA", ["smo_1"] = "MainA", ["smi_2"] = "ExtB", ["smo_2"] = "ExtB" }));
+            plugin.WaitFor(m => (string)m["event"] == "setGlobalSettings");
+            for (int n = 1; n <= 2; n++)
+                plugin.Send(Appearing("mcu", $"K{n}", new JObject { ["sly"] = "Generic.xml", ["sA"] = "Transport", ["sF"] = "TRA.Play", ["sdn"] = n.ToString() }, n));
+            // A new 4-channel dial gives items 2-4 the designs of item 1.
+            plugin.Send(Appearing("multimcu", "M", new JObject(), 3));
+            var dial = plugin.WaitFor(m => (string)m["event"] == "setSettings" && (string)m["context"] == "M")["payload"];
+            Assert.DoesNotContain("", new[] { (string)dial["a7s_1"], (string)dial["b3s_1"] });
+            for (int i = 2; i <= 4; i++)
+                Assert.Equal(((string)dial["a7s_1"], (string)dial["b3s_1"]), ((string)dial[$"a7s_{i}"], (string)dial[$"b3s_{i}"]));
+
+            void PortOf(string key, string port) => plugin.WaitFor(m => (string)m["event"] == "setSettings" && (string)m["context"] == key && (string)m["payload"]["smo"] == port);
+            plugin.Send(new JObject { ["event"] = "sendToPlugin", ["action"] = Action, ["context"] = "GS1", ["payload"] = new JObject { ["Drop"] = "dev2>dev1" } });
+            PortOf("K1", "ExtB");
+            PortOf("K2", "MainA");
+            plugin.Send(Settings(new JObject { ["smi_2"] = "MainC", ["smo_2"] = "MainC" }));
+            PortOf("K2", "MainC");
+            plugin.Send(new JObject { ["event"] = "keyDown", ["action"] = "se.torrenia.midi.mcu", ["context"] = "K2", ["device"] = "DEV1", ["payload"] = new JObject { ["settings"] = new JObject(), ["state"] = 0, ["isInMultiAction"] = false } });
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(home, "MainC.out")) && File.ReadAllText(Path.Combine(home, "MainC.out")).Contains("90 5E 7F"), 5000));
+            plugin.CloseAndWaitForExit();
+        }
+
+        [Fact]
         public void WatchedFileReportsChangesAndDeletionToItsListeners()
         {
             string path = Path.Combine(NewHome(), "steps.txt");
@@ -90,6 +150,12 @@ namespace Tests
         const string Action = "se.torrenia.midi.backgroundscript";
         static readonly JObject PropertyInspectorPresent = new JObject { ["event"] = "sendToPlugin", ["action"] = Action, ["context"] = "GS1",
             ["payload"] = new JObject { ["property_inspector"] = "propertyInspectorPresent" } };
+
+        static JObject Settings(JObject settings) => new JObject { ["event"] = "didReceiveSettings", ["action"] = Action, ["context"] = "GS1", ["device"] = "DEV1",
+            ["payload"] = new JObject { ["settings"] = settings } };
+
+        static JObject Appearing(string action, string context, JObject settings, int column) => new JObject { ["event"] = "willAppear", ["action"] = "se.torrenia.midi." + action,
+            ["context"] = context, ["device"] = "DEV1", ["payload"] = new JObject { ["settings"] = settings, ["coordinates"] = new JObject { ["column"] = column, ["row"] = 0 }, ["state"] = 0, ["isInMultiAction"] = false } };
 
         static string NewHome()
         {

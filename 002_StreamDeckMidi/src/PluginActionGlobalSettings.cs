@@ -1928,6 +1928,7 @@ namespace StreamDeck_Midi
                                         GlobalSettings.globalSettings.selectedMCUMidiPorts[i].DeviceNr = i + 1; // Order by List-order
                                     }
                                     SaveGlobalSettings();
+                                    GlobalSettings.NotifyAll();
 
                                     PrepareThings();
 
@@ -2516,6 +2517,7 @@ namespace StreamDeck_Midi
                                     LogChange("Restore_Enable", null, settings.Restore_Enable.ToString(), value);
                                     settings.Restore_Enable = enable;
                                     GlobalSettings.globalSettings.Restore_Enable = enable;
+                                    MidiStateController.Instance.SetSaveState(GlobalSettings.globalSettings.Restore_Enable, Tools.MidiStateFilePath, GlobalSettings.globalSettings.Restore_Interval, GlobalSettings.globalSettings.Restore_MaxAge);
                                     settingschanged = true;
                                 }
                             }
@@ -2530,6 +2532,7 @@ namespace StreamDeck_Midi
                                 LogChange("Restore_Interval", idx, settings.Restore_Interval, ms.ToString());
                                 settings.Restore_Interval = value;
                                 GlobalSettings.globalSettings.Restore_Interval = ms;
+                                MidiStateController.Instance.SetSaveState(GlobalSettings.globalSettings.Restore_Enable, Tools.MidiStateFilePath, GlobalSettings.globalSettings.Restore_Interval, GlobalSettings.globalSettings.Restore_MaxAge);
                                 settingschanged = true;
                             }
                         }
@@ -2543,6 +2546,7 @@ namespace StreamDeck_Midi
                                 LogChange("Restore_MaxAge", idx, settings.Restore_MaxAge, ms.ToString());
                                 settings.Restore_MaxAge = value;
                                 GlobalSettings.globalSettings.Restore_MaxAge = ms;
+                                MidiStateController.Instance.SetSaveState(GlobalSettings.globalSettings.Restore_Enable, Tools.MidiStateFilePath, GlobalSettings.globalSettings.Restore_Interval, GlobalSettings.globalSettings.Restore_MaxAge);
                                 settingschanged = true;
                             }
                         }
@@ -2563,6 +2567,7 @@ namespace StreamDeck_Midi
                                 LogChange("selectedMidiOutPort_m_", idx, GSV("selectedMidiOutPort_m_", idx), value);
                                 SSV("selectedMidiOutPort_m_",idx, value);
                                 GlobalSettings.globalSettings.selectedMCUMidiPorts[idx - 1].OutPort = value;
+                                GlobalSettings.NotifyAll();
                                 settingschanged = true;
                             }
                         }
@@ -2583,6 +2588,7 @@ namespace StreamDeck_Midi
                                 LogChange("selectedMidiInPort_m_", idx, GSV("selectedMidiInPort_m_", idx), value);
                                 SSV("selectedMidiInPort_m_", idx, value);
                                 GlobalSettings.globalSettings.selectedMCUMidiPorts[idx - 1].InPort = value;
+                                GlobalSettings.NotifyAll();
                                 settingschanged = true;
                             }
                         }

@@ -135,12 +135,10 @@ namespace StreamDeck_Midi
                     }
                     else
                     {
-                        // The blank check reads selectedDialMCUVpotType, but the comparison and
-                        // copy use selectedDialVpotType. The two fields are read as they stand.
-                        if ((GSV("Rotate_Knob_Selected_Type", idx) != GlobalSettings.globalSettings.selectedDialVpotType))
+                        if ((GSV("Rotate_Knob_Selected_Type", idx) != GlobalSettings.globalSettings.selectedDialMCUVpotType))
                         {
                             update_from_global_settings = true;
-                            SSV("Rotate_Knob_Selected_Type", idx, GlobalSettings.globalSettings.selectedDialVpotType);
+                            SSV("Rotate_Knob_Selected_Type", idx, GlobalSettings.globalSettings.selectedDialMCUVpotType);
                             common_update_vpot_changed = true;
                             common_update_from_global_settings = true;
                         }
@@ -153,12 +151,10 @@ namespace StreamDeck_Midi
                     }
                     else
                     {
-                        // As with the vpot type, the check uses selectedDialMCUFaderType while the
-                        // comparison and copy use selectedDialFaderType.
-                        if ((GSV("Rotate_Fader_Selected_Type", idx) != GlobalSettings.globalSettings.selectedDialFaderType))
+                        if ((GSV("Rotate_Fader_Selected_Type", idx) != GlobalSettings.globalSettings.selectedDialMCUFaderType))
                         {
                             update_from_global_settings = true;
-                            SSV("Rotate_Fader_Selected_Type", idx, GlobalSettings.globalSettings.selectedDialFaderType);
+                            SSV("Rotate_Fader_Selected_Type", idx, GlobalSettings.globalSettings.selectedDialMCUFaderType);
                             common_update_fader_changed = true;
                             common_update_from_global_settings = true;
                         }

@@ -87,7 +87,7 @@ namespace StreamDeck_Midi
 
 		private static string TSUserSettingsFilePath { get { return Path.Combine(Tools.TorreNiaPath, "StreamDeckMidiUserSettings.xml"); } }
 
-        public static bool SettingsFileRead => UserSettings.TSUserSettingsFile?.IsFound ?? false;
+        public static bool SettingsFileRead { get { Initialize(); return UserSettings.TSUserSettingsFile?.IsFound ?? false; } }
 
         /// <summary>
         /// Runs its body once per process until CleanUp; every public getter calls it, so the first

@@ -74,6 +74,17 @@ namespace Tests
         }
 
         [Fact]
+        public void FaderKeyDrawsItsDefaultDesignForTheValue()
+        {
+            string fader = Key("Ch.5", "Ch.5Fader");
+            string Image() => (string)Host.Last(fader, "setImage")?["image"];
+            TestHost.WaitFor(() => Image() != null);
+            string zero = Image();
+            TestHost.Feed(Port1, "E4 70 70");
+            TestHost.WaitFor(() => Image() != zero);
+        }
+
+        [Fact]
         public void DialTurnsItsVPotAndDrawsTheStrip()
         {
             var s = PluginSettings_DialMCU.CreateDefaultSettings();

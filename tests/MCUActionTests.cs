@@ -74,6 +74,24 @@ namespace Tests
         }
 
         [Fact]
+        public void VPotKeyShownAsRingOrHorizontalDrawsEachPosition()
+        {
+            string[] keys = [Key("Ch.3", "Ch.3Pot"), Key("Ch.4", "Ch.4Pot")];
+            foreach (var (key, display) in keys.Zip(["Ring", "Horizontal"]))
+            {
+                Send("didReceiveSettings", key, new JObject { ["settings"] = new JObject { ["srd"] = display } });
+                TestHost.WaitFor(() => (string)Host.Last(key, "setSettings")?["srd"] == display);
+            }
+            string[] Images() => keys.Select(k => (string)Host.Last(k, "setImage")?["image"]).ToArray();
+            string[] before = Images();
+            TestHost.Feed(Port1, "B0 32 02", "B0 33 02");
+            TestHost.WaitFor(() => Images().Zip(before).All(p => p.First != p.Second));
+            string[] two = Images();
+            TestHost.Feed(Port1, "B0 32 09", "B0 33 09");
+            TestHost.WaitFor(() => Images().Zip(two).All(p => p.First != p.Second));
+        }
+
+        [Fact]
         public void DialTurnsItsVPotAndDrawsTheStrip()
         {
             var s = PluginSettings_DialMCU.CreateDefaultSettings();

@@ -99,9 +99,9 @@ namespace StreamDeck_Midi
             if (!string.IsNullOrWhiteSpace(part))
             {
                 string ret = Path.Combine(Tools.PluginPath, part);
-                // On macOS, backslashes from Windows-style relative parts are turned into forward
-                // slashes so the path resolves.
-                if (Tools.IsMacOS)
+                // Outside Windows, backslashes from Windows-style relative parts are turned into
+                // forward slashes so the path resolves.
+                if (!Tools.IsWindows)
                     ret = ret.Replace("\\", "/");
                 return ret;
             }

@@ -74,14 +74,23 @@ namespace Tests
         }
 
         [Fact]
-        public void FaderKeyDrawsItsDefaultDesignForTheValue()
+        public void FaderAndVPotKeysDrawTheirBuiltInPicturesForTheValue()
         {
-            string fader = Key("Ch.5", "Ch.5Fader");
-            string Image() => (string)Host.Last(fader, "setImage")?["image"];
-            TestHost.WaitFor(() => Image() != null);
-            string zero = Image();
-            TestHost.Feed(Port1, "E4 70 70");
-            TestHost.WaitFor(() => Image() != zero);
+            // The fader keeps its default design; the V-Pots are shown as Ring and Horizontal bar.
+            string[] keys = [Key("Ch.5", "Ch.5Fader"), Key("Ch.3", "Ch.3Pot"), Key("Ch.4", "Ch.4Pot")];
+            foreach (var (key, display) in keys.Skip(1).Zip(["Ring", "Horizontal"]))
+            {
+                Send("didReceiveSettings", key, new JObject { ["settings"] = new JObject { ["srd"] = display } });
+                TestHost.WaitFor(() => (string)Host.Last(key, "setSettings")?["srd"] == display);
+            }
+            string[] Images() => keys.Select(k => (string)Host.Last(k, "setImage")?["image"]).ToArray();
+            TestHost.WaitFor(() => Images()[0] != null);
+            string[] before = Images();
+            TestHost.Feed(Port1, "E4 10 10", "B0 32 02", "B0 33 02");
+            TestHost.WaitFor(() => Images().Zip(before).All(p => p.First != p.Second));
+            string[] two = Images();
+            TestHost.Feed(Port1, "E4 70 70", "B0 32 09", "B0 33 09");
+            TestHost.WaitFor(() => Images().Zip(two).All(p => p.First != p.Second));
         }
 
         [Fact]

@@ -69,13 +69,13 @@ namespace StreamDeck_Midi
         private void Watcher_Changed(object sender, FileSystemEventArgs e)
         {
             // One save often raises several Changed events; those within half a second of the
-            // previous one are dropped.
+            // previous one are dropped, unless they bring cached content that has changed.
             if (e.ChangeType == WatcherChangeTypes.Changed)
             {
                 DateTime now = DateTime.Now;
                 bool burst = now - latestChange < TimeSpan.FromMilliseconds(500);
                 latestChange = now;
-                if (burst)
+                if (burst && (!cacheContent || Read() == FileContent))
                     return;
             }
             Refresh(e.ChangeType, string.Empty);

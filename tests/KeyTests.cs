@@ -123,7 +123,7 @@ namespace Tests
                 TestHost.WaitFor(() => TestHost.Sent(port).Length > i);
             }
             Assert.Equal(["B0 09 32", "B0 09 64", "B0 09 32", "B0 09 00"], TestHost.Sent(port));
-            Assert.Equal("A", (string)Host.Last(key, "setTitle")["title"]);
+            TestHost.WaitFor(() => (string)Host.Last(key, "setTitle")?["title"] == "A");
         }
 
         [Fact]

@@ -1,5 +1,3 @@
-using System.Collections.Concurrent;
-using System.Reflection;
 using Midi;
 using Newtonsoft.Json.Linq;
 using SkiaSharp;
@@ -22,19 +20,15 @@ namespace Tests
             File.WriteAllText(Curve, """<VUCurve name="DialTest"><Values><Value midivalue="0" vuvalue="0"/><Value midivalue="64" vuvalue="127"/></Values></VUCurve>""");
         }
 
-        static void Send(string evt, string context, JObject payload) =>
-            typeof(TestHost).GetMethod("Send", BindingFlags.NonPublic | BindingFlags.Instance)!
-                .Invoke(Host, [new JObject { ["event"] = evt, ["context"] = context, ["device"] = "DEV1", ["payload"] = payload }]);
-
-        static void Rotate(string dial, int ticks, bool pressed = false) => Send("dialRotate", dial, new JObject { ["ticks"] = ticks, ["pressed"] = pressed });
+        static void Rotate(string dial, int ticks, bool pressed = false) => Host.Send("dialRotate", dial, new JObject { ["ticks"] = ticks, ["pressed"] = pressed });
 
         static void Press(string dial)
         {
-            Send("dialDown", dial, new JObject());
-            Send("dialUp", dial, new JObject());
+            Host.Send("dialDown", dial, new JObject());
+            Host.Send("dialUp", dial, new JObject());
         }
 
-        static void Tap(string dial, int x, int y) => Send("touchTap", dial, new JObject { ["tapPos"] = new JArray(x, y), ["hold"] = false });
+        static void Tap(string dial, int x, int y) => Host.Send("touchTap", dial, new JObject { ["tapPos"] = new JArray(x, y), ["hold"] = false });
 
         static string Dial(string port, Action<PluginSettings_Dial> set)
         {
@@ -47,16 +41,6 @@ namespace Tests
             return dial;
         }
 
-        // What the dial sends on the port while act runs.
-        static string[] SentBy(string port, Action act, int count)
-        {
-            int before = TestHost.Sent(port).Length;
-            act();
-            TestHost.WaitFor(() => TestHost.Sent(port).Length >= before + count);
-            Thread.Sleep(100);
-            return TestHost.Sent(port)[before..];
-        }
-
         static void Stored(string port, string line, Func<int> value, int expected)
         {
             TestHost.Feed(port, line);
@@ -66,8 +50,7 @@ namespace Tests
         // The last value the dial set on a touch-strip item.
         static JToken Feedback(string dial, string key)
         {
-            var received = (ConcurrentQueue<JObject>)typeof(TestHost).GetField("received", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Host);
-            return received.LastOrDefault(m => (string)m["context"] == dial && (string)m["event"] == "setFeedback" && m["payload"]?[key] != null)?["payload"]?[key];
+            return Host.Received.LastOrDefault(m => (string)m["context"] == dial && (string)m["event"] == "setFeedback" && m["payload"]?[key] != null)?["payload"]?[key];
         }
 
         [Fact]
@@ -86,7 +69,7 @@ namespace Tests
             {
                 string port = TestHost.NewPort("Rot");
                 string dial = Dial(port, s => { s.Rotate_Selected_Command_Type = type; set(s); });
-                Assert.Equal(expected, SentBy(port, () => Rotate(dial, type == "CCW" ? 2 : 1), expected.Length));
+                Assert.Equal(expected, TestHost.SentBy(port, () => Rotate(dial, type == "CCW" ? 2 : 1), expected.Length));
                 Host.Disappear(dial);
             }
         }
@@ -97,14 +80,14 @@ namespace Tests
             string port = TestHost.NewPort("Clamp");
             string dial = Dial(port, s => { s.Rotate_CC_Number = "7"; s.Rotate_CC_Step = "4"; s.Rotate_CC_Max = "100"; });
             Stored(port, "B0 07 60", () => MidiStateController.Instance.GetState_ControlChange(port, 0, 7), 96);
-            Assert.Equal(["B0 07 64"], SentBy(port, () => Rotate(dial, 1), 1));
+            Assert.Equal(["B0 07 64"], TestHost.SentBy(port, () => Rotate(dial, 1), 1));
             // At the limit another turn sends nothing.
             Rotate(dial, 1);
-            Assert.Equal(["B0 07 60"], SentBy(port, () => Rotate(dial, -1), 1));
+            Assert.Equal(["B0 07 60"], TestHost.SentBy(port, () => Rotate(dial, -1), 1));
 
             // With min above max the value runs up on a counter-clockwise turn.
             string down = Dial(port, s => { s.Rotate_CC_Number = "8"; s.Rotate_CC_Min = "127"; s.Rotate_CC_Max = "0"; });
-            Assert.Equal(["B0 08 01"], SentBy(port, () => Rotate(down, -1), 1));
+            Assert.Equal(["B0 08 01"], TestHost.SentBy(port, () => Rotate(down, -1), 1));
         }
 
         [Fact]
@@ -115,9 +98,9 @@ namespace Tests
             string pb = Dial(port, s => { s.Rotate_Selected_Command_Type = "PB"; s.Rotate_CC_Max = "16383"; s.Rotate_CC_Step = "100"; });
             TestHost.Feed(port, "B0 63 02", "B0 62 2C", "B0 06 40", "B0 26 7F");
             TestHost.WaitFor(() => MidiStateController.Instance.GetState_NRPN(port, 0, 300) == 8319);
-            Assert.Equal(["B0 63 02 B0 62 2C B0 06 41 B0 26 00"], SentBy(port, () => Rotate(nrpn, 1), 1));
+            Assert.Equal(["B0 63 02 B0 62 2C B0 06 41 B0 26 00"], TestHost.SentBy(port, () => Rotate(nrpn, 1), 1));
             Stored(port, "E0 00 40", () => MidiStateController.Instance.GetState_PitchBend(port, 0), 8192);
-            Assert.Equal(["E0 64 40"], SentBy(port, () => Rotate(pb, 1), 1));
+            Assert.Equal(["E0 64 40"], TestHost.SentBy(port, () => Rotate(pb, 1), 1));
         }
 
         [Fact]
@@ -130,10 +113,10 @@ namespace Tests
                 (s.Tap_Left_Selected_Command_Type, s.Tap_Left_Selected_ButtonType, s.Tap_Left_CC_Number) = ("Note", "Push", "60");
                 s.Tap_Right_Selected_Command_Type = "Same";
             });
-            Assert.Equal(["B0 05 64"], SentBy(port, () => Press(dial), 1));
-            Assert.Equal(["90 3C 7F"], SentBy(port, () => Tap(dial, 20, 50), 1));
+            Assert.Equal(["B0 05 64"], TestHost.SentBy(port, () => Press(dial), 1));
+            Assert.Equal(["90 3C 7F"], TestHost.SentBy(port, () => Tap(dial, 20, 50), 1));
             // "Same" sends what a press sends.
-            Assert.Equal(["B0 05 64"], SentBy(port, () => Tap(dial, 180, 50), 1));
+            Assert.Equal(["B0 05 64"], TestHost.SentBy(port, () => Tap(dial, 180, 50), 1));
         }
 
         [Fact]
@@ -146,10 +129,10 @@ namespace Tests
                 (s.Tap_Left_Selected_Command_Type, s.Tap_Left_CC_Number) = ("Note", "61");
             });
             Stored(port, "B0 14 7F", () => MidiStateController.Instance.GetState_ControlChange(port, 0, 20), 127);
-            Assert.Equal(["B0 14 0A"], SentBy(port, () => Press(dial), 1));
-            Assert.Equal(["B0 14 64"], SentBy(port, () => Press(dial), 1));
-            Assert.Equal(["90 3D 7F"], SentBy(port, () => Tap(dial, 20, 50), 1));
-            Assert.Equal(["80 3D 00"], SentBy(port, () => Tap(dial, 20, 50), 1));
+            Assert.Equal(["B0 14 0A"], TestHost.SentBy(port, () => Press(dial), 1));
+            Assert.Equal(["B0 14 64"], TestHost.SentBy(port, () => Press(dial), 1));
+            Assert.Equal(["90 3D 7F"], TestHost.SentBy(port, () => Tap(dial, 20, 50), 1));
+            Assert.Equal(["80 3D 00"], TestHost.SentBy(port, () => Tap(dial, 20, 50), 1));
         }
 
         [Fact]
@@ -196,7 +179,7 @@ namespace Tests
             TestHost.WaitFor(() => View() == full);
 
             // The open curve editor gets the curve file, then each incoming value.
-            Send("sendToPlugin", dial, new JObject { ["VUCurveEditor"] = "open" });
+            Host.Send("sendToPlugin", dial, new JObject { ["VUCurveEditor"] = "open" });
             TestHost.WaitFor(() => ((string)Host.Last(dial, "sendToPropertyInspector")?["curve"])?.Contains("DialTest") == true);
             TestHost.Feed(port, "B0 0B 20");
             TestHost.WaitFor(() => (int?)Host.Last(dial, "sendToPropertyInspector")?["value"] == 32);
@@ -232,8 +215,8 @@ namespace Tests
             TestHost.WaitFor(() => ((string)Host.Last(mixer, "setFeedbackLayout")?["layout"])?.EndsWith("ts_mixer2.json") == true);
 
             // Two columns of 95: a touch at the top of the second one selects it and runs its tap.
-            Assert.Equal(["B0 1E 7F"], SentBy(port, () => Tap(mixer, 150, 10), 1));
-            Assert.Equal(["B0 02 01"], SentBy(port, () => Rotate(mixer, 1), 1));
+            Assert.Equal(["B0 1E 7F"], TestHost.SentBy(port, () => Tap(mixer, 150, 10), 1));
+            Assert.Equal(["B0 02 01"], TestHost.SentBy(port, () => Rotate(mixer, 1), 1));
             TestHost.WaitFor(() => Feedback(mixer, "fader2")?["enabled"]?.Value<bool>() == true);
         }
     }

@@ -89,8 +89,7 @@ namespace Tests
             string b = Host.Appear("genericmidi", Generic(port, "Latch", "CC", s => { s.SelectedMidiControl = "2"; s.SelectedLatchGroup = "Grp"; }), 1);
             string c = Host.Appear("genericmidi", Generic(port, "Latch", "CC", s => s.SelectedMidiControl = "3"), 2);
             // What the property inspector changes reaches the key as didReceiveSettings.
-            void Inspector(string key, JObject changed) => typeof(TestHost).GetMethod("Send", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
-                .Invoke(Host, [new JObject { ["event"] = "didReceiveSettings", ["context"] = key, ["device"] = "DEV1", ["payload"] = new JObject { ["settings"] = changed, ["isInMultiAction"] = false } }]);
+            void Inspector(string key, JObject changed) => Host.Send("didReceiveSettings", key, new JObject { ["settings"] = changed, ["isInMultiAction"] = false });
 
             TestHost.Ready(port);
             Inspector(c, new JObject { ["b14"] = "Grp" });
@@ -319,7 +318,8 @@ namespace Tests
         public static readonly TestHost Shared = new TestHost();
 
         readonly WebSocket socket;
-        readonly ConcurrentQueue<JObject> received = new();
+        /// <summary>Every message the plugin sent, in order.</summary>
+        public readonly ConcurrentQueue<JObject> Received = new();
         readonly SemaphoreSlim sendLock = new(1, 1);
         JObject globalSettings = new JObject { ["numberOfGlobalPorts"] = 4, ["globalPorts"] = new JArray() };
         int nextKey;
@@ -333,13 +333,7 @@ namespace Tests
             Directory.CreateDirectory(Dir);
             Midi.MidiController.Instance.EnsureMidiTransport(Midi.Transport.eMidiTransport.Legacy);
 
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var listener = new HttpListener();
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            listener.Start();
+            var listener = Listen(out int port);
 
             // The action classes are found among the loaded assemblies, so the plugin's is loaded first.
             _ = typeof(PluginActionGenericMidi).Assembly;
@@ -350,19 +344,37 @@ namespace Tests
             new Thread(ReceiveLoop) { IsBackground = true }.Start();
         }
 
+        /// <summary>A local HTTP listener on a free port, where a plugin connects its WebSocket.</summary>
+        public static HttpListener Listen(out int port)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            return listener;
+        }
+
+        /// <summary>The next message from the plugin; null once it closes the socket.</summary>
+        public static JObject Receive(WebSocket socket, byte[] buffer)
+        {
+            using var message = new MemoryStream();
+            WebSocketReceiveResult result;
+            do
+            {
+                result = socket.ReceiveAsync(buffer, CancellationToken.None).Result;
+                message.Write(buffer, 0, result.Count);
+            } while (!result.EndOfMessage);
+            return result.MessageType == WebSocketMessageType.Close ? null : JObject.Parse(Encoding.UTF8.GetString(message.ToArray()));
+        }
+
         void ReceiveLoop()
         {
             var buffer = new byte[1 << 20];
-            while (socket.State == WebSocketState.Open)
+            while (socket.State == WebSocketState.Open && Receive(socket, buffer) is JObject msg)
             {
-                using var message = new MemoryStream();
-                WebSocketReceiveResult result;
-                do
-                {
-                    result = socket.ReceiveAsync(buffer, CancellationToken.None).Result;
-                    message.Write(buffer, 0, result.Count);
-                } while (!result.EndOfMessage);
-                var msg = JObject.Parse(Encoding.UTF8.GetString(message.ToArray()));
                 switch ((string)msg["event"])
                 {
                     case "setGlobalSettings":
@@ -372,18 +384,21 @@ namespace Tests
                         SendGlobalSettings();
                         break;
                 }
-                received.Enqueue(msg);
+                Received.Enqueue(msg);
             }
         }
 
-        void Send(JObject message)
+        /// <summary>Sends an event for the context, as the property inspector or the device does through the host.</summary>
+        public void Send(string evt, string context, JObject payload) => Send(new JObject { ["event"] = evt, ["context"] = context, ["device"] = "DEV1", ["payload"] = payload });
+
+        public void Send(JObject message)
         {
             sendLock.Wait();
             try { socket.SendAsync(Encoding.UTF8.GetBytes(message.ToString(Formatting.None)), WebSocketMessageType.Text, true, CancellationToken.None).Wait(); }
             finally { sendLock.Release(); }
         }
 
-        void SendGlobalSettings()
+        public void SendGlobalSettings()
         {
             JObject copy;
             lock (this) copy = (JObject)globalSettings.DeepClone();
@@ -414,18 +429,18 @@ namespace Tests
             return context;
         }
 
-        public void Disappear(string context) => Send(new JObject { ["event"] = "willDisappear", ["context"] = context, ["device"] = "DEV1", ["payload"] = new JObject() });
+        public void Disappear(string context) => Send("willDisappear", context, new JObject());
 
         public void Press(string context, uint state = 0) => Key("keyDown", context, state);
 
         public void Release(string context, uint state = 0) => Key("keyUp", context, state);
 
         void Key(string evt, string context, uint state) =>
-            Send(new JObject { ["event"] = evt, ["context"] = context, ["device"] = "DEV1", ["payload"] = new JObject { ["state"] = state, ["isInMultiAction"] = false, ["settings"] = new JObject() } });
+            Send(evt, context, new JObject { ["state"] = state, ["isInMultiAction"] = false, ["settings"] = new JObject() });
 
         /// <summary>Payload of the last message of this event the plugin sent for the context (an empty object when it has none).</summary>
         public JObject Last(string context, string evt) =>
-            received.LastOrDefault(m => (string)m["context"] == context && (string)m["event"] == evt) is JObject m ? m["payload"] as JObject ?? new JObject() : null;
+            Received.LastOrDefault(m => (string)m["context"] == context && (string)m["event"] == evt) is JObject m ? m["payload"] as JObject ?? new JObject() : null;
 
         public static string NewPort(string name)
         {
@@ -455,6 +470,16 @@ namespace Tests
             while (Sent(port).Length < skip + count && sw.ElapsedMilliseconds < 5000)
                 Thread.Sleep(10);
             return Sent(port)[Math.Min(skip, Sent(port).Length)..];
+        }
+
+        /// <summary>What is sent on the port while act runs.</summary>
+        public static string[] SentBy(string port, Action act, int count)
+        {
+            int before = Sent(port).Length;
+            act();
+            WaitFor(() => Sent(port).Length >= before + count);
+            Thread.Sleep(100);
+            return Sent(port)[before..];
         }
 
         public static string[] Sent(string port) => System.IO.File.Exists(Path.Combine(Dir, port + ".out")) ? System.IO.File.ReadAllLines(Path.Combine(Dir, port + ".out")) : [];

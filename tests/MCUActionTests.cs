@@ -1,4 +1,3 @@
-using System.Reflection;
 using Newtonsoft.Json.Linq;
 using StreamDeck_Midi;
 using Xunit;
@@ -17,25 +16,11 @@ namespace Tests
         {
             Midi.MidiController.Instance.EnsureMidiTransport(Midi.Transport.eMidiTransport.Legacy);
             string global = Host.Appear("backgroundscript", new JObject());
-            Send("didReceiveSettings", global, new JObject { ["settings"] = new JObject { ["smi_1"] = Port1, ["smo_1"] = Port1, ["smi_2"] = Port2, ["smo_2"] = Port2 } });
+            Host.Send("didReceiveSettings", global, new JObject { ["settings"] = new JObject { ["smi_1"] = Port1, ["smo_1"] = Port1, ["smi_2"] = Port2, ["smo_2"] = Port2 } });
             TestHost.WaitFor(() => GlobalSettings.globalSettings.GetMCUPorts(1).InPort == Port1 && GlobalSettings.globalSettings.GetMCUPorts(2).OutPort == Port2);
         }
 
-        static void Send(string evt, string context, JObject payload) =>
-            typeof(TestHost).GetMethod("Send", BindingFlags.NonPublic | BindingFlags.Instance)!
-                .Invoke(Host, [new JObject { ["event"] = evt, ["context"] = context, ["device"] = "DEV1", ["payload"] = payload }]);
-
-        static void Rotate(string dial, int ticks) => Send("dialRotate", dial, new JObject { ["ticks"] = ticks, ["pressed"] = false });
-
-        // What the action sends on the port while act runs.
-        static string[] SentBy(string port, Action act, int count)
-        {
-            int before = TestHost.Sent(port).Length;
-            act();
-            TestHost.WaitFor(() => TestHost.Sent(port).Length >= before + count);
-            Thread.Sleep(100);
-            return TestHost.Sent(port)[before..];
-        }
+        static void Rotate(string dial, int ticks) => Host.Send("dialRotate", dial, new JObject { ["ticks"] = ticks, ["pressed"] = false });
 
         static string Key(string area, string function, int device = 1)
         {
@@ -60,9 +45,9 @@ namespace Tests
         public void KeySendsItsSwitchAndHoldsTheModifierAroundIt()
         {
             string play = Key("Transport", "TRA.Play"), redo = Key("Utilities", "UTL.Redo");
-            Assert.Equal(["90 5E 7F", "90 5E 00"], SentBy(Port1, () => { Host.Press(play); Host.Release(play); }, 2));
+            Assert.Equal(["90 5E 7F", "90 5E 00"], TestHost.SentBy(Port1, () => { Host.Press(play); Host.Release(play); }, 2));
             // Redo is Undo with Shift: Shift goes down first and up last.
-            Assert.Equal(["90 46 7F", "90 51 7F", "90 51 00", "90 46 00"], SentBy(Port1, () => { Host.Press(redo); Host.Release(redo); }, 4));
+            Assert.Equal(["90 46 7F", "90 51 7F", "90 51 00", "90 46 00"], TestHost.SentBy(Port1, () => { Host.Press(redo); Host.Release(redo); }, 4));
         }
 
         [Fact]
@@ -80,7 +65,7 @@ namespace Tests
             string[] keys = [Key("Ch.5", "Ch.5Fader"), Key("Ch.3", "Ch.3Pot"), Key("Ch.4", "Ch.4Pot")];
             foreach (var (key, display) in keys.Skip(1).Zip(["Ring", "Horizontal"]))
             {
-                Send("didReceiveSettings", key, new JObject { ["settings"] = new JObject { ["srd"] = display } });
+                Host.Send("didReceiveSettings", key, new JObject { ["settings"] = new JObject { ["srd"] = display } });
                 TestHost.WaitFor(() => (string)Host.Last(key, "setSettings")?["srd"] == display);
             }
             string[] Images() => keys.Select(k => (string)Host.Last(k, "setImage")?["image"]).ToArray();
@@ -99,8 +84,8 @@ namespace Tests
             var s = PluginSettings_DialMCU.CreateDefaultSettings();
             (s.Rotate_selectedArea, s.Rotate_Selected_Command_Type) = ("Ch.2", "Ch.2Pot");
             string dial = Dial("dialmcu", s);
-            Assert.Equal(["B0 11 01"], SentBy(Port1, () => Rotate(dial, 1), 1));
-            Assert.Equal(["B0 11 41"], SentBy(Port1, () => Rotate(dial, -1), 1));
+            Assert.Equal(["B0 11 01"], TestHost.SentBy(Port1, () => Rotate(dial, 1), 1));
+            Assert.Equal(["B0 11 41"], TestHost.SentBy(Port1, () => Rotate(dial, -1), 1));
             Assert.NotNull(Host.Last(dial, "setFeedback"));
         }
 
@@ -114,8 +99,8 @@ namespace Tests
                 s.GetType().GetProperty($"Rotate_Selected_Command_Type_{i}")!.SetValue(s, $"Ch.{i + 4}Pot");
             }
             string dial = Dial("multimcu", s);
-            Send("touchTap", dial, new JObject { ["tapPos"] = new JArray(120, 50) });
-            Assert.Equal(["B0 16 01"], SentBy(Port1, () => Rotate(dial, 1), 1));
+            Host.Send("touchTap", dial, new JObject { ["tapPos"] = new JArray(120, 50) });
+            Assert.Equal(["B0 16 01"], TestHost.SentBy(Port1, () => Rotate(dial, 1), 1));
         }
 
         [Fact]
@@ -153,12 +138,12 @@ namespace Tests
 
             // The DAW has the last channel of device 1 selected: the next one is the first of device 2.
             Select(Port1, "90 1F 7F", 1, 7);
-            Assert.Equal(["90 18 7F", "90 18 00"], SentBy(Port2, () => Rotate(dial, 1), 2));
+            Assert.Equal(["90 18 7F", "90 18 00"], TestHost.SentBy(Port2, () => Rotate(dial, 1), 2));
             Select(Port2, "90 18 7F", 2, 0);
-            Assert.Equal(["90 1F 7F", "90 1F 00"], SentBy(Port1, () => Rotate(dial, -1), 2));
+            Assert.Equal(["90 1F 7F", "90 1F 00"], TestHost.SentBy(Port1, () => Rotate(dial, -1), 2));
             // Before the first channel of the first device the DAW's channels move left (switch 48), then it is selected again.
             Select(Port1, "90 18 7F", 1, 0);
-            Assert.Equal(["90 30 7F", "90 30 00", "90 18 7F", "90 18 00"], SentBy(Port1, () => Rotate(dial, -1), 4));
+            Assert.Equal(["90 30 7F", "90 30 00", "90 18 7F", "90 18 00"], TestHost.SentBy(Port1, () => Rotate(dial, -1), 4));
         }
     }
 }

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using Newtonsoft.Json;
@@ -176,13 +174,7 @@ namespace Tests
             public PluginProcess(string home)
             {
                 string folder = PluginFolder();
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-                var listener = new HttpListener();
-                listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-                listener.Start();
+                var listener = TestHost.Listen(out int port);
 
                 var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true, RedirectStandardError = true };
                 foreach (var a in new[] { Path.Combine(folder, "StreamDeckMidi.dll"), "-port", port.ToString(), "-pluginUUID", "TESTPLUGIN", "-registerEvent", "registerPlugin",
@@ -217,18 +209,8 @@ namespace Tests
                 var buffer = new byte[1 << 20];
                 try
                 {
-                    while (true)
+                    while (TestHost.Receive(socket, buffer) is JObject msg)
                     {
-                        using var message = new MemoryStream();
-                        WebSocketReceiveResult result;
-                        do
-                        {
-                            result = socket.ReceiveAsync(buffer, CancellationToken.None).Result;
-                            message.Write(buffer, 0, result.Count);
-                        } while (!result.EndOfMessage);
-                        if (result.MessageType == WebSocketMessageType.Close)
-                            break;
-                        var msg = JObject.Parse(Encoding.UTF8.GetString(message.ToArray()));
                         // Like the host, this keeps what the plugin stores (nothing at first) and answers requests with it.
                         if ((string)msg["event"] == "setGlobalSettings")
                             globalSettings = (JObject)msg["payload"];

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using Newtonsoft.Json.Linq;
 using Rug.Osc.Core;
 using StreamDeck_Midi.Script;
@@ -18,11 +17,11 @@ namespace Tests
 
         // The property inspector's messages to an action (didReceiveSettings, sendToPlugin) go through the host's socket.
         static void ToPlugin(string evt, string action, string context, JObject payload) =>
-            typeof(TestHost).GetMethod("Send", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(Host, [new JObject
+            Host.Send(new JObject
             {
                 ["event"] = evt, ["action"] = "se.torrenia.midi." + action, ["context"] = context, ["device"] = "DEV1",
                 ["payload"] = evt == "sendToPlugin" ? payload : new JObject { ["settings"] = payload, ["isInMultiAction"] = false },
-            }]);
+            });
 
         // The slots reach the engines when the host echoes the saved global settings; an echo that comes within 500 ms
         // of another one is dropped by the plugin, so the host sends them again after a quiet moment, as on a request.
@@ -32,7 +31,7 @@ namespace Tests
             {
                 Thread.Sleep(600);
                 if (applied()) return;
-                typeof(TestHost).GetMethod("SendGlobalSettings", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(Host, null);
+                Host.SendGlobalSettings();
             }
             Assert.True(applied());
         }

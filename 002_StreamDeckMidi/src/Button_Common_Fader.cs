@@ -859,7 +859,7 @@ namespace StreamDeck_Midi
         /// Splits the sweep into equal steps of at least UserSettings.MinMidiStepTime each. It
         /// returns the delay per step in ms and puts the value increment in stepsize.
         /// </summary>
-        private int GetDelayAndStepsize(int totalMoveTime, int minValue, int maxValue, out int stepsize)
+        internal static int GetDelayAndStepsize(int totalMoveTime, int minValue, int maxValue, out int stepsize)
         {
             // Clamped to at least 1, so min == max or an inverted range cannot divide by zero or
             // give a negative time.

@@ -195,7 +195,7 @@ namespace StreamDeck_Midi
                 CancellationToken cancellationToken = (CancellationToken)token;
                 GetMinMax(out int min, out int max);
                 bool cw = IsCW;
-                int stepTime = GetDelayAndStepsize(GetVPotTotalMoveTime(), min, max, out int stepsize);
+                int stepTime = Button_Common_Fader.GetDelayAndStepsize(GetVPotTotalMoveTime(), min, max, out int stepsize);
 
                 // Waiting first lets a double press switch direction without sending a step.
                 if (settings.VpotWaitDoublePressTimeBeforeSend && settings.SelectedVpotDirection == "BW")
@@ -274,7 +274,7 @@ namespace StreamDeck_Midi
             {
                 CancellationToken cancellationToken = (CancellationToken)token;
                 bool cw = IsCW;
-                int timeWait = GetDelayAndStepsize(1000 + (100 - settings.VPotSpeed) * 4000 / 100, 0, 127, out int stepsize);
+                int timeWait = Button_Common_Fader.GetDelayAndStepsize(1000 + (100 - settings.VPotSpeed) * 4000 / 100, 0, 127, out int stepsize);
                 while (true)
                 {
                     MoveEndlessPosition(cw ? stepsize : -stepsize);
@@ -294,23 +294,6 @@ namespace StreamDeck_Midi
             EndlessPosition += steps;
             if (EndlessPosition < 0) EndlessPosition += 127;
             if (EndlessPosition > 127) EndlessPosition -= 127;
-        }
-
-        /// <summary>
-        /// Splits the sweep into steps of at least UserSettings.MinMidiStepTime; returns the delay
-        /// per step in ms and the value increment in stepsize.
-        /// </summary>
-        private int GetDelayAndStepsize(int totalMoveTime, int minValue, int maxValue, out int stepsize)
-        {
-            double baseStepTime = Convert.ToDouble(totalMoveTime) / Math.Max(1, maxValue - minValue);
-            double stepTime = baseStepTime;
-            stepsize = 1;
-            while (stepTime < UserSettings.MinMidiStepTime)
-            {
-                stepsize++;
-                stepTime = baseStepTime * stepsize;
-            }
-            return Convert.ToInt32(stepTime);
         }
 
         /// <summary>

@@ -70,15 +70,18 @@ namespace StreamDeck_Midi
         {
             // One save often raises several Changed events; those within half a second of the
             // previous one are dropped, unless they bring cached content that has changed.
+            string content = null;
             if (e.ChangeType == WatcherChangeTypes.Changed)
             {
                 DateTime now = DateTime.Now;
                 bool burst = now - latestChange < TimeSpan.FromMilliseconds(500);
                 latestChange = now;
-                if (burst && (!cacheContent || Read() == FileContent))
+                if (burst && cacheContent)
+                    content = Read();
+                if (burst && (!cacheContent || content == FileContent))
                     return;
             }
-            Refresh(e.ChangeType, string.Empty);
+            Refresh(e.ChangeType, string.Empty, content);
         }
 
         private void Watcher_Renamed(object sender, RenamedEventArgs e)
@@ -86,13 +89,13 @@ namespace StreamDeck_Midi
             Refresh(WatcherChangeTypes.Renamed, e.OldFullPath);
         }
 
-        private void Refresh(WatcherChangeTypes ct, string oldFile)
+        private void Refresh(WatcherChangeTypes ct, string oldFile, string content = null)
         {
             try
             {
                 IsFound = File.Exists(Path);
                 if (cacheContent)
-                    FileContent = IsFound ? Read() : null;
+                    FileContent = IsFound ? content ?? Read() : null;
                 if (StreamDeckLogger.MyLogger.ShouldILog)
                     StreamDeckLogger.MyLogger.Log(TracingLevel.DEBUG, $"TSFile:FileChanged [{ct} '{Path}' found({IsFound})]");
                 FileChangedEvent?.Invoke(ct, Path, oldFile);

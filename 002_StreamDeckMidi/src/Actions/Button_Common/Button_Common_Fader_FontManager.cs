@@ -65,9 +65,8 @@ namespace StreamDeck_Midi.Actions.Button_Common
                 }
                 newFontParams = new FontParameters(fName, fSize, fColor, fStyle, fAlign);
 
-                // FontParameters does not overload !=, so this compares references and is always
-                // true for the new instance just built.
-                if (newFontParams != editorFontParameters)
+                // FontParameters does not overload !=, so Equals is used to compare the values.
+                if (!newFontParams.Equals(editorFontParameters))
                 {
                     if(MyLogger.ShouldILog) MyLogger.Log(TracingLevel.DEBUG, $"GenericMidi:OnTitleParametersDidChange  [{ContextId} Font({newFontParams.FontName}) FontSizeInPoints({newFontParams.FontSize}) InPixels({e.Event.Payload.TitleParameters.FontSizeInPixels}) ScaledToDefaultImage({e.Event.Payload.TitleParameters.FontSizeInPixelsScaledToDefaultImage}) Style({newFontParams.FontStyle}) Color ({newFontParams.FontColor}) StringAlignment({Enum.GetName(typeof(SkiaSharp.SKTextAlign), newFontParams.Alignment)})]");
                     editorFontParameters = newFontParams;    // set even if style and color are not different so we get editor font name

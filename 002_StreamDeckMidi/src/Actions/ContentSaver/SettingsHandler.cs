@@ -215,26 +215,28 @@ namespace StreamDeck_Midi.Actions.ContentSaver
 
                 try
                 {
-                    // A bool or int that does not parse leaves objNewValue null. The value then
-                    // counts as changed, and null is written, which throws for a non-nullable
-                    // property.
+                    // A bool or int that does not parse is refused, so the old value is kept.
                     if (prop.PropertyType == typeof(bool))
                     {
                         if (bool.TryParse(newValue, out var v)) objNewValue = v;
+                        else return false;
                     }
                     else if (prop.PropertyType == typeof(bool?))
                     {
                         if (string.IsNullOrEmpty(newValue)) objNewValue = null;
                         else if (bool.TryParse(newValue, out var v)) objNewValue = v;
+                        else return false;
                     }
                     else if (prop.PropertyType == typeof(int))
                     {
                         if (int.TryParse(newValue, out var v)) objNewValue = v;
+                        else return false;
                     }
                     else if (prop.PropertyType == typeof(int?))
                     {
                         if (string.IsNullOrEmpty(newValue)) objNewValue = null;
                         else if (int.TryParse(newValue, out var v)) objNewValue = v;
+                        else return false;
                     }
                     else if (prop.PropertyType == typeof(string))
                     {
@@ -242,9 +244,10 @@ namespace StreamDeck_Midi.Actions.ContentSaver
                     }
                     else
                     {
-                        // Other types use the current culture, unlike the invariant culture used
-                        // for comparison.
-                        objNewValue = Convert.ChangeType(newValue, prop.PropertyType);
+                        // Other types, including enums and nullables, use the invariant culture,
+                        // as the comparison does.
+                        if (!TryConvertStringToType(newValue, prop.PropertyType, out objNewValue))
+                            return false;
                     }
                 }
                 catch
@@ -262,6 +265,7 @@ namespace StreamDeck_Midi.Actions.ContentSaver
                     // A single value is written to every property sharing the canonical name, so
                     // aliases never drift apart.
                     List<PropertyInfo> propsToSet = new List<PropertyInfo>();
+                    propsToSet.Add(prop);
 
                     // 1. Add the property for each name mapped to the canonical name
                     foreach (var name in names)

@@ -243,7 +243,7 @@ namespace StreamDeck_Midi.Actions.ControlChange
                 else
                 {
                     // Reset image view
-                    SetState(settings.currentCycleStep.HasImage ? iOffValue : CurrentValue, true);
+                    SetState(settings.currentCycleStep?.HasImage == true ? iOffValue : CurrentValue, true);
                 }
             }
         }
@@ -301,6 +301,7 @@ namespace StreamDeck_Midi.Actions.ControlChange
                         settings.cycleDirection == StepConverter.eCycleDirection.Up);
                     SetTitle(scmd.DisplayValue);
                     SetImage(image);
+                    shownImage = settings.cycletranslationFileFullPath;
                 }
                 else
                 {
@@ -320,6 +321,7 @@ namespace StreamDeck_Midi.Actions.ControlChange
                             sel.Steps.DirectionUpImage, sel.Steps.DirectionDownImage,
                             settings.cycleDirection == StepConverter.eCycleDirection.Up);
                         SetImage(image);
+                        shownImage = settings.cycletranslationFileFullPath;
                     }
                 }
             }
@@ -383,8 +385,8 @@ namespace StreamDeck_Midi.Actions.ControlChange
 
                     if (MyLogger.ShouldILog) MyLogger.Log(BarRaider.SdTools.TracingLevel.INFO, $"ControlChange:HandleCycleFade [{Connection.ContextId} {LogSpec()} Value({CyclePosition.ToString()})]");
 
-                    // Glide always sends plain CC, even when the button is set to NRPN.
-                    if (!midiConnection.Send_ControlChange(Channel, Control, CyclePosition))
+                    // Glide sends NRPN or plain CC, matching the button's command type.
+                    if (!(isNRPN ? midiConnection.Send_NRPN(Channel, Control, CyclePosition) : midiConnection.Send_ControlChange(Channel, Control, CyclePosition)))
                     {
                         Connection?.ShowAlert();
                     }
@@ -446,7 +448,7 @@ namespace StreamDeck_Midi.Actions.ControlChange
             double orgStepDelay = Convert.ToDouble(totalMoveTime) / Convert.ToDouble(Math.Abs(fromvalue - tovalue));
             double stepdelay = orgStepDelay;
             stepsize = 1;
-            while (stepdelay < 50)
+            while (stepdelay < 50 && stepsize < Math.Abs(fromvalue - tovalue))
             {
                 stepsize = stepsize + 1;
                 stepdelay = orgStepDelay * stepsize;
@@ -575,6 +577,7 @@ namespace StreamDeck_Midi.Actions.ControlChange
             var translationCtrl = TranslationController.GetTranslationFile(settings.cycletranslationFileFullPath);
             // A value sent from elsewhere cancels any running glide before syncing to it.
             StopCycleGlide();
+            if (translationCtrl == null) return;
 
             var cstep = translationCtrl.Steps.GetClosestStepOnReceive(message.Value);
             if (cstep != null)
@@ -598,6 +601,7 @@ namespace StreamDeck_Midi.Actions.ControlChange
         internal void MessageReceivedEvent(IMessage message)
         {
             var translationCtrl = TranslationController.GetTranslationFile(settings.cycletranslationFileFullPath);
+            if (translationCtrl == null) return;
             var cstep = translationCtrl.Steps.GetClosestStepOnReceive(message.Value);
             if (cstep != null)
             {

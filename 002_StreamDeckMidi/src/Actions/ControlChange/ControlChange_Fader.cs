@@ -226,6 +226,7 @@ namespace StreamDeck_Midi.Actions.ControlChange
 			{
 				// While the neighbour is being disposed the padding is read again on a separate
 				// thread after a short wait, so the value comes from after the detach.
+				DisposeNeighborsChangedToken();
 				NeighborsChangedToken = new CancellationTokenSource();
 				NBThread = new Thread(new ParameterizedThreadStart(UpdateNeighborsChanged));
 				NBThread.Start(NeighborsChangedToken.Token);
@@ -285,7 +286,7 @@ namespace StreamDeck_Midi.Actions.ControlChange
 					break;
 				}
 			}
-			settings.faderSpeed = Math.Min(settings.faderSpeed + 1, 100);
+			if (GetFaderTotalMoveTime() > iTotalMoveTime) settings.faderSpeed = Math.Min(settings.faderSpeed + 1, 100);
 		}
 
 		// Calc Movement Time
@@ -375,9 +376,9 @@ namespace StreamDeck_Midi.Actions.ControlChange
 						// press.
 						if (firstDelay > 0) stepDelay = firstDelay;
 					}
-					// The move stops at 0 when going down or at iMax in either direction, so a
-					// move down ends at 0 and not at a raised minimum.
-					if ((settings.faderDirectionDown && CurrentValue == 0) || CurrentValue == iMax) return;
+					// The move stops at iMin when going down or at iMax in either direction, so a
+					// move down ends at the configured minimum.
+					if ((settings.faderDirectionDown && CurrentValue == iMin) || CurrentValue == iMax) return;
 					var WaitHandles = new WaitHandle[] { t.WaitHandle };
 					WaitHandle.WaitAny(WaitHandles, TimeSpan.FromMilliseconds(stepDelay));
 					if (t.IsCancellationRequested) return;

@@ -43,6 +43,7 @@ namespace StreamDeck_Midi.Actions.ControlChange
         private bool IsSending = false;
 
         private int EndlessPosition;
+        private readonly object endlessPositionLock = new object();
         private CancellationTokenSource VpotEndlessDisplayThreadToken;
         private CancellationTokenSource VpotEndlessMidiThreadToken;
         private CancellationTokenSource VpotThreadToken;
@@ -343,10 +344,13 @@ namespace StreamDeck_Midi.Actions.ControlChange
             {
                 VpotThreadToken?.Cancel();
                 VpotThreadToken?.Dispose();
+                VpotThreadToken = null;
                 VpotEndlessDisplayThreadToken?.Cancel();
                 VpotEndlessDisplayThreadToken?.Dispose();
+                VpotEndlessDisplayThreadToken = null;
                 VpotEndlessMidiThreadToken?.Cancel();
                 VpotEndlessMidiThreadToken?.Dispose();
+                VpotEndlessMidiThreadToken = null;
             }
             catch
             {
@@ -370,10 +374,13 @@ namespace StreamDeck_Midi.Actions.ControlChange
             if (item?.IsEndless ?? false)
             {
                 // Are we moving CW of CCW
-                if (message.Value == item.SendCW)
-                    EndlessPosition++;
-                else
-                    EndlessPosition--;
+                lock (endlessPositionLock)
+                {
+                    if (message.Value == item.SendCW)
+                        EndlessPosition++;
+                    else
+                        EndlessPosition--;
+                }
             }
 
 
@@ -461,12 +468,15 @@ namespace StreamDeck_Midi.Actions.ControlChange
                 {
                     // EndlessPosition wraps around within 0..127 instead of stopping, so the wheel
                     // keeps turning for as long as the key is held.
-                    EndlessPosition += stepsize;
+                    lock (endlessPositionLock)
+                    {
+                        EndlessPosition += stepsize;
 
-                    if (EndlessPosition < 0)
-                        EndlessPosition += maxValue;
-                    if (EndlessPosition > maxValue)
-                        EndlessPosition -= maxValue;
+                        if (EndlessPosition < 0)
+                            EndlessPosition += maxValue;
+                        if (EndlessPosition > maxValue)
+                            EndlessPosition -= maxValue;
+                    }
                     if (MyLogger.ShouldILog) MyLogger.Log(TracingLevel.DEBUG, $"ControlChange:HandleVPotEndlessDisplay [{Connection.ContextId} {LogSpec()} EndlessPosition({EndlessPosition})]");
 
                     ShowValue();
@@ -616,9 +626,9 @@ namespace StreamDeck_Midi.Actions.ControlChange
                     ShowValue();
 
                     IsSending = false;
-                    // The stop check compares against 0, not minValue, so with a non-zero minimum
-                    // a counter-clockwise hold keeps sending minValue until the key is released.
-                    if ((settings.currentVpotDirectionIsCW && (CurrentValue == maxValue)) || CurrentValue == 0)
+                    // The loop stops once the value reaches the end of the range in the current
+                    // direction.
+                    if ((settings.currentVpotDirectionIsCW && (CurrentValue == maxValue)) || (!settings.currentVpotDirectionIsCW && CurrentValue == minValue))
                         return;
 
                     WaitHandle.WaitAny(new WaitHandle[] { cancellationToken.WaitHandle }, TimeSpan.FromMilliseconds(timeWait));

@@ -72,8 +72,8 @@ namespace StreamDeck_Midi
             if (!ShouldICare(message))
                 return;
 
-            // A message this button sent itself stops any running glide before the display is
-            // synced to the sent value.
+            // A message another key sent on this command stops any running glide before the
+            // display is synced to the sent value; this key's own sends raise no sent event.
             StopCycleGlide();
 
             var cycleTranslationFile = TranslationController.GetTranslationFile(settings.CycleFilePath);
@@ -249,7 +249,7 @@ namespace StreamDeck_Midi
                 // The loop count is bounded by the command's maximum value as a safety limit. The
                 // glide normally ends earlier through breakOut, when the position reaches or
                 // passes CycleGlideEnd.
-                for (int i = 0; i < max - 1; i++)
+                for (int i = 0; i < max; i++)
                 {
                     IsSending = true;
                     bool breakOut = false;
@@ -535,6 +535,8 @@ namespace StreamDeck_Midi
                 if (disposing)
                 {
                     // Dispose managed state (managed objects)
+                    DisposeCycleThreadToken();
+                    DisposeCycleGlideThreadToken();
                     TranslationController.DetachFromTranslationFile(Connection.ContextId, settings.CycleFilePath, null);
                 }
                 disposedValue = true;

@@ -633,7 +633,7 @@ namespace StreamDeck_Midi
                         MySyncItem.CopySettings(companion);
                         var oldValue = CurrentValue;
                         CopySyncDataToSettings();
-                        shouldNotify = oldValue != currentValue;
+                        shouldNotify = oldValue != CurrentValue;
                     }
                     else txt.Append("(Same properties as companion) ");
                 }
@@ -1362,12 +1362,12 @@ namespace StreamDeck_Midi
             {
                 // High-range commands are scaled down to 7 bits by integer division, so 16383 /
                 // 128 = 127. The curve always receives a value in 0..127.
-                var percent = curve.GetVUValue(Tools.LimitTo127Range(IsHighRange(settings.SelectedMidiCommand) ? midiValue / 128 : midiValue));
+                var percent = curve.GetVUValue(Tools.LimitTo127Range(IsHighRange(settings.SelectedCommand_VU) ? midiValue / 128 : midiValue));
                 if (percent != null) return Convert.ToInt32(percent);
             }
 
             // Linear fallback, for example 64 gives 6400 / 127 = 50.4, which becomes 50.
-            return Convert.ToInt32(100.0f * (IsHighRange(settings.SelectedMidiCommand) ? midiValue / 128 : midiValue) / 127.0f);
+            return Convert.ToInt32(100.0f * (IsHighRange(settings.SelectedCommand_VU) ? midiValue / 128 : midiValue) / 127.0f);
         }
 
         private void GetMinMax(out int min, out int max)

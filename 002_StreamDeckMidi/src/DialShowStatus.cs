@@ -221,6 +221,14 @@ namespace StreamDeck_Midi
             {
                 return false;
             }
+            if (!JToken.DeepEquals(item1.KnobTitle, item2.KnobTitle))
+            {
+                return false;
+            }
+            if (!JToken.DeepEquals(item1.FaderTitle, item2.FaderTitle))
+            {
+                return false;
+            }
             if (!JToken.DeepEquals(item1.ValueText, item2.ValueText))
             {
                 return false;

@@ -96,7 +96,7 @@ namespace StreamDeck_Midi
             }
             else
             {
-                ParametersUseHighRange = max > 127;
+                ParametersUseHighRange = Math.Max(min, max) > 127;
                 
                 // Outside MCU, min and max may come in either order, so the real range is
                 // normalised. The 127 bounds below still use the raw min and max.

@@ -29,8 +29,8 @@ namespace StreamDeck_Midi
         public DialValueData_Script(int realMidiValue, int min = 0, int max = 127)
         {
 
-            // A max above 127 is taken as a 14-bit range.
-            ParametersUseHighRange = max > 127;
+            // A bound above 127 is taken as a 14-bit range.
+            ParametersUseHighRange = Math.Max(min, max) > 127;
 
             // Swapped min and max still give an ordered real range. The 127 scale below uses the
             // raw values.

@@ -134,10 +134,12 @@ namespace StreamDeck_Midi
                                             {
                                                 thisItem.Key = key1;
                                                 // An item whose switch has a blank MB1 gets "[?] "
-                                                // here and again in the loop below, so its name
-                                                // starts with "[?] [?] ".
+                                                // and Key "-1" here, so the loop below skips it.
                                                 if (string.IsNullOrWhiteSpace(key1))
+                                                {
                                                     thisItem.Name = "[?] " + thisItem.Name;
+                                                    thisItem.Key = "-1";
+                                                }
                                             }
                                         }
                                         break;

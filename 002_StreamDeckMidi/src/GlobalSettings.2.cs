@@ -577,13 +577,13 @@ namespace StreamDeck_Midi
 
         /// <summary>
         /// Computes a deterministic canonical SHA-256 hash of any JSON token.
-        /// Object properties and array elements are sorted, so two payloads
-        /// that only differ in ordering produce the same hash.
+        /// Object properties are sorted while array elements keep their order, so two payloads
+        /// that only differ in property ordering produce the same hash.
         /// </summary>
         private static string ComputeSettingsHash(JObject obj)
         {
-            // Sorting array items by their canonical text makes the hash blind to array order, so
-            // reordered lists count as duplicates.
+            // Array items keep their order in the canonical text, so reordered lists do not count
+            // as duplicates.
             string canonical = Canonicalize(obj);
             using var sha = SHA256.Create();
             byte[] bytes = Encoding.UTF8.GetBytes(canonical);
@@ -594,7 +594,7 @@ namespace StreamDeck_Midi
         /// <summary>
         /// Recursively produces a compact, deterministic JSON string:
         ///  - JObject: properties sorted by name (ordinal), {}
-        ///  - JArray: canonicalized children sorted (ordinal), []
+        ///  - JArray: canonicalized children in original order, []
         ///  - JValue: standard compact JSON value
         /// </summary>
         private static string Canonicalize(JToken token)
@@ -608,8 +608,7 @@ namespace StreamDeck_Midi
                     return "{" + string.Join(",", props) + "}";
 
                 case JArray arr:
-                    var items = arr.Select(Canonicalize)
-                                   .OrderBy(s => s, StringComparer.Ordinal);
+                    var items = arr.Select(Canonicalize);
                     return "[" + string.Join(",", items) + "]";
 
                 case JValue val:
@@ -665,8 +664,8 @@ namespace StreamDeck_Midi
             // Duplicate-payload guard: a payload identical in content to the last accepted one is skipped.
             if (payload?.Settings != null)
             {
-                // The hash is built over a canonical form, so a payload whose properties or array
-                // items only differ in order counts as a duplicate.
+                // The hash is built over a canonical form, so a payload whose properties only
+                // differ in order counts as a duplicate.
                 string hash = ComputeSettingsHash(payload.Settings);
                 if (string.Equals(hash, LastSettingsHash, StringComparison.Ordinal))
                 {
@@ -1075,7 +1074,7 @@ namespace StreamDeck_Midi
             // Received settings are ignored until the host has acknowledged this save, so that the
             // echo does not overwrite the values in memory. The call blocks the caller.
             IgnoreReceivedSettings = true;
-            var task = connection.SetGlobalSettingsAsync(JObject.FromObject(globalSettings), true);
+            var task = connection.SetGlobalSettingsAsync(JObject.FromObject(globalSettings), false);
             WriteGlobalSettingsFile();
             task.Wait();
 
@@ -1282,9 +1281,8 @@ namespace StreamDeck_Midi
         {
             foreach (var mcu in selectedMCUMidiPorts)
             {
-                // This indexes IsExtender by DeviceNr − 1, so a DeviceNr outside that array's
-                // range throws.
-                MCUDeviceController.Instance.AttachToMCUPorts(mcu.DeviceNr, mcu.InPort, mcu.OutPort, UserSettings.IsExtender[mcu.DeviceNr - 1]);
+                // The extender flag stored on each MCU item is used.
+                MCUDeviceController.Instance.AttachToMCUPorts(mcu.DeviceNr, mcu.InPort, mcu.OutPort, mcu.IsExtender);
             }
         }
 

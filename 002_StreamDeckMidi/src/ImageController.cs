@@ -478,8 +478,9 @@ namespace StreamDeck_Midi
             }
             finally
             {
-                // The slider bitmap is disposed here, and volumeBmp is not disposed.
+                // The slider and volume bitmaps are disposed here.
                 if (sliderBmp != null) sliderBmp.Dispose();
+                if (volumeBmp != null) volumeBmp.Dispose();
             }
 
             // Reached only when an exception was caught and logged.

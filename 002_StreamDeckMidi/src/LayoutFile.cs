@@ -53,6 +53,7 @@ namespace StreamDeck_Midi
             {
                 Message = "File not found";
                 Json = string.Empty;
+                IsVerifiedOK = false;
             }
             else
             {
@@ -74,7 +75,17 @@ namespace StreamDeck_Midi
             if (!File.Exists(path))
                 return false;
 
-            json = Read(path);
+            try
+            {
+                json = Read(path);
+            }
+            catch (Exception ex)
+            {
+                if (MyLogger.ShouldILog)
+                    MyLogger.Log(TracingLevel.ERROR, $"LayoutFile:VerifyFile [{path} exception when reading JSON file: {ex}]");
+                Message = $"JSON exception: " + ex.Message;
+                return false;
+            }
 
 			// --- FAST manual check for consecutive commas (",,") ---
 			if (HasConsecutiveCommas(json))
@@ -236,9 +247,9 @@ namespace StreamDeck_Midi
 					// Extract the "key" value if it exists
 					string vKey = string.Empty;
 					string vType = string.Empty;
-					// These defaults are declared outside the items loop, so key, type and size
-					// carry over from the previous item when the next item omits them. An item
-					// without its own rect inherits the prior item's width and height.
+					// Key and type are reset for each item; the size defaults are declared outside
+					// the items loop, so an item without its own rect inherits the prior item's
+					// width and height.
 					SKRect vRect = SKRect.Create(0, 0, 200, 100);
 					int vWidth = 200;
 					int vHeight = 100;
@@ -248,6 +259,8 @@ namespace StreamDeck_Midi
 					JArray ja = (JArray)token["items"];
 					foreach (JToken item in ja)
 					{
+						vKey = string.Empty;
+						vType = string.Empty;
 						List<layoutProperty> properties = new List<layoutProperty>();
 						foreach (var property in item.Children<JProperty>())
 						{
@@ -343,7 +356,7 @@ namespace StreamDeck_Midi
 			JArray itemsArray = (JArray)jsonObject["items"];
 			// Font values live in the nested "font" object, so "fontsize" is looked up as
 			// font.size after stripping the "font" prefix.
-			if (propertyName == "fontsize" || propertyName == "fontwidth")
+			if (propertyName == "fontsize" || propertyName == "fontwidth" || propertyName == "fontweight")
 			{
 				try
 				{
@@ -417,6 +430,11 @@ namespace StreamDeck_Midi
             // Any existing watcher is torn down first, so calling this twice does not leave two
             // watchers raising duplicate events.
             DisposeFileWatcher(false);
+            int generation;
+            lock (watcherLock)
+            {
+                generation = ++watcherGeneration;
+            }
             if (FullPath == null)
                 return;
 
@@ -432,10 +450,17 @@ namespace StreamDeck_Midi
             try
             {
                 // The watcher is built on a pool thread, so the constructor returns before
-                // watching starts, and exceptions thrown inside the lambda are not caught by the
-                // surrounding try.
+                // watching starts; exceptions thrown inside the lambda are logged there rather
+                // than by the surrounding try.
                 Task.Run(() =>
                 {
+                  try
+                  {
+                  lock (watcherLock)
+                  {
+                    // A later CreateFileWatcher or DisposeFileWatcher supersedes this request.
+                    if (generation != watcherGeneration)
+                        return;
                     watcher = new FileSystemWatcher();
                     // Specify the directory to watch
                     watcher.Path = Path.GetDirectoryName(FullPath);
@@ -454,6 +479,13 @@ namespace StreamDeck_Midi
                     watcher.EnableRaisingEvents = true;
                     if (MyLogger.ShouldILog)
                         MyLogger.Log(TracingLevel.DEBUG, $"LayoutFile:CreateFileWatcher [Path: '{watcher.Path}' Filter: '{watcher.Filter}']");
+                  }
+                  }
+                  catch (Exception ex)
+                  {
+                    if (MyLogger.ShouldILog)
+                        MyLogger.Log(TracingLevel.ERROR, $"LayoutFile:CreateFileWatcher [{FullPath} Exception: {ex.ToString()}]");
+                  }
                 });
             }
             catch (Exception ex)
@@ -522,6 +554,8 @@ namespace StreamDeck_Midi
         }
 
         private FileSystemWatcher watcher;
+        private readonly object watcherLock = new object();
+        private int watcherGeneration;
         private CancellationTokenSource WaitForFileChangesToStabilizeToken;
         private Thread WaitThread;
         private void WaitForFileChangesToStabilize(object token)
@@ -585,6 +619,9 @@ namespace StreamDeck_Midi
 
         public void DisposeFileWatcher(bool log = true)
         {
+            lock (watcherLock)
+            {
+            watcherGeneration++;
             if (watcher != null)
             {
                 if(log)
@@ -606,6 +643,7 @@ namespace StreamDeck_Midi
                 catch
                 {
                 }
+            }
             }
         }
 

@@ -100,8 +100,12 @@ namespace StreamDeck_Midi
 
         public static List<LayoutObject> GetLayoutObjects(string layoutFilePath)
         {
-            // Reads Items without taking usageLock.
-            LayoutFile item = Items.Where(t => t.FullPath == layoutFilePath)?.FirstOrDefault();
+            // Reads Items under usageLock.
+            LayoutFile item;
+            lock (usageLock)
+            {
+                item = Items.Where(t => t.FullPath == layoutFilePath)?.FirstOrDefault();
+            }
             if (item != null)
             {
                 return item.LayoutObjects;

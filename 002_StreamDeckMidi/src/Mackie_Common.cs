@@ -152,7 +152,7 @@ namespace StreamDeck_Midi
                     // 7.
                     if (++trackNr > 7)
                     {
-                        tmpMcuDevice = MCUDeviceController.Instance.GetNextMCUDevice(SelectedChannelController.Instance.SelectedDeviceNr!.Value);
+                        tmpMcuDevice = MCUDeviceController.Instance.GetNextMCUDevice(mcuDevice!.DeviceNr);
                         if (tmpMcuDevice == null)
                         {
                             // No next item, roll around to the first track on the first device

@@ -37,6 +37,7 @@ namespace StreamDeck_Midi
         private CancellationTokenSource? WarningThreadToken;
 
         private Dictionary<string, object> LastDisplayItems = new Dictionary<string, object>();
+        private readonly object showValueLock = new object();
 
 
         // these two lists track the rotated state over multiple calls of ShowValue
@@ -177,6 +178,7 @@ namespace StreamDeck_Midi
         #region Show Value (Main Function)
         internal void ShowValue(bool _isPressed, bool _isRotating, string _position, bool forceupdate = false, int? ticks = null, bool sendFailed = false, bool selectedChannelUnknown = false, bool isSelection = false)
         {
+            lock (showValueLock)
             try
             {
                 // ### initialisation functions ################################
@@ -853,11 +855,11 @@ namespace StreamDeck_Midi
             {
                 // The opacity is written into the JObject already in the result, so the changed
                 // value also affects the JSON compared in ItemsChanged.
-                if (IsVPot("Rotate", idx) && result.TryGetValue($"knob{idx}", out var kVal) && kVal is JObject jKnob)
+                if (IsVPot("Rotate", idx) && result.TryGetValue($"knob{idx}", out var kVal) && kVal is JObject jKnob && !ReferenceEquals(jKnob, DisabledJson))
                 {
                     jKnob["opacity"] = opacity;
                 }
-                if (IsFader("Rotate", idx) && result.TryGetValue($"fader{idx}", out var fVal) && fVal is JObject jFader)
+                if (IsFader("Rotate", idx) && result.TryGetValue($"fader{idx}", out var fVal) && fVal is JObject jFader && !ReferenceEquals(jFader, DisabledJson))
                 {
                     jFader["opacity"] = opacity;
                 }
@@ -865,9 +867,9 @@ namespace StreamDeck_Midi
             else
             {
                 double backgroundOpacity = GetOpacity(idx);
-                if (IsVPot("Rotate", idx) && result.TryGetValue($"knob{idx}", out var kVal) && kVal is JObject jKnob)
+                if (IsVPot("Rotate", idx) && result.TryGetValue($"knob{idx}", out var kVal) && kVal is JObject jKnob && !ReferenceEquals(jKnob, DisabledJson))
                     jKnob["opacity"] = backgroundOpacity;
-                if (IsFader("Rotate", idx) && result.TryGetValue($"fader{idx}", out var fVal) && fVal is JObject jFader)
+                if (IsFader("Rotate", idx) && result.TryGetValue($"fader{idx}", out var fVal) && fVal is JObject jFader && !ReferenceEquals(jFader, DisabledJson))
                     jFader["opacity"] = backgroundOpacity;
             }
 
@@ -968,15 +970,14 @@ namespace StreamDeck_Midi
             }
             // Rescales the clamped value into the configured CC range. With min 0, max 127 and
             // value 64 this gives 100*64/127 = 50 percent, and line 841 then gives 50*127/100 =
-            // 63. If Min equals Max, midiRange is zero and the division throws. The catch in
-            // ShowValue then ends the whole refresh. If Min is greater than Max the percent comes
-            // out negative.
-            result.PositionPercent = 100 * (limitedValue - midiMin) / midiRange;
+            // 63. If Min equals Max, midiRange is zero and is divided as 1. If Min is greater
+            // than Max the percent comes out negative.
+            result.PositionPercent = 100 * (limitedValue - midiMin) / (midiRange == 0 ? 1 : midiRange);
             result.PositionValue = result.PositionPercent * 127 / 100;
 
             if (isMCU)
             {
-                if (IsShowingVU(idx))
+                if (IsShowingVU(idx) && RotateCommand[idx] != null)
                 {
                     // The VU level is scaled from a 0 to 12 meter to a percent, so a level of 6
                     // gives 50. A muted strip shows 0.
@@ -1696,12 +1697,12 @@ namespace StreamDeck_Midi
         }
 
         /// <summary>
-        /// The value and colour are inserted between single quotes without escaping. A value
-        /// containing a single quote therefore makes JObject.Parse throw.
+        /// The value and colour are set as JSON string values, so any characters in them are
+        /// kept as text.
         /// </summary>
         private JObject GetJson(string? val, string color, double opacity)
         {
-            return JObject.Parse("{ enabled: true, value: '" + val + "',  color: '" + color + "', opacity: " + opacity.ToString("0.00", CultureInfo.InvariantCulture) + "}");
+            return new JObject { ["enabled"] = true, ["value"] = val ?? string.Empty, ["color"] = color, ["opacity"] = Math.Round(opacity, 2, MidpointRounding.AwayFromZero) };
         }
         private JObject GetImageJson(string image, double opacity)
         {
@@ -2105,14 +2106,14 @@ namespace StreamDeck_Midi
                             if (AttachedTranslationFiles[idx] != string.Empty)
                             {
                                 // When another dial still uses the old file, it is kept attached.
-                                // In that case the slot is left unchanged here and is overwritten
-                                // only if a new file is set below.
+                                // The slot is cleared either way and is set again only if a new
+                                // file is set below.
                                 if (AttachedTranslationFiles.Where(x => x == AttachedTranslationFiles[idx]).Count() == 1)   // reduce ussage of same items and check wether it is in use by other actions
                                 {
                                     TranslationController.DetachFromTranslationFile(connection.ContextId, AttachedTranslationFiles[idx]);
-                                    AttachedTranslationFiles[idx] = string.Empty;
-                                    TranslationFiles[idx] = null;
                                 }
+                                AttachedTranslationFiles[idx] = string.Empty;
+                                TranslationFiles[idx] = null;
                             }
                             if (translationfile != string.Empty)
                             {

@@ -31,6 +31,8 @@ namespace StreamDeck_Midi
             bool clearSelectedVpotAddDesign = false;
             bool onlyOneNRPN = false;
             bool pressNRPNChanged = false;
+            bool tapLeftNRPNChanged = false;
+            bool tapRightNRPNChanged = false;
             bool onlybitChanged = false;
             bool rotateCCChannelChanged = false;
             bool rotateWPCCChannelChanged = false;
@@ -760,9 +762,9 @@ namespace StreamDeck_Midi
                         if ((!String.IsNullOrWhiteSpace(childValueText)) && (childValueText != settings.Tap_Left_Selected_Command_Type))
                         {
                             if (StreamDeckLogger.MyLogger.ShouldILog) StreamDeckLogger.MyLogger.Log(TracingLevel.DEBUG, $"Dial:ReceivedSettings [{Connection.ContextId} Tap_Left_Selected_Command_Type - '{settings.Tap_Left_Selected_Command_Type}' => '{childValueText}']");
-                            // This writes the same pressNRPNChanged flag as "ppsa" and "smc_t", so
-                            // only the last of the three in the payload counts.
-                            pressNRPNChanged = (childValueText == "NRPN") | (settings.Tap_Left_Selected_Command_Type == "NRPN");
+                            // The old left-tap type is read before it is overwritten on the next
+                            // line.
+                            tapLeftNRPNChanged = (childValueText == "NRPN") | (settings.Tap_Left_Selected_Command_Type == "NRPN");
                             settings.Tap_Left_Selected_Command_Type = childValueText;
                             vUChanged = true;
                             pollNeeded = true;
@@ -908,7 +910,7 @@ namespace StreamDeck_Midi
                         if ((!String.IsNullOrWhiteSpace(childValueText)) && (childValueText != settings.Tap_Right_Selected_Command_Type))
                         {
                             if (StreamDeckLogger.MyLogger.ShouldILog) StreamDeckLogger.MyLogger.Log(TracingLevel.DEBUG, $"Dial:ReceivedSettings [{Connection.ContextId} Tap_Right_Selected_Command_Type - '{settings.Tap_Right_Selected_Command_Type}' => '{childValueText}']");
-                            pressNRPNChanged = (childValueText == "NRPN") | (settings.Tap_Right_Selected_Command_Type == "NRPN");
+                            tapRightNRPNChanged = (childValueText == "NRPN") | (settings.Tap_Right_Selected_Command_Type == "NRPN");
                             settings.Tap_Right_Selected_Command_Type = childValueText;
                             vUChanged = true;
                             pollNeeded = true;
@@ -1349,10 +1351,9 @@ namespace StreamDeck_Midi
                         settings.RotateWP_CC_Step = Math.Min((Tools.GetInt(settings.RotateWP_CC_Step) * 127) / 16383, 127).ToString();
                     }
                 }
-                // The press on and off values rescale when pressNRPNChanged is set. The "ppsa",
-                // "smc_tl" and "smc_t" cases all write this one flag, so the last of them in the
-                // payload decides it. The direction is then chosen from
-                // Press_Selected_Command_Type only, not from the tap types.
+                // The press on and off values rescale when pressNRPNChanged is set by "ppsa". The
+                // direction is then chosen from Press_Selected_Command_Type only, not from the tap
+                // types.
                 if (pressNRPNChanged)
                 {
                     if (IsHighValue(settings.Press_Selected_Command_Type))
@@ -1367,6 +1368,34 @@ namespace StreamDeck_Midi
                     {
                         settings.Press_onValue = Math.Min((Tools.GetInt(settings.Press_onValue) * 127) / 16383, 127).ToString();
                         settings.Press_offValue = Math.Min((Tools.GetInt(settings.Press_offValue) * 127) / 16383, 127).ToString();
+                    }
+                }
+                // The left tap on and off values rescale from the left tap command type.
+                if (tapLeftNRPNChanged)
+                {
+                    if (IsHighValue(settings.Tap_Left_Selected_Command_Type))
+                    {
+                        settings.Tap_Left_onValue = Math.Min((Tools.GetInt(settings.Tap_Left_onValue) * 16383) / 127, 16383).ToString();
+                        settings.Tap_Left_offValue = Math.Min((Tools.GetInt(settings.Tap_Left_offValue) * 16383) / 127, 16383).ToString();
+                    }
+                    else
+                    {
+                        settings.Tap_Left_onValue = Math.Min((Tools.GetInt(settings.Tap_Left_onValue) * 127) / 16383, 127).ToString();
+                        settings.Tap_Left_offValue = Math.Min((Tools.GetInt(settings.Tap_Left_offValue) * 127) / 16383, 127).ToString();
+                    }
+                }
+                // The right tap on and off values rescale from the right tap command type.
+                if (tapRightNRPNChanged)
+                {
+                    if (IsHighValue(settings.Tap_Right_Selected_Command_Type))
+                    {
+                        settings.Tap_Right_onValue = Math.Min((Tools.GetInt(settings.Tap_Right_onValue) * 16383) / 127, 16383).ToString();
+                        settings.Tap_Right_offValue = Math.Min((Tools.GetInt(settings.Tap_Right_offValue) * 16383) / 127, 16383).ToString();
+                    }
+                    else
+                    {
+                        settings.Tap_Right_onValue = Math.Min((Tools.GetInt(settings.Tap_Right_onValue) * 127) / 16383, 127).ToString();
+                        settings.Tap_Right_offValue = Math.Min((Tools.GetInt(settings.Tap_Right_offValue) * 127) / 16383, 127).ToString();
                     }
                 }
 

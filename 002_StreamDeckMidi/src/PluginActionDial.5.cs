@@ -721,9 +721,9 @@ namespace StreamDeck_Midi
                 var vp = FaderFileController.GetFaderItem(settings.Rotate_Fader_Selected_Type);
                 if (vp != null)
                 {
-                    // Checked before the file state and read without a null check, so this assumes
-                    // GetFaderItem always returns an item.
-                    if (!vp.Item.Usage_DialHorizontal)
+                    // Checked before the file state. A design that did not load has no item and
+                    // falls through to the not-found and syntax-error checks below.
+                    if (vp.Item != null && !vp.Item.Usage_DialHorizontal)
                     {
                         if (temp != null) temp.Name = vp.Name + " (This is a button design and cannot be used with dials)";
                         else settings.Rotate_Fader_Type.Add(new DisplayMidiItem(settings.Rotate_Fader_Selected_Type, vp.Name + " (This is a button design and cannot be used with dials)"));

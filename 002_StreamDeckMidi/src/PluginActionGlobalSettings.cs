@@ -63,6 +63,26 @@ namespace StreamDeck_Midi
                     selectedMidiOutPort4 = "StreamDeck2Daw",
                     scriptFileFullPath4 = String.Empty,
 
+                    //Script_5
+                    selectedMidiInPort5 = "Daw2StreamDeck",
+                    selectedMidiOutPort5 = "StreamDeck2Daw",
+                    scriptFileFullPath5 = String.Empty,
+
+                    //Script_6
+                    selectedMidiInPort6 = "Daw2StreamDeck",
+                    selectedMidiOutPort6 = "StreamDeck2Daw",
+                    scriptFileFullPath6 = String.Empty,
+
+                    //Script_7
+                    selectedMidiInPort7 = "Daw2StreamDeck",
+                    selectedMidiOutPort7 = "StreamDeck2Daw",
+                    scriptFileFullPath7 = String.Empty,
+
+                    //Script_8
+                    selectedMidiInPort8 = "Daw2StreamDeck",
+                    selectedMidiOutPort8 = "StreamDeck2Daw",
+                    scriptFileFullPath8 = String.Empty,
+
                     // Variable window
                     showVariableWindow_Local = true,
                     showVariableType = true,

@@ -301,6 +301,7 @@ namespace StreamDeck_Midi
                 // When a neighbour is disposed, the update is moved to a new thread that waits up
                 // to 50 ms before it re-reads the companion padding. The caller is still tearing
                 // down, so the padding it reports at that moment may be stale.
+                NeighborsChangedToken?.Cancel();
                 NeighborsChangedToken = new System.Threading.CancellationTokenSource();
                 NBThread = new System.Threading.Thread(UpdateNeighborsChanged);
                 NBThread.Start(NeighborsChangedToken.Token);
@@ -594,9 +595,9 @@ namespace StreamDeck_Midi
                 if (globalMCU.IsInitialized)
                 {
                     // A reconnect is needed only when the global ports differ from this button's
-                    // ports. The port lists in the inspector are refreshed only in that case.
+                    // ports. The port lists in the inspector are refreshed in that case too.
                     isConnectRequired = settings.selectedMidiInPort != globalMCU.InPort || settings.selectedMidiOutPort != globalMCU.OutPort;
-                    refreshDropdowns = isConnectRequired;
+                    refreshDropdowns |= isConnectRequired;
 
                     settings.selectedMidiInPort = globalMCU.InPort;
                     settings.selectedMidiOutPort = globalMCU.OutPort;

@@ -206,9 +206,9 @@ namespace StreamDeck_Midi
                     settings.ShowPopupWindow = string.Empty;
                 }
             }
-            catch
+            catch (Exception ex)
             {
-
+                StreamDeckLogger.MyLogger.Log(TracingLevel.ERROR, $"MCU:OnSendToPlugin [{Connection?.ContextId} Exception: ({ex}) ]");
             }
         }
         #endregion
@@ -264,7 +264,7 @@ namespace StreamDeck_Midi
                 }
                 else if (new List<string> { "Horizontal", "Ring", "Number", "None" }.Contains(settings.selectedrotaryDisplay))
                 {
-                    ClearFaderImagePaths();
+                    ClearImageFolderPaths();
                     //Keep background
                 }
                 else
@@ -278,7 +278,7 @@ namespace StreamDeck_Midi
                 settings.vPotAddDesign = string.Empty;
                 ClearFaderImagePaths();
                 ClearBackgroundImagePaths();
-                ClearFaderImagePaths();
+                ClearImageFolderPaths();
             }
         }
         #endregion

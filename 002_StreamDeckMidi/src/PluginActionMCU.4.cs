@@ -678,7 +678,7 @@ namespace StreamDeck_Midi
 
         private int? GetHoldSwitchID()
         {
-            int? sendID = SelectedCommand.SendID;
+            int? sendID = SelectedCommand.ItemReference;
             if (SelectedCommand.SendID != 0 && SelectedCommand.SendID != SelectedCommand.ItemReference)
             {
                 sendID = SelectedCommand.SendID;

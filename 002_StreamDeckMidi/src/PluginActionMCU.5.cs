@@ -333,8 +333,9 @@ namespace StreamDeck_Midi
             {
                 // NOP, just abort
             }
-            catch
+            catch (Exception ex)
             {
+                StreamDeckLogger.MyLogger.Log(BarRaider.SdTools.TracingLevel.ERROR, $"MCU:HandleVpot [{Connection?.ContextId} {LogSpec()} Exception:{ex}]");
                 if (IsSending) ShowValue(false, 127);
             }
             finally

@@ -520,7 +520,7 @@ namespace StreamDeck_Midi
                 // up.
                 sw = midiConnection.Get_Switch(SelectedCommand.SendID);
             }
-            if (!sw.HaveButtonStates)                                       // Don't update unsupported button state
+            if (sw == null || !sw.HaveButtonStates)                         // Don't update unsupported button state
                 return;
             bool newState = sw.LedState == MCUSwitch.eLedState.on;
             // Calling SetState only on a real change avoids redundant state writes to the key.

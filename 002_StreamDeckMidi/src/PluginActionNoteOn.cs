@@ -476,6 +476,8 @@ namespace StreamDeck_Midi
                         else
                         if (settings.button2icons)
                             SetState(noteOn.Velocity, true);
+                        else
+                            state = noteOn.Velocity > 0 ? 1 : 0;
                     } else if (settings.buttonTypeLatch)
                     {
                         // A latch whose first velocity is "0" is an off-only key and never lights
@@ -797,11 +799,11 @@ namespace StreamDeck_Midi
         /// <returns></returns>
         private bool ClearDropdowns()
         {
-            var count = settings.NoteDropdownType?.Count ??
-                settings.MidiInPort?.Count ??
-                settings.MidiOutPort?.Count ??
-                settings.NoteListNotes?.Count ??
-                settings.latchGroup?.Count ?? 0;
+            var count = (settings.NoteDropdownType?.Count ?? 0) +
+                (settings.MidiInPort?.Count ?? 0) +
+                (settings.MidiOutPort?.Count ?? 0) +
+                (settings.NoteListNotes?.Count ?? 0) +
+                (settings.latchGroup?.Count ?? 0);
 
             if (StreamDeckLogger.MyLogger.ShouldILogLevel2)
                 StreamDeckLogger.MyLogger.Log(TracingLevel.DEBUG, $"NoteOn:ClearDropdowns [{Connection?.ContextId} {LogSpec()} count = {count}]");
@@ -1387,7 +1389,7 @@ namespace StreamDeck_Midi
                         else
                         {
                             if (offVelocity == -1)
-                                RetVal = midiConnection.Send_NoteOn(Channel, n.Key, 0);
+                                RetVal &= midiConnection.Send_NoteOn(Channel, n.Key, 0);
                             else
                                 RetVal &= midiConnection.Send_NoteOff(Channel, n.Key, offVelocity ?? n.Velocity);
                             if (i == 0)
@@ -1435,7 +1437,11 @@ namespace StreamDeck_Midi
                                 RetVal &= midiConnection.Send_NoteOff(n.Channel, n.Key, n.Velocity);
                         }
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        RetVal = false;
+                        StreamDeckLogger.MyLogger.Log(TracingLevel.WARN, $"NoteOn:KeyPressed [{Connection.ContextId} Exception: {ex}]");
+                    }
                 }
                 else
                 {
@@ -1446,7 +1452,11 @@ namespace StreamDeck_Midi
                             RetVal &= midiConnection.Send_NoteOff(n.Channel, n.Key, n.OffVelocity ?? n.Velocity);
                         }
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        RetVal = false;
+                        StreamDeckLogger.MyLogger.Log(TracingLevel.WARN, $"NoteOn:KeyPressed [{Connection.ContextId} Exception: {ex}]");
+                    }
                 }
             }
             // Toggle state is flipped right after sending rather than waiting for the echoed MIDI,
@@ -1707,6 +1717,7 @@ namespace StreamDeck_Midi
                             settings.selectedNoteDropdownType = value;
                             if (IsArticulationWithPath)
                             {
+                                HandleAttachementToExpressionMaps();
                                 settings.articulationFileFullPath = string.Empty;
                                 settings.articulationFileFilename = string.Empty;
                             }    
@@ -1958,6 +1969,7 @@ namespace StreamDeck_Midi
             if ((settings.button1icon || settings.buttonTypeCycle) || settings.buttonTypePush)
             {
                 stateThrottler.SetState(false);
+                state = value > 0 ? 1 : 0;
             }
             else
             {

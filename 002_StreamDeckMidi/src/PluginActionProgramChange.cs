@@ -542,16 +542,15 @@ namespace StreamDeck_Midi
         // --- VALUE RECEIVED ---
         private void MidiConnection_ProgramChangeReceivedEvent(ProgramChangeMessage message, List<string> eventChain)
         {
-            // Only messages matching both this button's channel and its selected program are
-            // followed. A cycle button therefore reacts only when the received program equals the
-            // selected program.
-            if (message.Channel == Channel && message.Program == Program)
+            // Only messages matching this button's channel are followed. A cycle button then looks
+            // up the received program among its receive steps.
+            if (message.Channel == Channel)
             {
                 if (settings.buttonTypeCycle)
                 {
                     // GetClosestStepOnReceive returns null for programs not defined as receive
                     // steps, and such messages leave the display unchanged.
-                    StepEntry Step = MyCycleTranslationFile.Steps.GetClosestStepOnReceive(message.Program);
+                    StepEntry Step = MyCycleTranslationFile?.Steps.GetClosestStepOnReceive(message.Program);
                     if (Step != null)
                     {
                         if (StreamDeckLogger.MyLogger.ShouldILog) StreamDeckLogger.MyLogger.Log(TracingLevel.DEBUG, $"ProgramChange:MidiReceivedEvent [{Connection.ContextId} InPort({MidiIn}) Channel({message.Channel}) Program({message.Program})]");
@@ -631,7 +630,7 @@ namespace StreamDeck_Midi
                             // Inside a multi-action no delay thread is started, and CycleHandled
                             // stays false, so the step is sent on key release without direction
                             // switching.
-                            if (!payload.IsInMultiAction)
+                            if (payload != null && !payload.IsInMultiAction)
                             {
                                 cycleThreadToken = new CancellationTokenSource();
                                 CycleThread = new System.Threading.Thread(HandleCycleDelay);
@@ -1071,9 +1070,9 @@ namespace StreamDeck_Midi
         /// </summary>
         private bool ClearDropdowns()
         {
-            // Only the first non-null list is counted, so a null program list with a filled
-            // in-port list still counts the in-port list.
-            var Count = settings.MidiProgramChange?.Count ?? settings.MidiInPort?.Count ?? settings.MidiOutPort?.Count ?? 0;
+            // All three lists are counted, so any non-empty list still counts, whether the others
+            // are null or empty.
+            var Count = (settings.MidiProgramChange?.Count ?? 0) + (settings.MidiInPort?.Count ?? 0) + (settings.MidiOutPort?.Count ?? 0);
             StreamDeckLogger.MyLogger.Log(TracingLevel.DEBUG, $"ProgramChange:{nameof(ClearDropdowns)} [{Connection?.ContextId} {LogSpec()} count = {Count}]");
 
             settings.MidiProgramChange = new List<DisplayMidiItem>();
@@ -1365,7 +1364,7 @@ namespace StreamDeck_Midi
             // by name and every other value, including unexpected ones, treated as Bounce.
             // CurrentValue is passed so the next step can be found from the last program seen on
             // the connection when no current step is stored.
-            var NextStepPackage = MyCycleTranslationFile.Steps.GetNextStepToSend(settings.currentCycleStep, settings.selectedCycleType == "Stop" ? StepConverter.eCyclebehavoiur.Stop : settings.selectedCycleType == "Loop" ? StepConverter.eCyclebehavoiur.Loop : StepConverter.eCyclebehavoiur.Bounce, settings.cycleDirection, CurrentValue);
+            var NextStepPackage = MyCycleTranslationFile?.Steps.GetNextStepToSend(settings.currentCycleStep, settings.selectedCycleType == "Stop" ? StepConverter.eCyclebehavoiur.Stop : settings.selectedCycleType == "Loop" ? StepConverter.eCyclebehavoiur.Loop : StepConverter.eCyclebehavoiur.Bounce, settings.cycleDirection, CurrentValue);
             // A null package or a null step means the list is already at its start or end under
             // the Stop behaviour, so nothing is sent and the key keeps its image.
             if (NextStepPackage?.Item1 != null)

@@ -278,6 +278,7 @@ namespace StreamDeck_Midi
         // Start from defaults so values the old layout lacks (version message, log ID) get default
         // values. Old fields with no counterpart, such as showPopupWindow, are dropped.
         settings = PluginSettings.CreateDefaultSettings();
+        settings.contextId = Connection.ContextId;
         settings.buttonTypePush = oldSettings.buttonTypePush;
         settings.buttonTypeToggle = oldSettings.buttonTypeToggle;
         settings.enableLogging = oldSettings.enableLogging;
@@ -319,6 +320,7 @@ namespace StreamDeck_Midi
         if (settings.selectedMidiOutPort != GlobalSettings.globalSettings.selectedSysexMidiOutPort)
         {
           somethingChanged = true;
+          midiConnectionChanged = true;
           settings.selectedMidiOutPort = GlobalSettings.globalSettings.selectedSysexMidiOutPort;
           if (IsVisibleInPropertyInspector) PrepareMidiOutPort();
         }

@@ -22,10 +22,14 @@ public sealed class QueuedLock : IDisposable
     {
         try
         {
-            // The flag is shared by all callers, so a failed wait by one caller clears it even
-            // while another caller still holds the semaphore.
-            isLocked = await semaphore.WaitAsync(maxWait);
-            return isLocked;
+            // The flag is shared by all callers, so only a successful wait sets it; a failed
+            // wait leaves it as the current holder set it.
+            bool acquired = await semaphore.WaitAsync(maxWait);
+            if (acquired)
+            {
+                isLocked = true;
+            }
+            return acquired;
         }
         catch (Exception ex)
         {

@@ -156,14 +156,14 @@ namespace StreamDeck_Midi.Script.ActionsV2
             {
                 char c = text[i];
 
-                // A doubled backslash inside a string is skipped as a pair so that it can't be
-                // read as escaping the following quote.
+                // A doubled backslash, or a backslash before the current quote kind, inside a
+                // string is skipped as a pair so that the quote doesn't end the string.
                 if (inString && c == '\\' && i + 1 < text.Length)
                 {
                     char next = text[i + 1];
-                    if (next == '\\')
+                    if (next == '\\' || next == quote)
                     {
-                        i++; // Both backslashes represent literal content.
+                        i++; // Both characters represent literal content.
                         continue;
                     }
                 }

@@ -47,7 +47,7 @@ namespace StreamDeck_Midi.Script.ActionsV2
                     if (StreamDeckLogger.MyLogger.ShouldILogLevel2) StreamDeckLogger.MyLogger.Log(BarRaider.SdTools.TracingLevel.INFO, $"avoidfader:Execute [{CommandID} setting avoidfader = '{path}']");
                     return new ActionReturn() { ReturnType = ActionReturn.eReturnType.AvoidFader, Path = path };
                 }
-                catch { }
+                catch (Exception ex) { StreamDeckLogger.MyLogger.Log(BarRaider.SdTools.TracingLevel.ERROR, $"avoidfader:Execute [{CommandID} failed to resolve avoidfader path: {ex.Message}]"); }
 
             }
             else

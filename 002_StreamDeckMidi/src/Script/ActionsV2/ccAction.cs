@@ -33,6 +33,11 @@ namespace StreamDeck_Midi.Script.ActionsV2
         {
             string[] split = actionString.Split(":,".ToCharArray(), 2, StringSplitOptions.RemoveEmptyEntries);
             ActionType = eAction_Type.CC;
+            if (split.Length < 2)
+            {
+                ActionTools.Log(LogText, messages, "ccAction:Parse", "Wrong number of parameters in action {" + actionString + "}");
+                return false;
+            }
 
             // Expects exactly channel, control and value, for example "cc:1,7,64". An escaped
             // comma is not treated as a separator.

@@ -35,6 +35,11 @@ namespace StreamDeck_Midi.Script.ActionsV2
 
             ActionType = eAction_Type.DeepLink;
 
+            if (split.Length < 2)
+            {
+                ActionTools.Log(LogText, messages, "cpAction:Parse", "Wrong number of parameters in action {" + actionString + "}");
+                return false;
+            }
             split = GetParts(split[1], null);//split next part into channel and control, skip '\\,'
             // Expects exactly a channel and a pressure value, for example "cp:1,64".
             if (split.Length == 2)

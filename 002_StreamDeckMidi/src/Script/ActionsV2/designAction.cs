@@ -78,8 +78,8 @@ namespace StreamDeck_Midi.Script.ActionsV2
             if (scriptParts.Length == 2)
             {
                 ActionType = eAction_Type.Design;
-                // Path is checked here before it is given the new text on the next line.
-                if (NoneReferenced(Path) || ValueReferencedSyntax(Path, messages, actionString))
+                // The new path text is checked here before it is stored in Path on the next line.
+                if (NoneReferenced(scriptParts[1]) || ValueReferencedSyntax(scriptParts[1], messages, actionString))
                 {
                     Path = scriptParts[1];
 

@@ -46,9 +46,8 @@ namespace StreamDeck_Midi.Script.ActionsV2
             }
             else
             {
-                // Assumes lastEventData is not null here, unlike the other actions, which guard
-                // with "?.".
-                string brightnessText = ReplaceReferences(ContextId, ValueText, this, scriptEvent.lastEventData.Value);
+                // lastEventData may be null here, so it is guarded with "?." like the other actions.
+                string brightnessText = ReplaceReferences(ContextId, ValueText, this, scriptEvent.lastEventData?.Value);
 
                 // A null result means the resolved text is neither true nor false; execution then
                 // falls through and returns null.

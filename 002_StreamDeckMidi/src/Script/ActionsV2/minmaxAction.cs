@@ -97,11 +97,15 @@ namespace StreamDeck_Midi.Script.ActionsV2
                         }
                         else
                         {
-                            // A part that is neither an integer nor valid reference syntax still
-                            // returns true from Parse. The field then keeps its previous value.
+                            // A part that is neither an integer nor valid reference syntax makes
+                            // Parse return false.
                             if (ValueReferencedSyntax(paramsArr[0], messages, actionString))
                             {
                                 ValueText = paramsArr[0];
+                            }
+                            else
+                            {
+                                return false;
                             }
                         }
 
@@ -115,6 +119,10 @@ namespace StreamDeck_Midi.Script.ActionsV2
                             if (ValueReferencedSyntax(paramsArr[1], messages, actionString))
                             {
                                 HighValueText = paramsArr[1];
+                            }
+                            else
+                            {
+                                return false;
                             }
                         }
 

@@ -34,8 +34,9 @@ namespace StreamDeck_Midi.Script.ActionsV2
                 if (MyLogger.ShouldILogLevel2) MyLogger.Log($"nextpressAction:Execute [{LogText} Setting Next Press '{Value}']");
                 return new ActionReturn { ReturnType = ActionReturn.eReturnType.NextPress, Value = newValue };
             }
-            catch
+            catch (Exception ex)
             {
+                MyLogger.Log($"nextpressAction:Execute [{LogText} Error setting Next Press: {ex.Message}]");
             }
 
             return null;

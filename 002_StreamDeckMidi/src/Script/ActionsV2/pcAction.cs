@@ -169,14 +169,23 @@ namespace StreamDeck_Midi.Script.ActionsV2
                     // Get bank
                     if (int.TryParse(paramParts[2], out int highvalue))
                     {
-                        // If a bank value does not parse as an integer, it is skipped silently and
-                        // the previous HighValue/Value is kept. Bank select is still flagged as
-                        // present.
+                        // Bank values must be plain integers; any other bank value makes Parse
+                        // fail.
                         HighValue = highvalue;
+                    }
+                    else
+                    {
+                        ActionTools.Log(LogText, messages, "pcAction:Parse", "Wrong bank reference in action {" + actionString + "}");
+                        return false;
                     }
                     if (int.TryParse(paramParts[3], out int value))
                     {
                         Value = value;
+                    }
+                    else
+                    {
+                        ActionTools.Log(LogText, messages, "pcAction:Parse", "Wrong bank reference in action {" + actionString + "}");
+                        return false;
                     }
                     BankSelectPresent = true;
                     if (ShouldILog) Log("pcAction:Parse [" + CommandID + " Found action {" + actionString + "}]");

@@ -51,8 +51,8 @@ namespace StreamDeck_Midi.Script.ActionsV2
                         parts2.Add(NoItemsInList);
                         text = NoItemsInList;
                     }
-                    // lastpart from the first read is used here, not lastpart2.
-                    SetFocusItem(ContextId, parts2, lastpart, config);
+                    // lastpart2 from the re-read is used here, falling back to lastpart when it is empty.
+                    SetFocusItem(ContextId, parts2, string.IsNullOrEmpty(lastpart2) ? lastpart : lastpart2, config);
                 }
                 else
                 {

@@ -53,9 +53,13 @@ namespace StreamDeck_Midi.Script.ActionsV2
 
         public bool Parse(string ContextId, string actionString, List<string> messages, Script_Config config)
         {
-            // There is no split limit and no count check, so an action with no ":" makes the index
-            // access below throw, and text after a second ":" is dropped.
+            // There is no split limit, so text after a second ":" is dropped.
             string[] paramParts = actionString.Split(":".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            if (paramParts.Length < 2)
+            {
+                ActionTools.Log(LogText, messages, "stepAction:Parse", "Wrong number of parameters in action {" + actionString + "}");
+                return false;
+            }
 
             // Still 1 or 2 parameters.
             ActionType = eAction_Type.Step;

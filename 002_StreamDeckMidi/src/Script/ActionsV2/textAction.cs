@@ -53,8 +53,9 @@ namespace StreamDeck_Midi.Script.ActionsV2
                 return new ActionReturn { ReturnType = ActionReturn.eReturnType.Text, Text = ok1, IsUpper = false };
 
             }
-            catch
+            catch (System.Exception ex)
             {
+                StreamDeckLogger.MyLogger.Log(TracingLevel.ERROR, $"textAction:Execute [{LogText} failed to build text: {ex.Message}]");
             }
             return null;
         }

@@ -47,8 +47,9 @@ namespace StreamDeck_Midi.Script.ActionsV2
                     StreamDeckLogger.MyLogger.Log(TracingLevel.INFO, $"textupperAction:Execute [{CommandID} showing text '{Tools.OnOneRow(ok1)}']");
                 return new ActionReturn { ReturnType = ActionReturn.eReturnType.Text, Text = ok1, IsUpper = true };
             }
-            catch
+            catch (System.Exception ex)
             {
+                StreamDeckLogger.MyLogger.Log(TracingLevel.ERROR, $"textupperAction:Execute [{CommandID} failed to build text: {ex.Message}]");
             }
             return null;
         }

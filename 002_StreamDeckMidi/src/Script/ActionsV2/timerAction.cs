@@ -60,9 +60,9 @@ namespace StreamDeck_Midi.Script.ActionsV2
                 // shortened by ShortName. For example, "@t1: run" gives the name from
                 // ShortName("t1").
                 Variable = ScriptTimerController.ShortName(arrayCommand[0].Trim().TrimStart('@'));
-                // The command is lowercased but not trimmed, so "run " with a trailing space is
-                // rejected.
-                ValueText = arrayCommand[1].ToLower();
+                // The command is trimmed and lowercased, so "run " with a surrounding space is
+                // accepted.
+                ValueText = arrayCommand[1].Trim().ToLower();
 
                 // Only these four commands are accepted, and parsing fails for anything else.
                 List<string> allowedtimerCommands = new List<string>() { "run", "pause", "reset", "restart" };

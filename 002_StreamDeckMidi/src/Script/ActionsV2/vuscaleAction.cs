@@ -38,8 +38,9 @@ namespace StreamDeck_Midi.Script.ActionsV2
                     if (MyLogger.ShouldILogLevel2) MyLogger.Log(BarRaider.SdTools.TracingLevel.INFO, $"vuscaleAction:Execute [{LogText} setting vuscale = '{fullName}']");
                     return new ActionReturn { ReturnType = ActionReturn.eReturnType.VUScale, Path = fullName };
                 }
-                catch
+                catch (Exception ex)
                 {
+                    MyLogger.Log(BarRaider.SdTools.TracingLevel.ERROR, $"vuscaleAction:Execute [{LogText} failed to build vuscale path '{Path}': {ex}]");
                 }
             }
             else

@@ -41,7 +41,7 @@ namespace StreamDeck_Midi.Script.ActionsV2
                 ActionType = eAction_Type.Wait;
                 // A plain integer wins; only non-numeric text is tried as an expression.
                 if (int.TryParse(Parts[1], out int time))
-                    WaitTime = time;
+                    WaitTime = Math.Max(0, time);
                 else
                 {
                     if (IsExpressionOrValueReference(Parts[1], out _, "value"))

@@ -391,6 +391,8 @@ namespace StreamDeck_Midi.Script
                 catch (Exception ex)
                 {
                     if (MyLogger.ShouldILogLevel2) MyLogger.Log(TracingLevel.ERROR, $"BgScriptCtrl:GlblChanged [Exception: {ex}]");
+                    if (scripts.Count <= idx)
+                        break;
                 }
             }
         }

@@ -62,9 +62,8 @@ namespace StreamDeck_Midi.Script.Events
         public override bool GetDistinctEventState(string ContextId, string MidiIn, string MidiOut, int channel, int control, out ScriptMidiState? result)
         {
             result = null;
-            // This looks up state under a ControlChangeMessage over the full range 0-127, not a
-            // NoteOffMessage.
-            IMessage oMessage = new ControlChangeMessage(ContextId, channel, control, 0, MidiIn, MidiOut);
+            // This looks up state under a NoteOffMessage over the full range 0-127.
+            IMessage oMessage = new NoteOffMessage(ContextId, channel, control, 0, MidiIn, MidiOut);
             MidiState? oMidiState = MidiStateController.Instance.GetState(oMessage, 0, 127, false);
             if (oMidiState != null)
             {

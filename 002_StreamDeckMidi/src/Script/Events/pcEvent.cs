@@ -37,6 +37,7 @@ namespace StreamDeck_Midi.Script.Events
                         Channel = channel,
                         Port = MidiIn,
                         Value = state.Message?.Value ?? 0,
+                        Controller = state.Message?.Value ?? 0,
                         EventTime = state.EventTime,
                         MidiType = EventType,
                         PreviousValue = state.PreviousMessage?.Value ?? 0,

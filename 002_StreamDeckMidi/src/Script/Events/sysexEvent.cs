@@ -134,9 +134,9 @@ namespace StreamDeck_Midi.Script.Events {
                     break;
                 }
             }
-            // Success needs both a front wildcard and a back wildcard. With a single "XX", the
-            // same pattern position can be found by both scans.
-            return messageEnd > -1;
+            // Success needs both a front wildcard and a back wildcard, the back one not before the
+            // front one. With a single "XX", the same pattern position can be found by both scans.
+            return messageEnd > -1 && messageEnd >= messageStart;
         }
 
         /// <summary>
@@ -232,12 +232,12 @@ namespace StreamDeck_Midi.Script.Events {
         public override void SetBuiltinVariables(string ContextId, string CommandId, string MidiIn, string MidiOut, Script_Config config) {
 
             if(GetLatestEventState(ContextId, MidiIn, MidiOut, out ScriptMidiState result)) {
-                // Indexing [0] assumes at least one matched byte. After an exact-match trigger
-                // SysexFromMessage is empty.
-                if (StreamDeckLogger.MyLogger.ShouldILogLevel2) StreamDeckLogger.MyLogger.Log(BarRaider.SdTools.TracingLevel.DEBUG,$"sysexEvent:SetBuiltinVariables [{LogText} sysex=({Tools.GetHexString(EventData.SysexFromMessage)?.Replace("-", " ")}), sysexvalue=({EventData.SysexFromMessage[0]}), sysextext=({Tools.GetASCIIString(EventData.SysexFromMessage)})]");
+                // After an exact-match trigger SysexFromMessage is empty, so the first byte
+                // falls back to 0.
+                if (StreamDeckLogger.MyLogger.ShouldILogLevel2) StreamDeckLogger.MyLogger.Log(BarRaider.SdTools.TracingLevel.DEBUG,$"sysexEvent:SetBuiltinVariables [{LogText} sysex=({Tools.GetHexString(EventData.SysexFromMessage)?.Replace("-", " ")}), sysexvalue=({EventData.SysexFromMessage.FirstOrDefault()}), sysextext=({Tools.GetASCIIString(EventData.SysexFromMessage)})]");
                 VariableController.AddReferenceVariable(CommandId, "e_sysex", Tools.GetHexString(EventData.SysexFromMessage)?.Replace("-", " "));
-                // e_sysexvalue is the first byte of the wildcard span.
-                VariableController.AddReferenceVariable(CommandId, "e_sysexvalue", (int)EventData.SysexFromMessage[0]);
+                // e_sysexvalue is the first byte of the wildcard span, or 0 when the span is empty.
+                VariableController.AddReferenceVariable(CommandId, "e_sysexvalue", (int)EventData.SysexFromMessage.FirstOrDefault());
                 VariableController.AddReferenceVariable(CommandId, "e_sysextext", Tools.GetASCIIString(EventData.SysexFromMessage));
             }
         }

@@ -155,6 +155,8 @@ namespace StreamDeck_Midi.Script.EventsV2
                 // from the outer string is carried over. For example, "!@x" with x = "5-9" matches
                 // values outside 5..9.
                 effective = Validate_Characteristics(resolved.ToString(), 16383, transitionAllowed, intervalAllowed, false);
+                if (!string.IsNullOrEmpty(effective.message))
+                    return false;
                 effective.isNegated = characteristics.isNegated;
             }
             // "*" matches every value, including null or non-numeric input. A negated match-all

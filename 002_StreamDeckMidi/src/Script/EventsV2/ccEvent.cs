@@ -31,7 +31,7 @@ namespace StreamDeck_Midi.Script.EventsV2
             DateTime newest = DateTime.MinValue;
 
             int fromChannel, toChannel;
-            ResolveRange(Characteristics_Channel, 0, 15, out fromChannel, out toChannel);
+            ResolveRange(Characteristics_Channel, Config.FirstChannelNumber, Config.FirstChannelNumber + 15, out fromChannel, out toChannel);
 
             int fromControl, toControl;
             ResolveRange(Characteristics_Control, 0, 160, out fromControl, out toControl);

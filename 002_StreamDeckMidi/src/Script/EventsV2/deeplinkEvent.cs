@@ -61,6 +61,7 @@ namespace StreamDeck_Midi.Script.EventsV2
                 string[] eventparts = parts[1].Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                 if (eventparts.Length == 3)
                 {
+                    int messageCount = messages.Count;
                     Characteristics_Channel = Validate_Characteristics(eventparts[0].Trim(), 1, false, true, false);
                     if (!String.IsNullOrEmpty(Characteristics_Channel.message)) messages.Add("Event " + eventString + " " + Characteristics_Channel.message);
 
@@ -70,9 +71,8 @@ namespace StreamDeck_Midi.Script.EventsV2
                     Characteristics_Value = Validate_Characteristics(eventparts[2].Trim(), 1, false, true, false);
                     if (!String.IsNullOrEmpty(Characteristics_Value.message)) messages.Add("Event " + eventString + " " + Characteristics_Value.message);
 
-                    // Unlike the other events, this checks the whole list, so a message already in
-                    // it before this call also makes parsing fail.
-                    if (messages.Count == 0)
+                    // Only messages added by this call make parsing fail.
+                    if (messages.Count == messageCount)
                     {
                         if (MyLogger.ShouldILog) MyLogger.Log(TracingLevel.INFO, $"deeplinkEvent:Parse [{LogText} Found event ({OriginalString})]");
                         return true;

@@ -81,7 +81,7 @@ namespace StreamDeck_Midi.Script.EventsV2
             if (!result) return false;
 
             // Just to know if deviceInfo is also registered in device list.
-            var dev = DeviceList.GetDevices()?.FirstOrDefault(x => x.Name == deviceInfo.Name) ?? null;
+            var dev = DeviceList.GetDevices()?.Where(x => x.Name == deviceInfo.Name).OrderByDescending(x => x.IsConnected).FirstOrDefault() ?? null;
             if (dev == null) return false;
 
             if (dev.IsConnected)

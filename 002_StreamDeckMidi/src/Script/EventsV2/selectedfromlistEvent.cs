@@ -49,7 +49,7 @@ namespace StreamDeck_Midi.Script.EventsV2
             {
                 // Index mode with a text condition can never match, so it returns false with a
                 // warning instead of comparing.
-                if (useIndex && !IsNumeric)
+                if (useIndex && !IsNumeric && !ch.isVariableReference)
                 {
                     //Can not compare index with point in list
                     string cannotevaluatestring = $"Event {this.OriginalString} cannot be evaluated as numeric (listoptions say 'useindex')";

@@ -134,7 +134,7 @@ namespace StreamDeck_Midi.Script.EventsV2
 
             // Fails when literal tail bytes differ or when the pattern is longer than the message
             // at the wildcard end.
-            return messageEnd > -1;
+            return messageEnd > -1 && messageEnd >= messageStart;
         }
 
         private string ResolvePattern(string contextId)

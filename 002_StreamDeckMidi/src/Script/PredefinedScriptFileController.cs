@@ -35,6 +35,7 @@ namespace StreamDeck_Midi.Script
             {
                 if (!IsInitialized)
                 {
+                    IsInitialized = true;
                     // The Documents subfolder is watched only when it already exists. If it
                     // appears later, the Documents watcher creates this watcher on demand.
                     if (Directory.Exists(Tools.TorreNiaPath))
@@ -576,7 +577,10 @@ namespace StreamDeck_Midi.Script
 
                     if (info != null)
                     {
+                        info.File.FileChangedEvent -= FileChangedEvent;
                         ScriptController.CustomScripts.Remove(info);
+                        FilesChangedEvent?.Invoke(WatcherChangeTypes.Deleted, info.File.Path, "");
+                        info.Dispose();
                     }
 
 
@@ -605,12 +609,12 @@ namespace StreamDeck_Midi.Script
                 return false;
             else
             {
-                string data = Read(file);
                 XDocument xDoc = new XDocument();
                 // Any exception is swallowed here, including read failures rethrown by Read, so
                 // callers only ever see true or false.
                 try
                 {
+                    string data = Read(file);
                     xDoc = XDocument.Parse(data);
                     items = ScriptController.ReadScriptItems(xDoc);
                     return true;

@@ -858,8 +858,8 @@ namespace StreamDeck_Midi.Script
                         StreamDeckLogger.MyLogger.Log(BarRaider.SdTools.TracingLevel.INFO, "midiScript:KeyReleased [" + ContextId + " Start]");
                     state = _state;
                     var pressCommands = commands.Where(x => x.HasPressEvent).ToList();
-                    int cmdIndex = commands.IndexOf(pressCommands[CurrentPressCommandIndex]);
-                    if (cmdIndex != -1)
+                    int cmdIndex = pressCommands.Count > 0 ? commands.IndexOf(pressCommands[Math.Max(0, CurrentPressCommandIndex)]) : -1;
+                    if (cmdIndex != -1 || pressCommands.Count == 0)
                     {
                         // A new press should have occured, so we should be positioned at a press command.
                         // Let's take the next - which is a release command, and execute that instead.
@@ -1435,7 +1435,6 @@ namespace StreamDeck_Midi.Script
             if (IsBackgroundScript && !IsActive)
                 return;
 
-            bool startInit = false;
             lock (InitLock)
             {
                 // Port state changes matter only while init is waiting for the ports. Otherwise
@@ -1462,10 +1461,6 @@ namespace StreamDeck_Midi.Script
                 {
                 }
 
-                startInit = true;
-            }
-            if (startInit)
-            {
                 // Init starts 50 ms after both ports report ready, on a one-shot timer, not inside
                 // the port event handler.
                 midiConnectionTimer = new System.Threading.Timer(obj =>

@@ -180,8 +180,11 @@ namespace StreamDeck_Midi.Script
         /// <param name="whenElapsed"></param>
         public static void AttachScript(ScriptTimer_Elapsed whenElapsed)
         {
-            // Not taken under the lock, unlike DetachScript.
-            ScriptTimer_ElapsedEvent += whenElapsed;
+            // Taken under the lock, like DetachScript.
+            lock (TimerListLock)
+            {
+                ScriptTimer_ElapsedEvent += whenElapsed;
+            }
         }
 
         /// <summary>

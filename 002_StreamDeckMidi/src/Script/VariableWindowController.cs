@@ -23,7 +23,7 @@ namespace StreamDeck_Midi.Script
 
         public override string ToString()
         {
-            return $"{Owner}:{Name}:{PreviousStringValue}:{StringValue}:{Value.GetType()}";
+            return $"{Owner}:{Name}:{PreviousStringValue}:{StringValue}:{Value?.GetType()}";
         }
     }
 

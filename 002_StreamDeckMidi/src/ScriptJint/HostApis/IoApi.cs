@@ -70,7 +70,7 @@ namespace StreamDeck_Midi.ScriptJint.HostApis
 		}
 
 		/// <summary>
-		/// The first non-blank part gets "?" and later ones "&amp;"; e.g. only part2 "x" gives
+		/// The first non-empty part gets "?" and later ones "&amp;"; e.g. only part2 "x" gives
 		/// "...html?part2=x".
 		/// </summary>
 		private static string BuildInputUrl(string part1, string part2, string part3)
@@ -81,20 +81,20 @@ namespace StreamDeck_Midi.ScriptJint.HostApis
 			string encodedPart3 = string.IsNullOrEmpty(part3) ? "" : "part3=" + HttpUtility.UrlEncode(part3);
 			string separator = "?";
 
-			// Whitespace-only parts were encoded above but get no separator here.
-			if (!string.IsNullOrWhiteSpace(part1))
+			// Only empty parts were left out above, so every part encoded gets a separator here.
+			if (!string.IsNullOrEmpty(part1))
 			{
 				encodedPart1 = separator + encodedPart1;
 				separator = "&";
 			}
 
-			if (!string.IsNullOrWhiteSpace(part2))
+			if (!string.IsNullOrEmpty(part2))
 			{
 				encodedPart2 = separator + encodedPart2;
 				separator = "&";
 			}
 
-			if (!string.IsNullOrWhiteSpace(part3))
+			if (!string.IsNullOrEmpty(part3))
 			{
 				encodedPart3 = separator + encodedPart3;
 			}

@@ -36,6 +36,7 @@ namespace StreamDeck_Midi.ScriptJint.HostApis
 			if (string.IsNullOrWhiteSpace(path))
 			{
 				se.UiSetLayout(string.Empty, reset);
+				items.Clear();
 				if (se.TryGetEditorLayoutPath(out var editorLayoutPath) && !string.IsNullOrWhiteSpace(editorLayoutPath))
 				{
 					IndexKeysFromLayoutJson(editorLayoutPath);

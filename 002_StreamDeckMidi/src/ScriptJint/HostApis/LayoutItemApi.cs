@@ -388,7 +388,7 @@ namespace StreamDeck_Midi.ScriptJint.HostApis
 
                 // Lets conversion to string or number fall back to default object behaviour
                 // instead of throwing.
-                if (name == "toString" || name == "valueOf")
+                if (property.IsSymbol() || name == "toString" || name == "valueOf")
                     return base.Get(property, receiver);
 
                 throw new JavaScriptException(Engine.Intrinsics.TypeError, $"layout.{parent.key}.font.{name} is undefined");

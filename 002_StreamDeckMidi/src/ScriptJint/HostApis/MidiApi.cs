@@ -156,12 +156,12 @@ namespace StreamDeck_Midi.ScriptJint.HostApis
 
             if (string.Compare(port, "#none#", StringComparison.InvariantCultureIgnoreCase) == 0)
             {
-                // The output path gets the NoMidiInput constant and the input path gets
-                // NoMidiOutput.
+                // The output path gets the NoMidiOutput constant and the input path gets
+                // NoMidiInput.
                 if(!isInput)
-                    return Midi.MidiController.NoMidiInput;
-                else
                     return Midi.MidiController.NoMidiOutput;
+                else
+                    return Midi.MidiController.NoMidiInput;
             }
 
             return port;

@@ -125,7 +125,12 @@ namespace StreamDeck_Midi.ScriptJint.HostApis
 
         public override bool HasProperty(JsValue property)
         {
-            if (property.IsSymbol() || base.HasProperty(property))
+            if (property.IsSymbol())
+            {
+                return base.HasProperty(property);
+            }
+
+            if (base.HasProperty(property))
             {
                 return true;
             }

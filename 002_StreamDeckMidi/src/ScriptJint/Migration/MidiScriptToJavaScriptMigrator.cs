@@ -36,7 +36,7 @@ namespace StreamDeck_Midi.ScriptJint.Migration
             }
 
             // default to global script variables store
-            return "gvar." + n;
+            return "gvar[" + JsString(n) + "]";
 
         }
 
@@ -184,7 +184,7 @@ namespace StreamDeck_Midi.ScriptJint.Migration
                 // @name tokens are replaced before the bare ctx keys. Local prefixes read only
                 // from ctx, and a missing local gives null. Any other name reads gvar.
                 sb.AppendLine("  expr = expr.replace(/@([A-Za-z0-9_\\-]+)/g, function (_, name) {");
-                sb.AppendLine("    if (name && (name.indexOf(\"l_\") === 0 || name.indexOf(\"t_\") === 0 || name.indexOf(\"lt_\") === 0 || name.indexOf(\"local_\") === 0)) {");
+                sb.AppendLine("    if (name && /^(?:l_|t_|lt_|local_)/i.test(name)) {");
                 sb.AppendLine("      if (ctx && Object.prototype.hasOwnProperty.call(ctx, name)) return __ms_toExpr(ctx[name]);");
                 sb.AppendLine("      return \"null\";");
                 sb.AppendLine("    }");
@@ -195,7 +195,7 @@ namespace StreamDeck_Midi.ScriptJint.Migration
                 sb.AppendLine("    var repl = function (key, val) {");
                 // Word boundaries keep "value" from rewriting "values". The "gi" flags also
                 // replace "Value" and "VALUE".
-                sb.AppendLine("      var re = new RegExp(\"\\\\\\\\b\" + key + \"\\\\\\\\b\", \"gi\");");
+                sb.AppendLine("      var re = new RegExp(\"\\\\b\" + key + \"\\\\b\", \"gi\");");
                 sb.AppendLine("      expr = expr.replace(re, function () { return __ms_toExpr(val); });");
                 sb.AppendLine("    };");
                 sb.AppendLine("    if (Object.prototype.hasOwnProperty.call(ctx, \"value\")) repl(\"value\", ctx.value);");
@@ -942,6 +942,8 @@ namespace StreamDeck_Midi.ScriptJint.Migration
                 case "OnControlChangeSent": return "channel, control, value";
                 case "OnControlChangeReceived": return "channel, control, value";
 
+                case "OnPitchBendReceived": return "channel, value";
+
                 case "OnChannelPressureSent": return "channel, pressure";
                 case "OnChannelPressureReceived": return "channel, pressure";
 
@@ -1547,7 +1549,7 @@ namespace StreamDeck_Midi.ScriptJint.Migration
         /// </summary>
         private static readonly Regex LocalJsVarInHashExprRegex = new Regex(
             @"@(?<name>(?:l_|t_|lt_|local_)[A-Za-z_$][A-Za-z0-9_$]*)",
-            RegexOptions.Compiled | RegexOptions.CultureInvariant);
+            RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 
         private static readonly Regex EventVarSingleExprRegex = new Regex(
             @"^\s*@(?<name>(?:e_|event_)[A-Za-z0-9_]+)\s*$",

@@ -106,13 +106,13 @@ namespace StreamDeck_Midi
         internal bool IsLastSendEntry(int value)
         {
             // Compares against the last step in file order, not the largest value.
-            return StepItems != null && StepItems[StepItems.Count-1].MidiValue <= value;
+            return StepItems != null && StepItems.Count > 0 && StepItems[StepItems.Count-1].MidiValue <= value;
         }
 
         internal bool IsFirstSendEntry(int value)
         {
-            // With no list loaded, the lifted comparison is false, not an exception.
-            return StepItems?[0].MidiValue >= value;
+            // With no list loaded, or an empty one, the result is false, not an exception.
+            return StepItems != null && StepItems.Count > 0 && StepItems[0].MidiValue >= value;
         }
         internal bool IsLastSendEntry(StepEntry entry)
         {
@@ -390,7 +390,7 @@ namespace StreamDeck_Midi
                 // with steps 0 and 10 and a value of 5, this returns 0.
                 if (UseClosestValueOnReceive)
                     return StepItemsForReceive.Select(n => new { n, distance = Math.Abs(n.MidiValue - value) })
-                                        .OrderBy(p => p.distance).First().n;
+                                        .OrderBy(p => p.distance).FirstOrDefault()?.n;
                 else
                     return (StepItemsForReceive.Where(s => s.MidiValue == value).FirstOrDefault());
             }
@@ -531,7 +531,7 @@ namespace StreamDeck_Midi
                 if (!string.IsNullOrWhiteSpace(xmlFile))
                 {
                     // Check if file extension is .xml
-                    if (xmlFile.EndsWith(".xml"))
+                    if (xmlFile.EndsWith(".xml", StringComparison.OrdinalIgnoreCase))
                     {
                         // The known-path substitution is tried only when the path as given does
                         // not exist. The resolved path is then kept for later reloads.

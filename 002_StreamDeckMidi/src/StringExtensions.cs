@@ -24,7 +24,7 @@ namespace StreamDeck_Midi
         public static string OnOneRow(this string text)
         {
             if (string.IsNullOrEmpty(text)) return string.Empty;
-            return text.Replace(Environment.NewLine, "¤").Replace("\n", "¤");
+            return text.Replace("\r\n", "¤").Replace("\n", "¤");
         }
 
 

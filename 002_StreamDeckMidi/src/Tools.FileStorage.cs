@@ -242,8 +242,8 @@ namespace StreamDeck_Midi
                 // Add feedback to PI (which dots are added in background until upload is complete)
                 var cts = new System.Threading.CancellationTokenSource();
                 // Appends a dot every 2.5 seconds while the upload runs. Cancellation makes
-                // Task.Delay throw, which ends this task. That task is never awaited, so the
-                // exception goes unobserved.
+                // Task.Delay throw, which ends this task. The exception is caught where the
+                // task is awaited after the upload.
                 var dotTask = Task.Run(async () =>
                 {
                     while (!cts.Token.IsCancellationRequested)
@@ -257,9 +257,10 @@ namespace StreamDeck_Midi
 
                 UploadResult uploadResult = await FileStorage.UploadLogFileHttpAsync(contextID);
 
-                // The dot task is not awaited, so one more progress update may reach the PI after
+                // The dot task is awaited so that no progress update can reach the PI after
                 // the final message below.
                 cts.Cancel();
+                try { await dotTask; } catch { }
 
                 if (uploadResult.Success)
                 {

@@ -16,8 +16,8 @@ namespace StreamDeck_Midi
         public delegate void FileChanged(WatcherChangeTypes ct, string path, string oldFile = "");
 
         /// <summary>
-        /// Guards TranslationFiles and each entry's Subscribers list. The file watcher callback and
-        /// CleanUp read the list without taking it.
+        /// Guards TranslationFiles and each entry's Subscribers list. CleanUp reads the list
+        /// without taking it.
         /// </summary>
         private static object usageLock;
         public static List<TranslationFileEntry> TranslationFiles;
@@ -146,7 +146,8 @@ namespace StreamDeck_Midi
             try
             {
                 if (MyLogger.ShouldILog) MyLogger.Log(TracingLevel.DEBUG, $"TranslationCtrl:FileChangedEvent [Translation file({path}) changed]");
-                TranslationFileEntry tf = TranslationFiles.FirstOrDefault(x => x.File?.Path == path);
+                TranslationFileEntry tf;
+                lock (usageLock) tf = TranslationFiles.FirstOrDefault(x => x.File?.Path == path);
                 if (tf != null)
                 {
                     // Get the file again

@@ -81,11 +81,13 @@ namespace StreamDeck_Midi
 
         private void CreateFileWatcher()
         {
+            string directory = Path.GetDirectoryName(Filename);
+            if (string.IsNullOrEmpty(directory) || !Directory.Exists(directory)) return;
             watcher = new FileSystemWatcher();
             // Watches the single file by name in its directory, so creation, deletion and renames
             // of that file are also reported.
-            watcher.Path = Path.GetDirectoryName(Filename);
-            watcher.NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.CreationTime;
+            watcher.Path = directory;
+            watcher.NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.CreationTime | NotifyFilters.FileName;
             watcher.Filter = Path.GetFileName(Filename);
             watcher.Changed += Watcher_Changed;
             watcher.Deleted += Watcher_Deleted;

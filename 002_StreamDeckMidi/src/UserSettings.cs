@@ -211,8 +211,9 @@ namespace StreamDeck_Midi
 			if (e.Name == TorreNiaFolder)
 			{
 				if (StreamDeckLogger.MyLogger.ShouldILog) { StreamDeckLogger.MyLogger.Log(TracingLevel.DEBUG, $"UserSettings:DocWatcher_Created [{e.Name}]"); }
-				// IsFound still holds its earlier value here; a newly created folder is usually
-				// empty, so the file is read later through FileChangedEvent.
+				// The file watcher is attached again for the new folder; a newly created folder is
+				// usually empty, so the file is read later through FileChangedEvent.
+				UserSettings.TSUserSettingsFile.Initialize(true, true, false);
 				if (UserSettings.TSUserSettingsFile.IsFound)
 				{
 					UserSettings.LatestUserData = UserSettings.ReadUserSettingsFile(UserSettings.TSUserSettingsFile);
@@ -314,9 +315,9 @@ namespace StreamDeck_Midi
 					if (settingsElement != null)
 					{
 						userSettingsData.FaderTimeout = Tools.GetNullableInt(settingsElement.Attribute("FaderTimeout")?.Value) ?? 250;
-						// MinMidiStepTime is a double but is parsed as an integer here, so a
-						// fractional value such as 12.5 in the file falls back to 25.
-						userSettingsData.MinMidiStepTime = Tools.GetNullableInt(settingsElement.Attribute("MinMidiStepTime")?.Value) ?? 25;
+						// MinMidiStepTime is a double, so a fractional value such as 12.5 in the
+						// file is kept.
+						userSettingsData.MinMidiStepTime = Tools.GetDoubleNumber(settingsElement.Attribute("MinMidiStepTime")?.Value) ?? 25;
 						userSettingsData.BankStepDelay = Tools.GetNullableInt(settingsElement.Attribute("BankStepDelay")?.Value) ?? 50;
 					}
 

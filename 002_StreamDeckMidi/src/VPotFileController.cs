@@ -48,15 +48,19 @@ namespace StreamDeck_Midi
             // Returns VPots as a grouped list with first seperated by Built-in items and Custom Items
             List<DisplayMidiItem> cItems = new List<DisplayMidiItem>();
 
+            List<VPotFileEntry> cFiles;
+            lock (attachLock)
+                cFiles = VPotFiles.ToList();
+
             // The grouped layout with start and end markers is used only when at least one custom
             // file is cached; with built-in files alone a flat list sorted by name is returned.
-            if (VPotFiles.Any(x => !x.Item.IsBuiltIn))
+            if (cFiles.Any(x => !x.Item.IsBuiltIn))
             {
                 // Insert Built-in header
                 cItems.Add(new DisplayMidiItem(string.Empty, "Built-in", "start"));
 
                 // Get all built-in VPot files sorted by Name
-                foreach (VPotFileEntry cEntry in VPotFiles.Where(x => x.Item.IsBuiltIn).OrderBy(z => z.Name))
+                foreach (VPotFileEntry cEntry in cFiles.Where(x => x.Item.IsBuiltIn).OrderBy(z => z.Name))
                 {
                     cItems.Add(new DisplayMidiItem(cEntry.File.Path, cEntry.Name, iconUrl: cEntry.Thumbnail));
                 }
@@ -68,7 +72,7 @@ namespace StreamDeck_Midi
                 cItems.Add(new DisplayMidiItem(string.Empty, "Custom", "start"));
 
                 // Get all custom & found VPot files sorted by Name
-                foreach (VPotFileEntry cEntry in VPotFiles.Where(x => !x.Item.IsBuiltIn && (x.File?.IsFound ?? false)).OrderBy(z => z.Name))
+                foreach (VPotFileEntry cEntry in cFiles.Where(x => !x.Item.IsBuiltIn && (x.File?.IsFound ?? false)).OrderBy(z => z.Name))
                 {
                     cItems.Add(new DisplayMidiItem(cEntry.File.Path, cEntry.Name, iconUrl: cEntry.Thumbnail));
                 }
@@ -77,7 +81,7 @@ namespace StreamDeck_Midi
             }
             else
             {
-                foreach (VPotFileEntry cEntry in VPotFiles.OrderBy(z => z.Name))
+                foreach (VPotFileEntry cEntry in cFiles.OrderBy(z => z.Name))
                 {
                     cItems.Add(new DisplayMidiItem(cEntry.File.Path, cEntry.Name, iconUrl: cEntry.Thumbnail));
                 }
@@ -93,14 +97,16 @@ namespace StreamDeck_Midi
 
             // Null File paths are passed to PathEqual, so entries without a file are compared
             // rather than skipped.
-            return VPotFiles.FirstOrDefault(x => Tools.PathEqual(x.File?.Path, expandedPath))?.Item;
+            lock (attachLock)
+                return VPotFiles.FirstOrDefault(x => Tools.PathEqual(x.File?.Path, expandedPath))?.Item;
         }
 
         public static VPotFileEntry GetVPotFileItem(string expandedPath)
         {
             Initialize();
 
-            return VPotFiles.FirstOrDefault(x => Tools.PathEqual(x.File?.Path, expandedPath));
+            lock (attachLock)
+                return VPotFiles.FirstOrDefault(x => Tools.PathEqual(x.File?.Path, expandedPath));
         }
 
         // Returns the VPot path from cache
@@ -110,7 +116,8 @@ namespace StreamDeck_Midi
 
             // Names are compared case-sensitively, and when two files share a display name the
             // first cached one wins.
-            return VPotFiles.FirstOrDefault(x => x.Name == name)?.File?.Path;
+            lock (attachLock)
+                return VPotFiles.FirstOrDefault(x => x.Name == name)?.File?.Path;
         }
 
         // Scans the VPot built-in folder for VPot files
@@ -221,7 +228,9 @@ namespace StreamDeck_Midi
         private static void File_FileChangedEvent(WatcherChangeTypes ct, string path, string oldFile = "")
         {
             // find value file by file path
-            VPotFileEntry cEntry = VPotFiles.Where(t => t.File.Path == path).FirstOrDefault();
+            VPotFileEntry cEntry;
+            lock (attachLock)
+                cEntry = VPotFiles.Where(t => t.File.Path == path).FirstOrDefault();
             if (cEntry != null)
             {
                 // Reload file

@@ -84,6 +84,7 @@ namespace StreamDeck_Midi
                         sweepAngle = anglePerStep * value127 * 2;
                         if (sweepAngle < item.MinWidth)
                         {
+                            startAngle = 270 - item.MinWidth / 2f;
                             sweepAngle = item.MinWidth;
                         }
                         break;
@@ -197,6 +198,7 @@ namespace StreamDeck_Midi
             if (startAngle < 0) startAngle += 360;
 
             SkiaSharp.SKBitmap bmp = ImageCacheController2.ImageController.RotateImage(foreGroundBmp, startAngle);
+            if (bmp != foreGroundBmp) foreGroundBmp.Dispose();
             return bmp;
         }
         #endregion

@@ -247,9 +247,10 @@ namespace StreamDeck_Midi
             {
                 if (entry?.File?.IsFound != true) return false;
 
-                // Cleared before parsing, so a file that later fails verification leaves an empty
-                // curve rather than stale points.
-                entry.Curve = new Dictionary<int, int>();
+                // Built in a local dictionary and swapped in only once complete, so readers never see
+                // a partially filled curve; a file that fails verification leaves an empty curve
+                // rather than stale points.
+                var curve = new Dictionary<int, int>();
 
                 var VUFileContent = entry?.File?.FileContent ?? Read(file);
                 XDocument xVUFileXML = new XDocument();
@@ -260,10 +261,11 @@ namespace StreamDeck_Midi
                 catch
                 {
                     // We'll get here since this is probably a dB file, not a VU Curve
+                    entry.Curve = curve;
                     return false;
                 }
 
-                if (xVUFileXML?.Element("VUCurve") == null) return false;
+                if (xVUFileXML?.Element("VUCurve") == null) { entry.Curve = curve; return false; }
 
                 var xVUCurve = xVUFileXML?.Element("VUCurve");
 
@@ -282,13 +284,13 @@ namespace StreamDeck_Midi
                         {
                             if (int.TryParse(xVUValue, out var vuValue))
                             {
-                                entry.Curve[midiValue] = vuValue;
+                                curve[midiValue] = vuValue;
                             }
                         }
                     }
                 }
                 // Sort the dictionary by key 
-                entry.Curve = entry.Curve.OrderBy(x => x.Key).ToDictionary(x => x.Key, x => x.Value);
+                entry.Curve = curve.OrderBy(x => x.Key).ToDictionary(x => x.Key, x => x.Value);
 
                 return true;
 

@@ -24,8 +24,8 @@ namespace StreamDeck_Midi
         public static string VUFolder_Dial = @"Images|VUSets|Dials";
 
         /// <summary>
-        /// Only AttachToVUFile is guarded by attachLock; the scan and the lookups read this list
-        /// without a lock.
+        /// AttachToVUFile, the file change handler and the lookups are guarded by attachLock; the
+        /// scan reads this list without a lock.
         /// </summary>
         public static List<VUFileEntry> VUFiles = new List<VUFileEntry>();
 
@@ -78,8 +78,11 @@ namespace StreamDeck_Midi
             Initialize();
             List<DisplayMidiItem> list = new List<DisplayMidiItem>();
 
-            IEnumerable<VUFileEntry> builtIn = VUFiles.Where(x => x.Item.IsBuiltIn);
-            IEnumerable<VUFileEntry> custom = VUFiles.Where(x => !x.Item.IsBuiltIn);
+            List<VUFileEntry> files;
+            lock (attachLock)
+                files = VUFiles.ToList();
+            IEnumerable<VUFileEntry> builtIn = files.Where(x => x.Item.IsBuiltIn);
+            IEnumerable<VUFileEntry> custom = files.Where(x => !x.Item.IsBuiltIn);
            
             if (custom.Any())
             {
@@ -109,7 +112,8 @@ namespace StreamDeck_Midi
         public static DisplayController.Data.VUItem GetItem(string expandedPath)
         {
             Initialize();
-            return VUFiles.FirstOrDefault(x => Tools.PathEqual(x.File?.Path, expandedPath))?.Item;
+            lock (attachLock)
+                return VUFiles.FirstOrDefault(x => Tools.PathEqual(x.File?.Path, expandedPath))?.Item;
         }
 
         /// <summary>
@@ -119,13 +123,15 @@ namespace StreamDeck_Midi
         public static string GetItemPath(string name, bool isDial = false)
         {
             Initialize();
-            return VUFiles.FirstOrDefault(x => x.Name == name)?.File?.Path;
+            lock (attachLock)
+                return VUFiles.FirstOrDefault(x => x.Name == name)?.File?.Path;
         }
 
         public static VUFileEntry GetVUItem(string expandedPath)
         {
             Initialize();
-            return VUFiles.FirstOrDefault(x => Tools.PathEqual(x.File?.Path, expandedPath));
+            lock (attachLock)
+                return VUFiles.FirstOrDefault(x => Tools.PathEqual(x.File?.Path, expandedPath));
         }
         #region Helper Functions
 
@@ -244,7 +250,9 @@ namespace StreamDeck_Midi
         /// </summary>
         private static void File_FileChangedEvent(WatcherChangeTypes ct, string path, string oldFile = "")
         {
-            VUFileEntry entry = VUFiles.Where(t => t.File.Path == path).FirstOrDefault();
+            VUFileEntry entry;
+            lock (attachLock)
+                entry = VUFiles.Where(t => t.File.Path == path).FirstOrDefault();
             if (entry != null)
             {
                 if (!VerifyVUFile(path, out DisplayController.Data.VUItem item))

@@ -104,9 +104,11 @@ namespace Midi.Messages
 
             if (candy == null) return 0;
 
-            // Hashes the list reference, not its contents, so equal byte lists held in separate
-            // lists hash differently.
-            return HashCode.Combine(candy.MidiIn, candy.Data);
+            // Hashes the byte contents, so equal byte lists held in separate lists hash the same.
+            HashCode hash = new();
+            hash.Add(candy.MidiIn);
+            foreach (byte b in candy.Data ?? Enumerable.Empty<byte>()) hash.Add(b);
+            return hash.ToHashCode();
         }
 
         public SysExMessage Clone()

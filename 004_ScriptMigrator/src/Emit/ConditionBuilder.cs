@@ -287,7 +287,10 @@ namespace ScriptMigrator.Emit
             if (ev.Args.Count == 0)
                 return null;
 
-            return "name==\"" + ev.Args[0] + "\"";
+            string nameExpr = ev.Args[0] ?? string.Empty;
+            if (!(nameExpr.Length >= 2 && nameExpr[0] == '"' && nameExpr[nameExpr.Length - 1] == '"'))
+                nameExpr = "\"" + nameExpr + "\"";
+            return "name==" + nameExpr;
         }
         private static string? BuildState(EventNode ev)
         {

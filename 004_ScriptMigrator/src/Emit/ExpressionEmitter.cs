@@ -123,7 +123,7 @@ public static class ExpressionEmitter {
             _ => name
         };
 
-        var reg0 = EventRegistry.Resolve(ev!.Name);
+        var reg0 = ev is null ? null : EventRegistry.Resolve(ev.Name);
         var signature = reg0?.Signature ?? "";
         // An empty or missing signature gives no parts, so the check below cannot match and only
         // the MIDI lookups or the fallback remain.
@@ -143,7 +143,7 @@ public static class ExpressionEmitter {
 
         // The fallback keeps the original name and appends a comment listing the event's
         // parameters, so the output still shows what was unresolved.
-        return $"{name}/* missing event var for {ev.Name}; available: {string.Join(", ", signatureParts)} */";
+        return $"{name}/* missing event var for {ev?.Name}; available: {string.Join(", ", signatureParts)} */";
     }
 
     /// <summary>

@@ -192,10 +192,12 @@ public static class ActionRegistry
             // timer(...) expects a string expression. Keep as-is, but wrap a plain
             // literal in quotes when author passed e.g. t_x without quotes.
             var nameExpr = rawNameArg;
-            // A name that is not fully quoted gets wrapped, which also applies to an expression
-            // like "t_" + __i__ because it does not end in a quote. That becomes one string
-            // literal, not an expression.
-            if (!(nameExpr.Length >= 2 && nameExpr[0] == '"' && nameExpr[^1] == '"'))
+            // A #expr# name is emitted as an expression, and a concatenation like "t_" + __i__
+            // passes through as-is. Only a plain unquoted name gets wrapped.
+            if (nameExpr.Length >= 2 && nameExpr[0] == '#' && nameExpr[^1] == '#')
+                nameExpr = EmitArgAsExpressionOrLiteral(new List<string>{ nameExpr }, 0, ev, cmd);
+            else if (!(nameExpr.Length >= 2 && nameExpr[0] == '"' && nameExpr[^1] == '"')
+                     && nameExpr.IndexOfAny(new[] { '"', '+' }) < 0)
                 nameExpr = $"\"{nameExpr}\"";
 
             // A name starting with t_ is treated as global regardless of case: t_x gives true and
@@ -259,8 +261,8 @@ public static class ActionRegistry
             }
 
             // The remaining args are joined raw into one quoted string. For '*' "a" the result is
-            // "*,\"a\"", and inner quotes are not escaped.
-            var leftArg = "\"" + string.Join(",", normalized) + "\"";
+            // "*,\"a\"", with inner quotes escaped.
+            var leftArg = "\"" + string.Join(",", normalized).Replace("\"", "\\\"") + "\"";
             if (!string.IsNullOrWhiteSpace(focusLabel))
                 return $"list.show({leftArg}, {EmitArgAsExpressionOrLiteral(new List<string>{ focusLabel }, 0, ev, cmd)});";
 

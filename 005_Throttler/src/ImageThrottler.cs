@@ -307,7 +307,7 @@ public class ImageThrottler : IDisposable
                 {
                     // If an image was queued but we're now back to the currently displayed one,
                     // cancel the queued send so we never show the stale image.
-                    if (NextStringImageToShow != null)
+                    if (NextStringImageToShow != null || ResetToDefaultImage)
                     {
                         if (MyLogger.ShouldILogLevel2)
                             MyLogger.Log(TracingLevel.DEBUG, $"ImageThrottler:SetImageString [{Connection.ContextId} same as displayed, clearing queued]");
@@ -365,10 +365,12 @@ public class ImageThrottler : IDisposable
                 {
                     string toSend;
                     bool doReset;
+                    string prevDisplayed;
                     lock (imageLock)
                     {
                         int vNow = queueVersion;
                         if (vNow != myVersion) return;
+                        prevDisplayed = LastDisplayedStringImage;
                         toSend = NextStringImageToShow;
                         doReset = ResetToDefaultImage && toSend == null;
                         if (doReset)
@@ -396,19 +398,24 @@ public class ImageThrottler : IDisposable
                         {
                             if (MyLogger.ShouldILogLevel2)
                                 MyLogger.Log(TracingLevel.DEBUG, $"ImageThrottler:SetImageString [{Connection.ContextId} Resetting image]");
-                            Connection.SetImageAsync((string)null);
+                            await Connection.SetImageAsync((string)null);
                         }
                         else
                         {
                             if (MyLogger.ShouldILogLevel2)
                                 MyLogger.Log(TracingLevel.DEBUG, $"ImageThrottler:SetImageString [{Connection.ContextId} Showing image]");
-                            Connection.SetImageAsync(toSend);
+                            await Connection.SetImageAsync(toSend);
                         }
                         // Both resets and images count toward ImagesPerSecond.
                         RecordGlobalImageSend(Connection.ContextId);
                     }
                     catch (Exception ex)
                     {
+                        lock (imageLock)
+                        {
+                            if (LastDisplayedStringImage == toSend)
+                                LastDisplayedStringImage = prevDisplayed;
+                        }
                         if (MyLogger.ShouldILog)
                             MyLogger.Log(TracingLevel.ERROR, $"ImageThrottler:SetImageString [{Connection.ContextId} Exception: {ex.ToString()}]");
                     }

@@ -2,6 +2,7 @@ using BarRaider.SdTools;
 using StreamDeckLogger;
 using System;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace Throttler;
 
@@ -72,7 +73,7 @@ public class StateThrottler : IDisposable
             {
                 if (MyLogger.ShouldILog)
                     MyLogger.Log(TracingLevel.DEBUG, $"StateThrottler:SetState [{Connection.ContextId} same state as last, ignoring: State({state})]");
-
+                NextStateToShow = null;
             }
         }
 
@@ -98,11 +99,18 @@ public class StateThrottler : IDisposable
 
                 lock (stateLock)
                 {
-                    if ((NextStateToShow != null) && (NextStateToShow != LatestStateShown))
+                    if (NextStateToShow != null)
                     {
                         LatestStateShown = NextStateToShow;
                         if (MyLogger.ShouldILog) MyLogger.Log(TracingLevel.DEBUG, $"StateThrottler:StateHandler [{Connection.ContextId} setting state '{LatestStateShown}]");
-                        Connection.SetStateAsync(LatestStateShown.GetValueOrDefault() ? (uint)1 : (uint)0);
+                        Connection.SetStateAsync(LatestStateShown.GetValueOrDefault() ? (uint)1 : (uint)0).ContinueWith(t =>
+                        {
+                            if (MyLogger.ShouldILog) MyLogger.Log(TracingLevel.ERROR, $"StateThrottler:StateHandler [{Connection.ContextId} send failed '{t.Exception}']");
+                            lock (stateLock)
+                            {
+                                LatestStateShown = null;
+                            }
+                        }, TaskContinuationOptions.OnlyOnFaulted);
                         // Cleared after sending so extra signals with no new request do nothing.
                         NextStateToShow = null;
                     }

@@ -870,6 +870,7 @@ namespace Throttler
                 lock (ReportLock)
                 {
                     ConstructorThreadToken?.Cancel();
+                    ConstructorThreadToken?.Dispose();
                     ConstructorThreadToken = new CancellationTokenSource();
                     // Each end report restarts a 2 s quiet timer. Only when 2 s pass with no new
                     // constructor or end report does the handler log.
@@ -896,6 +897,10 @@ namespace Throttler
                             StreamDeckLogger.MyLogger.Log(TracingLevel.DEBUG, $"Throttle:ConstructorHandler [Possible profile load time: {(DateTime.Now.AddSeconds(-2) - FirstConstructor).TotalMilliseconds} ms]");
                     }
                 }
+            }
+            catch (ObjectDisposedException)
+            {
+                // Source was replaced by a newer report; nothing to log.
             }
             catch (Exception err)
             {

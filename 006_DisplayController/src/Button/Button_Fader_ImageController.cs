@@ -94,11 +94,11 @@ namespace DisplayController.Button
                     bgBmp, padB, cfg.PaddingBottom.BackgroundColor, null);
             }
 
-            SKBitmap? vuBack = (st.VUPercent > 0 && !string.IsNullOrWhiteSpace(cfg.VUImage))
+            SKBitmap? vuBack = (!st.IsMuted && st.VUPercent > 0 && !string.IsNullOrWhiteSpace(cfg.VUImage))
                ? ImageController.GetImageShared(ctx, pos, cfg.VUImage, true)
                : null;
 
-            SKBitmap? vuFront = (st.VUPercent > 0 && !string.IsNullOrWhiteSpace(cfg.VUImage_Front))
+            SKBitmap? vuFront = (!st.IsMuted && st.VUPercent > 0 && !string.IsNullOrWhiteSpace(cfg.VUImage_Front))
                                  ? ImageController.GetImageShared(ctx, pos, cfg.VUImage_Front, true)
                                  : null;
 
@@ -136,11 +136,12 @@ namespace DisplayController.Button
                     int fill = handleX;
                     if (fill > 0)
                     {
-                        var dst = SKRect.Create(barBmp.Width - fill, 0, fill, barBmp.Height);
+                        var dst = SKRect.Create(Size - fill, 0, fill, barBmp.Height);
                         var src = SKRect.Create(0, 0, fill, barBmp.Height);
-                        // The SKImage objects made here are not disposed, which matches the marker
-                        // used on every other draw in this class.
-                        canvas.DrawImage(SKImage.FromBitmap(barBmp), dst, src); // ingen dispose
+                        // The SKImage objects made here are disposed after the draw, as on every
+                        // other draw in this class.
+                        using var barImg = SKImage.FromBitmap(barBmp);
+                        canvas.DrawImage(barImg, dst, src);
                     }
                 }
 
@@ -154,12 +155,14 @@ namespace DisplayController.Button
                     // The back meter grows from the left, while the front image at dstF is drawn
                     // from the right edge, so the two layers cover mirrored strips of the same
                     // width.
-                    canvas.DrawImage(SKImage.FromBitmap(vuBack), src, src); // ingen dispose
+                    using var vuImg = SKImage.FromBitmap(vuBack);
+                    canvas.DrawImage(vuImg, src, src);
                     if (vuFront != null)
                     {
                         var dstF = SKRect.Create(Size - w, 0, w, 144);
                         var srcF = SKRect.Create(0, 0, w, 144);
-                        canvas.DrawImage(SKImage.FromBitmap(vuFront), dstF, srcF); // ingen dispose
+                        using var vuFrontImg = SKImage.FromBitmap(vuFront);
+                        canvas.DrawImage(vuFrontImg, dstF, srcF);
 
                     }
                 }
@@ -189,14 +192,16 @@ namespace DisplayController.Button
                     if (cfg.Show_Handle_Shadow)
                         paint.ImageFilter = SKImageFilter.CreateDropShadow(5, 5, 5, 5, SKColors.Black.WithAlpha(160));
 
-                    canvas.DrawImage(SKImage.FromBitmap(handleBmp), dst, paint); // ingen dispose
+                    using var handleImg = SKImage.FromBitmap(handleBmp);
+                    canvas.DrawImage(handleImg, dst, paint);
                 }
 
                 // 6) Status Icon
                 if (stateIcon != null && st.SEState != null)
                 {
                     var dst = SKRect.Create(cfg.IconPositionX, cfg.IconPositionY, cfg.IconSize, cfg.IconSize);
-                    canvas.DrawImage(SKImage.FromBitmap(stateIcon), dst); // ingen dispose
+                    using var iconImg = SKImage.FromBitmap(stateIcon);
+                    canvas.DrawImage(iconImg, dst);
 
                 }
             } // canvas dispose
@@ -222,7 +227,7 @@ namespace DisplayController.Button
                                                          cfg.PaddingBottom.BackgroundColor, Size);
 
             // A muted fader shows no VU meter at all, whatever the level. The horizontal single
-            // layout does not check IsMuted.
+            // layout checks IsMuted the same way.
             SKBitmap? vuBack = (!st.IsMuted && st.VUPercent > 0 && !string.IsNullOrWhiteSpace(cfg.VUImage))
                                ? ImageController.GetImageShared(ctx, pos, cfg.VUImage, false)
                                : null;
@@ -275,7 +280,8 @@ namespace DisplayController.Button
                         // bar slice is drawn shifted to the top of the key and not at the handle
                         // position.
                         var src = SKRect.Create(0, handleY,Size, fillH);
-                        canvas.DrawImage(SKImage.FromBitmap(barBmp), dst, src);
+                        using var barImg = SKImage.FromBitmap(barBmp);
+                        canvas.DrawImage(barImg, dst, src);
                     }
                 }
 
@@ -291,9 +297,11 @@ namespace DisplayController.Button
                     // usable band; the VU images were padded the same way, so source and
                     // destination stay aligned.
                     var srcR = SKRect.Create(0, y, Size, h + padT);
-                    canvas.DrawImage(SKImage.FromBitmap(vuBack), srcR, srcR);
+                    using var vuImg = SKImage.FromBitmap(vuBack);
+                    canvas.DrawImage(vuImg, srcR, srcR);
                     if (vuFront != null)
-                        canvas.DrawImage(SKImage.FromBitmap(vuFront), srcR, srcR);
+                        using (var vuFrontImg = SKImage.FromBitmap(vuFront))
+                            canvas.DrawImage(vuFrontImg, srcR, srcR);
                 }
 
                 // tekst (øvre/nedre)
@@ -334,20 +342,24 @@ namespace DisplayController.Button
                     if (cfg.Show_Handle_Shadow)
                         paint.ImageFilter = SKImageFilter.CreateDropShadow(5, 5, 5, 5, SKColors.Black.WithAlpha(160));
 
-                    canvas.DrawImage(SKImage.FromBitmap(handleBmp), dst, paint); 
+                    using var handleImg = SKImage.FromBitmap(handleBmp);
+                    canvas.DrawImage(handleImg, dst, paint);
                 }
 
                 // ikon-overlay
                 if (stateIcon != null && st.SEState != null)
                 {
                     var dst = SKRect.Create(cfg.IconPositionX, cfg.IconPositionY, cfg.IconSize, cfg.IconSize);
-                    canvas.DrawImage(SKImage.FromBitmap(stateIcon), dst); // ingen dispose
+                    using var iconImg = SKImage.FromBitmap(stateIcon);
+                    canvas.DrawImage(iconImg, dst);
 
                 }
             }
 
             // The returned bitmap is a copy of the canvas target.
-            return bg.Copy();
+            SKBitmap copy = bg.Copy();
+            bg.Dispose();
+            return copy;
         }
 
         /* ============ DUAL KEY – HORISONTAL (288×288) ============ */
@@ -431,7 +443,8 @@ namespace DisplayController.Button
                     {
                         var dst = SKRect.Create(DualSize - fill, 0, fill, barBmp.Height);
                         var src = SKRect.Create(0, 0, fill, barBmp.Height);
-                        canvas.DrawImage(SKImage.FromBitmap(barBmp), dst, src); 
+                        using var barImg = SKImage.FromBitmap(barBmp);
+                        canvas.DrawImage(barImg, dst, src);
 
                     }
                 }
@@ -441,12 +454,14 @@ namespace DisplayController.Button
                 {
                     int w = Math.Min((int)(DualSize * st.VUPercent / 100f), DualSize);
                     var src = SKRect.Create(0, 0, w, 144);
-                    canvas.DrawImage(SKImage.FromBitmap(vuBack), src, src);
+                    using var vuImg = SKImage.FromBitmap(vuBack);
+                    canvas.DrawImage(vuImg, src, src);
                     if (vuFront != null)
                     {
                         var dstF = SKRect.Create(DualSize - w, 0, w, 144);
                         var srcF = SKRect.Create(0, 0, w, 144);
-                        canvas.DrawImage(SKImage.FromBitmap(vuFront), dstF, srcF);
+                        using var vuFrontImg = SKImage.FromBitmap(vuFront);
+                        canvas.DrawImage(vuFrontImg, dstF, srcF);
 
                     }
                 }
@@ -481,7 +496,8 @@ namespace DisplayController.Button
                     using var paint = new SKPaint();
                     if (cfg.Show_Handle_Shadow)
                         paint.ImageFilter = SKImageFilter.CreateDropShadow(5, 5, 5, 5, SKColors.Black.WithAlpha(160));
-                    canvas.DrawImage(SKImage.FromBitmap(handleBmp), dst, paint);
+                    using var handleImg = SKImage.FromBitmap(handleBmp);
+                    canvas.DrawImage(handleImg, dst, paint);
 
                 }
 
@@ -493,7 +509,8 @@ namespace DisplayController.Button
                     int x = cfg.IconPositionX + (cfg.IsUpper ? Size : 0);
                     int y = cfg.IconPositionY;
                     var dst = SKRect.Create(x, y, cfg.IconSize, cfg.IconSize);
-                    canvas.DrawImage(SKImage.FromBitmap(stateIcon), dst);
+                    using var iconImg = SKImage.FromBitmap(stateIcon);
+                    canvas.DrawImage(iconImg, dst);
 
                 }
             }
@@ -562,7 +579,8 @@ namespace DisplayController.Button
                     {
                         var dst = SKRect.Create(0, 0, 144, fillH);
                         var src = SKRect.Create(0, handleY, 144, fillH);
-                        canvas.DrawImage(SKImage.FromBitmap(barBmp), dst, src); // ingen dispose
+                        using var barImg = SKImage.FromBitmap(barBmp);
+                        canvas.DrawImage(barImg, dst, src);
 
                     }
                 }
@@ -573,9 +591,11 @@ namespace DisplayController.Button
                     int h = Math.Min((int)(usable * st.VUPercent / 100f), usable);
                     int y = DualSize - padB - h;
                     var src = SKRect.Create(0, y, 144, h + padT);
-                    canvas.DrawImage(SKImage.FromBitmap(vuBack), src, src);
+                    using var vuImg = SKImage.FromBitmap(vuBack);
+                    canvas.DrawImage(vuImg, src, src);
                     if (vuFront != null)
-                        canvas.DrawImage(SKImage.FromBitmap(vuFront), src, src);
+                        using (var vuFrontImg = SKImage.FromBitmap(vuFront))
+                            canvas.DrawImage(vuFrontImg, src, src);
                 }
 
                 // tekst (øvre/nedre)
@@ -613,7 +633,8 @@ namespace DisplayController.Button
                     using var paint = new SKPaint();
                     if (cfg.Show_Handle_Shadow)
                         paint.ImageFilter = SKImageFilter.CreateDropShadow(5, 5, 5, 5, SKColors.Black.WithAlpha(160));
-                    canvas.DrawImage(SKImage.FromBitmap(handleBmp), dst, paint);
+                    using var handleImg = SKImage.FromBitmap(handleBmp);
+                    canvas.DrawImage(handleImg, dst, paint);
 
                 }
 
@@ -621,7 +642,8 @@ namespace DisplayController.Button
                 if (stateIcon != null && st.SEState != null)
                 {
                     var dst = SKRect.Create(cfg.IconPositionX, cfg.IconPositionY, cfg.IconSize, cfg.IconSize);
-                    canvas.DrawImage(SKImage.FromBitmap(stateIcon), dst); // ingen dispose
+                    using var iconImg = SKImage.FromBitmap(stateIcon);
+                    canvas.DrawImage(iconImg, dst);
 
                 }
             }

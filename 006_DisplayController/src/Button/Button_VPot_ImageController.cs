@@ -125,6 +125,7 @@ namespace DisplayController.Button
                             final_totalSpanAngle = (degreesPerPercent * VPotState.PositionPercent) * 2;
                             if (final_totalSpanAngle < VPotConfiguration.MinWidth)
                             {
+                                final_offsetAngle -= (VPotConfiguration.MinWidth - final_totalSpanAngle) / 2;
                                 final_totalSpanAngle = VPotConfiguration.MinWidth;
                             }
                             break;
@@ -174,7 +175,7 @@ namespace DisplayController.Button
                                 //meter
                                 if (ringImage != null)
                                 {
-                                    canvas.DrawImage(SKImage.FromBitmap(ringImage), 0, 0);
+                                    canvas.DrawBitmap(ringImage, 0, 0);
                                 }
 
                                 //Fixed Image
@@ -187,7 +188,7 @@ namespace DisplayController.Button
                                     {
                                         if (fixedImage != null)
                                         {
-                                            canvas.DrawImage(SKImage.FromBitmap(fixedImage), 0, 0);
+                                            canvas.DrawBitmap(fixedImage, 0, 0);
                                         }
                                     }
                                 }
@@ -195,7 +196,7 @@ namespace DisplayController.Button
                                 //rotarty image
                                 if (potImage != null)
                                 {
-                                    canvas.DrawImage(SKImage.FromBitmap(potImage), 0, 0);
+                                    canvas.DrawBitmap(potImage, 0, 0);
                                 }
                             }
                         }
@@ -234,7 +235,7 @@ namespace DisplayController.Button
                         {
                             using (SKCanvas canvas = new SKCanvas(resultBMP))
                             {
-                                canvas.DrawImage(SKImage.FromBitmap(rotaterImage), 0, 0);
+                                canvas.DrawBitmap(rotaterImage, 0, 0);
                             }
                         }
                     }
@@ -304,15 +305,15 @@ namespace DisplayController.Button
                     var sliced = SplitImage(contextID, position, slicedPath);
                     if (sliced?.Count == 12)
                     {
-                        // Slice 0 is only the unlit base, drawn under each of slices 1 to 11.
-                        // Position 0 gets no cache entry from this sheet.
-                        for (int idx = 1; idx < 12; idx++)
+                        // Slice 0 is the unlit base, drawn under each of slices 0 to 11, so
+                        // position 0 shows the base alone.
+                        for (int idx = 0; idx < 12; idx++)
                         {
                             using (SKBitmap bmp = sliced[0].Copy())
                             {
                                 using (SKCanvas canvas = new SKCanvas(bmp))
                                 {
-                                    canvas.DrawImage(SKImage.FromBitmap(sliced[idx]), 0, 0);
+                                    canvas.DrawBitmap(sliced[idx], 0, 0);
                                 }
 
                                 sb = new StringBuilder();
@@ -338,11 +339,13 @@ namespace DisplayController.Button
                             MyLogger.Log(TracingLevel.DEBUG, $"ImageController:GetImage [{contextID} Image '{slicedPath}' sliced into 12 images]");
                         // After filling the cache, the requested key is read back from it.
                         retVal = ImageCacheController2.ImageController.GetImage(contextID, position, cacheKey);
+                        foreach (var slice in sliced) slice.Dispose();
                         sliced = new List<SKBitmap>();
                     }
                     else
                     {
                         MyLogger.Log(TracingLevel.WARN, $"ImageController:GetImage [{contextID} {position} Image '{slicedPath}' could not be slices into 12 images]");
+                        sliced?.ForEach(s => s.Dispose());
                     }
 
                 }

@@ -36,7 +36,8 @@ namespace DisplayController.Data
 
         public int CompareTo(object obj)
         {
-            return InternalName.CompareTo(obj);
+            var other = obj as DisplayMidiItem;
+            return InternalName.CompareTo(other != null ? (object)other.InternalName : obj);
         }
     }
 }

@@ -93,7 +93,7 @@ namespace DisplayController.Dial
             // for a record is value equality, so an equal copy counts as unchanged. State goes
             // through IsStateUnchanged because its list of custom variables would only compare by
             // reference. Passing force skips the exit.
-            if (faderConfiguration == FaderConfiguration_lastused && IsStateUnchanged(faderState, FaderState_lastused) && newLayout == loaded_layout && !force)
+            if (faderConfiguration == FaderConfiguration_lastused && IsStateUnchanged(faderState, FaderState_lastused) && newLayout == loaded_layout && !force && !resetLayout)
                 return;
 
             // Both inputs are stored as shallow copies made with a with-expression, so a later

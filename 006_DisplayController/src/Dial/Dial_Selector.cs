@@ -82,9 +82,11 @@ public class Dial_Selector : Dial_DisplayObject
 
     private Dictionary<string, object> PrepareLayoutProperties()
     {
-        // Caps the index at the last item, with no lower bound applied. With an empty list the
-        // index becomes -1.
-        SelectedIndex = Math.Min(Items.Count - 1, SelectedIndex);
+        // Keeps the index between the first and the last item. With an empty list the index
+        // becomes 0 and the selector is shown disabled.
+        SelectedIndex = Math.Max(0, Math.Min(Items.Count - 1, SelectedIndex));
+        if (Items.Count == 0)
+            return GetDisabledSelector();
 
         Dictionary<string, object> result = new Dictionary<string, object>();
         // Wrap mode keeps the selection in the middle row, with neighbours wrapping. For example,

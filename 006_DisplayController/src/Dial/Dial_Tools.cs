@@ -85,7 +85,7 @@ namespace DisplayController.Dial
             }
             // Newtonsoft accepts unquoted property names and single-quoted strings, which is why
             // these snippets are built that way.
-            return JObject.Parse("{ enabled: true, value: '" + val + "'" + color + backgroundJson + " }"); 
+            return JObject.Parse("{ enabled: true, value: " + JsonConvert.ToString(val ?? string.Empty) + color + backgroundJson + " }"); 
         }
 
         /// <summary>

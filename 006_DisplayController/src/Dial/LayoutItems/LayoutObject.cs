@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using BarRaider.SdTools;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SkiaSharp;
 using StreamDeckLogger;
@@ -95,7 +96,7 @@ namespace DisplayController.Dial.LayoutItems
                 }
                 // A property with no JSON form for this item type, such as an unknown key or
                 // 'value' on another item type, is written as a raw quoted key and value.
-                sb.Append($"'{property.Key}':'{property.Value}', ");
+                sb.Append($"{JsonConvert.ToString(property.Key, '\'')}:{JsonConvert.ToString(property.Value, '\'')}, ");
             }
             else
             {

@@ -81,7 +81,7 @@ namespace DisplayController.Dial.LayoutItems
                         // compares names, not values. A property already in result stays as
                         // merged. Otherwise it takes the layout's default value, or is dropped
                         // when the layout has none.
-                        if (PropertyExists(contextID, result, resetObject.Key, prop.GetJson(resetObject.ItemType, "0"))) // Dummy value "0"
+                        if (PropertyExists(contextID, result, resetObject.Key, prop.GetJson(layoutObject.ItemType, "0"))) // Dummy value "0"
                         {
                             temp.LayoutProperties.Remove(remove);
                         }

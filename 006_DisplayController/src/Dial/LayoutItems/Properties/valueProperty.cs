@@ -1,4 +1,5 @@
 using BarRaider.SdTools;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace DisplayController.Dial.LayoutItems.Properties
@@ -23,7 +24,7 @@ namespace DisplayController.Dial.LayoutItems.Properties
 
                     case "pixmap":
                     case "text":
-                        return JObject.Parse("{ 'value': '" + text + "'}");
+                        return new JObject(new JProperty("value", text));
 
                     default:
                         return null;
@@ -46,7 +47,7 @@ namespace DisplayController.Dial.LayoutItems.Properties
                         return "'value': " + text;
                     case "pixmap":
                     case "text":
-                        return "'value': '" + text + "'";
+                        return "'value': " + JsonConvert.ToString(text, '\'');
 
                     default:
                         return null;

@@ -134,7 +134,7 @@ namespace DisplayController.Dial2
 
             try
             {
-                result = ImageCacheController2.ImageController.ResizeImage(result, DialFaderDefaultWidth, DialFaderDefaultHeight);
+                result = ReplaceOwnedBitmap(result, ImageCacheController2.ImageController.ResizeImage(result, DialFaderDefaultWidth, DialFaderDefaultHeight));
 
                 // The handle is scaled to the strip height and keeps its aspect ratio. For
                 // example, a 30x100 handle becomes 15x50.
@@ -145,6 +145,7 @@ namespace DisplayController.Dial2
                     //If it is not the same, a new instance was created which has to be disposed afterwards
                     if (tmp != handleImage)
                     {
+                        if (!fillImageIsShared) handleImage.Dispose();
                         handleImage = tmp;
                         fillImageIsShared = false;
                     }
@@ -218,7 +219,8 @@ namespace DisplayController.Dial2
                         var sourceRect = new SKRect(lineImage.Width - mutedWidth, 0, lineImage.Width, lineImage.Height);
                         var destRect = new SKRect(BackgroundPaddingLeft, 0, BackgroundPaddingLeft + mutedWidth, DialFaderDefaultHeight);
 
-                        canvas.DrawImage(SKImage.FromBitmap(lineImage), sourceRect, destRect);
+                        using (var lineSkImage = SKImage.FromBitmap(lineImage))
+                            canvas.DrawImage(lineSkImage, sourceRect, destRect);
                     }
 
                     if (vuImage != null && faderState.VUPercent > 0)
@@ -229,13 +231,15 @@ namespace DisplayController.Dial2
                         var vuRect = new SKRect(0, 0, Math.Min(vuSize, DialFaderDefaultWidth), DialFaderDefaultHeight);
                         var vuFrontRect = new SKRect(DialFaderDefaultWidth - vuRect.Width, 0, DialFaderDefaultWidth, vuRect.Height);
 
-                        canvas.DrawImage(SKImage.FromBitmap(vuImage), vuRect, vuRect);
+                        using (var vuSkImage = SKImage.FromBitmap(vuImage))
+                            canvas.DrawImage(vuSkImage, vuRect, vuRect);
 
                         if (vuFrontImage != null)
                         {
                             // The front image takes the same source slice but is placed at the
                             // right edge, mirroring the meter fill.
-                            canvas.DrawImage(SKImage.FromBitmap(vuFrontImage), vuRect, vuFrontRect);
+                            using (var vuFrontSkImage = SKImage.FromBitmap(vuFrontImage))
+                                canvas.DrawImage(vuFrontSkImage, vuRect, vuFrontRect);
                         }
                     }
 
@@ -252,7 +256,8 @@ namespace DisplayController.Dial2
                             if (faderConfiguration.HandleShadow_Dial != null)
                                 imgPaint.ImageFilter = faderConfiguration.HandleShadow_Dial;
 
-                            canvas.DrawImage(SKImage.FromBitmap(handleImage), srcRect, destRectHandle, imgPaint);
+                            using (var handleSkImage = SKImage.FromBitmap(handleImage))
+                                canvas.DrawImage(handleSkImage, srcRect, destRectHandle, imgPaint);
                         }
                     }
                 }
@@ -338,7 +343,7 @@ namespace DisplayController.Dial2
             // null here.
             if (faderState.IsMuted && faderConfiguration.Fader_MuteState_Show && faderConfiguration.Fader_MuteState_Colorize)
             {
-                handleImage = ImageCacheController2.ImageController.ReColor(handleImage, faderConfiguration.Fader_MuteState_Color);
+                handleImage = ReplaceOwnedBitmap(handleImage, ImageCacheController2.ImageController.ReColor(handleImage, faderConfiguration.Fader_MuteState_Color));
             }
 
             //Patch, until all implementaitons are 100% shared
@@ -348,23 +353,23 @@ namespace DisplayController.Dial2
             {
                 // A landscape background is taken to be horizontal artwork. The background and
                 // handle are turned -90 degrees together so they stay aligned.
-                if (result.Width > result.Height)
+                var backgroundIsLandscape = result.Width > result.Height;
+                if (backgroundIsLandscape)
                 {
                     //Base, convert current state 
-                    result = ImageCacheController2.ImageController.RotateDialImage(result, -90);
-                    handleImage = ImageCacheController2.ImageController.RotateDialImage(handleImage, -90);
+                    result = ReplaceOwnedBitmap(result, ImageCacheController2.ImageController.RotateDialImage(result, -90));
+                    handleImage = ReplaceOwnedBitmap(handleImage, ImageCacheController2.ImageController.RotateDialImage(handleImage, -90));
                 }
 
                 if (vuImage?.Width > vuImage?.Height)
-                    vuImage = ImageCacheController2.ImageController.RotateDialImage(vuImage, -90);
+                    vuImage = ReplaceOwnedBitmap(vuImage, ImageCacheController2.ImageController.RotateDialImage(vuImage, -90));
 
                 if (vuFrontImage?.Width > vuFrontImage?.Height)
-                    vuFrontImage = ImageCacheController2.ImageController.RotateDialImage(vuFrontImage, -90);
+                    vuFrontImage = ReplaceOwnedBitmap(vuFrontImage, ImageCacheController2.ImageController.RotateDialImage(vuFrontImage, -90));
 
-                // This check runs on the background after the rotation above, so a background that
-                // was rotated is already portrait here.
-                if (result.Width > result.Height)
-                    barImage = ImageCacheController2.ImageController.RotateDialImage(barImage, -90);
+                // This check uses the background orientation from before the rotation above.
+                if (backgroundIsLandscape)
+                    barImage = ReplaceOwnedBitmap(barImage, ImageCacheController2.ImageController.RotateDialImage(barImage, -90));
 
 
                 if (result.Width != verticalWidth || result.Height != DialFaderDefaultVerticalHeight)
@@ -374,19 +379,19 @@ namespace DisplayController.Dial2
                     // ratio.
                     if (handleImage?.Width == result.Width)
                     {
-                        handleImage = ImageCacheController2.ImageController.ResizeImage(handleImage, verticalWidth, handleImage.Height);
+                        handleImage = ReplaceOwnedBitmap(handleImage, ImageCacheController2.ImageController.ResizeImage(handleImage, verticalWidth, handleImage.Height));
                     }
                     else if (handleImage?.Height == result.Height)
                     {
-                        handleImage = ImageCacheController2.ImageController.ResizeImage(handleImage, Convert.ToInt32(handleImage.Width * (Convert.ToDouble(DialFaderDefaultVerticalHeight) / Convert.ToDouble(handleImage.Height))), DialFaderDefaultVerticalHeight);
+                        handleImage = ReplaceOwnedBitmap(handleImage, ImageCacheController2.ImageController.ResizeImage(handleImage, Convert.ToInt32(handleImage.Width * (Convert.ToDouble(DialFaderDefaultVerticalHeight) / Convert.ToDouble(handleImage.Height))), DialFaderDefaultVerticalHeight));
                     }
 
-                    result = ImageCacheController2.ImageController.ResizeImage(result, verticalWidth, DialFaderDefaultVerticalHeight);
+                    result = ReplaceOwnedBitmap(result, ImageCacheController2.ImageController.ResizeImage(result, verticalWidth, DialFaderDefaultVerticalHeight));
                 }
 
-                vuImage = ImageCacheController2.ImageController.ResizeImage(vuImage, verticalWidth, DialFaderDefaultVerticalHeight);
-                vuFrontImage = ImageCacheController2.ImageController.ResizeImage(vuFrontImage, verticalWidth, DialFaderDefaultVerticalHeight);
-                barImage = ImageCacheController2.ImageController.ResizeImage(barImage, verticalWidth, DialFaderDefaultVerticalHeight);
+                vuImage = ReplaceOwnedBitmap(vuImage, ImageCacheController2.ImageController.ResizeImage(vuImage, verticalWidth, DialFaderDefaultVerticalHeight));
+                vuFrontImage = ReplaceOwnedBitmap(vuFrontImage, ImageCacheController2.ImageController.ResizeImage(vuFrontImage, verticalWidth, DialFaderDefaultVerticalHeight));
+                barImage = ReplaceOwnedBitmap(barImage, ImageCacheController2.ImageController.ResizeImage(barImage, verticalWidth, DialFaderDefaultVerticalHeight));
 
                 //Fader imagine visual center
                 var handleImageHeight = handleImage?.Height ?? 0;
@@ -413,8 +418,9 @@ namespace DisplayController.Dial2
                         // which is 70.
                         var unmutedHeight = Convert.ToInt32((DialFaderDefaultVerticalHeight - handleImageHeight) * (100f - faderState.PositionPercent) / 100f) + BackgroundPaddingBottom;
                         var sourceRect = new SKRect(0, 0, verticalWidth, DialFaderDefaultVerticalHeight - unmutedHeight);
-                        var destRect = new SKRect(0, unmutedHeight, verticalWidth, DialFaderDefaultVerticalHeight - unmutedHeight);
-                        canvas.DrawImage(SKImage.FromBitmap(barImage), destRect, sourceRect);
+                        var destRect = new SKRect(0, unmutedHeight, verticalWidth, DialFaderDefaultVerticalHeight);
+                        using (var barSkImage = SKImage.FromBitmap(barImage))
+                            canvas.DrawImage(barSkImage, sourceRect, destRect);
                     }
 
                     if (vuImage != null && faderState.VUPercent > 0)
@@ -422,9 +428,10 @@ namespace DisplayController.Dial2
                         // Since the constants are 100, this works out to 100 - VUPercent. Example:
                         // 30% starts the meter at y=70.
                         var vuHeight = DialFaderDefaultVerticalHeight * (DialFaderDefaultVerticalHeight - faderState.VUPercent) / DialFaderDefaultVerticalHeight;
-                        var vuRect = new SKRect(0, vuHeight, verticalWidth, DialFaderDefaultVerticalHeight - vuHeight);
+                        var vuRect = new SKRect(0, vuHeight, verticalWidth, DialFaderDefaultVerticalHeight);
 
-                        canvas.DrawImage(SKImage.FromBitmap(vuImage), vuRect, vuRect);
+                        using (var vuSkImage = SKImage.FromBitmap(vuImage))
+                            canvas.DrawImage(vuSkImage, vuRect, vuRect);
                     }
 
                     if (handleImage != null)
@@ -434,7 +441,8 @@ namespace DisplayController.Dial2
                         // bottom (y = 100 - handle height).
                         var handleHeightPos = Convert.ToInt32((DialFaderDefaultVerticalHeight - handleImage.Height) * (100f - faderState.PositionPercent) / 100f);
 
-                        canvas.DrawImage(SKImage.FromBitmap(handleImage), handleWidthDiff, handleHeightPos);
+                        using (var handleSkImage = SKImage.FromBitmap(handleImage))
+                            canvas.DrawImage(handleSkImage, handleWidthDiff, handleHeightPos);
                     }
                 }
 
@@ -453,6 +461,13 @@ namespace DisplayController.Dial2
                 barImage?.Dispose();
             }
             return null;
+        }
+
+        private static SKBitmap ReplaceOwnedBitmap(SKBitmap original, SKBitmap replacement)
+        {
+            if (original != null && !ReferenceEquals(original, replacement))
+                original.Dispose();
+            return replacement;
         }
         #endregion
     }

@@ -49,7 +49,8 @@ namespace DisplayController.Dial2
                     using (var pieMask = ImageCacheController2.ImageController.GetPieMask(startAngle, sweepAngle, ringImage.Width, ringImage.Height, SKColors.Blue))
                     {
                         var updated = ImageCacheController2.ImageController.MergePieAndRing(ringImage, pieMask);
-                        canvas.DrawImage(SKImage.FromBitmap(updated), 0, 0);
+                        using (var updatedImage = SKImage.FromBitmap(updated))
+                            canvas.DrawImage(updatedImage, 0, 0);
                         updated.Dispose();
                     }
                 }
@@ -66,7 +67,8 @@ namespace DisplayController.Dial2
                     canvas.Translate(result.Width / 2f, result.Height / 2f);
                     canvas.RotateDegrees(rotaryAngle);
                     canvas.Translate(-rotaryImage.Width / 2f, -rotaryImage.Height / 2f);
-                    canvas.DrawImage(SKImage.FromBitmap(rotaryImage), 0, 0);
+                    using (var rotarySkImage = SKImage.FromBitmap(rotaryImage))
+                        canvas.DrawImage(rotarySkImage, 0, 0);
                     canvas.Restore();
                 }
             }
@@ -135,7 +137,7 @@ namespace DisplayController.Dial2
                     // percent at 30% gives a start of 240 and a sweep of 60.
                     sa = 270 - (halfAnglePerPercent * state.PositionPercent);
                     sw = halfAnglePerPercent * state.PositionPercent * 2;
-                    if (sw < cfg.MinWidth) sw = cfg.MinWidth;
+                    EnsureMinWidth(ref sa, ref sw, cfg);
                     break;
             }
 

@@ -141,7 +141,7 @@ namespace DisplayController
 				{
 					if (Tools.IsWindows)
 					{
-						var ss = System.IO.Path.Combine(TildePath, path.Substring(1));
+						var ss = System.IO.Path.Combine(TildePath, path.Substring(1).TrimStart('\\', '/'));
 						ss = FixSeparators(ss);
 						if (ss != path)
 						{
@@ -194,9 +194,9 @@ namespace DisplayController
 				if (k != -1)
 				{
 					var s = PluginPath.TrimEnd('\\').TrimEnd('/');
-					// 30 is the length of "se.torrenia.midi.sdPlugin" plus one separator. The
+					// 26 is the length of "se.torrenia.midi.sdPlugin" plus one separator. The
 					// remainder after the folder name is kept only when something follows it.
-					if(k+30 < path.Length) s = System.IO.Path.Join(s,path.Substring(k + 30));
+					if(k+26 < path.Length) s = System.IO.Path.Join(s,path.Substring(k + 26));
 					s = FixSeparators(s);
 					if (s != path)
 					{

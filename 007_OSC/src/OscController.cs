@@ -98,6 +98,8 @@ namespace OSC
                     onMessageReceived);
 
                 _clients[clientId] = reg;
+                try
+                {
 
                 // Inbound listener for this port
                 if (!_inboundListeners.TryGetValue(receivePort, out var inbound))
@@ -121,6 +123,13 @@ namespace OSC
                     // Users are tracked by id, so a duplicate add is harmless and one remove
                     // releases it.
                     sender.AddUser(clientId);
+                }
+                }
+                catch
+                {
+                    // A failed bind leaves nothing behind for this id.
+                    Disconnect(clientId);
+                    throw;
                 }
             }
         }
@@ -220,7 +229,7 @@ namespace OSC
             byte[] bytes = message.ToByteArray();
             IPEndPoint endpoint = new(IPAddress.Parse(targetIp), targetPort);
             
-            senderClient.SendAsync(bytes, bytes.Length, endpoint).Wait();
+            await senderClient.SendAsync(bytes, bytes.Length, endpoint);
         }
         // -------------------------------------------------------
         // DISPOSE

@@ -25,6 +25,7 @@ public class MyLogger
     private static object FirstLock = new object();
     private static object CreatedLock = new object();
     private static object EndLock = new object();
+    private static object CheckLock = new object();
 
     private static FileSystemWatcher triggerWatcher = null!;
     private static DateTime lastCheck = DateTime.MinValue;
@@ -296,6 +297,7 @@ public class MyLogger
     /// </summary>
     private static void CheckContent(ExtendedLogLevel previousLevel)
     {
+        lock (CheckLock)
         if (DateTime.Now - TimeSpan.FromMilliseconds(300) > lastCheck)
         {
             string version = $" ({pluginVersion})";
@@ -323,8 +325,8 @@ public class MyLogger
             }
             catch { ThreadCountRunning = false; }
 
-            // When the level also changes in the same check, only the level branch runs and the
-            // sampler is neither started nor stopped.
+            // When the level also changes in the same check, both the level and the sampler are
+            // updated.
             if (oldLevel != newLevel)
             {
                 // Level has changed
@@ -332,7 +334,7 @@ public class MyLogger
 
                 LogLevelTransition(oldLevel, newLevel, version, " (change)");
             }
-            else if (wasRunning != ThreadCountRunning)
+            if (wasRunning != ThreadCountRunning)
             {
                 // Thread count has changed
                 if (ThreadCountRunning != false)

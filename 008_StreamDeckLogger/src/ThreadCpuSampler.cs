@@ -47,6 +47,7 @@ public static class ThreadCpuSampler
 
                 // circularBufferMB = 256 to keep some history (optional)
                 session = client.StartEventPipeSession(providers, requestRundown: false, circularBufferMB: 256);
+                using var stopReg = _cts.Token.Register(() => { try { session?.Stop(); } catch { } });
 
                 using var source = new EventPipeEventSource(session.EventStream);
 
@@ -70,7 +71,8 @@ public static class ThreadCpuSampler
             }
             finally
             {
-                try { session?.Stop(); session?.Dispose(); } catch { }
+                try { session?.Stop(); } catch { }
+                try { session?.Dispose(); } catch { }
             }
         }, _cts.Token);
 
@@ -92,7 +94,7 @@ public static class ThreadCpuSampler
                         .ToList();
 
                     // Reset rate counters
-                    foreach (var kv in top)
+                    foreach (var kv in snapshot)
                         _counts.TryUpdate(kv.Key, 0, kv.Value);
 
                     var total = snapshot.Sum(kv => kv.Value);

@@ -302,7 +302,8 @@ namespace Midi
             bool isLeft = control == 0x4b;
             // Codes below 0x20 get bit 0x40 set so they map into the printable range; for example
             // 0x01 becomes 0x41.
-            byte CharByte = value < 0x20 ? (byte)(value | 0x40) : value;
+            byte charValue = isLeft ? value : (byte)(value & 0x3F);
+            byte CharByte = charValue < 0x20 ? (byte)(charValue | 0x40) : charValue;
             string character = Tools.GetASCIIString(new List<byte>() { CharByte });
             // On the right character, bit 0x40 in the raw value adds a trailing dot.
             if (!isLeft && (value & 0x40) == 0x40)

@@ -96,7 +96,7 @@ namespace Midi.Messages
             if (obj is not SysExMessage xMsg)
                 return 0;
 
-            return HashCode.Combine(xMsg.MidiIn, xMsg.Data);
+            return HashCode.Combine(xMsg.MidiIn, xMsg.Data.Aggregate(0, (h, b) => HashCode.Combine(h, b)));
         }
 
         /// <summary>

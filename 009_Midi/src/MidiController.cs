@@ -114,7 +114,7 @@ namespace Midi
 		/// This flag is static, so the WinRT startup delay happens once per process rather than
 		/// once per controller or per restart.
 		/// </summary>
-		private static volatile bool s_ApplyWinRtStartupDelayOnce = false;
+		private static volatile bool s_ApplyWinRtStartupDelayOnce = true;
 
 		// Guards against repeated WinRT resets once the same dead session has
 		// already been detected multiple times in a row. After a reset, we start
@@ -967,9 +967,12 @@ namespace Midi
 				// No MIDI Input
 				if (checkDetach) // Detach if already attached
 				{
-					MidiInputDeviceItem currentPort = InputDevices.Where(i => i.contextId.Contains(contextID)).FirstOrDefault();
-					if (currentPort != null)
-						DetachFromMidiInput(contextID, currentPort.port);
+					lock (MidiInLock)
+					{
+						MidiInputDeviceItem currentPort = InputDevices.Where(i => i.contextId.Contains(contextID)).FirstOrDefault();
+						if (currentPort != null)
+							DetachFromMidiInput(contextID, currentPort.port);
+					}
 				}
 			}
 		}
@@ -1054,9 +1057,12 @@ namespace Midi
 				// No MIDI Output
 				if (checkDetach) // Detach if already attached
 				{
-					MidiOutputDeviceItem currentPort = OutputDevices.Where(i => i.contextId.Contains(contextID)).FirstOrDefault();
-					if (currentPort != null)
-						DetachFromMidiOutput(contextID, currentPort.port);
+					lock (MidiOutLock)
+					{
+						MidiOutputDeviceItem currentPort = OutputDevices.Where(i => i.contextId.Contains(contextID)).FirstOrDefault();
+						if (currentPort != null)
+							DetachFromMidiOutput(contextID, currentPort.port);
+					}
 				}
 			}
 		}

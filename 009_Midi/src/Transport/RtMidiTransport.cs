@@ -111,9 +111,14 @@ namespace Midi.Transport
                     AddHandlers(dev);
                     dev.Open();
 
-                    // If Open returns without opening, the device is neither cached nor unhooked,
-                    // and the method reports failure.
-                    if (!dev.IsOpen) return false;
+                    // If Open returns without opening, the device is unhooked and disposed rather
+                    // than cached, and the method reports failure.
+                    if (!dev.IsOpen)
+                    {
+                        try { RemoveHandlers(dev); } catch { }
+                        try { dev.Dispose(); } catch { }
+                        return false;
+                    }
 
                     // The device is cached only after it has opened successfully, so the maps
                     // never gain a device whose Open threw.
@@ -152,7 +157,11 @@ namespace Midi.Transport
                 try
                 {
                     dev.Open();
-                    if (!dev.IsOpen) return false;
+                    if (!dev.IsOpen)
+                    {
+                        try { dev.Dispose(); } catch { }
+                        return false;
+                    }
 
                     outputs[port] = dev;
                     return true;

@@ -689,12 +689,13 @@ namespace Midi2.Transport
                 return open.Connection.IsOpen;
             }
 
+            MidiEndpointConnection? connection = null;
             try
             {
                 if (probeLog(log))
                     StreamDeckLogger.MyLogger.Log(TracingLevel.DEBUG, $"Midi2Transport:TryGetOrOpenEndpoint [create port({port}) EndpointId({endpointId})]");
 
-                var connection = _session.CreateEndpointConnection(endpointId);
+                connection = _session.CreateEndpointConnection(endpointId);
                 // The handler is subscribed before Open(), so packets that arrive straight after
                 // opening are not missed; on failure it is unsubscribed again.
                 connection.MessageReceived += _messageReceivedHandler;
@@ -710,6 +711,9 @@ namespace Midi2.Transport
                             $"Midi2Transport:TryGetOrOpenEndpoint [open failed port({port}) EndpointId({endpointId}) ConnectionId({connection.ConnectionId})]");
 
                     try { connection.MessageReceived -= _messageReceivedHandler; }
+                    catch { }
+
+                    try { _session.DisconnectEndpointConnection(connection.ConnectionId); }
                     catch { }
 
                     RefreshDevices();
@@ -732,6 +736,15 @@ namespace Midi2.Transport
                 if (StreamDeckLogger.MyLogger.ShouldILogLevel2)
                     StreamDeckLogger.MyLogger.Log(TracingLevel.WARN,
                     $"Midi2Transport:TryGetOrOpenEndpoint [exception port({port}) EndpointId({endpointId}) Message({ex.Message})]");
+
+                if (connection != null && !_openByEndpointId.ContainsKey(endpointId))
+                {
+                    try { connection.MessageReceived -= _messageReceivedHandler; }
+                    catch { }
+
+                    try { _session.DisconnectEndpointConnection(connection.ConnectionId); }
+                    catch { }
+                }
                 
                 RefreshDevices();
                 return false;
@@ -800,8 +813,10 @@ namespace Midi2.Transport
                 0x3 => 2, // sysex7
                 0x4 => 2, // channel voice (MIDI 2.0)
                 0x5 => 4, // MIDI 2.0 sysex/data
-                0x6 => 4, // MIDI 2.0 packet
-                0x7 => 4, // MIDI 2.0 packet
+                0x6 => 1, // reserved 32-bit packet
+                0x7 => 1, // reserved 32-bit packet
+                0xD => 4, // flex data
+                0xF => 4, // UMP stream
                 _ => 1
             };
 

@@ -14,7 +14,12 @@ namespace StreamDeck_Midi.Actions.Button_Common
         public string FontName { get; set; } = "Verdana";
         public double FontSize { get; set; } = 12;
         public SKColor FontColor { get; set; } = SKColors.White;
-        public SKFontStyle FontStyle { get; set; } = SKFontStyle.Normal;
+        private SKFontStyle fontStyle = SKFontStyle.Normal;
+        public SKFontStyle FontStyle
+        {
+            get => fontStyle;
+            set => fontStyle = new SKFontStyle(value.Weight, value.Width, value.Slant);
+        }
         public SKTextAlign Alignment { get; set; } = SKTextAlign.Center;
 
         public FontParameters()
@@ -39,7 +44,9 @@ namespace StreamDeck_Midi.Actions.Button_Common
             return this.FontName == other.FontName &&
                     this.FontSize == other.FontSize &&
                     this.FontColor.Equals(other.FontColor) &&
-                    this.FontStyle == other.FontStyle &&
+                    this.FontStyle.Weight == other.FontStyle.Weight &&
+                    this.FontStyle.Width == other.FontStyle.Width &&
+                    this.FontStyle.Slant == other.FontStyle.Slant &&
                     this.Alignment == other.Alignment;
         }
 
@@ -53,7 +60,7 @@ namespace StreamDeck_Midi.Actions.Button_Common
         {
             // Hashes the same five properties that Equals compares, so equal instances hash alike
             // in dictionaries and sets.
-            return HashCode.Combine(FontName, FontSize, FontColor, FontStyle, Alignment);
+            return HashCode.Combine(FontName, FontSize, FontColor, FontStyle.Weight, FontStyle.Width, FontStyle.Slant, Alignment);
         }
 
         /// <summary>

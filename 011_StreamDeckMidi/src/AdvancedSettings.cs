@@ -89,9 +89,11 @@ namespace StreamDeck_Midi
                         if (parsed > 0)
                         {
                             if (MyLogger.ShouldILogLevel2) MyLogger.Log(BarRaider.SdTools.TracingLevel.DEBUG, $"GlobalSettings:DecipherKeyWords [Found ButtonUpdate {parsed}]");
-                            // FPS_Unlimited and FPS_Legacy are not cleared here, so after
-                            // "ButtonUpdateLegacy, ButtonUpdate30" both FPS_Legacy and
-                            // FPS_Framerate are true while ThrottleMode is FPSThrottle.
+                            // FPS_Unlimited and FPS_Legacy are cleared here, so after
+                            // "ButtonUpdateLegacy, ButtonUpdate30" only FPS_Framerate
+                            // is true while ThrottleMode is FPSThrottle.
+                            FPS_Unlimited = false;
+                            FPS_Legacy = false;
                             FPS_Framerate = true;
                             Button_fps = parsed;
                             fps = parsed;

@@ -12,6 +12,8 @@ namespace StreamDeck_Midi
 	/// </summary>
 	public partial class PluginActionDial : EncoderBase
 	{
+		private readonly object rotateRestoreLock = new object();
+
 		/// <summary>
 		/// Called when turning the dial, with or without pressing it
 		/// </summary>
@@ -37,6 +39,8 @@ namespace StreamDeck_Midi
 				bool sendResult = false;
 				// Only the first turn of a series fetches the display object. Later turns reuse it
 				// until isRotated is cleared again.
+				lock( rotateRestoreLock )
+				{
 				if( isRotated == false )
 				{
 					isRotated = true;
@@ -51,6 +55,7 @@ namespace StreamDeck_Midi
 					RotateThreadToken = new CancellationTokenSource();
 					RotateThread = new Thread( RotateHandler );
 					RotateThread.Start( RotateThreadToken.Token );
+				}
 				}
 
 				// Stored so the display code can tell which section is being turned.
@@ -499,6 +504,8 @@ namespace StreamDeck_Midi
 				WaitHandle.WaitAny( new[] { cancelToken.WaitHandle }, TimeSpan.FromMilliseconds(1500) );
 				// Cancellation means a later turn has restarted the timer, so that newer timer
 				// owns the restore.
+				lock( rotateRestoreLock )
+				{
 				if( cancelToken.IsCancellationRequested ) return;
 
 				if( StreamDeckLogger.MyLogger.ShouldILog ) StreamDeckLogger.MyLogger.Log( TracingLevel.INFO, "Dial" + ":" + nameof( RotateHandler ) + " [" + Connection?.ContextId + " restoring layout]" );
@@ -512,6 +519,7 @@ namespace StreamDeck_Midi
 				// The validation result is passed on, and the value is shown without an error
 				// mark.
 				ShowValue( displayObjValidated, null, false );
+				}
 			}
 			catch
 			{

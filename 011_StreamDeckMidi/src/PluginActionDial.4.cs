@@ -49,6 +49,8 @@ namespace StreamDeck_Midi
 			bool forceMaxMinStepSave = false;
 			bool forceWPMaxMinStepSave = false;
 			bool forcePressMaxMinStepSave = false;
+			bool forceTapLeftMaxMinStepSave = false;
+			bool forceTapRightMaxMinStepSave = false;
 
 			// The layout is captured before any setting changes. It is compared after the loop to
 			// decide whether the layout file watcher must be moved.
@@ -860,10 +862,8 @@ namespace StreamDeck_Midi
 								StreamDeckLogger.MyLogger.Log(TracingLevel.INFO, $"Dial:ReceivedSettings [{Connection.ContextId} Press_Selected_Command_Type - '{settings.Press_Selected_Command_Type}' => '{propertyValue}']");
 							}
 							// For press and tap types the rescale is triggered only when NRPN is
-							// involved on either side. The same flag is shared by the press,
-							// tap-left and tap-right cases. A later one in the same payload
-							// replaces an earlier value, and the rescale always targets the Press
-							// values using the Press type.
+							// involved on either side. Press, tap-left and tap-right each have
+							// their own flag, and each rescale uses its own type.
 							forcePressMaxMinStepSave = propertyValue == "NRPN" || settings.Press_Selected_Command_Type == "NRPN";
 							settings.Press_Selected_Command_Type = propertyValue;
 
@@ -958,7 +958,7 @@ namespace StreamDeck_Midi
 							{
 								StreamDeckLogger.MyLogger.Log(TracingLevel.INFO, $"Dial:ReceivedSettings [{Connection.ContextId} Tap_Left_Selected_Command_Type - '{settings.Tap_Left_Selected_Command_Type}' => '{propertyValue}']");
 							}
-							forcePressMaxMinStepSave = propertyValue == "NRPN" || settings.Tap_Left_Selected_Command_Type == "NRPN";
+							forceTapLeftMaxMinStepSave = propertyValue == "NRPN" || settings.Tap_Left_Selected_Command_Type == "NRPN";
 							settings.Tap_Left_Selected_Command_Type = propertyValue;
 
 							reuploadAllTitles = true;
@@ -1134,7 +1134,7 @@ namespace StreamDeck_Midi
 							{
 								StreamDeckLogger.MyLogger.Log(TracingLevel.INFO, $"Dial:ReceivedSettings [{Connection.ContextId} Tap_Right_Selected_Command_Type - '{settings.Tap_Right_Selected_Command_Type}' => '{propertyValue}']");
 							}
-							forcePressMaxMinStepSave = propertyValue == "NRPN" || settings.Tap_Right_Selected_Command_Type == "NRPN";
+							forceTapRightMaxMinStepSave = propertyValue == "NRPN" || settings.Tap_Right_Selected_Command_Type == "NRPN";
 							settings.Tap_Right_Selected_Command_Type = propertyValue;
 
 							reuploadAllTitles = true;
@@ -1445,6 +1445,32 @@ namespace StreamDeck_Midi
                 {
                     settings.Press_onValue = (Math.Min((Tools.GetInt(settings.Press_onValue) * 127) / 16383, 127)).ToString();
                     settings.Press_offValue = (Math.Min((Tools.GetInt(settings.Press_offValue) * 127) / 16383, 127)).ToString();
+                }
+            }
+			if (forceTapLeftMaxMinStepSave)
+			{
+                if (IsHighValue(settings.Tap_Left_Selected_Command_Type))
+                {
+                    settings.Tap_Left_onValue = (Math.Min((Tools.GetInt(settings.Tap_Left_onValue) * 16383) / 127, 16383)).ToString();
+                    settings.Tap_Left_offValue = (Math.Min((Tools.GetInt(settings.Tap_Left_offValue) * 16383) / 127, 16383)).ToString();
+                }
+                else
+                {
+                    settings.Tap_Left_onValue = (Math.Min((Tools.GetInt(settings.Tap_Left_onValue) * 127) / 16383, 127)).ToString();
+                    settings.Tap_Left_offValue = (Math.Min((Tools.GetInt(settings.Tap_Left_offValue) * 127) / 16383, 127)).ToString();
+                }
+            }
+			if (forceTapRightMaxMinStepSave)
+			{
+                if (IsHighValue(settings.Tap_Right_Selected_Command_Type))
+                {
+                    settings.Tap_Right_onValue = (Math.Min((Tools.GetInt(settings.Tap_Right_onValue) * 16383) / 127, 16383)).ToString();
+                    settings.Tap_Right_offValue = (Math.Min((Tools.GetInt(settings.Tap_Right_offValue) * 16383) / 127, 16383)).ToString();
+                }
+                else
+                {
+                    settings.Tap_Right_onValue = (Math.Min((Tools.GetInt(settings.Tap_Right_onValue) * 127) / 16383, 127)).ToString();
+                    settings.Tap_Right_offValue = (Math.Min((Tools.GetInt(settings.Tap_Right_offValue) * 127) / 16383, 127)).ToString();
                 }
             }
             // The old layout watcher is detached before the new one is attached, so this action

@@ -638,7 +638,7 @@ namespace StreamDeck_Midi
                 {
                     // A design not meant for horizontal dial use is reported before the file-found
                     // and syntax checks, and the method stops there.
-                    if (selectedItem.Item.Usage_DialHorizontal == false)
+                    if (selectedItem.Item?.Usage_DialHorizontal == false)
                     {
                         if (item != null) item.Name = $"{selectedItem.Name} (This is a button design and cannot be used with dials)";
                         else settings.Rotate_Fader_Type.Add(new DisplayMidiItem(settings.Rotate_Fader_Selected_Type, $"{selectedItem.Name} (This is a button design and cannot be used with dials)", ""));

@@ -127,6 +127,7 @@ namespace StreamDeck_Midi
 					settings.Rotate_Fader_Show_TitlePosition = settings.Rotate_Selected_Display_Type != "horizontal" && settings.Rotate_Selected_Display_Type != "pan";
 
 					settings.Rotate_ShowTranslationFile = settings.Rotate_Selected_Text == "TF";
+					settings.Rotate_showNRPNParameterInfo = false;
 					settings.Rotate_showHigValueParameterInfo = false;
 					settings.Rotate_ShowChannel = false;
 					break;
@@ -417,7 +418,7 @@ namespace StreamDeck_Midi
 			switch (settings.Rotate_Selected_Display_Type)
 			{
 				case "fader":
-					bool canDoHorizontal = StreamDeck_Midi.FaderV2.FaderFileController.GetFaderItem(settings.Rotate_Fader_Selected_Type)?.Item.Usage_DialHorizontal ?? false;
+					bool canDoHorizontal = StreamDeck_Midi.FaderV2.FaderFileController.GetFaderItem(settings.Rotate_Fader_Selected_Type)?.Item?.Usage_DialHorizontal ?? false;
 					bool fileFound = StreamDeck_Midi.FaderV2.FaderFileController.GetFaderItem(settings.Rotate_Fader_Selected_Type)?.File?.IsFound ?? false;
 					bool haveItems = StreamDeck_Midi.FaderV2.FaderFileController.GetFaderItem(settings.Rotate_Fader_Selected_Type)?.Item?.Name is not null;
 					bool translationFileStatus = GetTranslationFileStatus();

@@ -637,7 +637,8 @@ namespace StreamDeck_Midi
                 catch (Exception e)
                 {
                     if (StreamDeckLogger.MyLogger.ShouldILog) StreamDeckLogger.MyLogger.Log(TracingLevel.WARN, $"Dial:Queue_Processor2 [{base.Connection.ContextId} WaitAny.Exception: {e.ToString()}]");
-                    return;
+                    if (ct.IsCancellationRequested)
+                        return;
                 }
             }
         }

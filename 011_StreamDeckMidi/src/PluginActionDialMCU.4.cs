@@ -233,7 +233,7 @@ namespace StreamDeck_Midi
                             // command type itself did not change. A stored display type that is
                             // out of step with the stored command is therefore brought back in
                             // line here, with the same "Fader" suffix rule as above.
-                            string setting_type = val.EndsWith("Fader") ? "fader" : "knob";
+                            string setting_type = string.IsNullOrWhiteSpace(val) ? null : (val.EndsWith("Fader") ? "fader" : "knob");
                             if (!string.IsNullOrWhiteSpace(setting_type) && setting_type != settings.Rotate_Selected_Display_Type)
                             {
                                 if (MyLogger.ShouldILog) { MyLogger.Log(TracingLevel.DEBUG, $"DialMCU:ReceivedSettings [{Connection.ContextId} {key} - '{settings.Rotate_Selected_Display_Type}' => '{setting_type}']"); }
@@ -525,6 +525,7 @@ namespace StreamDeck_Midi
                             {
                                 if (MyLogger.ShouldILog) { MyLogger.Log(TracingLevel.DEBUG, $"DialMCU:ReceivedSettings [{Connection.ContextId} Rotate_DeselectTrack - '{settings.Rotate_DeselectTrack}' => '{val}']"); }
                                 settings.Rotate_DeselectTrack = value;
+                                rotateChanged = true;
                             }
                         }
                         break;

@@ -111,7 +111,7 @@ namespace StreamDeck_Midi
                     // Checked before the file status, and the method returns here. A design not
                     // marked for horizontal dial use therefore never gets a "(Not found)" or
                     // "(Syntax error)" label, only this one.
-                    if (!tempfader.Item.Usage_DialHorizontal)
+                    if (tempfader.Item?.Usage_DialHorizontal == false)
                     {
                         // Detta är ett button-design som inte kan användas i en dial
                         if (tempItem != null)
@@ -679,7 +679,7 @@ namespace StreamDeck_Midi
                 {
                     FaderFileEntry temp = FaderFileController.GetFaderItem(settings.Rotate_Fader_Selected_Type);
                     // All three conditions must hold; a null entry makes each of them false.
-                    bool displayFound = temp?.Item.Usage_DialHorizontal == true;
+                    bool displayFound = temp?.Item?.Usage_DialHorizontal == true;
                     bool foundOK = temp?.File?.IsFound == true;
                     bool namefound = temp?.Item?.Name != null;
 

@@ -2047,6 +2047,10 @@ namespace StreamDeck_Midi
                             delayedGlobalSave = true;
                             pendingSave = true;
                             pendingGlobalSave = true;
+                            SaveThreadToken?.Cancel();
+                            SaveThreadToken = new CancellationTokenSource();
+                            SaveThread = new Thread(SaveHandler);
+                            SaveThread.Start(SaveThreadToken.Token);
                         }
                         break;
                     //enable logging

@@ -515,7 +515,7 @@ namespace StreamDeck_Midi
                 if (gmi.IsInitialized)
                 {
                     portsChanged = settings.selectedMidiInPort != gmi.InPort || settings.selectedMidiOutPort != gmi.OutPort;
-                    globalChanged = portsChanged;
+                    globalChanged |= portsChanged;
                     settings.selectedMidiInPort = gmi.InPort;
                     settings.selectedMidiOutPort = gmi.OutPort;
                     string sLogStr = (portsChanged) ? " port info updated from global settings" : "port info unchanged";

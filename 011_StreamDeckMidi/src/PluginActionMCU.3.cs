@@ -719,7 +719,7 @@ namespace StreamDeck_Midi
         private int? GetHoldSwitchID()
         {
             // regular button
-            int? mSwitchID = SelectedCommand.SendID;
+            int? mSwitchID = SelectedCommand.ItemReference;
             if (SelectedCommand.SendID != 0 && SelectedCommand.SendID != SelectedCommand.ItemReference)
             {
                 mSwitchID = SelectedCommand.SendID;

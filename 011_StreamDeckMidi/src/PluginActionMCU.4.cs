@@ -263,8 +263,10 @@ namespace StreamDeck_Midi
 			catch (ObjectDisposedException)       //when fast pressing and releasing, this exception is fired.
 			{
 			}
-			catch
+			catch (Exception ex)
 			{
+				StreamDeckLogger.MyLogger.Log(TracingLevel.ERROR, $"MCU:HandleRotary [{Connection?.ContextId} {LogSpec()} Exception:{ex}]");
+
 				// If the midiout fails, we would likely stay there sending out values forever.
 				// But have it so it will detect value beeing IsSending for so long and stop if sending ends up failing
 				if (IsSending) ShowValue(false, 127);

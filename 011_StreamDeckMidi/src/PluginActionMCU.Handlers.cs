@@ -181,7 +181,10 @@ namespace StreamDeck_Midi
                     settings.ShowPopupWindow = string.Empty;
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MyLogger.Log(TracingLevel.ERROR, $"MCU:OnSendToPlugin [{Connection?.ContextId} Exception: ({ex}) ]");
+            }
         }
 
         /// <summary>
@@ -244,7 +247,7 @@ namespace StreamDeck_Midi
                 settings.vPotAddDesign = string.Empty;
                 ClearFaderImagePaths();
                 ClearBackgroundImagePaths();
-                ClearFaderImagePaths();
+                ClearImageFolderPaths();
             }
         }
 

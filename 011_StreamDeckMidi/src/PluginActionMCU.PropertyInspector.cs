@@ -405,6 +405,7 @@ namespace StreamDeck_Midi
                 settings.showfader = false;
                 settings.showrotary = false;
                 settings.showBackgroundImageSelection = false;
+                settings.showfaderdesign = false;
                 settings.showImageFolderSelection = false;
                 settings.showFaderImageSelection = false;
                 settings.showPadding = false;

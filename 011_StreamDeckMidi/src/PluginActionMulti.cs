@@ -615,11 +615,12 @@ namespace StreamDeck_Midi
             if (!isRotated)
             {
                 // A release after the selector appeared, with no turn, only closes the selector.
-                // The press action still runs below.
+                // The press action does not run.
                 if (isSelector)
                 {
                     isSelector = false;
                     ShowValue(true);
+                    return;
                 }
                 else if (settings.selectedItemSelection == "Press")
                 {
@@ -1192,6 +1193,7 @@ namespace StreamDeck_Midi
 
             int nrpnWP = -1;
             int nrpnPress = -1;
+            int nrpnTap = -1;
             IsVisibleInPropertyInspector = true;
             var items = ((JObject)payload.Settings).Children().ToList();
             foreach (var item in items)
@@ -2023,9 +2025,9 @@ namespace StreamDeck_Midi
                         if (!string.IsNullOrWhiteSpace(value) && value != GSV("Tap_Selected_Command_Type", nSuffix))
                         {
                             LogChange("Tap_Selected_Command_Type", nSuffix, GSV("Tap_Selected_Command_Type", nSuffix), value);
-                            // A tap type change is recorded in the same slot as press changes. The
-                            // rescaling after the loop acts on the press values of that item.
-                            if (value == "NRPN" || GSV("Tap_Selected_Command_Type", nSuffix) == "NRPN") nrpnPress = nSuffix;
+                            // A tap type change is recorded in its own slot. The rescaling after
+                            // the loop acts on the tap values of that item.
+                            if (value == "NRPN" || GSV("Tap_Selected_Command_Type", nSuffix) == "NRPN") nrpnTap = nSuffix;
                             SSV("Tap_Selected_Command_Type", nSuffix, value);
                             valuesChanged = true;
                             setChanged = true;
@@ -2349,6 +2351,20 @@ namespace StreamDeck_Midi
                 {
                     SSV("Press_onValue", nrpnPress, Math.Min(Tools.GetInt(GSV("Press_onValue", nrpnPress)) * 127 / 16383, 127).ToString());
                     SSV("Press_offValue", nrpnPress, Math.Min(Tools.GetInt(GSV("Press_offValue", nrpnPress)) * 127 / 16383, 127).ToString());
+                }
+            }
+
+            if (nrpnTap > -1)
+            {
+                if (GSV("Tap_Selected_Command_Type", nrpnTap) == "NRPN")
+                {
+                    SSV("Tap_onValue", nrpnTap, Math.Min(Tools.GetInt(GSV("Tap_onValue", nrpnTap)) * 16383 / 127, 16383).ToString());
+                    SSV("Tap_offValue", nrpnTap, Math.Min(Tools.GetInt(GSV("Tap_offValue", nrpnTap)) * 16383 / 127, 16383).ToString());
+                }
+                else
+                {
+                    SSV("Tap_onValue", nrpnTap, Math.Min(Tools.GetInt(GSV("Tap_onValue", nrpnTap)) * 127 / 16383, 127).ToString());
+                    SSV("Tap_offValue", nrpnTap, Math.Min(Tools.GetInt(GSV("Tap_offValue", nrpnTap)) * 127 / 16383, 127).ToString());
                 }
             }
 

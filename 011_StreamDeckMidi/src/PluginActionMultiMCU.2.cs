@@ -292,6 +292,7 @@ namespace StreamDeck_Midi
                     // Each plain press steps to the next item and wraps, e.g. with 3 items: 1, 2,
                     // 3, 1. The press action is not run in this mode.
                     if (settings.selectedFader < multi_common.currentItems) settings.selectedFader++; else settings.selectedFader = 1;
+                    SaveSettings();
                     ShowValue(true);
                     return;
                 }

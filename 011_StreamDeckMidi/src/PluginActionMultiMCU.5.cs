@@ -164,10 +164,10 @@ namespace StreamDeck_Midi
 						GlobalSettings.globalSettings.selectedDialMCUVpotType = GSV("Rotate_Knob_Selected_Type", buttonPos);
 						newGlobalItem = true;
 					}
-					else if (GSV("Rotate_Knob_Selected_Type", buttonPos) != GlobalSettings.globalSettings.selectedDialVpotType)
+					else if (GSV("Rotate_Knob_Selected_Type", buttonPos) != GlobalSettings.globalSettings.selectedDialMCUVpotType)
 					{
 						changedSettings = true;
-						SSV("Rotate_Knob_Selected_Type", buttonPos, GlobalSettings.globalSettings.selectedDialVpotType);
+						SSV("Rotate_Knob_Selected_Type", buttonPos, GlobalSettings.globalSettings.selectedDialMCUVpotType);
 						updateVPotList = true;
 						updateNoneActionLists = true;
 					}
@@ -176,10 +176,10 @@ namespace StreamDeck_Midi
 						GlobalSettings.globalSettings.selectedDialMCUFaderType = GSV("Rotate_Fader_Selected_Type", buttonPos);
 						newGlobalItem = true;
 					}
-					else if (GSV("Rotate_Fader_Selected_Type", buttonPos) != GlobalSettings.globalSettings.selectedDialFaderType)
+					else if (GSV("Rotate_Fader_Selected_Type", buttonPos) != GlobalSettings.globalSettings.selectedDialMCUFaderType)
 					{
 						changedSettings = true;
-						SSV("Rotate_Fader_Selected_Type", buttonPos, GlobalSettings.globalSettings.selectedDialFaderType);
+						SSV("Rotate_Fader_Selected_Type", buttonPos, GlobalSettings.globalSettings.selectedDialMCUFaderType);
 						updateFaderList = true;
 						updateNoneActionLists = true;
 					}
@@ -267,7 +267,7 @@ namespace StreamDeck_Midi
 					// Compare stored port settings
 					midiPortsChanged = settings.selectedMidiInPort != mcu.InPort ||
 						settings.selectedMidiOutPort != mcu.OutPort;
-					changedSettings = midiPortsChanged;
+					changedSettings = changedSettings || midiPortsChanged;
 					settings.selectedMidiInPort = mcu.InPort;
 					settings.selectedMidiOutPort = mcu.OutPort;
 					string messagePort = midiPortsChanged ? " port info updated from global settings" : "port info unchanged";

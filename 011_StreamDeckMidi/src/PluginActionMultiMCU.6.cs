@@ -156,6 +156,14 @@ namespace StreamDeck_Midi
                             SendToPI();
                         }
                     }
+                    else
+                    {
+                        if (IsVisibleInPropertyInspector)
+                        {
+                            PrepareLayoutDropdown();
+                            SendToPI();
+                        }
+                    }
                     break;
 
                 case WatcherChangeTypes.Changed:

@@ -440,7 +440,7 @@ namespace StreamDeck_Midi {
                     default:
                         SBV("Tap_ShowProperties", i, true);
                         SBV("Tap_ShowStateIconButtons", i, GBV("Tap_ShowStateIcon", i));
-                        SBV("Tap_ShowDeselectTrack", i, SelectionSwitches.Contains(multi_common.PressCommand[i]?.ID ?? null));
+                        SBV("Tap_ShowDeselectTrack", i, SelectionSwitches.Contains(multi_common.TapCommand[i]?.ID ?? null));
                         break;
                 }
             }

@@ -1228,8 +1228,8 @@ namespace StreamDeck_Midi
 
         /// <summary>
         /// Unsubscribes from global events first, then cancels any pending script edit while saving
-        /// it. Engine events are detached before the engine is disposed, so no callback reaches the
-        /// throttlers that were disposed above.
+        /// it. Engine events are detached before the throttlers and the engine are disposed, so no
+        /// callback reaches the disposed throttlers.
         /// </summary>
         public override void Dispose()
         {
@@ -1242,12 +1242,13 @@ namespace StreamDeck_Midi
             // Not awaited.
             CloseVariablesWindow();
             DisposeWaitThreadToken(true);
+            InitThreadToken?.Cancel();
 
+            DetachFromEngineEvents();
             imageThrottler?.Dispose();
             titleThrottler?.Dispose();
             stateThrottler?.Dispose();
 
-            DetachFromEngineEvents();
             engine?.Dispose();
             RemoveStreamDeckEvents();
         }

@@ -19,10 +19,12 @@ public sealed class QueuedLock : IDisposable
 	{
 		try
 		{
-			// isLocked is shared per instance, so a second caller's timeout can set it false while
-			// the first still holds the semaphore.
-			isLocked = await semaphore.WaitAsync(maxWait);
-			return isLocked;
+			// isLocked is shared per instance, so only a successful wait sets it; a timed-out
+			// caller leaves the holder's flag alone.
+			bool acquired = await semaphore.WaitAsync(maxWait);
+			if (acquired)
+				isLocked = true;
+			return acquired;
 		}
 		catch (Exception ex)
 		{

@@ -34,10 +34,10 @@ namespace StreamDeck_Midi.Script.ActionsV2
                     };
                 }
 
-                // An uppercase "\N" left after reference replacement is turned into the lowercase
-                // form.
+                // An uppercase "\N" left after reference replacement is turned into a line
+                // break.
                 string text = ReplaceReferences(ContextId, ValueText, this, scriptEvent.lastEventData.Value)
-                    .Replace("\\N", "\\n");
+                    .Replace("\\N", Environment.NewLine);
                 text = StripDoubleHash(text);
 
                 if (MyLogger.ShouldILogLevel2) MyLogger.Log(TracingLevel.DEBUG, $"titleAction:Execute [{LogText} showing title '{Tools.OnOneRow(text)}']");

@@ -62,12 +62,15 @@ namespace StreamDeck_Midi.Script.ActionsV2
                         Path = p,
                         ForWhilePressed = PressedOrUpper
                     };
-                } catch { }
+                } catch (Exception ex)
+                {
+                    StreamDeckLogger.MyLogger.Log(BarRaider.SdTools.TracingLevel.ERROR, $"valdisplayAction:Execute [{LogText} failed to set valuedisplay: {ex}]");
+                }
             } else
             {
                 if (StreamDeckLogger.MyLogger.ShouldILogLevel2) StreamDeckLogger.MyLogger.Log(BarRaider.SdTools.TracingLevel.DEBUG, $"valdisplayAction:Execute [{LogText} ignoring valuedisplay action since it isn't a fader or vpot]");
             }
-            // Also reached when resolving throws, because the empty catch swallows the exception.
+            // Also reached when resolving throws, after the exception is logged.
             return null;
         }
         public bool Parse(string ContextId, string actionString, List<string> messages, Script_Config config)

@@ -88,10 +88,8 @@ namespace StreamDeck_Midi.Script.ActionsV2
                                         // A whole number is stored as an int unless BoolValue, set
                                         // at parse time by ForceUnchangedDecimal, asks to keep the
                                         // decimal. So 4.0 becomes 4, and 4.5 stays decimal. A
-                                        // whole value beyond the Int32 range makes Convert throw,
-                                        // and the catch then returns null without setting
-                                        // anything.
-                                        if (!BoolValue && valResult % 1 == 0)
+                                        // whole value beyond the Int32 range also stays decimal.
+                                        if (!BoolValue && valResult % 1 == 0 && valResult >= new decimal(Int32.MinValue) && valResult <= new decimal(Int32.MaxValue))
                                         {
                                             var intVersion = Convert.ToInt32(valResult, CultureInfo.InvariantCulture);
                                             if (StreamDeckLogger.MyLogger.ShouldILogLevel2) StreamDeckLogger.MyLogger.Log(BarRaider.SdTools.TracingLevel.DEBUG, $"variableAction:Execute [{ContextId} Setting variable as int (from float) '{Variable}'='{intVersion}']");

@@ -186,9 +186,9 @@ namespace StreamDeck_Midi.Script {
         public static bool AreGlobalSettingsChanged() {
             bool changed = false;
 
-            // A null backgroundScripts list yields a null count, which never equals scripts.Count,
-            // so it counts as changed.
-            if (scripts.Count != GlobalSettings.globalSettings.backgroundScripts?.Count) {
+            // A null backgroundScripts list counts as changed, as do settings with more entries than
+            // engines; surplus engines only count as changed while still active.
+            if (GlobalSettings.globalSettings.backgroundScripts == null || scripts.Count < GlobalSettings.globalSettings.backgroundScripts.Count) {
                 changed = true;
             }
             else {
@@ -207,6 +207,10 @@ namespace StreamDeck_Midi.Script {
                             StreamDeckLogger.MyLogger.Log(BarRaider.SdTools.TracingLevel.WARN, $"BgScriptCtrl:GlblChanged [Exception: {ex}]");
                     }
                 }
+                for (int i = GlobalSettings.globalSettings.backgroundScripts.Count; !changed && i < scripts.Count; i++) {
+                    if (scripts[i].IsActive)
+                        changed = true;
+                }
             }
             if (StreamDeckLogger.MyLogger.ShouldILogLevel2)
                 StreamDeckLogger.MyLogger.Log(BarRaider.SdTools.TracingLevel.DEBUG, $"BgScriptCtrl:AreGlblChanged [{changed}]");
@@ -223,7 +227,7 @@ namespace StreamDeck_Midi.Script {
         private static void ImportGlobalSettings() {
             if (StreamDeckLogger.MyLogger.ShouldILogLevel2)
                 StreamDeckLogger.MyLogger.Log(BarRaider.SdTools.TracingLevel.DEBUG, $"BgScriptCtrl:GlblChanged []");
-            int globalSettingScriptCount = GlobalSettings.globalSettings.backgroundScripts.Count;
+            int globalSettingScriptCount = GlobalSettings.globalSettings.backgroundScripts?.Count ?? 0;
             // First disable the unused scripts
             if (globalSettingScriptCount < scripts.Count) {
                 for (int i = globalSettingScriptCount; i < scripts.Count; i++) {

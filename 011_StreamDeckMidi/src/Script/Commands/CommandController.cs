@@ -166,13 +166,13 @@ namespace StreamDeck_Midi.Script.Commands
 
                 // A variable reference in a characteristic is held in lowValue, which is converted
                 // to a string here.
-                if (c.Characteristics_Channel?.isVariableReference ?? false)
+                if ((c.Characteristics_Channel?.isVariableReference ?? false) && !list.Contains(c.Characteristics_Channel.lowValue.ToString()))
                     list.Add(c.Characteristics_Channel.lowValue.ToString());
 
-                if (c.Characteristics_Control?.isVariableReference ?? false)
+                if ((c.Characteristics_Control?.isVariableReference ?? false) && !list.Contains(c.Characteristics_Control.lowValue.ToString()))
                     list.Add(c.Characteristics_Control.lowValue.ToString());
 
-                if (c.Characteristics_Value?.isVariableReference ?? false)
+                if ((c.Characteristics_Value?.isVariableReference ?? false) && !list.Contains(c.Characteristics_Value.lowValue.ToString()))
                     list.Add(c.Characteristics_Value.lowValue.ToString());
             }
 
@@ -209,12 +209,15 @@ namespace StreamDeck_Midi.Script.Commands
         {
             List<string> list = new List<string>();
 
-            foreach (Command command in commands)
+            lock (commandListLock)
             {
-                foreach (string s in command.ReferencedVariables)
+                foreach (Command command in commands)
                 {
-                    if (!list.Contains(s))
-                        list.Add(s);
+                    foreach (string s in command.ReferencedVariables)
+                    {
+                        if (!list.Contains(s))
+                            list.Add(s);
+                    }
                 }
             }
 

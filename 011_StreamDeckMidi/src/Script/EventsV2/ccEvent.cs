@@ -25,9 +25,9 @@ namespace StreamDeck_Midi.Script.EventsV2
             best = null;
             DateTime bestTime = DateTime.MinValue;
 
-            // Unset characteristics fall back to the full ranges: channels 0 to 15, controls 0 to
-            // 160, values 0 to 127.
-            ResolveRange(Characteristics_Channel, 0, 15, out int channelLow, out int channelHigh);
+            // Unset characteristics fall back to the full ranges: channels from the first channel
+            // number to 15 above it, controls 0 to 160, values 0 to 127.
+            ResolveRange(Characteristics_Channel, Config.FirstChannelNumber, Config.FirstChannelNumber + 15, out int channelLow, out int channelHigh);
             ResolveRange(Characteristics_Control, 0, 160, out int controlLow, out int controlHigh);
             ResolveRange(Characteristics_Value, 0, 127, out int cLow, out int cHigh);
 
@@ -380,7 +380,8 @@ namespace StreamDeck_Midi.Script.EventsV2
                     if (!string.IsNullOrEmpty(Characteristics_Control.message))
                         messages.Add($"Event {eventString} {Characteristics_Control.message}");
 
-                    Characteristics_Value = Validate_Characteristics(entries[2], 127, true, true, true);
+                    // Controller pairs combine two values, so their values reach 16383.
+                    Characteristics_Value = Validate_Characteristics(entries[2], (Characteristics_Control.isVariableReference || Characteristics_Control.lowValueInt > 127) ? 16383 : 127, true, true, true);
                     if (!string.IsNullOrEmpty(Characteristics_Value.message))
                         messages.Add($"Event {eventString} {Characteristics_Value.message}");
 

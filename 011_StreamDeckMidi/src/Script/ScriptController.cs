@@ -158,7 +158,7 @@ namespace StreamDeck_Midi.Script
                             list.Remove(existingItem);
                         }
                     }
-                    else {
+                    else if (!string.IsNullOrEmpty(script.Script)) {
                         list.Add(newItem);
                     }
                 }

@@ -743,7 +743,9 @@ namespace StreamDeck_Midi.Script
                     state = _state;
                     // Execute press commands with upcoming release commands
                     List<Command> pressCommands = commandController.GetCommands().Where(x => x.HasPressEvent).ToList();
-                    int currentCommandIndex = commands.IndexOf(pressCommands[CurrentPressCommandIndex]);
+                    if (pressCommands.Count == 0)
+                        returnVal = GetNextRelease(false, ref returnVal, ref CurrentReleaseCommandIndex);
+                    int currentCommandIndex = pressCommands.Count == 0 ? -1 : commands.IndexOf(pressCommands[CurrentPressCommandIndex]);
                     if (currentCommandIndex != -1)
                     {
                         // The scan stops at the next press command, so a release is only paired
@@ -911,7 +913,7 @@ namespace StreamDeck_Midi.Script
 
         /// <summary>
         /// When the same path is already watched, nothing is re-read; updates come through
-        /// FileChangedEvent. When the file does not exist, ActiveScript is not touched here.
+        /// FileChangedEvent. When the file does not exist, ActiveScript is cleared.
         /// </summary>
         private void LoadScriptFile()
         {
@@ -942,6 +944,10 @@ namespace StreamDeck_Midi.Script
                 // Parses right away. Callers that parse again afterwards find the text unchanged
                 // and do nothing.
                 ParseScriptIfNeeded(false);
+            }
+            else
+            {
+                ActiveScript = string.Empty;
             }
         }
 
@@ -1035,6 +1041,7 @@ namespace StreamDeck_Midi.Script
             {
                 if (!WaitingForOpenedPorts)
                     return;
+                WaitingForOpenedPorts = false;
                 if (midiConnection?.IsInPortConnected == true && midiConnection?.IsOutPortConnected == true)
                     RunInitCommands(" (ports open)");
                 else

@@ -182,7 +182,10 @@ namespace StreamDeck_Midi.Script
 
         public static void AttachScript(ScriptTimer_Elapsed whenElapsed)
         {
-            ScriptTimer_ElapsedEvent += whenElapsed;
+            lock (TimerListLock)
+            {
+                ScriptTimer_ElapsedEvent += whenElapsed;
+            }
         }
 
         public static void DetachScript(string contextID, ScriptTimer_Elapsed whenElapsed)
@@ -263,6 +266,7 @@ namespace StreamDeck_Midi.Script
                     if (!levelItem.Subscribers.Any(x => x == contextID))
                         levelItem.Subscribers.Add(contextID);
                 }
+                UpdateTimerLoopState_NoLock();
             }
         }
 

@@ -8,7 +8,7 @@ namespace StreamDeck_Midi.ScriptJint.Actions
     internal class SendCP : JintAction
     {
         /// <summary>
-        /// The channel is passed on exactly as the script gives it, with no 1-to-0 shift like in
+        /// The channel is shifted from 1-based, as the script gives it, to 0-based, like in
         /// SendCC.
         /// </summary>
         private readonly int channel0;
@@ -16,7 +16,7 @@ namespace StreamDeck_Midi.ScriptJint.Actions
 
         public SendCP(int channel1, int cp)
         {
-            this.channel0 = channel1;
+            this.channel0 = channel1 - 1;
             this.cp = cp;
         }
 

@@ -8,7 +8,7 @@ namespace StreamDeck_Midi.ScriptJint.Actions
     internal class SendNoteOff : JintAction
     {
         /// <summary>
-        /// The channel is stored as given, with no 1-to-0 shift, while SendNoteOn subtracts one.
+        /// The channel is shifted from 1-based to 0-based, as SendNoteOn does.
         /// </summary>
         private readonly int channel0;
         private readonly int cc;
@@ -16,7 +16,7 @@ namespace StreamDeck_Midi.ScriptJint.Actions
 
         public SendNoteOff(int channel1, int note, int velocity)
         {
-            this.channel0 = channel1;
+            this.channel0 = channel1 - 1;
             this.cc = note;
             this.value = velocity;
         }

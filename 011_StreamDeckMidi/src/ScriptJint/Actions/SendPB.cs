@@ -8,14 +8,14 @@ namespace StreamDeck_Midi.ScriptJint.Actions
     internal class SendPB : JintAction
     {
         /// <summary>
-        /// The channel is passed on exactly as given, with no 1-to-0 shift.
+        /// The channel is shifted from 1-based to 0-based.
         /// </summary>
         private readonly int channel0;
         private readonly int pb;
 
         public SendPB(int channel1, int pb)
         {
-            this.channel0 = channel1;
+            this.channel0 = channel1 - 1;
             this.pb = pb;
         }
 

@@ -74,9 +74,9 @@ namespace StreamDeck_Midi.ScriptJint.HostApis
             string b = string.IsNullOrEmpty(part2) ? "" : "part2=" + HttpUtility.UrlEncode(part2);
             string c = string.IsNullOrEmpty(part3) ? "" : "part3=" + HttpUtility.UrlEncode(part3);
             string sep = "?";
-            if (!string.IsNullOrWhiteSpace(part1)) { a = sep + a; sep = "&"; }
-            if (!string.IsNullOrWhiteSpace(part2)) { b = sep + b; sep = "&"; }
-            if (!string.IsNullOrWhiteSpace(part3)) { c = sep + c; }
+            if (!string.IsNullOrEmpty(part1)) { a = sep + a; sep = "&"; }
+            if (!string.IsNullOrEmpty(part2)) { b = sep + b; sep = "&"; }
+            if (!string.IsNullOrEmpty(part3)) { c = sep + c; }
             return x + a + b + c;
         }
 

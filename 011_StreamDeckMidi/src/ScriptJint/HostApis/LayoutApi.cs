@@ -83,7 +83,7 @@ namespace StreamDeck_Midi.ScriptJint.HostApis
 		}
 
 		/// <summary>
-		/// Parse errors are swallowed here, unlike the file path, but a missing 'items' array still
+		/// Parse errors are reported as on the file path, and a missing 'items' array still
 		/// throws from IndexKeysFromJObject.
 		/// </summary>
 		private void IndexKeysFromLayoutObject(JsValue layoutObject)
@@ -93,7 +93,11 @@ namespace StreamDeck_Midi.ScriptJint.HostApis
 				var jobj = JObject.FromObject(layoutObject.ToObject());  // preserve structure
 				IndexKeysFromJObject(jobj);
 			}
-			catch { /* ignore */ }
+			catch (JavaScriptException) { throw; }
+			catch (Exception ex)
+			{
+				throw new JavaScriptException(Engine.Intrinsics.TypeError, "layout object parse error: " + ex.Message);
+			}
 		}
 
 		private void IndexKeysFromJObject(JObject root)

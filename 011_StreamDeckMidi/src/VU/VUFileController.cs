@@ -108,7 +108,11 @@ namespace StreamDeck_Midi.VU
         {
             Initialize();
 
-            VUItem vuitem = VUFiles.FirstOrDefault(x => Tools.PathEqual(x.File?.Path, expandedPath))?.Item;
+            VUItem vuitem;
+            lock (attachLock)
+            {
+                vuitem = VUFiles.FirstOrDefault(x => Tools.PathEqual(x.File?.Path, expandedPath))?.Item;
+            }
 
             return vuitem;
         }

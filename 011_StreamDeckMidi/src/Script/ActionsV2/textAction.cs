@@ -83,7 +83,7 @@ namespace StreamDeck_Midi.Script.ActionsV2
                     IsUpper = false
                 };
             }
-            catch { }
+            catch (Exception ex) { MyLogger.Log(TracingLevel.ERROR, $"textAction:Execute [{LogText} failed to build text: {ex.Message}]"); }
             // Any failure while building the text ends with no result, so the key keeps its
             // previous text.
             return null;

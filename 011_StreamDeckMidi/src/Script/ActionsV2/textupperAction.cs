@@ -84,7 +84,7 @@ namespace StreamDeck_Midi.Script.ActionsV2
                     IsUpper = true
                 };
             }
-            catch { }
+            catch (Exception ex) { MyLogger.Log(TracingLevel.ERROR, $"textupperAction:Execute [{CommandID} failed to build text: {ex.Message}]"); }
             // Errors are swallowed and give no result, leaving the shown text unchanged.
             return null;
         }
@@ -119,7 +119,7 @@ namespace StreamDeck_Midi.Script.ActionsV2
                     IsUpper = true
                 };
             }
-            catch { }
+            catch (Exception ex) { MyLogger.Log(TracingLevel.ERROR, $"textupperAction:SetFaderVPotText [{CommandID} failed to build text: {ex.Message}]"); }
             return null;
         }
 

@@ -295,6 +295,8 @@ namespace Tests
         [InlineData("[(press){cc:17,7,100}]", 0, "Channel number out of range in action {cc:17,7,100}")]
         [InlineData("[(init)(press){cc:1,7,1}]", 1, "The (press) event is ignored since it cannot be part of an (init) command")]
         [InlineData("[(press){cc:1,7,1}", 0, "The number of '[' does not match the number of ']'")]
+        [InlineData("[(press){@t_sh3: run}]", 1, "")]
+        [InlineData("[(press){step,f}]", 0, "Wrong number of parameters in action {step,f}")]
         public void ParserKeepsValidActionsAndReportsErrors(string script, int actions, string message)
         {
             var controller = new CommandController();

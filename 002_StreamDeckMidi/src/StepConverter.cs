@@ -118,12 +118,12 @@ namespace StreamDeck_Midi
         {
             // StepEntry does not override Equals, so this is reference identity with the loaded
             // instance.
-            return entry.Equals(StepItems?[StepItems.Count-1]);
+            return StepItems?.Count > 0 && entry.Equals(StepItems[StepItems.Count-1]);
         }
 
         internal bool IsFirstSendEntry(StepEntry entry)
         {
-            return entry.Equals(StepItems?[0]);
+            return StepItems?.Count > 0 && entry.Equals(StepItems[0]);
         }
 
 

@@ -494,7 +494,7 @@ namespace StreamDeck_Midi {
             if (string.IsNullOrEmpty(text))
                 return text;
             return text
-                .Replace(Environment.NewLine, "¤")
+                .Replace("\r\n", "¤")
                 .Replace("\n", "¤");
         }
 

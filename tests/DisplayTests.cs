@@ -140,9 +140,13 @@ public class DisplayTests : IDisposable
 
 		new TitleThrottler(faderKey, "0,0").SetTitle("-6.0 dB");
 		Assert.Equal("-6.0 dB", (string)host.Next("setTitle")["payload"]["title"]);
-		new StateThrottler(vpotKey, "0,1").SetState(true);
+		var stateThrottler = new StateThrottler(vpotKey, "0,1");
+		stateThrottler.SetState(true);
 		var state = host.Next("setState");
 		Assert.Equal(("vpot", 1), ((string)state["context"], (int)state["payload"]["state"]));
+		// A forced state is sent again even when it is the one shown.
+		stateThrottler.SetState(true, true);
+		Assert.Equal(1, (int)host.Next("setState")["payload"]["state"]);
 	}
 
 	[Fact]
@@ -165,6 +169,12 @@ public class DisplayTests : IDisposable
 			Assert.Equal(Svg("blue"), (string)host.Next("setImage")["payload"]["image"]);
 			// 5 frames a second: the second image goes out one 200 ms slot after the first.
 			Assert.True((DateTime.UtcNow - start).TotalMilliseconds >= 190);
+			// Asking for the shown image again drops a reset queued before it.
+			throttler.SetImageString(null);
+			throttler.SetImageString(Svg("blue"));
+			Thread.Sleep(400);
+			throttler.SetImageString(Svg("red"));
+			Assert.Equal(Svg("red"), (string)host.Next()["payload"]["image"]);
 		}
 		finally
 		{

@@ -93,7 +93,7 @@ namespace DisplayController.Dial
             // copied configuration with the same values still counts as unchanged.
             if (vPotConfiguration == VPotConfiguration_lastused &&
                 IsStateUnchanged(vPotState, VPotState_lastused) &&
-                layout_new == loaded_layout && !force
+                layout_new == loaded_layout && !force && !resetLayout
             )
             {
                 //nothing to change

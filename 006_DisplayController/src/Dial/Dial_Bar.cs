@@ -65,7 +65,7 @@ namespace DisplayController.Dial
             // Configurations are records, so == compares them by value. State goes through
             // IsStateUnchanged instead, because record equality would compare the CustomVariables
             // list by reference. Force bypasses the skip.
-            if (barConfiguration == BarConfiguration_lastused && IsStateUnchanged(barStateItem, BarState_lastused) && layoutFile == loaded_layout && !force) return;
+            if (barConfiguration == BarConfiguration_lastused && IsStateUnchanged(barStateItem, BarState_lastused) && layoutFile == loaded_layout && !force && !resetLayout) return;
 
             // The `with { }` copies are shallow, so later property changes on the caller's objects
             // don't alter what is drawn or compared. Lists inside are still shared.

@@ -116,7 +116,7 @@ namespace DisplayController.Dial
         {
             // Record equality compares values, so an identical configuration and state skip all
             // work unless forceupdate is set.
-            if (iconsConfiguration == TwoIconsConfiguration_lastused && iconsState == TwoIconsState_lastused && !forceupdate)
+            if (iconsConfiguration == TwoIconsConfiguration_lastused && iconsState == TwoIconsState_lastused && !forceupdate && !resetLayout)
             {
                 //Everything has the same, we don't need to update the screen
                 return;

@@ -66,7 +66,7 @@ public class Dial_VU : Dial_DisplayObject
     public void Show(Dial_VUConfigurationItem vuConfiguration, Dial_VUStateItem vuState, bool forceupdate, bool resetLayout)
     {
         // nothing changed: directly stop updating
-        if (vuConfiguration == VUConfiguration_lastused && vuState == VUState_lastused && forceupdate == false)
+        if (vuConfiguration == VUConfiguration_lastused && vuState == VUState_lastused && forceupdate == false && !resetLayout)
             return;
 
         VUConfiguration = vuConfiguration with { };

@@ -109,9 +109,10 @@ namespace StreamDeck_Midi
                     {
                         if (StreamDeckLogger.MyLogger.ShouldILogLevel2)
                             StreamDeckLogger.MyLogger.Log(TracingLevel.DEBUG, $"GlobalSettings:DecipherKeyWords [Found ButtonUpdate {fps}]");
-                        // FPS_Unlimited and FPS_Legacy are not cleared here, so these flags can be
-                        // true at the same time as this one; the throttle mode still follows the
-                        // last keyword.
+                        // FPS_Unlimited and FPS_Legacy are cleared here, so only this flag is
+                        // true; the throttle mode follows the last keyword.
+                        FPS_Unlimited = false;
+                        FPS_Legacy = false;
                         FPS_Framerate = true;
                         Button_fps = fps;
                         Throttle.fps = fps;

@@ -214,6 +214,15 @@ public class DisplayTests : IDisposable
 		new Dial_Bar(dial, "0,0").Show(new Dial_BarConfigurationItem(), new Dial_BarStateItem { MainBar_Show = true, MainBarPercent = 42.6f, ValueText = "42.6 %" }, false, false, null, noLayout);
 		var bar = (JObject)host.Next("setFeedback")["payload"];
 		Assert.Equal(("43", "42.6 %"), ((string)bar["l_bar_main_vol"]["value"], (string)bar["l_row2text_below_toptext"]["value"]));
+
+		// Text with an apostrophe is shown as it is, and a layout reset sends the layout again though nothing else changed.
+		var again = new Dial_Fader(dial, "0,0");
+		var quoted = new Dial_FaderStateItem { PositionPercent = 50, ValueText = "Don't" };
+		again.Show(faderCfg, quoted, false, false, null, noLayout);
+		host.Next("setFeedbackLayout");
+		Assert.Equal("Don't", (string)host.Next("setFeedback")["payload"]["l_toptext_full_width"]["value"]);
+		again.Show(faderCfg, quoted, false, true, null, noLayout);
+		Assert.EndsWith("ts_fader.json", (string)host.Next("setFeedbackLayout")["payload"]["layout"]);
 	}
 
 	[Fact]

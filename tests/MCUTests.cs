@@ -73,6 +73,9 @@ namespace Tests
             Assert.Equal("A1", mcu.GetAssignment());
             // Level 11, the overload code leaves it, then it decays one step per timeout.
             Assert.Equal(Enumerable.Range(0, 12).Reverse(), meter);
+            // Bit 0x40 on the right assignment character is its dot: 0x75 is "5.".
+            Feed(port, "B0 4A 75");
+            WaitFor(() => mcu.GetAssignment() == "A5.");
         }
 
         [Fact]

@@ -280,12 +280,13 @@ namespace StreamDeck_Midi
 
             if (!isRotated)
             {
-                // Closing the selector does not return, so the selected item's press action still
-                // runs below.
+                // A release after the selector appeared, with no turn, only closes the selector.
+                // The press action does not run.
                 if (isSelector)
                 {
                     isSelector = false;
                     ShowValue(true);
+                    return;
                 }
                 else if (settings.selectedItemSelection == "Press")
                 {

@@ -628,6 +628,7 @@ namespace StreamDeck_Midi
                     // after the last, so it never sends MIDI.
                     if (settings.selectedFader < multi_common.currentItems) settings.selectedFader++;
                     else settings.selectedFader = 1;
+                    SaveSettings();
                     ShowValue(true);
                     return;
                 }

@@ -257,7 +257,7 @@ namespace StreamDeck_Midi
                     // The MIDI reconnect further down is triggered only when a port actually
                     // differs. Copying identical values still counts as unchanged.
                     common_update_midi = settings.selectedMidiInPort != port.InPort || settings.selectedMidiOutPort != port.OutPort;
-                    update_from_global_settings = common_update_midi;
+                    update_from_global_settings = update_from_global_settings || common_update_midi;
                     settings.selectedMidiInPort = port.InPort;
                     settings.selectedMidiOutPort = port.OutPort;
 

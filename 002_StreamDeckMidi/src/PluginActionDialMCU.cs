@@ -279,9 +279,8 @@ namespace StreamDeck_Midi {
 
 				if (mcu.IsInitialized) {
 					NewPorts = settings.selectedMidiInPort != mcu.InPort || settings.selectedMidiOutPort != mcu.OutPort;
-					// This assignment replaces any earlier true value, so unchanged ports clear an
-					// update requested above for the layout or display types.
-					UpdatePI = NewPorts;
+					// An update requested above for the layout or display types is kept.
+					UpdatePI = UpdatePI || NewPorts;
 					settings.selectedMidiInPort = mcu.InPort;
 					settings.selectedMidiOutPort = mcu.OutPort;
 					string Content = NewPorts ? " port info updated from global settings" : "port info unchanged";

@@ -219,5 +219,35 @@ namespace Tests
             Assert.Equal(["B0 02 01"], TestHost.SentBy(port, () => Rotate(mixer, 1), 1));
             TestHost.WaitFor(() => Feedback(mixer, "fader2")?["enabled"]?.Value<bool>() == true);
         }
+
+        [Fact]
+        public void MixerTapTypeChangeRescalesTheTapValuesOnly()
+        {
+            var s = PluginSettings_Multi.CreateDefaultSettings();
+            (s.Press_Selected_Command_Type1, s.Tap_Selected_Command_Type1) = ("CC", "CC");
+            string mixer = Host.Appear("mixer", JObject.FromObject(s));
+            Host.Send("didReceiveSettings", mixer, new JObject { ["settings"] = new JObject { ["smc_t1"] = "NRPN" } });
+            TestHost.WaitFor(() => (string)Host.Last(mixer, "setSettings")?["smc_t1"] == "NRPN");
+            var saved = Host.Last(mixer, "setSettings");
+            Assert.Equal(("127", "16383"), ((string)saved["ppcon1"], (string)saved["on_t1"]));
+        }
+
+        [Fact]
+        public void MixerReleaseThatClosesTheSelectorSendsNoPress()
+        {
+            string port = TestHost.NewPort("Sel");
+            var s = PluginSettings_Multi.CreateDefaultSettings();
+            s.selectedMidiInPort = s.selectedMidiOutPort = port;
+            (s.selectedItemSelection, s.ItemSelectionTime) = ("Rotate", "300");
+            (s.Press_Selected_Command_Type1, s.Press_Selected_ButtonType1, s.Press_CC_Number1, s.Press_onValue1) = ("CC", "Push", "40", "100");
+            string mixer = Host.Appear("mixer", JObject.FromObject(s));
+            TestHost.Ready(port);
+
+            // Held past the selection time the selector opens; its release only closes it.
+            Host.Send("dialDown", mixer, new JObject());
+            Thread.Sleep(800);
+            Host.Send("dialUp", mixer, new JObject());
+            Assert.Equal(["B0 28 64"], TestHost.SentBy(port, () => Press(mixer), 1));
+        }
     }
 }

@@ -90,6 +90,16 @@ namespace Tests
         }
 
         [Fact]
+        public void DialSavesTheDeselectTrackOption()
+        {
+            var s = PluginSettings_DialMCU.CreateDefaultSettings();
+            (s.Rotate_selectedArea, s.Rotate_Selected_Command_Type) = ("Ch.Selected", "Ch.SelectedSelPlusMinus");
+            string dial = Dial("dialmcu", s);
+            Host.Send("didReceiveSettings", dial, new JObject { ["settings"] = new JObject { ["dp"] = "true" } });
+            TestHost.WaitFor(() => (bool?)Host.Last(dial, "setSettings")?["dp"] == true);
+        }
+
+        [Fact]
         public void MultiDialTurnsTheChannelTouchedLast()
         {
             var s = PluginSettings_MultiMCU.CreateDefaultSettings();

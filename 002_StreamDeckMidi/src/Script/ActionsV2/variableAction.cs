@@ -94,9 +94,8 @@ namespace StreamDeck_Midi.Script.ActionsV2
                                     {
                                         // A whole decimal is narrowed to int, so 4.0 is stored as
                                         // 4 while 4.5 stays a decimal. A whole value outside the
-                                        // Int32 range makes Convert throw, which lands in the
-                                        // catch and returns null.
-                                        if (val % decimal.One == decimal.Zero)
+                                        // Int32 range also stays a decimal.
+                                        if (val % decimal.One == decimal.Zero && val >= int.MinValue && val <= int.MaxValue)
                                         {
                                             int i = Convert.ToInt32(val, System.Globalization.CultureInfo.InvariantCulture);
                                             if (MyLogger.ShouldILogLevel2) MyLogger.Log(TracingLevel.DEBUG, $"variableAction:Execute [{ContextId} Setting variable as int (from float) '{Variable}'='{i}']");

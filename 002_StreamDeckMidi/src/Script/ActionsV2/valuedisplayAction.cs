@@ -60,8 +60,9 @@ namespace StreamDeck_Midi.Script.ActionsV2
 
                     return new ActionReturn { ReturnType = ActionReturn.eReturnType.ValueDisplay, Path = expandedPath, ForWhilePressed = PressedOrUpper };
                 }
-                catch
+                catch (System.Exception ex)
                 {
+                    StreamDeckLogger.MyLogger.Log(TracingLevel.ERROR, $"valdisplayAction:Execute [{LogText} failed to set valuedisplay: {ex}]");
                 }
             }
             else

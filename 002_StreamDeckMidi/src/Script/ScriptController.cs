@@ -181,7 +181,7 @@ namespace StreamDeck_Midi.Script
                             ret.Remove(foundItem);
                         }
                     }
-                    else
+                    else if (!String.IsNullOrEmpty(midiItem.Script))
                     {
                         ret.Add(newItem);
                     }

@@ -175,6 +175,23 @@ namespace Tests
         }
 
         [Fact]
+        public void FloatingPointVariableKeepsAWholeValueBeyondTheIntRange()
+        {
+            string port = TestHost.NewPort("Float");
+            var settings = StreamDeck_Midi.GlobalSettings.globalSettings;
+            bool was = settings.useFloatingPointVariables;
+            settings.useFloatingPointVariables = true;
+            try
+            {
+                using var engine = MidiScript(port, "[(press){@l_big:#3000000000#}{cc:1,9,#@l_big/100000000#}]");
+                TestHost.Ready(port);
+                engine.KeyPressed(0);
+                Expect(port, "B0 09 1E");
+            }
+            finally { settings.useFloatingPointVariables = was; }
+        }
+
+        [Fact]
         public void TimerFiresItsCommandAfterItsTimeInBothEngines()
         {
             string port = TestHost.NewPort("Timer");
@@ -290,6 +307,7 @@ namespace Tests
 
         [Theory]
         [InlineData("[(press){cc:1,7,100}{hidelist}]", 2, "")]
+        [InlineData("[(press){title:#@event_cp# #@event_pcvalue#}]", 1, "")]
         [InlineData("[(press){nosuchthing:1}]", 0, "Unknown action {nosuchthing:1}")]
         [InlineData("[(press){cc}]", 0, "A parameter is missing in action {cc}")]
         [InlineData("[(press){cc:17,7,100}]", 0, "Channel number out of range in action {cc:17,7,100}")]

@@ -120,6 +120,16 @@ namespace Tests
         }
 
         [Fact]
+        public void TapTypeChangeKeepsThePressValues()
+        {
+            string port = TestHost.NewPort("TapType");
+            string dial = Dial(port, s => (s.Press_Selected_Command_Type, s.Press_Selected_ButtonType, s.Press_CC_Number, s.Press_onValue) = ("CC", "Push", "5", "100"));
+            // The property inspector turns both taps to NRPN; only the tap values rescale.
+            Host.Send("didReceiveSettings", dial, new JObject { ["settings"] = new JObject { ["smc_tl"] = "NRPN", ["smc_t"] = "NRPN" }, ["isInMultiAction"] = false });
+            Assert.Equal(["B0 05 64"], TestHost.SentBy(port, () => Press(dial), 1));
+        }
+
+        [Fact]
         public void ToggleSendsOffWhileTheStoredValueIsOn()
         {
             string port = TestHost.NewPort("Toggle");

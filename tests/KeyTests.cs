@@ -244,6 +244,26 @@ namespace Tests
         }
 
         [Fact]
+        public void OneIconNoteToggleFollowsNotesFromOutside()
+        {
+            string port = TestHost.NewPort("NoteTgl");
+            string key = Host.Appear("noteon", new JObject
+            {
+                ["smop"] = port, ["smip"] = port, ["smc"] = "1", ["btp"] = false, ["btt"] = true, ["sno"] = "same", ["snt"] = "C3",
+                ["nl"] = new JArray(new JObject { ["sn"] = "60", ["sv"] = "100" }),
+            });
+            TestHost.Ready(port);
+            // An outside note on makes the next press send the off, an outside note off the next on.
+            foreach (var (line, state, expected) in new[] { ("91 3C 7F", 127, "81 3C 64"), ("81 3C 00", 0, "91 3C 64") })
+            {
+                TestHost.Feed(port, line);
+                TestHost.WaitFor(() => Midi.MidiStateController.Instance.GetState_Note(port, 1, 60) == state);
+                Thread.Sleep(100);
+                Assert.Equal([expected], TestHost.SentBy(port, () => { Host.Press(key); Host.Release(key); }, 1));
+            }
+        }
+
+        [Fact]
         public void ArticulationFilesOfBothFormatsGiveNamesAndKeySwitches()
         {
             string logic = TestHost.File("set.plist", """<plist><dict><key>Articulations</key><array><dict><key>ID</key><integer>1</integer><key>Name</key><string>Legato</string></dict><dict><key>ID</key><integer>2</integer><key>Name</key><string>Pizz</string></dict></array><key>Switches</key><array><dict><key>ID</key><integer>1</integer><key>MB1</key><integer>24</integer></dict></array></dict></plist>""");

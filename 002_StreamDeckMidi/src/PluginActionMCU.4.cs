@@ -133,17 +133,15 @@ namespace StreamDeck_Midi
         
         private bool ClearDropdowns()
         {
-            // This is the count of the first list that is not null, not the total of all lists. It
-            // returns true only if that first list had entries. For example, if layout is null and
-            // Area holds 3 entries, the result is 3 whatever the other lists hold.
-            int delReasult = settings.layout?.Count ??
-                settings.Area?.Count ??
-                settings.MidiInPort?.Count ??
-                settings.MidiOutPort?.Count ??
-                settings.Function?.Count ??
-                settings.faderDisplay?.Count ??
-                settings.rotaryDisplay?.Count ??
-                settings.faderText?.Count ?? 0;
+            // This is the total of all lists, so it returns true if any list had entries.
+            int delReasult = (settings.layout?.Count ?? 0) +
+                (settings.Area?.Count ?? 0) +
+                (settings.MidiInPort?.Count ?? 0) +
+                (settings.MidiOutPort?.Count ?? 0) +
+                (settings.Function?.Count ?? 0) +
+                (settings.faderDisplay?.Count ?? 0) +
+                (settings.rotaryDisplay?.Count ?? 0) +
+                (settings.faderText?.Count ?? 0);
 
             settings.layout = new System.Collections.Generic.List<DisplayMidiItem>();
             settings.Area = new System.Collections.Generic.List<DisplayMidiItem>();

@@ -541,12 +541,11 @@ namespace StreamDeck_Midi
         }
 
         /// <summary>
-        /// Empties both port lists. Returns true when there was something to clear: the in-port
-        /// count, or the out-port count when the in-port list is null.
+        /// Empties both port lists. Returns true when there was something to clear in either.
         /// </summary>
         private bool ClearDropdowns()
         {
-            int? s1 = (settings.MidiInPort?.Count ?? (settings.MidiOutPort?.Count ?? 0));
+            int? s1 = (settings.MidiInPort?.Count ?? 0) + (settings.MidiOutPort?.Count ?? 0);
 
             if (StreamDeckLogger.MyLogger.ShouldILogLevel2) StreamDeckLogger.MyLogger.Log(TracingLevel.DEBUG, $"Dial:ClearDropdowns [{Connection?.ContextId} {LogSpec()} count = {s1 ?? 0}]");
 

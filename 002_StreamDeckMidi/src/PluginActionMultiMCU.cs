@@ -587,9 +587,8 @@ namespace StreamDeck_Midi
 
         private bool ClearDropdowns()
         {
-            // Only one list is counted: the in-port count if that list exists, otherwise the
-            // out-port count. The return value reports whether there was anything to clear.
-            int count = settings.MidiInPort?.Count ?? settings.MidiOutPort?.Count ?? 0;
+            // Both lists are counted. The return value reports whether there was anything to clear.
+            int count = (settings.MidiInPort?.Count ?? 0) + (settings.MidiOutPort?.Count ?? 0);
             if (StreamDeckLogger.MyLogger.ShouldILogLevel2)
                 StreamDeckLogger.MyLogger.Log(TracingLevel.DEBUG, $"MultiMCU:ClearDropdowns [{Connection?.ContextId} {LogSpec()} count = {count}]");
 

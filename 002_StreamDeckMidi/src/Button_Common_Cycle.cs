@@ -346,7 +346,7 @@ namespace StreamDeck_Midi
 
             var actualSteptime = normalSteptime;
             stepsize = 1;
-            while (actualSteptime < 50)
+            while (actualSteptime < 50 && stepsize < Math.Abs(fromvalue - tovalue))
             {
                 stepsize += 1;
                 actualSteptime = normalSteptime * stepsize;

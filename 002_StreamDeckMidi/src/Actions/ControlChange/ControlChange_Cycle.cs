@@ -362,7 +362,7 @@ namespace StreamDeck_Midi.Actions.ControlChange
                 if (MyLogger.ShouldILog) MyLogger.Log(BarRaider.SdTools.TracingLevel.INFO, $"ControlChange:HandleCycleFade [{Connection.ContextId} {LogSpec()} CycleGlideTime({CycleGlideTime}) stepTime({stepTime}) stepSize({stepsCount})]");
 
                 // Each pass overshoots are clamped to the end value, which also ends the glide.
-                for (var step = 0; step < steps - 1; step++)
+                for (var step = 0; step < steps; step++)
                 {
                     IsSending = true;
                     var ended = false;

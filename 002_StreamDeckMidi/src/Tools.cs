@@ -941,6 +941,8 @@ namespace StreamDeck_Midi {
                 } catch {
                     return false;
                 }
+                // A bool or int that does not parse keeps the old value.
+                if (convertedValue == null && !string.IsNullOrEmpty(newValue)) return false;
 
                 // Equals is used rather than ==, because both values are boxed objects.
                 bool hasChanged = oldValue == null && convertedValue != null || (oldValue != null && !oldValue.Equals(convertedValue));

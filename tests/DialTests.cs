@@ -259,5 +259,17 @@ namespace Tests
             Host.Send("dialUp", mixer, new JObject());
             Assert.Equal(["B0 28 64"], TestHost.SentBy(port, () => Press(mixer), 1));
         }
+
+        [Fact]
+        public void MixerDialShowsATitleWithAnApostrophe()
+        {
+            string port = TestHost.NewPort("MixTitle");
+            var s = PluginSettings_Multi.CreateDefaultSettings();
+            s.selectedMidiInPort = s.selectedMidiOutPort = port;
+            (s.Rotate_Selected_Command_Type2, s.Rotate_CC_Number2, s.Rotate_Selected_Display_Type2, s.Rotate_TitleText2) = ("CC", "2", "fader", "Bob's bass");
+            string mixer = Host.Appear("mixer", JObject.FromObject(s));
+            TestHost.Ready(port);
+            TestHost.WaitFor(() => (string)Feedback(mixer, "title2u")?["value"] == "Bob's bass");
+        }
     }
 }

@@ -126,6 +126,27 @@ namespace Tests
         }
 
         [Fact]
+        public void CycleKeyGlideStopsWhenTheKeyDisappears()
+        {
+            string port = TestHost.NewPort("GlideOff");
+            string steps = TestHost.File("glide.xml", """<MidiSteps><StepValues><Step value="0" glidetime="2000"/><Step value="100"/></StepValues></MidiSteps>""");
+            string key = Host.Appear("genericmidi", Generic(port, "Cycle", "CC", s =>
+            {
+                s.SelectedMidiControl = "9"; s.CycleFilePath = steps; s.currentcycleDirectionIsUp = true;
+            }));
+            TestHost.Ready(port);
+
+            Host.Press(key);
+            Host.Release(key);
+            TestHost.Sent(port, 0, 2);
+            Host.Disappear(key);
+            Thread.Sleep(300);
+            int sent = TestHost.Sent(port).Length;
+            Thread.Sleep(500);
+            Assert.Equal(sent, TestHost.Sent(port).Length);
+        }
+
+        [Fact]
         public void LatchedKeyPressedAgainSendsOffOnlyOnALongPress()
         {
             string port = TestHost.NewPort("Relatch");

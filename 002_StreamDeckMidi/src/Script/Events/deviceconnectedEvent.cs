@@ -59,7 +59,7 @@ namespace StreamDeck_Midi.Script.Events
                 return true;
             }
 
-            StreamDeckDeviceInfo sdDevice = DeviceList.GetDevices()?.FirstOrDefault(x => x.Name == EventData.StringValue);
+            StreamDeckDeviceInfo sdDevice = DeviceList.GetDevices()?.Where(x => x.Name == EventData.StringValue).OrderByDescending(x => x.IsConnected).FirstOrDefault();
             if (sdDevice == null) return false;
 
             if (sdDevice.Name == deviceInfo.Name)

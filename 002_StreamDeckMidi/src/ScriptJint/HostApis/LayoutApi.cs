@@ -96,7 +96,7 @@ namespace StreamDeck_Midi.ScriptJint.HostApis
 			{
 				return item;
 			}
-			else if (name == "toString" || name == "valueOf")
+			else if (property.IsSymbol() || name == "toString" || name == "valueOf")
 			{
 				return base.Get(property, receiver);
 			}

@@ -61,6 +61,10 @@ namespace Tests
             Host.Release(key);
             Host.Press(key);
             Expect(port, "B0 07 01", "91 3C 64", "B0 07 02");
+            // A script with release commands only runs them on a release, with no press before it.
+            using var releaseOnly = MidiScript(port, "[(release){cc:1,8,1}]");
+            releaseOnly.KeyReleased(0);
+            Expect(port, "B0 07 01", "91 3C 64", "B0 07 02", "B0 08 01");
 
             ToPlugin("sendToPlugin", "script", key, new JObject { ["DebugWindow"] = "Yes" });
             TestHost.WaitFor(() => (string)Host.Last(key, "sendToPropertyInspector")?["action"] == "showVariablesWindow");

@@ -606,7 +606,7 @@ namespace StreamDeck_Midi.Script.EventsV2
             best = null;
             DateTime latest = DateTime.MinValue;
 
-            ResolveRange(Characteristics_Channel, 0, 15, out int chFrom, out int chTo);
+            ResolveRange(Characteristics_Channel, Config.FirstChannelNumber, Config.FirstChannelNumber + 15, out int chFrom, out int chTo);
             ResolveRange(Characteristics_Value, 0, 127, out int valLow, out int valHigh);
 
             // Channel conditions are written as absolute channel numbers, offset by
@@ -638,7 +638,7 @@ namespace StreamDeck_Midi.Script.EventsV2
             best = null;
             DateTime latest = DateTime.MinValue;
 
-            ResolveRange(Characteristics_Channel, 0, 15, out int chFrom, out int chTo);
+            ResolveRange(Characteristics_Channel, Config.FirstChannelNumber, Config.FirstChannelNumber + 15, out int chFrom, out int chTo);
             ResolveRange(Characteristics_Control, 0, 127, out int ctrlFrom, out int ctrlTo);
             ResolveRange(Characteristics_Value, 0, 127, out int valLow, out int valHigh);
 

@@ -216,10 +216,10 @@ namespace StreamDeck_Midi
                         float anglePerStep = item.DegreesPerMidiStep / 2f;
                         startAngle = 270 - anglePerStep * value127;
                         sweepAngle = anglePerStep * value127 * 2;
-                        // Only the sweep is widened here, not the start, so a widened bar is no
-                        // longer centred.
+                        // A widened bar stays centred on 270.
                         if (sweepAngle < item.MinWidth)
                         {
+                            startAngle = 270 - item.MinWidth / 2f;
                             sweepAngle = item.MinWidth;
                         }
                         break;
@@ -288,6 +288,7 @@ namespace StreamDeck_Midi
             if (startAngle < 0) startAngle += 360;
 
             SKBitmap bmp = ImageCacheController2.ImageController.RotateImage(foreGroundBmp, startAngle);
+            if (bmp != foreGroundBmp) foreGroundBmp.Dispose();
             return bmp;
         }
         #endregion

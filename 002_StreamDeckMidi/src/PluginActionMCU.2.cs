@@ -510,6 +510,14 @@ namespace StreamDeck_Midi
                             this.SendToPI();
                         }
                     }
+                    else
+                    {
+                        if (IsVisibleInPropertyInspector)
+                        {
+                            PrepareLayoutDropdown();
+                            SendToPI();
+                        }
+                    }
                     break;
                 case System.IO.WatcherChangeTypes.Changed:
                     {

@@ -150,16 +150,15 @@ namespace StreamDeck_Midi
 
         private bool ClearDropdowns()
         {
-            // Only the first non-null list is counted. For example, an empty layout list gives 0
-            // even if Area holds items. The result reports whether that list had entries.
-            int mCount = settings.layout?.Count ??
-            settings.Area?.Count ??
-            settings.MidiInPort?.Count ??
-            settings.MidiOutPort?.Count ??
-            settings.Function?.Count ??
-            settings.faderDisplay?.Count ??
-            settings.rotaryDisplay?.Count ??
-            settings.faderText?.Count ?? 0;
+            // Every list is counted, so the result reports whether any list had entries.
+            int mCount = (settings.layout?.Count ?? 0) +
+            (settings.Area?.Count ?? 0) +
+            (settings.MidiInPort?.Count ?? 0) +
+            (settings.MidiOutPort?.Count ?? 0) +
+            (settings.Function?.Count ?? 0) +
+            (settings.faderDisplay?.Count ?? 0) +
+            (settings.rotaryDisplay?.Count ?? 0) +
+            (settings.faderText?.Count ?? 0);
 
             // DeviceNumber is not reset here.
             settings.layout = new List<DisplayMidiItem>();

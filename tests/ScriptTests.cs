@@ -65,6 +65,13 @@ namespace Tests
             using var releaseOnly = MidiScript(port, "[(release){cc:1,8,1}]");
             releaseOnly.KeyReleased(0);
             Expect(port, "B0 07 01", "91 3C 64", "B0 07 02", "B0 08 01");
+            // A program change on channel 16 reaches a command whose channel range comes from a variable.
+            string pcPort = TestHost.NewPort("Pc");
+            using var pc = MidiScript(pcPort, "[(init){@l_ch:\"1-16\"}] [(pc:@l_ch,*){cc:1,9,#value#}]");
+            TestHost.Ready(pcPort);
+            pc.HandleInitCommands();
+            TestHost.Feed(pcPort, "CF 05");
+            Expect(pcPort, "B0 09 05");
 
             ToPlugin("sendToPlugin", "script", key, new JObject { ["DebugWindow"] = "Yes" });
             TestHost.WaitFor(() => (string)Host.Last(key, "sendToPropertyInspector")?["action"] == "showVariablesWindow");

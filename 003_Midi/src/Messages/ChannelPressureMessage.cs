@@ -1,7 +1,5 @@
 using RtMidi.Core.Messages;
 
-using the = RtMidi.Core.Enums;
-
 namespace Midi.Messages
 {
     /// <summary>
@@ -46,7 +44,7 @@ namespace Midi.Messages
 
         public RtMidi.Core.Messages.ChannelPressureMessage ToRtMidi()
         {
-            return new RtMidi.Core.Messages.ChannelPressureMessage((the.Channel)Channel, Pressure);
+            return new RtMidi.Core.Messages.ChannelPressureMessage((RtMidi.Core.Enums.Channel)Channel, Pressure);
         }
 
         public override string ToString()

@@ -1,5 +1,4 @@
 using RtMidi.Core.Messages;
-using the = RtMidi.Core.Enums;
 
 namespace Midi.Messages
 {
@@ -42,7 +41,7 @@ namespace Midi.Messages
 
        public RtMidi.Core.Messages.ControlChangeMessage ToRtMidi()
         {
-            return new RtMidi.Core.Messages.ControlChangeMessage((the.Channel)Channel, Control, Value);
+            return new RtMidi.Core.Messages.ControlChangeMessage((RtMidi.Core.Enums.Channel)Channel, Control, Value);
         }
 
         public override string ToString()

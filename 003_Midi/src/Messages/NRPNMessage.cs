@@ -1,5 +1,4 @@
 using RtMidi.Core.Messages;
-using the = RtMidi.Core.Enums;
 
 namespace Midi.Messages
 {
@@ -46,7 +45,7 @@ namespace Midi.Messages
         /// </summary>
         public RtMidi.Core.Messages.NrpnMessage ToRtMidi()
         {
-            return new NrpnMessage((the.Channel)Channel, Control, Value);
+            return new NrpnMessage((RtMidi.Core.Enums.Channel)Channel, Control, Value);
         }
 
         public override string ToString()

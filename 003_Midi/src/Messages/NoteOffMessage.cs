@@ -1,7 +1,5 @@
 using RtMidi.Core.Messages;
 
-using the = RtMidi.Core.Enums;
-
 
 
 namespace Midi.Messages
@@ -51,7 +49,7 @@ namespace Midi.Messages
         public RtMidi.Core.Messages.NoteOffMessage ToRtMidi()
         {
             // Channel and Key are cast to RtMidi enums without range checks.
-            return new RtMidi.Core.Messages.NoteOffMessage((the.Channel)Channel, (the.Key)Key, Velocity);
+            return new RtMidi.Core.Messages.NoteOffMessage((RtMidi.Core.Enums.Channel)Channel, (RtMidi.Core.Enums.Key)Key, Velocity);
         }
 
 

@@ -1,7 +1,5 @@
 using RtMidi.Core.Messages;
 
-using the = RtMidi.Core.Enums;
-
 namespace Midi.Messages
 {
     /// <summary>
@@ -48,7 +46,7 @@ namespace Midi.Messages
 
         public RtMidi.Core.Messages.NoteOnMessage ToRtMidi()
         {
-            return new RtMidi.Core.Messages.NoteOnMessage((the.Channel)Channel, (the.Key)Key, Velocity);
+            return new RtMidi.Core.Messages.NoteOnMessage((RtMidi.Core.Enums.Channel)Channel, (RtMidi.Core.Enums.Key)Key, Velocity);
         }
 
         public override string ToString()

@@ -1,5 +1,4 @@
 using RtMidi.Core.Messages;
-using the = RtMidi.Core.Enums;
 
 namespace Midi.Messages
 {
@@ -38,7 +37,7 @@ namespace Midi.Messages
 
         public RtMidi.Core.Messages.PitchBendMessage ToRtMidi()
         {
-            return new RtMidi.Core.Messages.PitchBendMessage((the.Channel)Channel, Value);
+            return new RtMidi.Core.Messages.PitchBendMessage((RtMidi.Core.Enums.Channel)Channel, Value);
         }
 
         public override string ToString()

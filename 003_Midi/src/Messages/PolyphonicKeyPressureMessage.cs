@@ -1,7 +1,5 @@
 using RtMidi.Core.Messages;
 
-using the = RtMidi.Core.Enums;
-
 namespace Midi.Messages
 {
     /// <summary>
@@ -38,7 +36,7 @@ namespace Midi.Messages
 
         public RtMidi.Core.Messages.PolyphonicKeyPressureMessage ToRtMidi()
         {
-            return new RtMidi.Core.Messages.PolyphonicKeyPressureMessage((the.Channel)Channel, (the.Key)Key, Pressure);
+            return new RtMidi.Core.Messages.PolyphonicKeyPressureMessage((RtMidi.Core.Enums.Channel)Channel, (RtMidi.Core.Enums.Key)Key, Pressure);
         }
 
         public override string ToString()

@@ -1,5 +1,4 @@
 using RtMidi.Core.Messages;
-using the = RtMidi.Core.Enums;
 
 namespace Midi.Messages
 {
@@ -43,7 +42,7 @@ namespace Midi.Messages
 
         public RtMidi.Core.Messages.ProgramChangeMessage ToRtMidi()
         {
-            return new RtMidi.Core.Messages.ProgramChangeMessage((the.Channel)Channel, Program);
+            return new RtMidi.Core.Messages.ProgramChangeMessage((RtMidi.Core.Enums.Channel)Channel, Program);
         }
 
         public override string ToString()

@@ -11,13 +11,13 @@ namespace StreamDeck_Midi
         {
             try
             {
-                Type cls = typeof(PluginSettings_MultiMCU);
+                Type settingsType = typeof(PluginSettings_MultiMCU);
                 // The property name is built from the two parts, e.g. prop "Press" and idx 2 give
                 // "Press_2". An unknown name makes GetProperty return null, so the next line
                 // throws and lands in the catch.
-                PropertyInfo literal = cls.GetProperty($"{prop}_{idx}");
+                PropertyInfo propertyInfo = settingsType.GetProperty($"{prop}_{idx}");
                 // A property of another type gives null here without logging.
-                return literal.GetValue(settings) as List<DisplayMidiItem>;
+                return propertyInfo.GetValue(settings) as List<DisplayMidiItem>;
             }
             catch (Exception)
             {
@@ -31,12 +31,12 @@ namespace StreamDeck_Midi
         {
             try
             {
-                Type cls = typeof(PluginSettings_MultiMCU);
-                PropertyInfo literal = cls.GetProperty($"{prop}_{idx}");
+                Type settingsType = typeof(PluginSettings_MultiMCU);
+                PropertyInfo propertyInfo = settingsType.GetProperty($"{prop}_{idx}");
                 // A value of the wrong type throws ArgumentException and is logged as an unknown
                 // property. Only the in-memory settings change, and nothing is persisted until
                 // SaveSettings runs.
-                literal.SetValue(settings, value);
+                propertyInfo.SetValue(settings, value);
             }
             catch (Exception)
             {
@@ -48,9 +48,9 @@ namespace StreamDeck_Midi
         {
             try
             {
-                Type cls = typeof(PluginSettings_MultiMCU);
-                PropertyInfo literal = cls.GetProperty($"{prop}_{idx}");
-                literal.SetValue(settings, value);
+                Type settingsType = typeof(PluginSettings_MultiMCU);
+                PropertyInfo propertyInfo = settingsType.GetProperty($"{prop}_{idx}");
+                propertyInfo.SetValue(settings, value);
             }
             catch (Exception)
             {
@@ -62,10 +62,10 @@ namespace StreamDeck_Midi
         {
             try
             {
-                Type cls = typeof(PluginSettings_MultiMCU);
-                PropertyInfo literal = cls.GetProperty($"{prop}_{idx}");
+                Type settingsType = typeof(PluginSettings_MultiMCU);
+                PropertyInfo propertyInfo = settingsType.GetProperty($"{prop}_{idx}");
                 // A missing property and a non-bool or null value both read as false.
-                return (literal.GetValue(settings) as bool?).GetValueOrDefault();
+                return (propertyInfo.GetValue(settings) as bool?).GetValueOrDefault();
             }
             catch (Exception)
             {
@@ -78,9 +78,9 @@ namespace StreamDeck_Midi
         {
             try
             {
-                Type cls = typeof(PluginSettings_MultiMCU);
-                PropertyInfo literal = cls.GetProperty($"{prop}_{idx}");
-                literal.SetValue(settings, value);
+                Type settingsType = typeof(PluginSettings_MultiMCU);
+                PropertyInfo propertyInfo = settingsType.GetProperty($"{prop}_{idx}");
+                propertyInfo.SetValue(settings, value);
             }
             catch (Exception)
             {

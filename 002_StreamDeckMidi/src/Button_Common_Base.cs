@@ -69,7 +69,7 @@ namespace StreamDeck_Midi
                 NoteOnMessage non => (non.Key, non.Velocity),
                 NoteOffMessage noff => (noff.Key, noff.Velocity),
                 ProgramChangeMessage pc => (pc.Program, pc.Program),
-                NRPNMessage nprn => (nprn.Control, nprn.Value),
+                NRPNMessage nrpn => (nrpn.Control, nrpn.Value),
                 PitchBendMessage pb => (pb.Value, pb.Value),
                 _ => (0, 0)
             };

@@ -151,7 +151,7 @@ namespace DisplayController.Button
                     // VU width scales with the full 144, not the space left after the padding; the
                     // Min clamps values over 100.
                     int w = Math.Min((int)(Size * st.VUPercent / 100f), Size);
-                    var src = SKRect.Create(0, 0, w, 144);
+                    var src = SKRect.Create(0, 0, w, Size);
                     // The back meter grows from the left, while the front image at dstF is drawn
                     // from the right edge, so the two layers cover mirrored strips of the same
                     // width.
@@ -159,8 +159,8 @@ namespace DisplayController.Button
                     canvas.DrawImage(vuImg, src, src);
                     if (vuFront != null)
                     {
-                        var dstF = SKRect.Create(Size - w, 0, w, 144);
-                        var srcF = SKRect.Create(0, 0, w, 144);
+                        var dstF = SKRect.Create(Size - w, 0, w, Size);
+                        var srcF = SKRect.Create(0, 0, w, Size);
                         using var vuFrontImg = SKImage.FromBitmap(vuFront);
                         canvas.DrawImage(vuFrontImg, dstF, srcF);
 
@@ -171,7 +171,7 @@ namespace DisplayController.Button
                 if (padB > 0 && !string.IsNullOrWhiteSpace(st.ValueText))
                 {
                     // The value text band is the bottom padB rows of the key at full width.
-                    var rect = SKRect.Create(0, Size - padB, 144, padB);
+                    var rect = SKRect.Create(0, Size - padB, Size, padB);
                     var clr = ImageController.GetColorFromARGB(cfg.PaddingBottom.TextColor);
                     using var font = Tools.GetAdjustedFontForButton(ctx, st.ValueText, rect, cfg.PaddingBottom.TextMaxSize, cfg.PaddingBottom.TextMinSize, cfg.PaddingBottom.FontStyle, cfg.PaddingBottom.TextFont);
                     {
@@ -453,13 +453,13 @@ namespace DisplayController.Button
                 if (vuBack != null && st.VUPercent > 0)
                 {
                     int w = Math.Min((int)(DualSize * st.VUPercent / 100f), DualSize);
-                    var src = SKRect.Create(0, 0, w, 144);
+                    var src = SKRect.Create(0, 0, w, Size);
                     using var vuImg = SKImage.FromBitmap(vuBack);
                     canvas.DrawImage(vuImg, src, src);
                     if (vuFront != null)
                     {
-                        var dstF = SKRect.Create(DualSize - w, 0, w, 144);
-                        var srcF = SKRect.Create(0, 0, w, 144);
+                        var dstF = SKRect.Create(DualSize - w, 0, w, Size);
+                        var srcF = SKRect.Create(0, 0, w, Size);
                         using var vuFrontImg = SKImage.FromBitmap(vuFront);
                         canvas.DrawImage(vuFrontImg, dstF, srcF);
 
@@ -471,7 +471,7 @@ namespace DisplayController.Button
                 {
                     // The upper key uses the right half of the strip, x 144 to 288, so its text is
                     // placed there. The alignment always comes from the bottom padding setting.
-                    var rect = SKRect.Create(cfg.IsUpper ? Size : 0, Size - pad, 144, pad);
+                    var rect = SKRect.Create(cfg.IsUpper ? Size : 0, Size - pad, Size, pad);
                     string clrTxt = cfg.IsUpper ? cfg.PaddingTop.TextColor : cfg.PaddingBottom.TextColor;
                     int minSize = cfg.IsUpper ? cfg.PaddingTop.TextMinSize : cfg.PaddingBottom.TextMinSize;
                     int maxSize = cfg.IsUpper ? cfg.PaddingTop.TextMaxSize : cfg.PaddingBottom.TextMaxSize;
@@ -577,8 +577,8 @@ namespace DisplayController.Button
                     int fillH = DualSize - handleY - padB;
                     if (fillH > 0)
                     {
-                        var dst = SKRect.Create(0, 0, 144, fillH);
-                        var src = SKRect.Create(0, handleY, 144, fillH);
+                        var dst = SKRect.Create(0, 0, Size, fillH);
+                        var src = SKRect.Create(0, handleY, Size, fillH);
                         using var barImg = SKImage.FromBitmap(barBmp);
                         canvas.DrawImage(barImg, dst, src);
 
@@ -590,7 +590,7 @@ namespace DisplayController.Button
                 {
                     int h = Math.Min((int)(usable * st.VUPercent / 100f), usable);
                     int y = DualSize - padB - h;
-                    var src = SKRect.Create(0, y, 144, h + padT);
+                    var src = SKRect.Create(0, y, Size, h + padT);
                     using var vuImg = SKImage.FromBitmap(vuBack);
                     canvas.DrawImage(vuImg, src, src);
                     if (vuFront != null)
@@ -603,7 +603,7 @@ namespace DisplayController.Button
                 {
                     if (cfg.IsUpper && padT > 0)
                     {
-                        var rect = SKRect.Create(0, 0, 144, padT);
+                        var rect = SKRect.Create(0, 0, Size, padT);
                         var clr = ImageController.GetColorFromARGB(cfg.PaddingTop.TextColor);
                         using var font = Tools.GetAdjustedFontForButton(ctx, st.ValueText, rect, cfg.PaddingTop.TextMaxSize, cfg.PaddingTop.TextMinSize, cfg.PaddingTop.FontStyle, cfg.PaddingTop.TextFont);
                         {
@@ -614,7 +614,7 @@ namespace DisplayController.Button
                     }
                     else if (!cfg.IsUpper && padB > 0)
                     {
-                        var rect = SKRect.Create(0, DualSize - padB, 144, padB);
+                        var rect = SKRect.Create(0, DualSize - padB, Size, padB);
                         var clr = ImageController.GetColorFromARGB(cfg.PaddingBottom.TextColor);
                         using var font = Tools.GetAdjustedFontForButton(ctx, st.ValueText, rect, cfg.PaddingBottom.TextMaxSize, cfg.PaddingBottom.TextMinSize, cfg.PaddingBottom.FontStyle, cfg.PaddingBottom.TextFont);
                         {
@@ -827,13 +827,13 @@ namespace DisplayController.Button
             // A 144-wide image reports its height as it is; any other width is resized first,
             // because the drawing code stretches handles to 144 wide and the height it returns
             // depends on that.
-            bool resize = img.Width != 144;
+            bool resize = img.Width != Size;
             if (!resize) return img.Height;
 
             var work = img;
             if (resize)
             {
-                work = ImageController.ResizeImage(img, 144, img.Height);
+                work = ImageController.ResizeImage(img, Size, img.Height);
             }
 
             int result = work.Height;

@@ -521,7 +521,7 @@ namespace StreamDeck_Midi
             
             // Falls back to a 190 x 50 blank image. It is wider than tall, so the rotation below
             // turns it upright.
-            if (ret == null) ret = ImageCacheController2.ImageController.CreateBlankImage(DialFaderDefaultWidth, 50);
+            if (ret == null) ret = ImageCacheController2.ImageController.CreateBlankImage(DialFaderDefaultWidth, DialFaderDefaultHeight);
 
             SKBitmap vuBmp = null;
             SKBitmap vuBmpFront = null;

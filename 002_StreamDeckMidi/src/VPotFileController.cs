@@ -364,9 +364,9 @@ namespace StreamDeck_Midi
             if (string.IsNullOrWhiteSpace(value))
                 return 0;
 
-            if (int.TryParse(value, out int foo))
+            if (int.TryParse(value, out int number))
             {
-                return foo;
+                return number;
             }
 
             return 0;
@@ -378,9 +378,9 @@ namespace StreamDeck_Midi
             if (string.IsNullOrWhiteSpace(value))
                 return null; // Special case in this method
 
-            if (int.TryParse(value, out int foo))
+            if (int.TryParse(value, out int number))
             {
-                return foo;
+                return number;
             }
 
             return null;

@@ -72,6 +72,14 @@ namespace Tests
             pc.HandleInitCommands();
             TestHost.Feed(pcPort, "CF 05");
             Expect(pcPort, "B0 09 05");
+            // A toggle state action flips the key's state.
+            using var toggle = MidiScript("none", "[(press){state:toggle}]");
+            var states = new List<uint>();
+            toggle.ScriptEngine_SetStateEvent += s => states.Add(s);
+            toggle.KeyPressed(0);
+            toggle.KeyPressed(1);
+            TestHost.WaitFor(() => states.Count == 2);
+            Assert.Equal(new uint[] { 1, 0 }, states);
 
             ToPlugin("sendToPlugin", "script", key, new JObject { ["DebugWindow"] = "Yes" });
             TestHost.WaitFor(() => (string)Host.Last(key, "sendToPropertyInspector")?["action"] == "showVariablesWindow");

@@ -2358,8 +2358,8 @@ namespace StreamDeck_Midi.Script
                         // Engine state is copied onto each action right before it runs, so an
                         // action sees any state set by an earlier action of the same command.
                         loopAction.IsBackgroundScript = this.IsBackgroundScript;
-                        // State 0 maps to ON and any other state maps to OFF.
-                        loopAction.CurrentButtonState = state == 0 ? eState.On : eState.Off;
+                        // State 0 maps to OFF and any other state maps to ON.
+                        loopAction.CurrentButtonState = state == 0 ? eState.Off : eState.On;
                         loopAction.KeyIsPressed = this.KeyIsPressed;
                         loopAction.ButtonType = this.ButtonType;
                         loopAction.MidiIn = this.MidiIn;

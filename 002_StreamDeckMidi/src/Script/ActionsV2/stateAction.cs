@@ -46,8 +46,8 @@ namespace StreamDeck_Midi.Script.ActionsV2
             }
             else
             {
-                // The toggle branch returns the current state normalised to 0 or 1. It does not
-                // invert it, so any flipping is left to the code that reads this return.
+                // The toggle branch returns the inverse of the current state: On gives 0 and Off
+                // gives 1.
                 int res = (CurrentButtonState == 0 ? 0 : 1);
                 if (ShouldILogLevel2) Log("stateAction:Execute [" + LogText + "  setting state " + CurrentButtonState + "=>" + res + "]");
                 return new ActionReturn() { ReturnType = ActionReturn.eReturnType.State, Value = res };

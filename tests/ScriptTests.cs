@@ -80,6 +80,12 @@ namespace Tests
             toggle.KeyPressed(1);
             TestHost.WaitFor(() => states.Count == 2);
             Assert.Equal(new uint[] { 1, 0 }, states);
+            // A SysEx pattern with two wildcards fires only when the bytes between them match too.
+            string sxPort = TestHost.NewPort("Sx");
+            using var sx = MidiScript(sxPort, "[(sysex:F0 43 XX 10 XX F7){cc:1,2,#@e_sysexvalue#}]");
+            TestHost.Ready(sxPort);
+            TestHost.Feed(sxPort, "F0 43 01 10 02 F7", "F0 43 05 11 06 F7", "F0 43 07 10 08 F7");
+            Expect(sxPort, "B0 02 01", "B0 02 07");
 
             ToPlugin("sendToPlugin", "script", key, new JObject { ["DebugWindow"] = "Yes" });
             TestHost.WaitFor(() => (string)Host.Last(key, "sendToPropertyInspector")?["action"] == "showVariablesWindow");

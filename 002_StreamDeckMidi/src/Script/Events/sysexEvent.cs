@@ -77,7 +77,8 @@ namespace StreamDeck_Midi.Script.Events {
         /// <summary>
         /// Finds the first wildcard by matching the pattern from the front and the last wildcard by
         /// matching it from the back. The message bytes between them become the variable part, so
-        /// the message may be longer or shorter than the pattern.
+        /// the message may be longer or shorter than the pattern; one as long as the pattern must
+        /// match its literals there too.
         /// </summary>
         private bool SysexFound(SysExMessage message, out int messageStart, out int messageEnd, out bool isIdentical) {
 
@@ -132,6 +133,12 @@ namespace StreamDeck_Midi.Script.Events {
                         break;
                     }
                     break;
+                }
+            }
+            // A message as long as the pattern must also match the literals between the wildcards.
+            if (messageEnd > -1 && sysexBytes.Count == message.Data.Count) {
+                for (int i = messageStart; i <= messageEnd; i++) {
+                    if (sysexBytes[i] != 0xff && sysexBytes[i] != message.Data[i]) { return false; }
                 }
             }
             // Success needs both a front wildcard and a back wildcard, the back one not before the

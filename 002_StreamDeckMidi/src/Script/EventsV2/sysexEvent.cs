@@ -132,6 +132,12 @@ namespace StreamDeck_Midi.Script.EventsV2
                 }
             }
 
+            // A message as long as the pattern must also match the literals between the first
+            // and the last wildcard.
+            if (messageEnd > -1 && event_sysex.Count == message.Data.Count)
+                for (int i = messageStart; i <= messageEnd; i++)
+                    if (event_sysex[i] != 255 && event_sysex[i] != message.Data[i]) return false;
+
             // Fails when literal tail bytes differ or when the pattern is longer than the message
             // at the wildcard end.
             return messageEnd > -1 && messageEnd >= messageStart;

@@ -87,6 +87,12 @@ namespace Tests
             Assert.Equal(["B0 11 01"], TestHost.SentBy(Port1, () => Rotate(dial, 1), 1));
             Assert.Equal(["B0 11 41"], TestHost.SentBy(Port1, () => Rotate(dial, -1), 1));
             Assert.NotNull(Host.Last(dial, "setFeedback"));
+
+            // A channel dial with the meter on whose function the layout lacks still draws its strip.
+            var lost = PluginSettings_DialMCU.CreateDefaultSettings();
+            (lost.Rotate_selectedArea, lost.Rotate_Selected_Command_Type, lost.Rotate_VUMeterDisplay) = ("Ch.3", "Ch.3Meter", true);
+            string none = Dial("dialmcu", lost);
+            TestHost.WaitFor(() => Host.Last(none, "setFeedback") != null);
         }
 
         [Fact]

@@ -835,7 +835,7 @@ namespace StreamDeck_Midi
 			if (!isMCU)
 				return false;
 
-			if (RotateCommand?.IsFader == false)
+			if (RotateCommand?.IsFader != true)
 				return false;
 
 			if (IsChannelButNotMaster("Rotate"))

@@ -715,7 +715,7 @@ namespace StreamDeck_Midi
                 {
                     if (StreamDeckLogger.MyLogger.ShouldILog)
                         StreamDeckLogger.MyLogger.Log(TracingLevel.ERROR, $"Dial_Common:GetKnobTitle [{connection?.ContextId} Failed to parse title color '{settings.Rotate_Title_Color}', using white as fallback]");
-                    tmp = SkiaSharp.SKColor.Parse("White");
+                    tmp = SkiaSharp.SKColors.White;
                 }
 
                 // Perceived brightness of the title colour, using Rec. 709 luminance weights.

@@ -153,6 +153,13 @@ namespace Tests
             TestHost.WaitFor(() => ((string)Host.Last(dial, "setFeedbackLayout")?["layout"])?.EndsWith("ts_bar.json") == true);
             TestHost.Feed(port, "B0 09 40");
             TestHost.WaitFor(() => (string)Feedback(dial, "l_bar_main_vol")?["value"] == "50");
+
+            // A volume bar dial beside a knob dial is drawn with the bar layout: its value text shows.
+            string knob = Dial(port, s => s.Rotate_CC_Number = "11");
+            TestHost.WaitFor(() => ((string)Host.Last(knob, "setFeedbackLayout")?["layout"])?.EndsWith("ts_vpot.json") == true);
+            string vol = Dial(port, s => { s.Rotate_CC_Number = "10"; s.Rotate_Selected_Display_Type = "vol"; });
+            TestHost.Feed(port, "B0 0A 40");
+            TestHost.WaitFor(() => (string)Feedback(vol, "l_row2text_below_toptext")?["value"] == "64");
         }
 
         [Fact]

@@ -1766,6 +1766,7 @@ namespace StreamDeck_Midi
             {
                 "pan" => System.IO.Path.Combine(Tools.PluginPath, "Layouts", "ts_bar.json"),
                 "horizontal" => System.IO.Path.Combine(Tools.PluginPath, "Layouts", "ts_bar.json"),
+                "vol" => System.IO.Path.Combine(Tools.PluginPath, "Layouts", "ts_bar.json"),
                 "fader" => System.IO.Path.Combine(Tools.PluginPath, "Layouts", "ts_fader.json"),
                 "knob" => System.IO.Path.Combine(Tools.PluginPath, "Layouts", "ts_vpot.json"),
                 _ => System.IO.Path.Combine(Tools.PluginPath, "Layouts", "ts_vpot.json"),

@@ -117,6 +117,10 @@ namespace Tests
             string dial = Dial("multimcu", s);
             Host.Send("touchTap", dial, new JObject { ["tapPos"] = new JArray(120, 50) });
             Assert.Equal(["B0 16 01"], TestHost.SentBy(Port1, () => Rotate(dial, 1), 1));
+            // A colour change is saved even when a payload with nothing new follows it at once.
+            Host.Send("didReceiveSettings", dial, new JObject { ["settings"] = new JObject { ["rc_1"] = "#00FF00FF" } });
+            Host.Send("didReceiveSettings", dial, new JObject { ["settings"] = new JObject { ["rc_1"] = "#00FF00FF" } });
+            TestHost.WaitFor(() => (string)Host.Last(dial, "setSettings")?["rc_1"] == "#00FF00FF");
         }
 
         [Fact]

@@ -13,9 +13,6 @@ namespace StreamDeck_Midi
         /// </summary>
         public override void ReceivedSettings(BarRaider.SdTools.ReceivedSettingsPayload payload)
         {
-            // Any delayed save started by an earlier call is cancelled before the settings change
-            // again. The end of this method either starts a new save thread or saves directly.
-            SaveThreadToken?.Cancel();
             if (StreamDeckLogger.MyLogger.ShouldILog) StreamDeckLogger.MyLogger.Log(BarRaider.SdTools.TracingLevel.INFO, "MultiMCU:ReceivedSettings [" + Connection.ContextId + "]");
             // SendToPlugin means at least one value changed. Without it the method returns before
             // saving anything.
@@ -1389,7 +1386,7 @@ namespace StreamDeck_Midi
             }
 
             // Colour and opacity changes are saved from a background thread. The thread receives a
-            // token that the next call cancels at its start. All other changes are saved
+            // token that the next call with a change cancels. All other changes are saved
             // synchronously.
             if (MakeButtonNonDirty)
             {

@@ -121,6 +121,12 @@ namespace Tests
             Host.Send("didReceiveSettings", dial, new JObject { ["settings"] = new JObject { ["rc_1"] = "#00FF00FF" } });
             Host.Send("didReceiveSettings", dial, new JObject { ["settings"] = new JObject { ["rc_1"] = "#00FF00FF" } });
             TestHost.WaitFor(() => (string)Host.Last(dial, "setSettings")?["rc_1"] == "#00FF00FF");
+            // A fader design picked on an item is the one the next new 4-channel dial starts with.
+            string blue = Path.Combine(Tools.PluginPath, "Images", "FaderSets", "Dials", "Blue", "Fader.xml");
+            Host.Send("didReceiveSettings", dial, new JObject { ["settings"] = new JObject { ["b3s_1"] = blue } });
+            TestHost.WaitFor(() => (string)Host.Last(dial, "setSettings")?["b3s_1"] == blue);
+            string fresh = Host.Appear("multimcu", new JObject());
+            TestHost.WaitFor(() => (string)Host.Last(fresh, "setSettings")?["b3s_1"] == blue);
         }
 
         [Fact]

@@ -281,9 +281,9 @@ namespace StreamDeck_Midi
                             UpdateDisplay = true;
                             SendToPlugin = true;
 
-                            if (value != GlobalSettings.globalSettings.selectedDialVpotType)
+                            if (value != GlobalSettings.globalSettings.selectedDialMCUVpotType)
                             {
-                                GlobalSettings.globalSettings.selectedDialVpotType = value;
+                                GlobalSettings.globalSettings.selectedDialMCUVpotType = value;
                                 saveGlobalSettings = true;
                             }
                         }
@@ -316,9 +316,9 @@ namespace StreamDeck_Midi
                                 // file.
                                 SSV("Rotate_Knob_AddDesign_Path", keyPostfix, string.Empty);
 
-                                if (newFile != GlobalSettings.globalSettings.selectedDialVpotType)
+                                if (newFile != GlobalSettings.globalSettings.selectedDialMCUVpotType)
                                 {
-                                    GlobalSettings.globalSettings.selectedDialVpotType = newFile;
+                                    GlobalSettings.globalSettings.selectedDialMCUVpotType = newFile;
                                     saveGlobalSettings = true;
                                 }
                             }
@@ -339,9 +339,9 @@ namespace StreamDeck_Midi
                             UpdateDisplay = true;
                             SendToPlugin = true;
 
-                            if (value != GlobalSettings.globalSettings.selectedDialFaderType)
+                            if (value != GlobalSettings.globalSettings.selectedDialMCUFaderType)
                             {
-                                GlobalSettings.globalSettings.selectedDialFaderType = value;
+                                GlobalSettings.globalSettings.selectedDialMCUFaderType = value;
                                 saveGlobalSettings = true;
                             }
                         }
@@ -388,9 +388,9 @@ namespace StreamDeck_Midi
                                 // selected fader type.
                                 SSV("Rotate_Fader_AddDesign_Path", keyPostfix, string.Empty);
 
-                                if (newFile != GlobalSettings.globalSettings.selectedDialFaderType)
+                                if (newFile != GlobalSettings.globalSettings.selectedDialMCUFaderType)
                                 {
-                                    GlobalSettings.globalSettings.selectedDialFaderType = newFile;
+                                    GlobalSettings.globalSettings.selectedDialMCUFaderType = newFile;
                                     saveGlobalSettings = true;
                                 }
                             }

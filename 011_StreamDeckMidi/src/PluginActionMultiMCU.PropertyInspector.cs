@@ -626,14 +626,13 @@ namespace StreamDeck_Midi
 		}
 
 		/// <summary>
-		/// Returns whether the lists had entries before they were replaced by empty ones. The count
-		/// comes from MidiInPort and falls back to MidiOutPort only when the in-list is null, and
-		/// is 0 when both are null. For example, an empty in-list with five out-ports gives 0 and
-		/// false.
+		/// Returns whether the lists had entries before they were replaced by empty ones. Both
+		/// lists are counted, and a null list counts as 0. For example, an empty in-list with five
+		/// out-ports gives 5 and true.
 		/// </summary>
 		private bool ClearDropdowns()
 		{
-			int? count = settings.MidiInPort?.Count ?? settings.MidiOutPort?.Count ?? 0;
+			int? count = (settings.MidiInPort?.Count ?? 0) + (settings.MidiOutPort?.Count ?? 0);
 			if (StreamDeckLogger.MyLogger.ShouldILogLevel2)
 				StreamDeckLogger.MyLogger.Log(TracingLevel.DEBUG, $"MultiMCU:ClearDropdowns [{Connection?.ContextId} {LogSpec()} count = {count.GetValueOrDefault()}]");
 			settings.MidiInPort = new List<DisplayMidiItem>();

@@ -181,6 +181,17 @@ namespace Tests
             TestHost.Feed(a, "B0 14 41");
             Thread.Sleep(300);
             Assert.Equal(2, TestHost.Sent(a).Length);
+
+            // A script whose ports appear only after the 5 s wait runs its init once, at the timeout.
+            string late = "Late" + Guid.NewGuid().ToString("N")[..6];
+            using var lateJs = JavaScript(late, "var n = 0; function OnInit() { n++; } function OnControlChangeReceived() {} function OnKeyPress() { midi.sendCC(1, 33, n); }");
+            lateJs.HandleInitCommands();
+            Thread.Sleep(5500);
+            File.WriteAllText(Path.Combine(TestHost.Dir, late + ".port"), "");
+            TestHost.Ready(late);
+            Thread.Sleep(300);
+            lateJs.KeyPressed(0);
+            Expect(late, "B0 21 01");
         }
 
         [Fact]

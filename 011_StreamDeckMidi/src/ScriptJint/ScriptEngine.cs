@@ -1248,6 +1248,7 @@ namespace StreamDeck_Midi.ScriptJint
                 }
                 else
                 {
+                    WaitingForOpenedPorts = false;
                     if ((midiConnection?.IsInPortConnected ?? false) && (midiConnection?.IsOutPortConnected ?? false))
                     {
                         RunInitCommands(" (ports open)");

@@ -198,7 +198,7 @@ namespace Tests
         public void JavaScriptHandlersCallTheMidiAndUiApis()
         {
             string port = TestHost.NewPort("Js");
-            using var engine = JavaScript(port, "function OnKeyPress(state) { midi.sendCC(1, 9, 33); ui.text('pressed ' + state); ui.state(1); }");
+            using var engine = JavaScript(port, "function OnKeyPress(state) { midi.sendCC(1, 9, 33); ui.text('pressed ' + state); ui.state(1); } function OnKeyRelease() { SendCC(1, 9, 34); SetText('released'); }");
             var shown = new List<string>();
             uint? state = null;
             engine.ScriptEngine_ShowTextEvent += (text, upper) => shown.Add(text);
@@ -208,6 +208,11 @@ namespace Tests
             Expect(port, "B0 09 21");
             TestHost.WaitFor(() => state == 1);
             Assert.Equal(["pressed 0"], shown);
+            // The action functions are globals too.
+            engine.KeyReleased(0);
+            Expect(port, "B0 09 21", "B0 09 22");
+            TestHost.WaitFor(() => shown.Count == 2);
+            Assert.Equal(["pressed 0", "released"], shown);
         }
 
         [Fact]

@@ -346,6 +346,7 @@ namespace StreamDeck_Midi.ScriptJint
             engine.SetValue("sysex", new SysexApi(this));
             engine.SetValue("time", new TimeApi(this));
             engine.SetValue("Device", new Device(engine, this));
+            RegisterActions();
         }
 
         /// <summary>

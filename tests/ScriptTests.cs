@@ -213,6 +213,12 @@ namespace Tests
             Expect(port, "B0 09 21", "B0 09 22");
             TestHost.WaitFor(() => shown.Count == 2);
             Assert.Equal(["pressed 0", "released"], shown);
+            // The layout object serializes like a plain object.
+            using var layoutJs = JavaScript("none", "function OnKeyPress() { ui.text(JSON.stringify(layout)); }");
+            layoutJs.ScriptEngine_ShowTextEvent += (text, upper) => shown.Add(text);
+            layoutJs.KeyPressed(0);
+            TestHost.WaitFor(() => shown.Count == 3);
+            Assert.Equal("{}", shown[2]);
         }
 
         [Fact]

@@ -96,7 +96,7 @@ namespace StreamDeck_Midi.ScriptJint.HostApis
 			{
 				return item;
 			}
-			else if (property.IsSymbol() || name == "toString" || name == "valueOf")
+			else if (property.IsSymbol() || name == "toString" || name == "valueOf" || name == "toJSON")
 			{
 				return base.Get(property, receiver);
 			}

@@ -50,13 +50,13 @@ namespace StreamDeck_Midi.ScriptJint.HostApis
 
 		/// <summary>
 		/// Unknown names throw instead of returning undefined so a mistyped item key surfaces
-		/// immediately; only symbols, load, toString and valueOf fall through.
+		/// immediately; only symbols, load, toString, valueOf and toJSON fall through.
 		/// </summary>
 		public override JsValue Get(JsValue property, JsValue receiver)
 		{
 			string name = property.ToString();
 			if (items.TryGetValue(name, out var item)) return item;
-			if (property.IsSymbol() || name is "load" or "toString" or "valueOf") return base.Get(property, receiver);
+			if (property.IsSymbol() || name is "load" or "toString" or "valueOf" or "toJSON") return base.Get(property, receiver);
 			throw new JavaScriptException(Engine.Intrinsics.TypeError, $"layout item '{name}' is undefined (did you call layout.load(...)?)");
 		}
 

@@ -237,6 +237,13 @@ public class DisplayTests : IDisposable
 	}
 
 	[Fact]
+	public void LayoutPropertyJsonIsBuiltForTheNamedPropertyOfTheItemType()
+	{
+		Assert.Equal("'value': 42", DisplayController.Dial.LayoutItems.Properties.layoutProperty.JSONString("bar", "value", "42"));
+		Assert.Equal(42, (int)DisplayController.Dial.LayoutItems.Properties.layoutProperty.JSON("bar", "value", "42")["value"]);
+	}
+
+	[Fact]
 	public void CachedImageIsLoadedAgainWhenItsFileChanges()
 	{
 		string path = Png("icon.png", 10, 10, SKColors.Red);

@@ -54,12 +54,12 @@ namespace DisplayController.Dial.LayoutItems.Properties
         }
 
         #region JSON
-        public static string JSONString(string objectType, string text)
+        public static string JSONString(string objectType, string propertyName, string text)
         {
             try
             {
-                // objectType serves both as the property name and as the item type.
-                var jsonProperty = GetItemObject(objectType);
+                // propertyName picks the property class, objectType the item type.
+                var jsonProperty = GetItemObject(propertyName);
                 return jsonProperty.GetJsonText(objectType, text);
             }
             catch (Exception)
@@ -68,11 +68,11 @@ namespace DisplayController.Dial.LayoutItems.Properties
             }
         }
 
-        public static JObject JSON(string objectType, string text)
+        public static JObject JSON(string objectType, string propertyName, string text)
         {
             try
             {
-                var jsonProperty = GetItemObject(objectType);
+                var jsonProperty = GetItemObject(propertyName);
                 return jsonProperty.GetJson(objectType, text);
             }
             catch (Exception)

@@ -62,5 +62,31 @@ namespace Tests
             Assert.DoesNotContain($"insane-{id}", log);
             Assert.DoesNotContain($"off-{id}", log);
         }
+
+        [Fact]
+        public void CpuReportShowsTheNameOfANamedThread()
+        {
+            string name = "named-" + Guid.NewGuid().ToString("N");
+            var reports = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            bool done = false;
+            var worker = new Thread(() => { ThreadCpuSampler.NameCurrentThread(name); while (!Volatile.Read(ref done)) { } });
+            worker.Start();
+            // The runtime made its diagnostics socket in the temp folder the run started with, above the scratch one.
+            string temp = Path.GetTempPath();
+            Environment.SetEnvironmentVariable("TMPDIR", Path.GetFullPath(Path.Combine(temp, "../../..")));
+            ThreadCpuSampler.Start(TimeSpan.FromSeconds(1), topN: 1000, log: reports.Enqueue);
+            try
+            {
+                WaitFor(() => reports.Any(r => r.Contains(name)));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TMPDIR", temp);
+                Volatile.Write(ref done, true);
+                worker.Join();
+                ThreadCpuSampler.Stop();
+            }
+            Assert.Contains(reports, r => r.Contains(name));
+        }
     }
 }

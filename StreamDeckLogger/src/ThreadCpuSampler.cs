@@ -2,6 +2,7 @@ using Microsoft.Diagnostics.NETCore.Client;
 using Microsoft.Diagnostics.Tracing;
 using System.Collections.Concurrent;
 using System.Diagnostics.Tracing;
+using System.Runtime.InteropServices;
 
 namespace StreamDeckLogger;
 
@@ -14,8 +15,14 @@ public static class ThreadCpuSampler
     public static bool IsRunning => _pump != null;
     public static void NameCurrentThread(string name)
     {
-        try { _friendlyNames[Environment.CurrentManagedThreadId] = name; } catch { }
+        // Keyed by the OS thread id, which is the id the samples carry.
+        try { _friendlyNames[OperatingSystem.IsWindows() ? GetCurrentThreadId() : OperatingSystem.IsMacOS() ? MacThreadId() : gettid()] = name; } catch { }
     }
+
+    [DllImport("kernel32.dll")] private static extern int GetCurrentThreadId();
+    [DllImport("libc")] private static extern int gettid();
+    [DllImport("libc")] private static extern int pthread_threadid_np(IntPtr thread, out long id);
+    private static int MacThreadId() { pthread_threadid_np(IntPtr.Zero, out long id); return (int)id; }
 
     private static readonly ConcurrentDictionary<int, long> _counts = new();
     private static readonly ConcurrentDictionary<int, string> _friendlyNames = new();

@@ -112,7 +112,7 @@ namespace Tests
             string tool = Writer(Path.Combine(TestHost.Dir, Guid.NewGuid().ToString("N")), "tool.sh");
             string key = Host.Appear("script", new JObject
             {
-                ["xt"] = $"[(init){{oscconnect:127.0.0.1,9,{inPort}}}] [(press){{title:Hello #@l_x+3#}}{{launch:{tool},arg}}] [(osc:/reply){{text:#@e_oscarg1#}}]",
+                ["xt"] = $"[(init){{oscconnect:127.0.0.1,9,{inPort}}}] [(press){{title:Hello #@l_x+3#}}{{launch:{tool},arg}}] [(release){{title:Bye #if(@l_x>0,@l_x,null)#now}}] [(osc:/reply){{text:#@e_oscarg1#}}]",
             });
             string broken = Host.Appear("script", new JObject { ["xt"] = "[(press){cc:1,2}{nosuch:1}] [(prss){cc:1,3,4}]" }, 1);
             ToPlugin("sendToPlugin", "script", broken, new JObject { ["property_inspector"] = "propertyInspectorPresent" });
@@ -121,6 +121,9 @@ namespace Tests
             Host.Press(key);
             TestHost.WaitFor(() => (string)Host.Last(key, "setTitle")?["title"] == "Hello 3" && File.Exists(tool + ".txt"));
             Assert.Equal("arg\n", File.ReadAllText(tool + ".txt"));
+            // A formula that gives nothing leaves the text around it.
+            Host.Release(key);
+            TestHost.WaitFor(() => (string)Host.Last(key, "setTitle")?["title"] == "Bye now");
             using var peer = new UdpClient();
             byte[] reply = new OscMessage("/reply", 9).ToByteArray();
             TestHost.WaitFor(() => peer.Send(reply, reply.Length, new IPEndPoint(IPAddress.Loopback, inPort)) > 0 && (string)Host.Last(key, "setTitle")?["title"] == "9");

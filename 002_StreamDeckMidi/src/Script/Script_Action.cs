@@ -884,6 +884,11 @@ namespace StreamDeck_Midi.Script
                     resultType = result?.GetType();
                 }
             }
+            else
+            {
+                // A formula that gives nothing (null) becomes empty text; the text around it stays.
+                finalText = text.Replace(expression, String.Empty);
+            }
 
             // Returning true only when the text changed is what ends the caller's loop once a
             // result equals its own expression.

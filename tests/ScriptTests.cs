@@ -237,6 +237,9 @@ namespace Tests
                 TestHost.Ready(port);
                 engine.KeyPressed(0);
                 Expect(port, "B0 09 1E");
+                // A value with a fraction, or a text, is used as it is.
+                Assert.Equal("5", new Script_Action().ReplaceReferences("ctx", "#value*2#", null, 2.5m));
+                Assert.Equal("on", new Script_Action().ReplaceReferences("ctx", "#value#", null, "on"));
             }
             finally { settings.useFloatingPointVariables = was; }
         }

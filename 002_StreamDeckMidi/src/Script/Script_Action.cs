@@ -838,9 +838,8 @@ namespace StreamDeck_Midi.Script
             if (!hasBoundaries && !GlobalSettings.advancedSettings.HashNotNeeded) return false;
             String expression = hasBoundaries ? text[headPos..(endPos + 1)] : text;
 
-            // GetInt throws when valueValue cannot be converted to int; nothing here catches that
-            // exception.
-            var result = GetSomeValueFromExpression(contextID, expression, GetInt(valueValue), out bool variableFound);
+            // The value is bound as it is, so a decimal keeps its fraction and a text stays text.
+            var result = GetSomeValueFromExpression(contextID, expression, valueValue, out bool variableFound);
 
             if (result != null)
             {

@@ -86,6 +86,12 @@ namespace Tests
             TestHost.Ready(sxPort);
             TestHost.Feed(sxPort, "F0 43 01 10 02 F7", "F0 43 05 11 06 F7", "F0 43 07 10 08 F7");
             Expect(sxPort, "B0 02 01", "B0 02 07");
+            // A formula that names the value twice gets the value in both places.
+            string sqPort = TestHost.NewPort("Sq");
+            using var square = MidiScript(sqPort, "[(cc:1,20,*){cc:1,21,#value*value#}]");
+            TestHost.Ready(sqPort);
+            TestHost.Feed(sqPort, "B0 14 05");
+            Expect(sqPort, "B0 15 19");
 
             ToPlugin("sendToPlugin", "script", key, new JObject { ["DebugWindow"] = "Yes" });
             TestHost.WaitFor(() => (string)Host.Last(key, "sendToPropertyInspector")?["action"] == "showVariablesWindow");
@@ -367,6 +373,7 @@ namespace Tests
         [InlineData("[(init)(press){cc:1,7,1}]", 1, "The (press) event is ignored since it cannot be part of an (init) command")]
         [InlineData("[(press){cc:1,7,1}", 0, "The number of '[' does not match the number of ']'")]
         [InlineData("[(press){@t_sh3: run}]", 1, "")]
+        [InlineData("[(press){title:#value*value#}]", 1, "")]
         [InlineData("[(press){step,f}]", 0, "Wrong number of parameters in action {step,f}")]
         public void ParserKeepsValidActionsAndReportsErrors(string script, int actions, string message)
         {

@@ -1255,9 +1255,9 @@ namespace StreamDeck_Midi.Script
                     // A bare word "value" is rewritten only when a delimiter or the string edge
                     // sits on both sides of it, so identifiers that contain "value" are left
                     // untouched.
-                    var regex = new Regex(@"(?i)(^|[ \+\-\/\*\#\\,\(\)\n])value($|[ \+\-\/\*\#\\,\)\n])");
+                    var regex = new Regex(@"(?i)(^|[ \+\-\/\*\#\\,\(\)\n])value(?=$|[ \+\-\/\*\#\\,\)\n])");
                     var repl = $"{VariableController.VariablePrefix}e_value";
-                    expressionCandidate = regex.Replace(expressionCandidate, m => m.Groups[1].Value + repl + m.Groups[2].Value);
+                    expressionCandidate = regex.Replace(expressionCandidate, m => m.Groups[1].Value + repl);
                 }
 
                 String withoutHash = expressionCandidate.Trim('#');
@@ -1473,16 +1473,18 @@ namespace StreamDeck_Midi.Script
                 string expressionText = text;
 
                 Match? match = Regex.Match(expressionText, valueReferenceRegex);    // Need to replace functions and custom values with some value before being able to calculate it's result
-                if (match.Success)                                                  // Replace value with @e_value
+                while (match.Success)                                               // Replace value with @e_value
                 {
                     var seccondMatch = match.Value;
 
-                    // The first regex match keeps the delimiter characters on both sides, so they
-                    // are put back around the replacement; only the first matched text is escaped
-                    // and replaced.
+                    // The regex match keeps the delimiter characters on both sides, so they are
+                    // put back around the replacement; the matched text is escaped and replaced,
+                    // then the text is matched again, so a value that shares its delimiter with
+                    // the one before is replaced too.
                     var prefix = seccondMatch.Substring(0, 1) == "v" ? String.Empty : seccondMatch.Substring(0, 1);
                     var suffix = seccondMatch.Substring(seccondMatch.Length - 1, 1) == "e" ? String.Empty : seccondMatch.Substring(seccondMatch.Length - 1, 1);
                     expressionText = Regex.Replace(expressionText, Regex.Escape(seccondMatch), $"{prefix}{VariableController.VariablePrefix}e_value{suffix}");
+                    match = Regex.Match(expressionText, valueReferenceRegex);
                 }
 
                 if (loadfileReferenced(expressionText))

@@ -311,6 +311,12 @@ namespace Tests
             engine.DeepLinkReceived("/input", "part1=x", "");
             engine.DeviceDidConnect(new BarRaider.SdTools.StreamDeckDeviceInfo { Id = "DEV9", Name = "Keypad" });
             Expect(port, "B0 02 01", "B0 03 01");
+            // loadfile reads the file whose name joins a folder variable and a quoted name.
+            string name = Guid.NewGuid().ToString("N") + ".txt";
+            File.WriteAllText(Path.Combine(TestHost.Dir, name), "7");
+            using var loader = MidiScript(port, $"[(press){{@l_dir:\"{TestHost.Dir}/\"}}{{cc:1,4,#loadfile(@l_dir + \"{name}\")#}}]");
+            loader.KeyPressed(0);
+            Expect(port, "B0 02 01", "B0 03 01", "B0 04 07");
 
             var run = StreamDeck_Midi.Script.ActionsV2.ActionTools.LaunchFileSilent("/bin/sh", "-c \"echo hi; exit 3\"", "ctx", "test", true);
             Assert.Equal((3, "hi"), (run.ExitCode, run.StandardOutput.Trim()));

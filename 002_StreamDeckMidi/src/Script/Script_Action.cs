@@ -1011,6 +1011,16 @@ namespace StreamDeck_Midi.Script
             if (string.IsNullOrWhiteSpace(arg)) return false;
             string s = arg.Trim();
 
+            // A '+' outside quotes joins parts, e.g. @l_dir + "file.txt": that is an expression
+            // for the evaluator, not a raw path.
+            char quote = '\0';
+            foreach (char c in s)
+            {
+                if (quote != '\0') { if (c == quote) quote = '\0'; }
+                else if (c == '"' || c == '\'') quote = c;
+                else if (c == '+') return false;
+            }
+
             // strip optional surrounding quotes — we're pre-replacing anyhow
             if (s.Length >= 2 && ((s[0] == '"' && s[^1] == '"') || (s[0] == '\'' && s[^1] == '\'')))
                 s = s.Substring(1, s.Length - 2).Trim();

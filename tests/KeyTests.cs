@@ -202,6 +202,12 @@ namespace Tests
             Assert.Equal(values.Order(), values);
             Assert.All(values, v => Assert.InRange(v, 10, 40));
             Assert.True(values.Count > 1);
+
+            // The property inspector's design list: each group's end marker carries its start marker's name.
+            Host.Send("sendToPlugin", key, new JObject { ["property_inspector"] = "propertyInspectorPresent" });
+            TestHost.WaitFor(() => Host.Last(key, "sendToPropertyInspector")?["f09"] is JArray);
+            var markers = ((JArray)Host.Last(key, "sendToPropertyInspector")["f09"]).Where(i => (string)i["OptGroup"] != "").ToList();
+            Assert.Equal(markers.Where(i => (string)i["OptGroup"] == "start").Select(i => (string)i["Name"]), markers.Where(i => (string)i["OptGroup"] == "end").Select(i => (string)i["Name"]));
         }
 
         [Fact]

@@ -113,16 +113,14 @@ namespace StreamDeck_Midi.FaderV2
                 {
                     data.Add(new DisplayMidiItem(internalName: item.File.Path, item.Name, "", item.ButtonThumbnail));
                 }
-                // The end marker names leave out the comma that the start markers have, e.g.
-                // "Built-in, linear" and "Built-in linear".
-                data.Add(new DisplayMidiItem(internalName: "", name: "Built-in linear", "end", ""));
+                data.Add(new DisplayMidiItem(internalName: "", name: "Built-in, linear", "end", ""));
 
                 data.Add(new DisplayMidiItem(internalName: "", name: "Built-in, dB", "start", ""));
                 foreach (var item in input1.Where(x => x.Name.Contains("dB") == true).OrderBy(z => z.Name))
                 {
                     data.Add(new DisplayMidiItem(internalName: item.File.Path, item.Name, "", item.ButtonThumbnail));
                 }
-                data.Add(new DisplayMidiItem(internalName: "", name: "Built-in dB", "end", ""));
+                data.Add(new DisplayMidiItem(internalName: "", name: "Built-in, dB", "end", ""));
 
                 if (input2.Any())
                 {

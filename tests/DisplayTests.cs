@@ -199,6 +199,11 @@ public class DisplayTests : IDisposable
 		using (var fader = Decode((string)faderFeedback["l_fader"]["value"]))
 			Assert.Equal((SKColors.Black, SKColors.White, SKColors.White, SKColors.Black), (fader.GetPixel(84, 25), fader.GetPixel(86, 25), fader.GetPixel(104, 25), fader.GetPixel(106, 25)));
 
+		// Vertical dial fader (50 x 100) with its VU at 40%: the meter fills the lower 40 px and the front VU picture is drawn over it.
+		var verticalItem = new FaderItem { BackgroundImage_Dial = Png("vbg.png", 50, 100, SKColors.Black), VUImage_Dial = Png("vu.png", 50, 100, SKColors.Green), VUImage_DialFront = Png("vufront.png", 50, 100, SKColors.Blue) };
+		using (var vertical = StreamDeck_Midi.ImageController.GetVerticalDialFaderImage("dial", "0,0", verticalItem, new StreamDeck_Midi.DialShowStatus { VUValue = 40 }, 50))
+			Assert.Equal((SKColors.Black, SKColors.Blue), (vertical.GetPixel(25, 50), vertical.GetPixel(25, 80)));
+
 		var vpotCfg = new Dial_VPotConfigurationItem { IsFullVPot = true, MaxAngle = 135, MinWidth = 5, RingImage = Png("dialring.png", 144, 144, SKColors.Red), PotType = VPotItem.eType.Pan };
 		new Dial_VPot(dial, "0,0").Show(vpotCfg, new Dial_VPotStateItem { PositionPercent = 100, ValueText = "R100" }, false, false, null, noLayout);
 		var vpot = (JObject)host.Next("setFeedback")["payload"];

@@ -628,6 +628,7 @@ namespace StreamDeck_Midi
                             // shows only its top vuValue pixels from the bottom up.
                             int offsetTopVu = DialFaderDefaultVerticalHeight * (DialFaderDefaultVerticalHeight - vuValue) / DialFaderDefaultVerticalHeight;
                             canvas.DrawBitmap(vuBmp, new SKPoint(0, offsetTopVu));
+                            if (vuBmpFront != null) canvas.DrawBitmap(vuBmpFront, new SKPoint(0, offsetTopVu));
                         }
 
                         if (hbmp != null)

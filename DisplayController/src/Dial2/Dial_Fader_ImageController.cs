@@ -432,6 +432,9 @@ namespace DisplayController.Dial2
 
                         using (var vuSkImage = SKImage.FromBitmap(vuImage))
                             canvas.DrawImage(vuSkImage, vuRect, vuRect);
+                        if (vuFrontImage != null)
+                            using (var vuFrontSkImage = SKImage.FromBitmap(vuFrontImage))
+                                canvas.DrawImage(vuFrontSkImage, vuRect, vuRect);
                     }
 
                     if (handleImage != null)

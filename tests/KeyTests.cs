@@ -208,6 +208,10 @@ namespace Tests
             TestHost.WaitFor(() => Host.Last(key, "sendToPropertyInspector")?["f09"] is JArray);
             var markers = ((JArray)Host.Last(key, "sendToPropertyInspector")["f09"]).Where(i => (string)i["OptGroup"] != "").ToList();
             Assert.Equal(markers.Where(i => (string)i["OptGroup"] == "start").Select(i => (string)i["Name"]), markers.Where(i => (string)i["OptGroup"] == "end").Select(i => (string)i["Name"]));
+
+            // A design's Texts element gives the text size and the text scaling each from its own attribute.
+            Assert.True(StreamDeck_Midi.FaderV2.FaderFileController.VerifyFaderFile(TestHost.File("texts.xml", """<Fader><Texts size="12" scale="true"/></Fader>"""), out var design));
+            Assert.Equal((12, true), (design.TextSize, design.TextScale));
         }
 
         [Fact]

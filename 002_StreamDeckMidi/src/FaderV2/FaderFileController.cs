@@ -443,9 +443,7 @@ namespace StreamDeck_Midi.FaderV2
                     // Text color on the VU falls back to the plain text color, which may also be
                     // null.
                     if (string.IsNullOrWhiteSpace(item.TextColorOnVU)) item.TextColorOnVU = item.TextColor;
-                    // This reads the "size" attribute as a bool, the same attribute as TextSize
-                    // above, so a numeric size does not make TextScale true.
-                    item.TextScale = Tools.GetBool(text.Attribute("size")?.Value) ?? false;
+                    item.TextScale = Tools.GetBool(text.Attribute("scale")?.Value) ?? false;
 
                     foreach (var t in text.Elements("Text"))
                     {

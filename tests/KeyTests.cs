@@ -212,6 +212,24 @@ namespace Tests
             // A design's Texts element gives the text size and the text scaling each from its own attribute.
             Assert.True(StreamDeck_Midi.FaderV2.FaderFileController.VerifyFaderFile(TestHost.File("texts.xml", """<Fader><Texts size="12" scale="true"/></Fader>"""), out var design));
             Assert.Equal((12, true), (design.TextSize, design.TextScale));
+
+            // A design file edited while a key uses it gets its list preview drawn from the new content.
+            string[] backgrounds = new[] { SkiaSharp.SKColors.Red, SkiaSharp.SKColors.Blue }.Select(c =>
+            {
+                using var bmp = new SkiaSharp.SKBitmap(20, 20);
+                bmp.Erase(c);
+                string png = Path.Combine(TestHost.Dir, Guid.NewGuid().ToString("N")[..6] + "bg.png");
+                System.IO.File.WriteAllBytes(png, bmp.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray());
+                return png;
+            }).ToArray();
+            string edited = TestHost.File("edited.xml", $"""<Fader><Background image="{backgrounds[0]}"/></Fader>""");
+            bool done = false;
+            var entry = StreamDeck_Midi.FaderV2.FaderFileController.AttachToFaderFile("edit", edited, (ct, f, o) => done |= StreamDeck_Midi.FaderV2.FaderFileController.GetFaderItem(edited)?.Item?.BackgroundImage_Button == backgrounds[1]);
+            System.IO.File.WriteAllText(edited, $"""<Fader><Background image="{backgrounds[1]}"/></Fader>""");
+            TestHost.WaitFor(() => done);
+            var fresh = new StreamDeck_Midi.FaderV2.FaderFileEntry { Item = entry.Item };
+            fresh.UpdateThumbnails();
+            Assert.Equal(fresh.ButtonThumbnail, entry.ButtonThumbnail);
         }
 
         [Fact]

@@ -294,10 +294,8 @@ namespace StreamDeck_Midi.FaderV2
                     StreamDeckLogger.MyLogger.Log(TracingLevel.ERROR, $"FaderFileCtrl:File_FileChangedEvent [Failed to read Fader file '{entry.File.Path}']");
                 }
 
-                // This runs before entry.Item is replaced, so UpdateThumbnails works from the
-                // previous item and not from the one just read.
-                entry.UpdateThumbnails();
                 entry.Item = fi;
+                entry.UpdateThumbnails();
                 // A single static event is raised for every watched file, so handlers get the path
                 // and must filter for the file they attached to.
                 FileChangedEvent?.Invoke(ct, path, oldFile);

@@ -36,6 +36,8 @@ namespace Tests
                 ("Push", "CC", s => { s.SelectedMidiControl = "7"; s.OnValue = "100"; }, ["B0 07 64"]),
                 ("Push", "CC2", s => { s.SelectedMidiControl = "135"; s.OnValue = "8197"; }, ["B0 07 40", "B0 27 05"]),
                 ("Push", "NRPN", s => { s.Control = "300"; s.OnValue = "1000"; }, ["B0 63 02 B0 62 2C B0 06 07 B0 26 68"]),
+                ("Toggle", "NRPN", s => { s.SplitControls = true; s.Control = "300"; s.OffCtrl = "301"; s.OnValue = "1000"; },
+                    ["B0 63 02 B0 62 2C B0 06 07 B0 26 68", "B0 63 02 B0 62 2D B0 06 00 B0 26 00"]),
                 ("Push", "PB", s => { s.SelectedMidiChannel = "2"; s.OnValue = "8192"; }, ["E2 00 40"]),
                 ("Push", "CP", s => s.OnValue = "50", ["D0 32"]),
                 ("Hold", "Note", s => { s.SelectedMidiChannel = "1"; s.SelectedMidiControl = "60"; s.MinHoldTime = "0"; }, ["91 3C 7F", "81 3C 00"]),

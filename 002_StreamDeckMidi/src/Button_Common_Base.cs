@@ -252,7 +252,7 @@ namespace StreamDeck_Midi
                     return midiConnection.Send_PitchBend(Channel, value);
 
                 case "NRPN":
-                    return midiConnection.Send_NRPN(Channel, OnControl, value);
+                    return midiConnection.Send_NRPN(Channel, isOn ? OnControl : OffControl, value);
 
                 case "Note":
                     // Note on uses OnControl as the key, note off uses OffControl, so split

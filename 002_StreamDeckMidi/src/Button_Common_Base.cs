@@ -1007,8 +1007,7 @@ namespace StreamDeck_Midi
             // matching stop or follow-up actions never run.
             if (isStart)
             {
-                commandCount++;
-                if (commandCount == 1)
+                if (Interlocked.Increment(ref commandCount) == 1)
                 {
                     saveAfterCommand = false;
                     showAfterCommand = false;
@@ -1016,8 +1015,7 @@ namespace StreamDeck_Midi
             }
             else
             {
-                commandCount--;
-                if (commandCount == 0)
+                if (Interlocked.Decrement(ref commandCount) == 0)
                 {
                     if (showAfterCommand)
                     {

@@ -81,6 +81,15 @@ namespace Tests
             TestHost.Feed(port, "B1 07 3F", "B1 27 00");
             TestHost.WaitFor(() => Host.Last(cc2, "setState")?["state"]?.Value<uint>() == 1);
             Assert.Equal(1u, Host.Last(pb, "setState")["state"].Value<uint>());
+
+            // Split controls turn off at the off value of the off control: CC 22 / 23 on channel 1, 14-bit CC 9 + 41 / 10 + 42
+            // on channel 2. A press turns each on first.
+            string split = Host.Appear("genericmidi", Generic(port, "Toggle", "CC", s => { s.SplitControls = true; s.SelectedMidiControl = "22"; s.SelectedMidiControlOff = "23"; s.OnValue = "127"; s.SelectedActionWhenReceived = "2"; }), 4);
+            string split2 = Host.Appear("genericmidi", Generic(port, "Toggle", "CC2", s => { s.SelectedMidiChannel = "1"; s.SplitControls = true; s.SelectedMidiControl = "137"; s.SelectedMidiControlOff = "138"; s.OnValue = "8192"; s.SelectedActionWhenReceived = "2"; }), 4);
+            Assert.Equal(["B0 16 7F", "B1 09 40", "B1 29 00"], TestHost.SentBy(port, () => { Host.Press(split); Host.Release(split); Host.Press(split2); Host.Release(split2); }, 3));
+            TestHost.WaitFor(() => Host.Last(split, "setState")?["state"]?.Value<uint>() == 1 && Host.Last(split2, "setState")?["state"]?.Value<uint>() == 1);
+            TestHost.Feed(port, "B0 17 00", "B1 0A 00");
+            TestHost.WaitFor(() => Host.Last(split, "setState")?["state"]?.Value<uint>() == 0 && Host.Last(split2, "setState")?["state"]?.Value<uint>() == 0);
         }
 
         [Fact]

@@ -353,8 +353,8 @@ namespace StreamDeck_Midi
         internal virtual bool ShouldICare(IMessage message)
         {
             // Decides whether an incoming message is relevant: same channel, and for controlled
-            // commands the same control. Commands without a control accept any message of their
-            // own type on the channel.
+            // commands the on or the off control. Commands without a control accept any message of
+            // their own type on the channel.
             bool shouldCare = false;
             if (message.Channel == Channel)
             {
@@ -366,13 +366,13 @@ namespace StreamDeck_Midi
                     // number.
                     if (settings.SelectedMidiCommand == "CC2")
                     {
-                        if (IsThisDualControl(message, OnControl))
+                        if (IsThisDualControl(message, OnControl) || IsThisDualControl(message, OffControl))
                             shouldCare = true;
                     }
                     else
                     {
                         GetInfoFromMessage(message, out int messageControl, out int messageValue);
-                        if (messageControl == OnControl)
+                        if (messageControl == OnControl || messageControl == OffControl)
                             shouldCare = true;
                     }
                 }

@@ -651,9 +651,9 @@ namespace StreamDeck_Midi.Script
             if (string.IsNullOrWhiteSpace(text))
                 return result.ToArray();
 
-            // This fast path never applies maxItems, so it can return more parts than asked for.
+            // As in the scanning path, the last of maxItems parts keeps the rest of the text, separators included.
             if (!text.Contains("#"))
-                return text.Split(",-".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                return text.Split(",-".ToCharArray(), maxItems ?? Int32.MaxValue, StringSplitOptions.RemoveEmptyEntries);
 
             int startIndex = 0;
             bool inside = false;
